@@ -1,0 +1,10 @@
+using Galvitia.State;
+using Galvitia.State.Data;
+using Galvitia.State.Enum;
+using GalbeLix.State;
+using GalbeLix.State.Enum;
+using GalbeLix.State.SubState;
+
+namespace GalbeLix.Actor
+{
+}

@@ -1,0 +1,18 @@
+using GalbeLix.State.Enum;
+using GalbeLix.State.SubState;
+using System.Collections.Generic;
+
+namespace GalbeLix.Actor.Interface
+{
+    public interface IPopupCommandHandler
+    {
+
+        /// <summary>
+        /// A positive countdown closes the popup automatically after that many seconds.
+        /// </summary>
+        void OpenPopup(PopupEnum state, object stateParam = null, int timerCountdown = 0);
+        void ClosePopups();
+
+        KeyValuePair<PopupEnum, object> CurrentPopup();
+    }
+}

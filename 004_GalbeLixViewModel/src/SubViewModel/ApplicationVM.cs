@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using Galvitia.Core.Helpers;
+using Galvitia.Service.Helper;
+using Galvitia.Service.Interface;
+using Galvitia.State;
+using Galvitia.State.Enum;
+using Microsoft.Win32;
+using Optional;
+using Reactive.Bindings;
+using GalbeLix.Actor.Interface;
+using GalbeLix.State;
+using GalbeLix.State.Mutable;
+using GalbeLix.State.SubState;
+using GalbeLix.ViewModel.Helper;
+
+namespace GalbeLix.ViewModel.SubViewModel
+{
+  // ReSharper disable once UnusedType.Global
+  public class ApplicationVM
+  {
+    /// <summary>
+    /// Read once at construction, so a later language change is not picked up here.
+    /// </summary>
+    public LocalizationLanguageState    LanguageSelected { get; }
+    public ReactiveCommand              EditApplication { get; } = new ReactiveCommand();
+    public ReactiveProperty<bool>       EditVisibility { get; } = new ReactiveProperty<bool>();
+    
+    public ReactiveCommand              BrowseIconApplication { get; } = new ReactiveCommand();
+    public ReactiveCommand              BrowseExeApplication { get; } = new ReactiveCommand();
+    public ReactiveCommand              ValidateEditApplication { get; } = new ReactiveCommand();
+    public ReactiveCommand              RemoveApplication { get; } = new ReactiveCommand();
+    public ReactiveCommand              MoveApplicationUp { get; } = new ReactiveCommand();
+    public ReactiveCommand              MoveApplicationDown { get; } = new ReactiveCommand();
+    public ReactiveCommand              LaunchApplication { get; } = new ReactiveCommand();
+    public ReactiveProperty<Guid>       Id { get; }
+    public ReactiveProperty<string>     Name { get; }
+    public ReactiveProperty<string>     Path { get; }
+    public ReactiveProperty<string>     Parameter { get; }
+    public ReactiveProperty<System.Windows.Media.ImageSource>     Icon { get; }
+    public ReactiveProperty<string>     IconValue { get; }
+
+
+    /// <summary>
+    /// One launchable application, with fields fed by captureDeviceStream; the edits made here are
+    /// local until ValidateEditApplication sends them.
+    /// </summary>
+    public ApplicationVM(
+      IObservable<ApplicationState> captureDeviceStream,
+      IApplicationManagerCommandHandler applicationManagerCommandHandler,
+      IObservable<ScreenState>     proxyScreenState,
+      IMainCommandHandler mainCommandHandler)
+    {
+      LanguageSelected          = LocalizationHelper.GetLocalizationState();
+      Id              = captureDeviceStream.Select(c => c.Id).ToReactiveProperty();
+      Name            = captureDeviceStream.Select(c => c.Name).ToReactiveProperty();
+      Path            = captureDeviceStream.Select(c => c.Path).ToReactiveProperty();
+      Parameter       = captureDeviceStream.Select(c => c.Parameter).ToReactiveProperty();
+      IconValue       = captureDeviceStream.Select(c => c.IconValue).ToReactiveProperty();
+      // Decodes the base64 icon on every state update, on the thread that pushes the state.
+      Icon            = captureDeviceStream.Select(c => ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(c.IconValue))).ToReactiveProperty();
+
+      // Runs off the UI thread. mainCommandHandler and proxyScreenState may be null.
+      LaunchApplication
+        .Subscribe(() => Task.Run(() =>
+                                              {
+                                                mainCommandHandler?.StartLightCurrentMeeting(false);
+                                                mainCommandHandler?.ClosePopups();
+                                                // Stays empty unless the selector below runs, and
+                                                // that happens only when the returned observable is
+                                                // subscribed; as written it is never subscribed, so
+                                                // an empty id is passed to LaunchApplication.
+                                                string currentMeetingId=string.Empty;
+                                                proxyScreenState?.Select(state => currentMeetingId=state.CurrentRoomMeeting.Match(m =>
+                                                                                                           {
+                                                                                                             // Room meeting without check-in falls back to a
+                                                                                                             // checked-in personal meeting, then to the light
+                                                                                                             // meeting id; a checked-in room meeting uses its own
+                                                                                                             // id.
+                                                                                                             if (m.HasCheckin==false)
+                                                                                                             {
+                                                                                                               return state.CurrentPersonalMeeting.Match(pm => pm.HasCheckin ? pm.Id : state.LightMeetingId,
+                                                                                                                                                         () => state.LightMeetingId);
+                                                                                                             }
+                                                                                                             else
+                                                                                                               return m.Id;
+                                                                                                             
+                                                                                                           },
+                                                                                                           () => state.LightMeetingId));
+                                                applicationManagerCommandHandler.LaunchApplication(currentMeetingId, Id.Value);
+                                              }));
+
+      RemoveApplication
+        .Subscribe(() =>
+        Task.Run(() => applicationManagerCommandHandler.RemoveApplication(Id.Value)));
+
+      MoveApplicationUp
+        .Subscribe(() =>
+        Task.Run(() => applicationManagerCommandHandler.MoveApplicationUp(Id.Value)));
+
+      MoveApplicationDown
+        .Subscribe(() =>
+        Task.Run(() => applicationManagerCommandHandler.MoveApplicationDown(Id.Value)));
+
+      // Assigns on a pool thread, so bindings get the change from off the UI thread.
+      EditApplication
+        .Subscribe(() => Task.Run(() => EditVisibility.Value = true));
+
+      // Cancelling the dialog clears icon and path but keeps the name.
+      BrowseExeApplication.Subscribe(() =>
+                                     {
+                                       var dialog = new OpenFileDialog {Filter = "Executable|*.exe"};
+                                       if (dialog.ShowDialog() == true)
+                                       {
+                                         string iconValue = BaseTypeHelper.ConvertToBase64(IconHelper.ExtractIconToBiteArray(dialog.FileName));
+                                         IconValue.Value = iconValue;
+                                         Icon.Value      = ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(iconValue));
+                                         
+                                         Path.Value  = dialog.FileName;
+                                         // Removes the extension text wherever it occurs in the
+                                         // file name, e.g. "tool.exe" becomes "tool".
+                                         Name.Value  = System.IO.Path.GetFileName(dialog.FileName)
+                                                                     .Replace(System.IO.Path.GetExtension(dialog.FileName), "");
+                                       }
+                                       else
+                                       {
+                                         IconValue.Value = string.Empty;
+                                         Icon.Value      = ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(string.Empty));
+                                         Path.Value      = string.Empty;
+                                       }
+                                     });
+
+      // When picking a PNG throws, the icon is taken from the current executable path; a failure
+      // there is not caught.
+      BrowseIconApplication.Subscribe(() =>
+                                      {
+                                        try
+                                        {
+                                          string iconValue = BaseTypeHelper.ConvertToBase64(ImageHelper.SelectPNG());
+                                          IconValue.Value = iconValue;
+                                          Icon.Value      = ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(iconValue));
+                                        }
+                                        catch (Exception)
+                                        {
+                                          string iconValue = BaseTypeHelper.ConvertToBase64(IconHelper.ExtractIconToBiteArray(Path.Value));
+                                          IconValue.Value = iconValue;
+                                          Icon.Value      = ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(iconValue));
+                                        }
+
+                                      });
+
+
+
+      // Pairs the click with the latest application state, so nothing happens until the stream has
+      // emitted at least once.
+      ValidateEditApplication
+        .WithLatestFrom(captureDeviceStream, (a, state) => new { a, state })
+        .Subscribe(stateAndTick =>
+        {
+          var mutableState = new ApplicationMutableState(stateAndTick.state);
+          // Overwrites id, name, path and icon from the edited fields; Parameter keeps the stream
+          // value.
+          mutableState.ApplyModifier( app => app.With(id:Id.Value,name: Name.Value,path: Path.Value,iconValue: IconValue.Value));
+          applicationManagerCommandHandler.EditApplication(mutableState);
+          EditVisibility.Value = false;
+        });
+    }
+  }
+}

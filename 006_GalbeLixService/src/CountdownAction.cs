@@ -1,0 +1,8 @@
+namespace GalbeLix.Service
+{
+    public enum CountdownAction
+    {
+        Close,
+        Extend
+    }
+}

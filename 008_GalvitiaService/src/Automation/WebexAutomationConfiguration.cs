@@ -1,0 +1,8 @@
+namespace Galvitia.Service.Automation {
+    /// <summary>
+    /// Settings object for Webex automation.
+    /// </summary>
+    public struct WebexAutomationConfiguration {
+        public bool UseDesktopClient { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Galvitia.State.Enum
+{
+    /// <summary>
+    /// How an appointment came into being.
+    /// </summary>
+    public enum AppointmentScheduleType
+    {
+        Instant,
+        Booked,
+        Local
+    }
+}

@@ -1,0 +1,12 @@
+namespace Galvitia.State.Enum
+{
+    /// <summary>
+    /// Whether an appointment is internal or external.
+    /// </summary>
+    public enum AppointmentScope
+    {
+        Undefined,
+        Internal,
+        External
+    }
+}

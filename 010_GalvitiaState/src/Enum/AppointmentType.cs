@@ -1,0 +1,12 @@
+namespace Galvitia.State.Enum
+{
+    /// <summary>
+    /// Room or personal appointment; Undefined is the default.
+    /// </summary>
+    public enum AppointmentType
+    {
+        Undefined,
+        Room,
+        Personal
+    }
+}

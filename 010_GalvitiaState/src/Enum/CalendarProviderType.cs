@@ -1,0 +1,13 @@
+namespace Galvitia.State.Enum
+{
+    /// <summary>
+    /// Calendar source. Undefined is the default value, 0.
+    /// </summary>
+    public enum CalendarProviderType
+    {
+        Undefined,
+        Office365,
+        Google,
+        Exchange
+    }
+}

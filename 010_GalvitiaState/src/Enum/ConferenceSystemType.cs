@@ -1,0 +1,58 @@
+using System.ComponentModel;
+
+namespace Galvitia.State.Enum
+{
+    /// <summary>
+    /// The Description attribute holds the display name. Changing member order changes the numeric
+    /// values of later members, and Other, the fallback, is last.
+    /// </summary>
+    public enum ConferenceSystemType
+    {
+        [Description("Cisco WebEx")]
+        CiscoWebEx,
+        [Description("Google Meet")]
+        GoogleMeet,
+        [Description("GoToMeeting")]
+        GoToMeeting,
+        [Description("ConX Meeting")]
+        InFocusConX,
+        [Description("Join.Me")]
+        JoinMe,
+        [Description("Lifesize")]
+        Lifesize,
+        [Description("Microsoft Teams")]
+        Teams,
+        [Description("Skype for Business")]
+        SkypeForBusiness,
+        [Description("Zoom")]
+        Zoom,
+        [Description("Bluejeans")]
+        BlueJeans,
+        [Description("COLLABORATE® Space")]
+        ClearOneCollabSpace,
+        [Description("Cisco Jabber Sber")]
+        CiscoJabberSber,
+        [Description("Jazz Sber")]
+        JazzSber,
+        [Description("Ring Central")]
+        RingCentral,
+        [Description("Amazon Chime")]
+        AmazonChime,
+        [Description("Dialpad")]
+        Dialpad,
+        [Description("GoTo")]
+        GoTo,
+        [Description("Zoho")]
+        Zoho,
+        [Description("8x8")]
+        OttoXOtto,
+        [Description("Whereby")]
+        Whereby,
+        [Description("TrueConf")]
+        TrueConf,
+        [Description("Velvevo")]
+        Velvevo,
+        [Description("Other/unknown")]
+        Other
+    }
+}

@@ -1,0 +1,12 @@
+namespace Galvitia.State.Enum
+{
+    /// <summary>
+    /// Product edition. Enterprise is the default value, 0.
+    /// </summary>
+    public enum ProductVersionType
+    {
+        Enterprise,
+        Education,
+        Healthcare
+    }
+}

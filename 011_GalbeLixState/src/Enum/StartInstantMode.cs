@@ -1,0 +1,10 @@
+namespace GalbeLix.State.Enum
+{
+    /// <summary>
+    /// When an instant meeting may start.
+    /// </summary>
+    public enum StartInstantMode
+    {
+        Always, WhenFree
+    }
+}

@@ -1,0 +1,12 @@
+namespace GalbeLix.State.Enum
+{
+    /// <summary>
+    /// Cloud storage services that can be linked to a user.
+    /// </summary>
+    public enum StorageEnum
+    {
+        OneDrive,
+        DropBox,
+        GoogleDrive
+    };
+}

@@ -1,0 +1,10 @@
+namespace GalbeLix.State.Enum
+{
+    /// <summary>
+    /// When wireless presentation is available.
+    /// </summary>
+    public enum WirelessPresentationEnum 
+    {
+        AlwaysOn, OnSession, Disabled
+    }
+}
