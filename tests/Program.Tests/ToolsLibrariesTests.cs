@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Threading.Tasks;
+using ToolsLibraries;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class ToolsLibrariesTests
+    {
+        [Fact]
+        public void GetArgs_PairsDashKeysWithFollowingValues_CaseInsensitive()
+        {
+            // The test host runs as "testhost.exe --port N --endpoint E --role client ...":
+            // the executable path is dropped and each "-key" collects the values after it.
+            var args = AppUtils.GetArgs();
+
+            Assert.Equal("client", args["-ROLE"]);
+            Assert.Equal(args["-role"], args["-Role"]);
+            Assert.DoesNotContain(args.Keys, k => k.EndsWith(".exe"));
+        }
+
+        [Fact]
+        public async Task LanguageDictionary_LoadsProcessFile_FallsBackToNeutralCulture_AndTurnsSectionSignIntoNewLine()
+        {
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Localization");
+            Directory.CreateDirectory(folder);
+            var file = Path.Combine(folder, Process.GetCurrentProcess().ProcessName + "_fr.json");
+            File.WriteAllText(file, "{\"TimeMessage\":\"Ligne 1§Ligne 2\"}");
+            try
+            {
+                var loaded = await LanguageDictionary.Default.TryInitializeAsync(new CultureInfo("fr-CA"));
+
+                Assert.True(loaded);
+                Assert.Equal("Ligne 1" + Environment.NewLine + "Ligne 2", LanguageDictionary.Default["TimeMessage"]);
+                Assert.Equal("missing", LanguageDictionary.Default.GetValue("NoSuchKey", "missing"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public async Task SetCurrentLanguage_WithoutLauncherConfig_IsEnGb()
+        {
+            var config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalbeLix", "Launcher", "config.json");
+            Assert.False(File.Exists(config));
+
+            var culture = await AppUtils.SetCurrentLanguageAsync();
+
+            Assert.Equal("en-GB", culture.Name);
+        }
+    }
+}
