@@ -1,0 +1,14 @@
+// Stand-in for the Zoom Windows SDK .NET wrapper (ZOOM_SDK_DOTNET_WRAP, a native SDK, not served): Audio settings of the Zoom client.
+namespace ZOOM_SDK_DOTNET_WRAP
+{
+    /// <summary>
+    /// Audio settings of the Zoom client. Settings are accepted and have no effect here.
+    /// </summary>
+    public class AudioSettingContextDotNetWrap
+    {
+        public SDKError EnableAutoJoinAudio(bool bEnable)
+        {
+            return SDKError.SDKERR_SUCCESS;
+        }
+    }
+}
