@@ -17,7 +17,7 @@ namespace CoreLibraries.MVVM
         readonly Dictionary<string, List<string>> dependentProperties = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, List<SharedPropertyInfo>> sharedProperties = new Dictionary<string, List<SharedPropertyInfo>>(StringComparer.OrdinalIgnoreCase);
 
-        private const string ReadSharedPropertiesMessage = nameof(ObservableObject) + "." + nameof(ReadSharedProperties);
+        private const string ReadSharedPropertiesMessage = nameof(ObservableObject) + "." + nameof(ReadAllSharedProperties);
 
         private const string WriteSharedPropertyMessage = nameof(ObservableObject) + ".WriteSharedProperty";
 

@@ -1,5 +1,4 @@
 using Artefact.Animation;
-using Artefact.Xaml;
 using CoreLibraries.Extensions;
 using System;
 using System.Runtime.CompilerServices;

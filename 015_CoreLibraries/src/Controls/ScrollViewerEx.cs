@@ -435,7 +435,7 @@ namespace CoreLibraries.Controls {
 								ScrollToHorizontalOffset(newValue);
 							}
 							else {
-								this.ScrollHorizontalTo(newValue, AnimationTime, AnimationTransitions.SineEaseOut)
+								this.ScrollHorizontalTo(newValue, AnimationTime, AnimationTransitions.SineEaseOut, 0)
 									.OnUpdate(
 										(easeObject, progress) => {
 											OutboundX = GetOutboundX(ScrollViewerUtils.GetHorizontalOffset(this));
@@ -463,7 +463,7 @@ namespace CoreLibraries.Controls {
 								ScrollToVerticalOffset(newValue);
 							}
 							else {
-								this.ScrollVerticalTo(newValue, AnimationTime, AnimationTransitions.SineEaseOut)
+								this.ScrollVerticalTo(newValue, AnimationTime, AnimationTransitions.SineEaseOut, 0)
 									.OnUpdate(
 										(easeObject, progress) => {
 											OutboundY = GetOutboundY(ScrollViewerUtils.GetVerticalOffset(this));

@@ -208,10 +208,10 @@ namespace CoreLibraries.Controls
                 PreviewTouchDown += OnPreviewTouchDown;
                 // Inserted into the parent's route, so these handlers run alongside the parent's
                 // own handlers for the same gesture.
-                parentManipulatorElement.InsertRouteEventHandler("ManipulationStarting", OnManipulationStarting);
-                parentManipulatorElement.InsertRouteEventHandler("ManipulationDelta", OnManipulationDelta);
-                parentManipulatorElement.InsertRouteEventHandler("ManipulationInertiaStarting", OnManipulationInertiaStarting);
-                parentManipulatorElement.InsertRouteEventHandler("ManipulationCompleted", OnManipulationComplete);
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationStarting", new EventHandler<ManipulationStartingEventArgs>(OnManipulationStarting));
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationDelta", new EventHandler<ManipulationDeltaEventArgs>(OnManipulationDelta));
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationInertiaStarting", new EventHandler<ManipulationInertiaStartingEventArgs>(OnManipulationInertiaStarting));
+                parentManipulatorElement.InsertRouteEventHandler("ManipulationCompleted", new EventHandler<ManipulationCompletedEventArgs>(OnManipulationComplete));
                 detachActions = () =>
                 {
                     PreviewTouchDown -= OnPreviewTouchDown;

@@ -450,7 +450,7 @@ namespace CoreLibraries.Extensions
         /// <param name="p3"></param>
         /// <param name="p4"></param>
         /// <returns></returns>
-        public static Point? GetIntersectionPoint(Point p1, Point p2, Point p3, Point p4)
+        public static Point? GetIntersectionPoint(this Point p1, Point p2, Point p3, Point p4)
         {
             Boolean lines_intersect = false;
             Boolean segments_intersect = false;

@@ -1,0 +1,12 @@
+namespace CoreLibraries.Controls
+{
+    /// <summary>
+    /// How a manipulated element is kept within its parent's bounds.
+    /// </summary>
+    public enum BoundingMode
+    {
+        Contained,
+        Inside,
+        Outside
+    }
+}

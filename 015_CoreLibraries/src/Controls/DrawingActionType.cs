@@ -1,0 +1,6 @@
+namespace CoreLibraries.Controls
+{
+    public enum DrawingActionType
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace CoreLibraries.Controls
+{
+    /// <summary>
+    /// When manipulation events are marked handled.
+    /// </summary>
+    public enum ManipulationHandledMode
+    {
+        Always,
+        OnChange
+    }
+}

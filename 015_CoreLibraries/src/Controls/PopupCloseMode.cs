@@ -1,0 +1,9 @@
+namespace CoreLibraries.Controls
+{
+    public enum PopupCloseMode
+    {
+        None,
+        Tap,
+        DownOutside
+    }
+}

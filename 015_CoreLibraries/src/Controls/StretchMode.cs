@@ -1,0 +1,8 @@
+namespace CoreLibraries.Controls
+{
+    public enum StretchMode
+    {
+        Fill,
+        Uniform
+    }
+}

@@ -1,0 +1,9 @@
+namespace CoreLibraries.Controls
+{
+    public enum StrokeMode
+    {
+        Draw,
+        Erase,
+        Add
+    }
+}

@@ -1,0 +1,11 @@
+namespace CoreLibraries.Controls
+{
+    public enum SwipeDirection
+    {
+        None,
+        Left,
+        Right,
+        Up,
+        Down
+    }
+}

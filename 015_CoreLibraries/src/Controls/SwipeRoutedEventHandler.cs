@@ -1,0 +1,4 @@
+namespace CoreLibraries.Controls
+{
+    public delegate void SwipeRoutedEventHandler(object sender, SwipeRoutedEventArgs e);
+}

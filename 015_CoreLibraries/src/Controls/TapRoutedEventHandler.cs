@@ -1,0 +1,4 @@
+namespace CoreLibraries.Controls
+{
+    public delegate void TapRoutedEventHandler(object sender, TapRoutedEventArgs e);
+}

@@ -1,0 +1,11 @@
+namespace CoreLibraries.MarkupExtensions
+{
+	public enum FilterOperation
+	{
+		Equal,
+		NotEqual,
+		GreaterThan,
+		LessThat,
+		LessOrEqualThat
+	}
+}
