@@ -175,8 +175,7 @@ namespace CoreLibraries.MVVM
 
         private bool ReadAllSharedProperties()
         {
-            // Lazily enumerated and evaluated twice, once by Any and once for the Notify call.
-            var newShared = sharedProperties.Values.SelectMany(s => s.Where(p => p.SharedMode.HasFlag(SharedMode.Read)));
+            var newShared = sharedProperties.Values.SelectMany(s => s.Where(p => p.SharedMode.HasFlag(SharedMode.Read))).ToList();
             if (newShared.Any())
             {
                 ViewModelMessenger.Default.Notify(ReadSharedPropertiesMessage, newShared.Select(p=>p.Property.Name), this);
@@ -212,7 +211,7 @@ namespace CoreLibraries.MVVM
         private bool WriteAllSharedProperties()
         {
             bool write = false;
-            foreach (var sharedPropertyKeys in sharedProperties)
+            foreach (var sharedPropertyKeys in sharedProperties.ToList())
             {
                 if (sharedPropertyKeys.Value != null)
                 {

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using CoreLibraries.Common;
+using CoreLibraries.MVVM;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class CoreLibrariesTests
+    {
+        private class Person : ObservableObject
+        {
+            private string first;
+
+            public string First { get => first; set => SetProperty(ref first, value); }
+
+            [DependsOnProperty(nameof(First))]
+            public string Greeting => "Hello " + First;
+
+            [DependsOnProperty(nameof(Greeting))]
+            public int GreetingLength => Greeting.Length;
+        }
+
+        [Fact]
+        public void DependsOnProperty_RaisesDependentsInChain()
+        {
+            var person = new Person();
+            var raised = new List<string>();
+            person.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            person.First = "Ann";
+            person.First = "Ann";
+
+            Assert.Equal(new[] { "First", "Greeting", "GreetingLength" }, raised);
+        }
+
+        private class Room : ObservableObject, IGroupId
+        {
+            private Guid groupId;
+            private string roomSubject;
+
+            public Guid GroupId { get => groupId; set => SetProperty(ref groupId, value); }
+
+            [SharedProperty]
+            public string RoomSubject { get => roomSubject; set => SetProperty(ref roomSubject, value); }
+        }
+
+        [Fact]
+        public void SharedProperty_SyncsThroughMessenger_OnlyWithinTheGroup()
+        {
+            var group = Guid.NewGuid();
+            var first = new Room { GroupId = group };
+            var second = new Room { GroupId = group };
+            var other = new Room { GroupId = Guid.NewGuid() };
+
+            first.RoomSubject = "Budget";
+
+            Assert.Equal("Budget", second.RoomSubject);
+            Assert.Null(other.RoomSubject);
+        }
+
+        private class RaiseCounter : ICanExecuteCommand
+        {
+            public int Raised { get; private set; }
+
+            public void RaiseCanExecuteChanged() => Raised++;
+        }
+
+        private class Editor : ViewModelBase
+        {
+            private string text;
+
+            public Editor()
+            {
+                Save = new RelayCommand(_ => { }, _ => !string.IsNullOrEmpty(Text));
+            }
+
+            public string Text { get => text; set => SetProperty(ref text, value); }
+
+            public RelayCommand Save { get; }
+
+            [CanExecuteDependsOnProperty(nameof(Text))]
+            public RaiseCounter SaveState { get; } = new RaiseCounter();
+        }
+
+        [Fact]
+        public void RelayCommand_CanExecuteFollowsPredicate_AndIsRequeriedWhenDependedPropertyChanges()
+        {
+            var editor = new Editor();
+
+            Assert.False(editor.Save.CanExecute(null));
+            editor.Text = "draft";
+
+            Assert.True(editor.Save.CanExecute(null));
+            Assert.Equal(1, editor.SaveState.Raised);
+        }
+
+        private interface IClock { }
+
+        private class Clock : IClock { public Clock() { } public Clock(string zone) { Zone = zone; } public string Zone { get; } }
+
+        [Fact]
+        public void ServiceLocator_ResolvesTypesAnewAndInstancesAsRegistered_ByTypeOrKey()
+        {
+            var locator = new ServiceLocator();
+            locator.Register<IClock>(typeof(Clock));
+            Assert.NotSame(locator.Resolve<IClock>(), locator.Resolve<IClock>());
+
+            var shared = new Clock();
+            locator.Register<IClock>(shared, overwrite: false);
+            Assert.IsType<Clock>(locator.Resolve<IClock>());
+            Assert.NotSame(shared, locator.Resolve<IClock>());
+            locator.Register<IClock>(shared);
+            Assert.Same(shared, locator.Resolve<IClock>());
+
+            locator.RegisterKey("utc", typeof(Clock), new object[] { "UTC" });
+            Assert.Equal("UTC", locator.ResolveKey<Clock>("utc").Zone);
+            Assert.Null(locator.ResolveKey<Clock>("missing"));
+            locator.Unregister<IClock>();
+            Assert.Null(locator.Resolve<IClock>());
+        }
+
+        [Fact]
+        public void Converter_ChangeType_ConvertsLeniently_AndFallsBackToTheTypesDefault()
+        {
+            Assert.Equal(5, Converter.ChangeType("5", typeof(int)));
+            Assert.Equal(DayOfWeek.Friday, Converter.ChangeType("friday", typeof(DayOfWeek)));
+            Assert.Equal(DayOfWeek.Monday, Converter.ChangeType(1, typeof(DayOfWeek)));
+            Assert.Equal(7, Converter.ChangeType("7", typeof(int?)));
+            Assert.Equal(0, Converter.ChangeType(null, typeof(int)));
+            Assert.Equal(0, Converter.ChangeType("abc", typeof(int)));
+            Assert.Null(Converter.ChangeType(null, typeof(string)));
+        }
+
+        [Fact]
+        public void Converter_ToValues_ParseInTheGivenCulture_OrReturnTheDefault()
+        {
+            Assert.Equal(2.5, Converter.ToDouble("2.5", 0, "en-US"));
+            Assert.Equal(2.5, Converter.ToDouble("2,5", 0, "de-DE"));
+            Assert.Equal(-1, Converter.ToDouble("n/a", -1, "en-US"));
+            Assert.Equal(3, Converter.ToDouble(3));
+
+            Assert.True(Converter.ToBoolean("True"));
+            Assert.True(Converter.ToBoolean(1));
+            Assert.True(Converter.ToBoolean("maybe", true));
+
+            Assert.Equal(DayOfWeek.Sunday, Converter.ToEnum("SUNDAY", DayOfWeek.Monday));
+            Assert.Equal(DayOfWeek.Monday, Converter.ToEnum(42, DayOfWeek.Monday));
+
+            Assert.Equal(string.Empty, Converter.ToString(null));
+            Assert.Null(Converter.ToString(null, null));
+            Assert.Equal(new Uri("http://localhost/a"), Converter.ToUri("http://localhost/a"));
+        }
+
+        [Fact]
+        public void Converter_IsNullOrEmptyOrDefault_TreatsDefaultValuesAsUnset()
+        {
+            Assert.True(Converter.IsNullOrEmpty(""));
+            Assert.True(Converter.IsNullOrEmpty(new int[0]));
+            Assert.False(Converter.IsNullOrEmpty(0));
+            Assert.True(Converter.IsNullOrEmptyOrDefault(Guid.Empty));
+            Assert.True(Converter.IsNullOrEmptyOrDefault(0));
+            Assert.False(Converter.IsNullOrEmptyOrDefault(Guid.NewGuid()));
+        }
+    }
+}
