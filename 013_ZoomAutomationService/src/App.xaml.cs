@@ -54,6 +54,7 @@ namespace ZoomAutomationService
             {
                 MessageUtils.ShowMessageBox( "Zoom service not initialized" );
                 Current.Shutdown();
+                return;
             }
 
             // Only run the service if it's the only instance running.
