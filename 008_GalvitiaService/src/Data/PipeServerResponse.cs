@@ -8,7 +8,7 @@ namespace Galvitia.Service.Data
     public class PipeServerResponse
     {
         public Guid RequestId { get; set; }
-        public object ResponseData { get; set; }
+        public dynamic ResponseData { get; set; }
         public bool Success { get; set; }
     }
 }

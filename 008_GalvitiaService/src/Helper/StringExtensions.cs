@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CoreLibraries.Common;
 
 namespace Galvitia.Service.Helper
 {
