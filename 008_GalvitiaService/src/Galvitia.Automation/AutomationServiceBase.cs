@@ -1,74 +1,91 @@
-using NamedPipeWrapper;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Galvitia.Service.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using NamedPipeWrapper;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Galvitia.Core;
 
 namespace Galvitia.Automation
 {
     /// <summary>
-    /// A pipe server that answers each JSON <see cref="PipeRequest"/> with the subclass's private method
-    /// marked with the request's <see cref="RequestKeyAttribute"/>: RequestData becomes the method's
-    /// parameter, and the bool it returns is sent back as a PipeServerResponse when AttendResponse is set.
+    /// A pipe server that hands each <see cref="PipeRequest"/> to the method marked with its
+    /// <see cref="RequestKeyAttribute"/> and, when the request attends a response, answers
+    /// {RequestId, ResponseData, Success} with the method's bool result.
     /// </summary>
     public abstract class AutomationServiceBase : IDisposable
     {
         protected readonly NamedPipeServer<string> pipeServer;
-
-        private readonly Dictionary<string, MethodInfo> handlers;
-
-        protected AutomationServiceBase(string pipeName)
-        {
-            handlers = GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
-                .Where(m => m.GetCustomAttribute<RequestKeyAttribute>() != null)
-                .ToDictionary(m => m.GetCustomAttribute<RequestKeyAttribute>().Key);
-
-            pipeServer = new NamedPipeServer<string>(pipeName);
-            pipeServer.ClientMessage += PipeServer_ClientMessage;
-            pipeServer.Start();
-        }
+        private readonly Dictionary<string, MethodInfo> _handlers;
+        private bool _disposed;
 
         public event EventHandler Disposed;
 
-        public void Dispose()
+        protected AutomationServiceBase(string pipeName)
         {
-            pipeServer.ClientMessage -= PipeServer_ClientMessage;
-            pipeServer.Stop();
-            Disposed?.Invoke(this, EventArgs.Empty);
+            _handlers = GetType()
+                .GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Select(m => new { Method = m, Attribute = m.GetCustomAttribute<RequestKeyAttribute>() })
+                .Where(h => h.Attribute != null)
+                .ToDictionary(h => h.Attribute.Key, h => h.Method);
+
+            pipeServer = new NamedPipeServer<string>(pipeName);
+            pipeServer.ClientMessage += OnClientMessage;
+            pipeServer.Start();
         }
 
-        /// <summary>
-        /// An unknown key, bad RequestData or a failing handler is answered with Success false.
-        /// </summary>
-        private async void PipeServer_ClientMessage(NamedPipeConnection<string, string> connection, string message)
+        private async void OnClientMessage(NamedPipeConnection<string, string> connection, string message)
         {
             PipeRequest request = null;
-            var response = new PipeServerResponse();
+            object responseData = null;
+            var success = false;
             try
             {
                 request = JsonConvert.DeserializeObject<PipeRequest>(message);
-                response.RequestId = request.RequestId;
-                if (handlers.TryGetValue(request.RequestKey ?? "", out MethodInfo handler))
+                if (request?.RequestKey == null || !_handlers.TryGetValue(request.RequestKey, out var method))
                 {
-                    var parameters = handler.GetParameters();
-                    var args = parameters.Length == 0
-                        ? new object[0]
-                        : new[] { request.RequestData == null ? null : JToken.FromObject(request.RequestData).ToObject(parameters[0].ParameterType) };
-                    response.ResponseData = await (Task<bool>)handler.Invoke(this, args);
-                    response.Success = true;
+                    Logger.Warn($"No handler for pipe request {request?.RequestKey}");
+                }
+                else
+                {
+                    var parameters = method.GetParameters();
+                    var arguments = parameters.Select(p => ToParameter(request.RequestData, p.ParameterType)).ToArray();
+                    var result = method.Invoke(this, arguments);
+                    responseData = result is Task<bool> task ? await task : result;
+                    success = true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                response.Success = false;
+                Logger.Error(ex, $"Pipe request {request?.RequestKey}");
             }
 
             if (request?.AttendResponse == true)
-                connection.PushMessage(JsonConvert.SerializeObject(response));
+            {
+                connection.PushMessage(JsonConvert.SerializeObject(new { request.RequestId, ResponseData = responseData, Success = success }));
+            }
+        }
+
+        private static object ToParameter(object requestData, Type type)
+        {
+            if (requestData is JToken token)
+                return token.ToObject(type);
+            if (requestData == null)
+                return type.IsValueType ? Activator.CreateInstance(type) : null;
+
+            return JToken.FromObject(requestData).ToObject(type);
+        }
+
+        public virtual void Dispose()
+        {
+            if (_disposed)
+                return;
+
+            _disposed = true;
+            pipeServer.Stop();
+            Disposed?.Invoke(this, EventArgs.Empty);
         }
     }
 }

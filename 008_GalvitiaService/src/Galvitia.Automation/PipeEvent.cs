@@ -1,7 +1,7 @@
 namespace Galvitia.Automation
 {
     /// <summary>
-    /// Event pushed by an automation service to its clients, read by the room program as PipeServerEvent.
+    /// Event pushed by an <see cref="AutomationServiceBase"/> to its clients; the same JSON as Galvitia.Service.Data.PipeServerEvent.
     /// </summary>
     public class PipeEvent
     {

@@ -1,11 +1,15 @@
-using Galvitia.Service.Data;
+using System;
 
 namespace Galvitia.Automation
 {
     /// <summary>
-    /// Request sent to an automation service; the same message as the room program's PipeClientRequest.
+    /// Request received by an <see cref="AutomationServiceBase"/>; the same JSON as Galvitia.Service.Data.PipeClientRequest.
     /// </summary>
-    public class PipeRequest : PipeClientRequest
+    public class PipeRequest
     {
+        public Guid RequestId { get; set; }
+        public string RequestKey { get; set; }
+        public object RequestData { get; set; }
+        public bool AttendResponse { get; set; }
     }
 }

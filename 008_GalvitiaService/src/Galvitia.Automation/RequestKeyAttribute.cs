@@ -3,8 +3,7 @@ using System;
 namespace Galvitia.Automation
 {
     /// <summary>
-    /// Marks a private method of an <see cref="AutomationServiceBase"/> subclass as the handler of the
-    /// pipe requests whose RequestKey is <see cref="Key"/>.
+    /// Marks the method of an <see cref="AutomationServiceBase"/> that handles the requests with this key.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class RequestKeyAttribute : Attribute
