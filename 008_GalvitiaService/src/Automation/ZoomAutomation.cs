@@ -245,7 +245,7 @@ namespace Galvitia.Service.Automation
                 var response = await pipeClient.SendPipeClientRequestAsync(new PipeClientRequest
                 {
                     RequestKey = "ToggleMonitorShare",
-                    RequestData = (interopAllScreens.DeviceName, activate),
+                    RequestData = new { MonitorId = interopAllScreens.DeviceName, Value = activate },
                     AttendResponse = true
                 }, timeout: TimeSpan.FromSeconds(2));
 
@@ -764,7 +764,7 @@ namespace Galvitia.Service.Automation
                     pipeClient.WaitForConnection(TimeSpan.FromSeconds(20));
                     pipeClient.ServerMessage += PipeClient_ServerMessage;
 
-                    var handshake = await pipeClient.SendPipeClientRequestAsync(new PipeClientRequest { RequestKey = "Initialize", AttendResponse = true, RequestData = ("YOUR_ZOOM_SDK_KEY", "YOUR_ZOOM_SDK_SECRET", enableDualScreenMode, ComputerHelper.ExtractComputerName()) }, timeout: TimeSpan.FromSeconds(20));
+                    var handshake = await pipeClient.SendPipeClientRequestAsync(new PipeClientRequest { RequestKey = "Initialize", AttendResponse = true, RequestData = new { AppKey = "YOUR_ZOOM_SDK_KEY", AppSecret = "YOUR_ZOOM_SDK_SECRET", RoomName = ComputerHelper.ExtractComputerName(), EnableDualScreenMode = enableDualScreenMode } }, timeout: TimeSpan.FromSeconds(20));
 
                     // The helper counts as ready only when it answers and its reply is true. Any
                     // other reply throws, and the catch below only logs it.

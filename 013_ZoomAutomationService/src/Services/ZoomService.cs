@@ -607,8 +607,8 @@ namespace ZoomAutomationService.Services
                 var info = meetingWaitingRoomController.GetWaitingRoomUserInfoByID(userID);
                 PushEvent("WatingRoomUserJoin", new
                 {
-                    Id = userID.ToString(),
-                    DisplayName = info.GetUserNameW()
+                    UserId = userID.ToString(),
+                    Name = info.GetUserNameW()
                 });
             }
             catch (Exception ex)
