@@ -92,7 +92,7 @@ namespace Galvitia.Service
                 string contentLicenseFile = File.ReadAllText(_oldLicenseFilePath);
                 if (!string.IsNullOrWhiteSpace(contentLicenseFile))
                 {
-                    var deserializeObject = JsonConvert.DeserializeObject<LicenseTermsState>(_cryptographicService.Decrypt(contentLicenseFile, CoreLibraries.Common.UHWIDEngine.UID));
+                    var deserializeObject = JsonConvert.DeserializeObject<LicenseTermsState>(_cryptographicService.Decrypt(contentLicenseFile, UHWIDEngine.UID));
                     if (deserializeObject == null)
                     {
                         return null;
@@ -164,7 +164,7 @@ namespace Galvitia.Service
                                         if (hmr.Result.StatusCode == HttpStatusCode.OK)
                                         {
                                             var x = JsonConvert.DeserializeObject<LicenseResponse>(result, DefaultSerializerSettings);
-                                            LicenseTermsState license = LicenseTermsState.GenerateEmptyLicense().With(iD: x.ID.ToString());
+                                            LicenseTermsState license = LicenseTermsState.GenerateEmptyLicense().With(serial: x?.License_Key?.UUID);
 
                                             license = license.With(vendor: x?.License_Key?.Vendor_Name);
                                             license = license.With(isExceeding: x.Exceeding);
@@ -182,7 +182,7 @@ namespace Galvitia.Service
                                             license = license.With(expirationDateTime: expirationDateTime);
                                             if (!x.Active)
                                             {
-                                                license = license.With(iD: "");
+                                                license = license.With(serial: "");
                                                 license = license.With(key: "");
                                             }
 

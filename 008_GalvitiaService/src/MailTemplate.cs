@@ -1,7 +1,6 @@
 using CoreLibraries.MVVM;
 using Newtonsoft.Json;
 using Galvitia.Core;
-using Galvitia.Core.Extension;
 using Galvitia.Service.Interface;
 using Galvitia.State;
 using System.Net.Http;

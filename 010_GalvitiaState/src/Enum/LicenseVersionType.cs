@@ -9,7 +9,11 @@ namespace Galvitia.State.Enum
     {
         Invalid,
         Expired,
-        Active
+        Active,
+        Warning,
+        NotFound = Invalid,
+        Activated = Active,
+        Premium = Active
     }
 
     /// <summary>

@@ -1,0 +1,163 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Galvitia.Service;
+using Galvitia.State;
+using Galvitia.State.Enum;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// A loopback HTTP server answering each request with what the test's function returns (status, body).
+    /// </summary>
+    internal sealed class LoopbackServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+
+        public string Url { get; }
+
+        public LoopbackServer(Func<HttpListenerRequest, string, (int, string)> answer)
+        {
+            var port = FreePort();
+            Url = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await _listener.GetContextAsync(); } catch { return; }
+                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    var (status, text) = answer(context.Request, body);
+                    var bytes = Encoding.UTF8.GetBytes(text);
+                    context.Response.StatusCode = status;
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public static int FreePort()
+        {
+            var socket = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            return port;
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+
+    public class LicenseServiceTests : IDisposable
+    {
+        /// <summary>
+        /// LicenseService reads the program's version from the entry assembly, which the test host lacks: run an empty
+        /// program once so that this domain has one (Mono keeps the first assembly executed as the entry).
+        /// </summary>
+        static LicenseServiceTests()
+        {
+            if (Assembly.GetEntryAssembly() != null) return;
+            var name = new AssemblyName("EntryHost") { Version = new Version(1, 0, 0, 0) };
+            var dir = Path.Combine(Path.GetTempPath(), "gs3-entry-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var builder = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Save, dir);
+            var type = builder.DefineDynamicModule("EntryHost.exe", "EntryHost.exe").DefineType("EntryHost.Program", TypeAttributes.Public);
+            var main = type.DefineMethod("Main", MethodAttributes.Public | MethodAttributes.Static, typeof(void), Type.EmptyTypes);
+            main.GetILGenerator().Emit(OpCodes.Ret);
+            type.CreateType();
+            builder.SetEntryPoint(main);
+            builder.Save("EntryHost.exe");
+            AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(dir, "EntryHost.exe"));
+        }
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "gs3-license-" + Guid.NewGuid().ToString("N"));
+        private readonly string _urlFile = Path.Combine(Path.GetDirectoryName(typeof(LicenseService).Assembly.Location), "licenseserver.url");
+
+        public void Dispose()
+        {
+            File.Delete(_urlFile);
+            if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
+        }
+
+        [Fact]
+        public void LicenseFile_NoneOrEmptyKeyIsNotFound_PastExpiryIsExpired()
+        {
+            var service = new LicenseService(_folder);
+            Assert.Null(service.ReadLicenseFile());
+            Assert.Equal(LicenseStatus.NotFound, service.ValidateLicense(LicenseTermsState.GenerateEmptyLicense()).Status);
+
+            // The file is written encrypted with this machine's id and read back through the same checks.
+            service.WriteLicenseFile(LicenseTermsState.GenerateEmptyLicense().With(serial: "S", key: "K", status: LicenseStatus.Active, expirationDateTime: DateTime.Today.AddDays(-1)));
+            Assert.DoesNotContain("\"K\"", File.ReadAllText(Path.Combine(_folder, "License.lic")));
+            Assert.Equal(LicenseStatus.Expired, service.ReadLicenseFile().Status);
+        }
+
+        private (LicenseTermsState, Exception) Check(string serverUrl)
+        {
+            File.WriteAllText(_urlFile, serverUrl);
+            var service = new LicenseService(_folder);
+            var done = new TaskCompletionSource<(LicenseTermsState, Exception)>();
+            service.OnlineCheckLicenseIntegrity("SERIAL-1", "", l => done.TrySetResult((l, null)), e => done.TrySetResult((null, e)));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(30)));
+            return done.Task.Result;
+        }
+
+        [Fact]
+        public void OnlineCheck_SeatThenCheck_GivesTermsWithSerial()
+        {
+            var paths = "";
+            var answer = "{\"ID\":7,\"License_ID\":3,\"Active\":true,\"Installed_product\":\"enterprise\",\"License_Key\":{\"ID\":3,\"UUID\":\"SERIAL-1\",\"Trial\":true,"
+                + "\"Expiration_Date\":\"" + DateTime.Today.AddDays(30).ToString("s") + "\",\"Vendor_Name\":\"velvevo\"}}";
+            using (var server = new LoopbackServer((request, body) =>
+            {
+                paths += request.Url.AbsolutePath + (body.Contains("\"license_uuid\":\"SERIAL-1\"") ? "+serial " : " ");
+                return (200, answer);
+            }))
+            {
+                var (license, error) = Check(server.Url);
+                Assert.Null(error);
+                Assert.Equal("/license/SERIAL-1/seat /license/check+serial ", paths);
+                Assert.Equal(LicenseStatus.Premium, license.Status);
+                Assert.Equal("SERIAL-1", license.Serial);
+                Assert.True(license.IsTrial);
+                Assert.Equal(DateTime.Today.AddDays(30), license.ExpirationDateTime);
+            }
+        }
+
+        [Fact]
+        public void OnlineCheck_RefusalCarriesServerMessage_UnreachableServerIsWebException()
+        {
+            using (var server = new LoopbackServer((request, body) => (403, "{\"Code\":\"E42\",\"Message\":\"No seat left\"}")))
+            {
+                var (license, error) = Check(server.Url);
+                Assert.Null(license);
+                Assert.Equal("No seat left", error.Message);
+                Assert.Null(error.InnerException);
+            }
+
+            // LicenseActor keeps the cached licence only for a transport error two levels down (a WebException on
+            // .NET Framework, a SocketException under Mono).
+            var (_, networkError) = Check($"http://127.0.0.1:{LoopbackServer.FreePort()}/");
+            Assert.IsType<System.Net.Http.HttpRequestException>(networkError.InnerException);
+            Assert.NotNull(networkError.InnerException.InnerException);
+        }
+
+        [Fact]
+        public void Cryptographic_RoundTripNeedsTheSameKey()
+        {
+            var crypto = new CryptographicService();
+            var secret = crypto.Encrypt("{\"Key\":\"ä-1\"}", "UID");
+            Assert.Equal("{\"Key\":\"ä-1\"}", crypto.Decrypt(secret, "UID"));
+            Assert.NotEqual("{\"Key\":\"ä-1\"}", crypto.Decrypt(secret, "OTHER"));
+        }
+    }
+}
