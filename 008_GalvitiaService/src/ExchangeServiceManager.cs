@@ -6,12 +6,10 @@ using System.Net;
 using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
-using Microsoft.Exchange.WebServices.Autodiscover;
 using Microsoft.Exchange.WebServices.Data;
 
 using Newtonsoft.Json;
 
-using Galvitia.Service.BusinessLogic;
 using Galvitia.Service.Helper;
 using Galvitia.State.Data;
 using Galvitia.State.Enum;

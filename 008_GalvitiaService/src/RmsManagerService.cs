@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Threading;
 using System.Net;
-using Microsoft.Exchange.WebServices.Autodiscover;
 using System.Net.Http;
 using System.Web;
 using Galvitia.Service.Helper;
