@@ -161,3 +161,40 @@ namespace Program.Tests
         }
     }
 }
+
+namespace Program.Tests
+{
+    public class PeopleCountHelperTests
+    {
+        [Fact]
+        public void CameraToolOutput_AlviTecLinesBecomeCounts_OtherLinesAreSkipped()
+        {
+            // A stand-in for the camera tool beside the assembly, printing what AlviTec prints (018 Program.cs).
+            var dir = Path.GetDirectoryName(typeof(Galvitia.Service.Helper.PeopleCountHelper).Assembly.Location);
+            var tool = Path.Combine(dir, "gs3-people-count.exe");
+            File.WriteAllText(tool, "#!/bin/sh\necho 'People count version: 2'\necho 'People count: 3, is streaming: True'\necho 'Error: device lost'\n"
+                + "echo 'People count: 5, is streaming: False'\necho 'People count: x, is streaming: True'\necho 'People count: 1, is streaming: True'\n");
+            System.Diagnostics.Process.Start("chmod", $"+x \"{tool}\"").WaitForExit();
+            try
+            {
+                var counts = new System.Collections.Generic.List<int>();
+                var helper = new Galvitia.Service.Helper.PeopleCountHelper();
+                helper.Start(counts.Add);
+                typeof(Galvitia.Service.Helper.PeopleCountHelper).GetMethod("LaunchAndMonitor", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(helper, new object[] { "gs3-people-count", "" });
+
+                Assert.Equal(new[] { 3, 5, 1 }, counts);
+                Assert.Equal(1, helper.MinimumCount);
+                Assert.Equal(5, helper.MaximumCount);
+                Assert.Equal(3.0, helper.AverageCount);
+
+                helper.MeetingId = "next";
+                Assert.Equal(0, helper.MaximumCount);
+            }
+            finally
+            {
+                File.Delete(tool);
+            }
+        }
+    }
+}

@@ -12,6 +12,9 @@ namespace Galvitia.State.Enum
         [Description("Jabra PanaCast")]
         JabraPanaCast,
         [Description("Huddly IQ")]
-        HuddlyIQ
+        HuddlyIQ,
+        None = Unknown,
+        Jabra = JabraPanaCast,
+        Huddly = HuddlyIQ
     }
 }
