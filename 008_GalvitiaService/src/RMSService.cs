@@ -21,7 +21,7 @@ namespace Galvitia.Service
     /// Wraps the web portal and chat server calls. The bearer token is held in one field and is
     /// replaced or cleared by RefreshClientId and Clean.
     /// </summary>
-    public class RMSService : IRMSService
+    public class RMSService : IRMSService, IMailService
     {
         private string _accessToken = string.Empty;
         private string _meetingUrl = string.Empty;
@@ -223,6 +223,23 @@ namespace Galvitia.Service
                 }
 
                 throw new Exception(response.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        /// <summary>
+        /// IMailService: sends through SendMailTamplateAsync and reports a failure as false.
+        /// </summary>
+        public async Task<bool> TrySendEmailTemplateAsync(string templateName, Dictionary<string, string> arguments, string sender, IEnumerable<string> emails, CancellationToken cancel = default)
+        {
+            try
+            {
+                await SendMailTamplateAsync(templateName, arguments, sender, emails, cancel);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Warn("RMS - SendMail failed: " + e.Message);
+                return false;
             }
         }
 
