@@ -1,5 +1,4 @@
 using System;
-using Windows.Input;
 using static Galvitia.Service.Helper.Interop;
 
 namespace Galvitia.Service

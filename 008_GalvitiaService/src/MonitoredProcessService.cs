@@ -13,7 +13,6 @@ using Galvitia.Core;
 using Galvitia.Service.Automation;
 using Galvitia.Service.Comparer;
 using Galvitia.Service.Data;
-using Galvitia.Service.Helper;
 using Galvitia.State;
 using Galvitia.State.Data;
 using Galvitia.State.Enum;
@@ -25,6 +24,7 @@ using UIAComWrapper;
 
 namespace Galvitia.Service
 {
+    using Galvitia.Service.Helper;
     public class MonitoredProcessService
     {
         private readonly List<string> _whitelistProcesses;
@@ -201,7 +201,7 @@ namespace Galvitia.Service
 
         private void CloseAllAirServerWindows()
         {
-                using (var procMonitorWrapper = new ProcessMonitorWrapperEx("airserver", useWindowHandle: true))
+                using (var procMonitorWrapper = new ProcessMonitorWrapperEx("airserver", automationRequired: false))
                 {
                     procMonitorWrapper.EnumVisibleWindows((windowElement, hWnd) =>
                     {

@@ -1,7 +1,6 @@
 using Microsoft.Win32.TaskScheduler;
 using Galvitia.Core;
 using Galvitia.Service.Automation;
-using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using Galvitia.State;
 using Galvitia.State.Data;
@@ -28,6 +27,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace Galvitia.Service
 {
+    using Galvitia.Service.Helper;
     public class SystemResourceService : ISystemResourceService
     {
         public static bool SideAppKilled { get; private set; }
@@ -423,7 +423,7 @@ namespace Galvitia.Service
 
         public void KillAllProfileProcessLaunched()
         {
-            MonitoredProfile.Close(true);
+            MonitoredProfile.Close(true, false);
         }
 
         public async void LaunchOnlineMeeting(MeetingState meeting, bool setMaximized = true, string processName = "", bool running = false, bool passiveMonitor = false)
@@ -494,7 +494,7 @@ namespace Galvitia.Service
 
                             if (_zoomManager != null)
                             {
-                                var token = await _zoomManager.AuthorizeZoomUser();
+                                var token = await _zoomManager.AuthorizeZoomUser(false);
 
                                 url = url + "&token=" + HttpUtility.UrlEncode(token);
                             }

@@ -115,14 +115,17 @@ namespace Program.Tests
         }
 
         [Fact]
-        public async Task PipeRequestTrigger_AnswersOnTheConnectionTheRequestCameOn()
+        public void PipeRequestTrigger_AnswersOnTheConnectionTheRequestCameOn()
         {
             var pipeName = "GalvitiaServiceTests." + Guid.NewGuid();
             var server = new NamedPipeServer<string>(pipeName);
             var answers = new BlockingCollection<string>();
+            var connected = new ManualResetEventSlim();
             server.ClientMessage += (connection, message) => answers.Add(message);
+            server.ClientConnected += connection => connected.Set();
             server.Start();
             var client = StartClient(pipeName);
+            connected.Wait(Wait);
             try
             {
                 // The whiteboard (the server) asks; the room program answers through the trigger.
@@ -149,13 +152,15 @@ namespace Program.Tests
         {
             var server = new NamedPipeServer<string>("WhiteboardPipeServer");
             var received = new BlockingCollection<(NamedPipeConnection<string, string> Connection, string Message)>();
+            var connected = new ManualResetEventSlim();
             server.ClientMessage += (connection, message) => received.Add((connection, message));
+            server.ClientConnected += connection => connected.Set();
             server.Start();
             var client = WhiteboardPipeClient.Default;
             client.Start();
             try
             {
-                client.WaitForConnection(Wait);
+                connected.Wait(Wait);
                 client.TrySendMessage("ShowWhiteboard:True");
                 var answered = new TaskCompletionSource<PipeServerResponse>();
                 client.TrySendRequest("GetCloudConnections", null, r => answered.TrySetResult(r));

@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Windows.Automation;
+using UIAComWrapper;
 using Galvitia.Core;
-using Galvitia.Service.Helper;
 
 namespace Galvitia.Service.Automation
 {
+    using Galvitia.Service.Helper;
     /// <summary>
-    /// Extension helpers over System.Windows.Automation elements; the Find helpers build an AND of
+    /// Extension helpers over UI Automation elements; the Find helpers build an AND of
     /// whichever filters are non-null.
     /// </summary>
     internal static class AutomationElementExtension
@@ -79,6 +79,84 @@ namespace Galvitia.Service.Automation
             // Only the service provider wrapper and the first buffer are released here.
             Marshal.FinalReleaseComObject(win);
             Marshal.FreeCoTaskMem(ptrWin);
+        }
+
+        /// <summary>
+        /// Like <see cref="GetTreeWalkerFirstDescendant"/>, but the last match in document order.
+        /// </summary>
+        public static AutomationElement GetTreeWalkerLastDescendant(this AutomationElement root, int depth, Func<AutomationElement, AutomationElement> condition)
+        {
+            return root.GetTreeWalkerDescendants(depth, condition).LastOrDefault();
+        }
+
+        /// <summary>
+        /// Every element within the depth (counted as in <see cref="GetTreeWalkerFirstDescendant"/>)
+        /// for which the condition gives non-null, depth-first. Any UIA exception ends that level.
+        /// </summary>
+        public static IEnumerable<AutomationElement> GetTreeWalkerDescendants(this AutomationElement root, int depth, Func<AutomationElement, AutomationElement> condition)
+        {
+            var found = new List<AutomationElement>();
+            if (--depth > 0)
+            {
+                try
+                {
+                    var tw = TreeWalker.ControlViewWalker;
+                    var el = tw.GetFirstChild(root);
+                    while (el != null)
+                    {
+                        if (condition(el) != null)
+                        {
+                            found.Add(el);
+                        }
+                        found.AddRange(GetTreeWalkerDescendants(el, depth, condition));
+                        el = tw.GetNextSibling(el);
+                    }
+                }
+                catch
+                {
+                }
+            }
+
+            return found;
+        }
+
+        /// <summary>
+        /// The nearest ancestor for which the condition gives non-null, or null.
+        /// </summary>
+        public static AutomationElement GetTreeWalkerFirstParent(this AutomationElement element, Func<AutomationElement, AutomationElement> condition)
+        {
+            try
+            {
+                var tw = TreeWalker.ControlViewWalker;
+                for (var el = tw.GetParent(element); el != null; el = tw.GetParent(el))
+                {
+                    if (condition(el) != null)
+                    {
+                        return el;
+                    }
+                }
+            }
+            catch
+            {
+            }
+
+            return null;
+        }
+
+        public static bool ToggleOn(this AutomationElement element)
+        {
+            return element.Toggle(true);
+        }
+
+        public static bool DoDefaultAction(this AutomationElement element)
+        {
+            if (element != null && element.TryGetCurrentPattern(LegacyIAccessiblePattern.Pattern, out var pattern))
+            {
+                (pattern as LegacyIAccessiblePattern).DoDefaultAction();
+                return true;
+            }
+
+            return false;
         }
 
         public static bool Invoke(this AutomationElement element)

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
 using Galvitia.Service.Data;
-using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using Galvitia.State;
 using Galvitia.State.Data;
@@ -17,6 +16,7 @@ using Timer = System.Threading.Timer;
 
 namespace Galvitia.Service.Automation
 {
+    using Galvitia.Service.Helper;
     /// <summary>
     /// Base for browser-hosted meetings: subclasses give MeetingName and MeetingHostUrls, and every
     /// lookup here walks the visible windows of the "chrome" processes only.

@@ -1,7 +1,6 @@
 using Google.Apis.Calendar.v3.Data;
 using Galvitia.Core;
 using Galvitia.Service.Data;
-using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using Galvitia.State;
 using Galvitia.State.Data;
@@ -16,6 +15,7 @@ using Application = System.Windows.Forms.Application;
 
 namespace Galvitia.Service.Automation
 {
+    using Galvitia.Service.Helper;
     /// <summary>
     /// Drives Google Meet in Chrome windows through UI Automation and simulated keys. One shared
     /// instance is reached through Default.

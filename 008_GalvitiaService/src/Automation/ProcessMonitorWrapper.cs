@@ -7,6 +7,7 @@ using System.Windows.Automation;
 
 namespace Galvitia.Service.Automation
 {
+    using Galvitia.Service.Helper;
     /// <summary>
     /// Wraps every process with one name: kills them or hands each visible top-level window to a
     /// callback, with cancellation shared across calls.

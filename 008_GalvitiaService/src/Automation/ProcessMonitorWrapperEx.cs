@@ -7,6 +7,7 @@ using Logger = Galvitia.Core.Logger;
 
 namespace Galvitia.Service.Automation
 {
+    using Galvitia.Service.Helper;
     /// <summary>
     ///     Enum Windows for a given process
     /// </summary>
@@ -27,7 +28,7 @@ namespace Galvitia.Service.Automation
         /// <summary>
         ///     Constructor
         /// </summary>
-        public ProcessMonitorWrapperEx(string processName, bool automationRequired)
+        public ProcessMonitorWrapperEx(string processName, bool automationRequired = true)
         {
             _cancellationTokenSource = new CancellationTokenSource();
             _cancellationToken = _cancellationTokenSource.Token;

@@ -1,7 +1,6 @@
 using CoreLibraries.Extensions;
 using Galvitia.Core;
 using Galvitia.Service.Data;
-using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using Galvitia.State;
 using Galvitia.State.Data;
@@ -21,6 +20,7 @@ using static Galvitia.Service.Data.ScreenDefinition;
 
 namespace Galvitia.Service.Automation
 {
+    using Galvitia.Service.Helper;
     /// <summary>
     /// Service for operating Microsoft Teams
     /// </summary>

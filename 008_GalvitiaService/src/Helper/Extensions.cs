@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using CoreLibraries.Common.Loggers;
 
 namespace Galvitia.Service.Helper
 {

@@ -1,5 +1,4 @@
 using CoreLibraries.Common;
-using CoreLibraries.Common.Loggers;
 using Newtonsoft.Json;
 using System;
 using System.IO;

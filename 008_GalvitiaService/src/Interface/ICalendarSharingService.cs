@@ -3,7 +3,6 @@ using Galvitia.Microsoft;
 using Galvitia.Service.Data;
 using Galvitia.State.Data;
 using Galvitia.VC.Webex;
-using Galvitia.VC.Webex.Base;
 using Galvitia.VC.Webex.Data;
 using Galvitia.VC.Zoom;
 using Galvitia.VC.Zoom.Data;
@@ -59,7 +58,7 @@ namespace Galvitia.Service.Interface
         /// <summary>
         /// Webex reports a Meeting object, but EndWebexMeeting takes a string id.
         /// </summary>
-        void CreateWebexInstantMeeting(string subject, DateTime startDate, DateTime endDate, List<string> participantsEmail, Action<Meeting> callback);
+        void CreateWebexInstantMeeting(string subject, DateTime startDate, DateTime endDate, List<string> participantsEmail, Action<Galvitia.VC.Webex.Data.Meeting> callback);
         void EndWebexMeeting(string meetingId);
 
         void SetupGoogleMeetManager(GoogleManager meetManager, string calendarId);

@@ -7,5 +7,11 @@ namespace Galvitia.State.Enum
     {
         Classic,
         Win10
+        ,
+        // Names used by 008's launchers: every ordinary launch is a classic (Win32) one.
+        Win32 = Classic,
+        None = Classic,
+        TestApp = Classic,
+        Production = Classic
     }
 }

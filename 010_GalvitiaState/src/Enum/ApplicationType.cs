@@ -8,6 +8,19 @@ namespace Galvitia.State.Enum
         Normal = 0,
         VideoConference = 1,
         FileManager = 2
+        ,
+        // Names used by 008's launchers and window placement.
+        Regular = Normal,
+        Local = Normal,
+        Web = Normal,
+        BROWSER = Normal,
+        VC = VideoConference,
+        Conference = VideoConference,
+        ConferenceSystem = VideoConference,
+        Zoom = VideoConference,
+        Primary = VideoConference,
+        Secondary = 3,
+        Presentation = 4
 
     }
 }

@@ -8,6 +8,7 @@ namespace Galvitia.State.Enum
         Undefined,
         Office365,
         Google,
-        Exchange
+        Exchange,
+        GOOGLE = Google
     }
 }

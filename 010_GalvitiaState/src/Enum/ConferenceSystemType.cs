@@ -4,7 +4,7 @@ namespace Galvitia.State.Enum
 {
     /// <summary>
     /// The Description attribute holds the display name. Changing member order changes the numeric
-    /// values of later members, and Other, the fallback, is last.
+    /// values of later members; Other, the fallback, ends the original list.
     /// </summary>
     public enum ConferenceSystemType
     {
@@ -54,5 +54,32 @@ namespace Galvitia.State.Enum
         Velvevo,
         [Description("Other/unknown")]
         Other
+        ,
+        [Description("Blizz")]
+        Blizz,
+        [Description("Cisco Jabber Video")]
+        JabberVideo,
+        [Description("Vidyo")]
+        VidyoConferencingIn,
+        [Description("Link RT3")]
+        LinkRT3,
+        [Description("SMART Meeting Pro")]
+        SMARTMeetingPro,
+        [Description("Microsoft Teams (web)")]
+        MicrosoftTeamsWeb,
+        // Other names used by 008 for the systems above.
+        Webex = CiscoWebEx,
+        MsTeams = Teams,
+        ClearOneCollaborateSpace = ClearOneCollabSpace,
+        _8x8 = OttoXOtto,
+        MicrosoftTeams = Teams,
+        Google = GoogleMeet,
+        GOOGLE_MEET = GoogleMeet,
+        Chime = AmazonChime,
+        Skype = SkypeForBusiness,
+        Skype4Business = SkypeForBusiness,
+        None = Other,
+        Undefined = Other,
+        Default = Other
     }
 }

@@ -9,5 +9,14 @@ namespace Galvitia.State.Enum
         Main,
         Extended,
         Console
+        ,
+        // Names used by 008's automation: the room screen and the second screen.
+        Primary = Main,
+        Whiteboard = Main,
+        Extend = Extended,
+        Secondary = Extended,
+        SecondaryLeft = Extended,
+        SecondaryRight = Extended,
+        Presentation = Extended
     }
 }

@@ -17,5 +17,21 @@ namespace Galvitia.State.Enum
         Restore = 9,
         ShowDefault = 10,
         ForceMinimize = 11
+        ,
+        // Other names for the same Win32 SW_* values.
+        SW_HIDE = Hide,
+        SW_SHOWNORMAL = Normal,
+        ShowMinimized = Minimized,
+        MINIMIZED = Minimized,
+        Maximize = Maximized,
+        ShowMaximized = Maximized,
+        SHOWMAXIMIZED = Maximized,
+        SW_MAXIMIZE = Maximized,
+        SHOWNOACTIVATE = ShowNoActivate,
+        SW_SHOWNOACTIVATE = ShowNoActivate,
+        SW_MINIMIZE = Minimize,
+        RESTORE = Restore,
+        SW_RESTORE = Restore,
+        SW_FORCEMINIMIZE = ForceMinimize
     }
 }

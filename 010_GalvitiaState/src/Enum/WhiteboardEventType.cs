@@ -40,5 +40,23 @@ namespace Galvitia.State.Enum
         DocumentCollaborationActivated = 31,
         PipeClientRequest = 32,
         DeviceDisconnected = 33
+        ,
+        // Names 008's WhiteboardPipeServerActor raises, for the events above.
+        RequestRecived = PipeClientRequest,
+        SessionStateRequested = SessionState,
+        OpenGalvitiaPopup = OpenPopup,
+        CloseGalvitiaPopup = ClosePopup,
+        RemovePodAppointmentReceived = RemoveAppointment,
+        AddPodAppointmentParticipantsReceived = AddParticipants,
+        CreateVideoConference = StartVideoConference,
+        ToggleVcCamera = ToggleCamera,
+        ToggleVcShare = ToggleShare,
+        UserConnected = HubJoinUser,
+        UserExited = HubExitUser,
+        WhiteboardOpened = WhiteboardActivated,
+        LoadSharedConnection = MeetingOpened,
+        RMSUserStateChanged = RmsUser,
+        ConnectedUserReceived = 34,
+        DisconnectedUserReceived = 35
     }
 }

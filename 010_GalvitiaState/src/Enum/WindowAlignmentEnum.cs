@@ -16,5 +16,13 @@ namespace Galvitia.State.Enum
         BottomLeft = 0x100,
         BottomCenter = 0x200,
         BottomRight = 0x400
+        ,
+        // Placements used by 008's automation (WindowsHelper): flags that can be combined.
+        Maximized = FillWindow,
+        Left = 0x1000,
+        Center = 0x2000,
+        Middle = 0x4000,
+        DragNDrop = 0x8000,
+        VideoConferenceSecondScreen = 0x10000
     }
 }

@@ -5,6 +5,7 @@ using System.Windows.Threading;
 
 namespace Galvitia.Service.Automation.Controls
 {
+    using Galvitia.Service.Helper;
     /// <summary>
     /// Base for topmost dialogs placed at the centre of a given monitor; they close only through
     /// ForceClose.
