@@ -48,9 +48,9 @@ namespace Program.Tests
             var file = File.ReadAllText(Path.Combine(folder, "WebexLocal.cache"));
             Assert.DoesNotContain("webex-access", file);
 
-            // The provider loads its file on a background task.
+            // The provider loads its file on a background task; the expiration is the last value it reads.
             var reloaded = new WebexCache(folder);
-            for (int i = 0; i < 100 && reloaded.RefreshToken == null; i++)
+            for (int i = 0; i < 100 && reloaded.UserAccessTokenExpiration != expiration; i++)
             {
                 await Task.Delay(50);
             }
