@@ -135,7 +135,7 @@ namespace GarlaNix
             try
             {
                 // Close web conference window
-                AppBase.Current.CloseWindowAsync<WebConferenceWindow>(DispatcherPriority.Input).Forget(throwError: true);
+                AppBase.Current.CloseWindowAsync<WebConferenceWindow>(DispatcherPriority.Input).Forget(throwExeption: true);
                 return Task.FromResult<object>(true);
             }
             catch (Exception ex)
@@ -720,7 +720,7 @@ namespace GarlaNix
                         false,
                         addRecapDataCallback, 
                         exceptionHandler
-                    ).Forget(throwError: false);
+                    ).Forget(throwExeption: false);
             }
             else
             {

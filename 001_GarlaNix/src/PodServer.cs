@@ -164,7 +164,11 @@ namespace GarlaNix
 		/// All combines both flag bits (1 | 2 = 3), so a mode can be tested per bit with HasFlag;
 		/// None is zero and HasFlag(None) is always true.
 		/// </summary>
-		All = User | Console
+		All = User | Console,
+		/// <summary>
+		/// The role the Plugin asks of the internal server beside an external one: the console.
+		/// </summary>
+		Master = Console
 	}
 
 	/// <summary>

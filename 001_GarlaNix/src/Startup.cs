@@ -14,6 +14,7 @@ namespace GarlaNix
   using Microsoft.AspNet.SignalR;
   using Microsoft.AspNet.SignalR.Hubs;
   using Path = System.IO.Path;
+  using System.Web.Http;
   #endregion Using Directives
 
 

@@ -1,0 +1,27 @@
+// Stand-in for Owin's IAppBuilder: what a Startup class asked the pipeline for, in the order asked.
+using System.Collections.Generic;
+using System.Web.Http;
+using Microsoft.Owin.StaticFiles;
+
+namespace Owin
+{
+    public interface IAppBuilder
+    {
+        IList<string> DefaultFileNames { get; }
+
+        IList<StaticFileOptions> StaticFiles { get; }
+
+        bool AllowAllOrigins { get; set; }
+
+        HttpConfiguration WebApiConfiguration { get; set; }
+
+        object SignalRConfiguration { get; }
+
+        /// <summary>
+        /// A member here rather than an extension, so SignalR.Core's own MapSignalR (built against the
+        /// strong-named Owin) is not looked at. The real SignalR middleware needs the Katana runtime, which is
+        /// not served: the hub configuration is kept, and the hub is reached in-process only.
+        /// </summary>
+        IAppBuilder MapSignalR(object configuration);
+    }
+}
