@@ -99,9 +99,7 @@ namespace GarlaNix
     {
         public bool CanApply(PipeClientRequest request)
         {
-            // The arguments are reversed compared with the other managers. Any key that is a
-            // prefix of this text matches, including an empty key.
-            return "Close.PodCastReaderWindow".StartsWith(request.RequestKey, StringComparison.OrdinalIgnoreCase);
+            return request.RequestKey.StartsWith("Close.PodCastReaderWindow", StringComparison.OrdinalIgnoreCase);
         }
 
         public Task<object> RunAsync(NamedPipeConnection<string, string> connection, PipeClientRequest request)
@@ -125,9 +123,7 @@ namespace GarlaNix
     {
         public bool CanApply(PipeClientRequest request)
         {
-            // The same reversed prefix test applies here: any prefix of this text, empty included,
-            // matches.
-            return "Close.WebConferenceWindow".StartsWith(request.RequestKey, StringComparison.OrdinalIgnoreCase);
+            return request.RequestKey.StartsWith("Close.WebConferenceWindow", StringComparison.OrdinalIgnoreCase);
         }
 
         public Task<object> RunAsync(NamedPipeConnection<string, string> connection, PipeClientRequest request)

@@ -187,7 +187,7 @@ namespace GarlaNix
                 Messenger.Default.Notify("PodHubExit", exitUser);
 
             if (currentUser != null)
-                Messenger.Default.Notify("PodHubDisconnected", exitUser);
+                Messenger.Default.Notify("PodHubDisconnected", currentUser);
         }
 
         PodUser GetCurrentUser(string connectionId)

@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Principal;
+using System.Threading.Tasks;
+using CoreLibraries.Common;
+using GarlaNix;
+using Microsoft.AspNet.SignalR;
+using Microsoft.AspNet.SignalR.Hosting;
+using NamedPipeWrapper;
+using Newtonsoft.Json;
+using WhiteboardBase;
+using Xunit;
+
+namespace Program.Tests
+{
+    [Collection("Pod")]
+    public class PodTests
+    {
+        private static string PluginFolder => AppDomain.CurrentDomain.BaseDirectory;
+
+        [Fact]
+        public async Task PipeRequests_RelayToMessengerAndUnknownKeysGoUnanswered()
+        {
+            string relayed = null;
+            var owner = new object();
+            Messenger.Default.RegisterAction(owner, "SetSessionStateMessage", (string state) => relayed = state);
+            try
+            {
+                var response = await RequestOverPipeAsync(new PipeClientRequest("SetSessionState", "Running"));
+                Assert.True(response.Success);
+                Assert.Equal("Running", relayed);
+
+                // An empty key was taken by the Close.* managers before their prefix test was set right.
+                response = await RequestOverPipeAsync(new PipeClientRequest("Close."));
+                Assert.False(response.Success);
+            }
+            finally
+            {
+                Messenger.Default.UnregisterAction(owner);
+            }
+        }
+
+        [Fact]
+        public void PodAuthorize_RefusesSecondConsoleNegotiationButAdmitsAUser()
+        {
+            var attribute = new PodAuthorizeAttribute();
+            PodHub.CurrentUsers.Add(new PodUser("c1", "console-1", "Console", "Console", null));
+            try
+            {
+                Assert.False(attribute.AuthorizeHubConnection(null, new Negotiation("console-2", "Console")));
+                Assert.True(attribute.AuthorizeHubConnection(null, new Negotiation("console-1", "Console")));
+                Assert.True(attribute.AuthorizeHubConnection(null, new Negotiation("phone-1", "Free")));
+            }
+            finally
+            {
+                PodHub.CurrentUsers.Clear();
+            }
+        }
+
+        [Fact]
+        public void Host_FindsPluginsInOrder()
+        {
+            var plugins = PluginHost.Host.FindPlugins(PluginFolder);
+
+            Assert.Equal(new[] { "GarlaNix.Plugin", "TeamWorksCustomization.TeamWorksCustomization" }, plugins.Select(p => p.GetType().FullName));
+        }
+
+        /// <summary>
+        /// Sends a request as the room program does on a pipe joined to the Pod's managers, and reads the answer.
+        /// </summary>
+        private static async Task<PipeServerResponse> RequestOverPipeAsync(PipeClientRequest request)
+        {
+            var name = "PodTests" + Guid.NewGuid().ToString("N");
+            var pipe = new PipeServer(name);
+            PluginHost.Host.JoinPipe(pipe, PluginFolder);
+            pipe.Start();
+            var client = new NamedPipeClient<string>(name);
+            try
+            {
+                var answer = new TaskCompletionSource<string>();
+                client.ServerMessage += (connection, message) => answer.TrySetResult(message);
+                client.Start();
+                client.WaitForConnection(TimeSpan.FromSeconds(5));
+                client.PushMessage(JsonConvert.SerializeObject(request));
+                Assert.Same(answer.Task, await Task.WhenAny(answer.Task, Task.Delay(5000)));
+                return JsonConvert.DeserializeObject<PipeServerResponse>(answer.Task.Result);
+            }
+            finally
+            {
+                client.Stop();
+                pipe.Stop();
+                Messenger.Default.UnregisterAction(pipe);
+            }
+        }
+
+        private class Negotiation : IRequest
+        {
+            public Negotiation(string uniqueId, string subscription)
+            {
+                Headers = new Values(new Dictionary<string, string> { { "UserUniqueId", uniqueId }, { "Subscription", subscription } });
+            }
+
+            public Uri Url => new Uri("http://127.0.0.1:8034/signalr/negotiate");
+            public string LocalPath => "/signalr/negotiate";
+            public INameValueCollection QueryString => null;
+            public INameValueCollection Headers { get; }
+            public IDictionary<string, Microsoft.AspNet.SignalR.Cookie> Cookies => null;
+            public IPrincipal User => null;
+            public IDictionary<string, object> Environment => null;
+            public Task<INameValueCollection> ReadForm() => null;
+        }
+
+        private class Values : INameValueCollection
+        {
+            private readonly Dictionary<string, string> values;
+
+            public Values(Dictionary<string, string> values) => this.values = values;
+
+            public string this[string key] => Get(key);
+            public string Get(string key) => values.TryGetValue(key, out var value) ? value : null;
+            public IEnumerable<string> GetValues(string key) => new[] { Get(key) };
+            public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => values.GetEnumerator();
+            System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => values.GetEnumerator();
+        }
+    }
+}
