@@ -143,6 +143,10 @@ namespace GarlaNix
   {
     public bool? CreateRecap { get; set; }
 
+    /// <summary>
+    /// The launcher sends it as "meetingName".
+    /// </summary>
+    [Newtonsoft.Json.JsonProperty("meetingName")]
     public string SaveMeetingName { get; set; }
 
     public bool SaveToUserRms { get; set; }
