@@ -2,7 +2,6 @@ using Microsoft.Toolkit.Wpf.UI.XamlHost;
 using Galvitia.Core;
 using Galvitia.Service;
 using Galvitia.Service.Helper;
-using Galvitia.Service.Model;
 using Galvitia.State.Enum;
 using System;
 using System.Collections.ObjectModel;

@@ -16,6 +16,23 @@ namespace Galvitia.State.Enum
         ShowNA = 8,
         Restore = 9,
         ShowDefault = 10,
-        ForceMinimize = 11
+        ForceMinimize = 11,
+
+        // Names the callers use for the same commands.
+        SW_HIDE = Hide,
+        SW_SHOWNORMAL = Normal,
+        ShowMinimized = Minimized,
+        MINIMIZED = Minimized,
+        SW_SHOWMINIMIZED = Minimized,
+        Maximize = Maximized,
+        ShowMaximized = Maximized,
+        SHOWMAXIMIZED = Maximized,
+        SW_MAXIMIZE = Maximized,
+        SHOWNOACTIVATE = ShowNoActivate,
+        SW_SHOWNOACTIVATE = ShowNoActivate,
+        SW_MINIMIZE = Minimize,
+        RESTORE = Restore,
+        SW_RESTORE = Restore,
+        SW_FORCEMINIMIZE = ForceMinimize
     }
 }
