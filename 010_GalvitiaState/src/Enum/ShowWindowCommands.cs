@@ -16,9 +16,9 @@ namespace Galvitia.State.Enum
         ShowNA = 8,
         Restore = 9,
         ShowDefault = 10,
-        ForceMinimize = 11,
-
-        // Names the callers use for the same commands.
+        ForceMinimize = 11
+        ,
+        // Other names for the same Win32 SW_* values.
         SW_HIDE = Hide,
         SW_SHOWNORMAL = Normal,
         ShowMinimized = Minimized,
