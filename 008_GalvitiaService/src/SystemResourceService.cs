@@ -104,7 +104,7 @@ namespace Galvitia.Service
             KillProcessByName("Settings", 0);
             KillProcessByName("Whiteboard", 0);
             KillProcessByName("ZoomAutomationService", 0);
-            KillProcessByName("SMARTTeamWorks-Camera", 0);
+            KillProcessByName("PeldaLix", 0);
             KillProcessByName("SMARTTeamWorks-Keyboard", 0);
         }
 
@@ -604,8 +604,8 @@ namespace Galvitia.Service
 
         public void LaunchHdmiCamera(bool hdmiMonitorEnabled, string hdmiVideoModel, string hdmiAudioModel, bool showOnLoad, bool fullscreen)
         {
-            KillProcessByName("SMARTTeamWorks-Camera", 0);
-            var cameraFileName = Path.Combine(Environment.CurrentDirectory, "SMARTTeamWorks-Camera.exe");
+            KillProcessByName("PeldaLix", 0);
+            var cameraFileName = Path.Combine(Environment.CurrentDirectory, "PeldaLix.exe");
             if (File.Exists(cameraFileName))
             {
                 var startInfo = $"{hdmiMonitorEnabled} \"{hdmiVideoModel}\" \"{hdmiAudioModel}\" {showOnLoad} {fullscreen}";
@@ -615,7 +615,7 @@ namespace Galvitia.Service
 
         public void ToggleHdmiCamera(bool hdmiMonitorEnabled, string hdmiVideoModel, string hdmiAudioModel, bool fullscreen)
         {
-            if (Process.GetProcessesByName("SMARTTeamWorks-Camera").FirstOrDefault() == null)
+            if (Process.GetProcessesByName("PeldaLix").FirstOrDefault() == null)
                 LaunchHdmiCamera(hdmiMonitorEnabled, hdmiVideoModel, hdmiAudioModel, true, fullscreen);
             else
                 Interop.SendMessageToPodCamera("ToggleHdmiCamera");

@@ -124,7 +124,7 @@ namespace GalbeLix
 
             // Reset process on startup
             SystemResourceService.KillProcessTreeByName("DravoVo-Keyboard.exe");
-            SystemResourceService.KillProcessTreeByName("DravoVo-Camera.exe");
+            SystemResourceService.KillProcessTreeByName("PeldaLix.exe");
             SystemResourceService.KillProcessTreeByName("ZoomAutomationService.exe");
             SystemResourceService.KillProcessTreeByName("Whiteboard.exe", TimeSpan.FromSeconds(2));
 
