@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -194,6 +195,78 @@ namespace Program.Tests
             finally
             {
                 File.Delete(tool);
+            }
+        }
+    }
+}
+
+namespace Program.Tests
+{
+    using System.Collections.Generic;
+    using Galvitia.State.Data;
+    using Newtonsoft.Json;
+
+    public class RmsManagerServiceTests
+    {
+        [Fact]
+        public void GoogleEvents_RedirectLinksUnwrapped_JoinTypeFound_OutsideTheDayDropped()
+        {
+            var day = new DateTime(2026, 3, 2, 0, 0, 0, DateTimeKind.Local);
+            string At(int hour) => new DateTimeOffset(day.AddHours(hour)).ToString("yyyy-MM-ddTHH:mm:sszzz");
+            var json = "{\"items\":["
+                + "{\"id\":\"a\",\"summary\":\"Zoom call\",\"start\":{\"dateTime\":\"" + At(9) + "\"},\"end\":{\"dateTime\":\"" + At(10) + "\"},"
+                + "\"organizer\":{\"email\":\"room@example.org\"},\"attendees\":[{\"email\":\"x@example.org\",\"displayName\":\"X\"}],"
+                + "\"description\":\"Join: <a href=\\\"https://www.google.com/url?q=https%3A%2F%2Fus02web.zoom.us%2Fj%2F8812%3Fpwd%3Dk&sa=D\\\">link</a>\"},"
+                + "{\"id\":\"b\",\"summary\":\"Meet\",\"start\":{\"dateTime\":\"" + At(11) + "\"},\"end\":{\"dateTime\":\"" + At(12) + "\"},"
+                + "\"organizer\":{\"email\":\"y@example.org\",\"displayName\":\"Y\"},\"hangoutLink\":\"https://meet.google.com/abc-defg-hij\"},"
+                + "{\"id\":\"c\",\"summary\":\"Tomorrow\",\"start\":{\"dateTime\":\"" + At(33) + "\"},\"end\":{\"dateTime\":\"" + At(34) + "\"},"
+                + "\"organizer\":{\"email\":\"y@example.org\"}}]}";
+            var events = JsonConvert.DeserializeObject<Google.Apis.Calendar.v3.Data.Events>(json);
+
+            using (var rms = new RmsManagerService(null, false))
+            {
+                var appointments = rms.ParseGoogleAppointmentsAsync("Room 1", "room@example.org", day, day.AddDays(1).AddSeconds(-1), events);
+
+                Assert.Equal(new[] { "a", "b" }, appointments.Select(a => a.Id));
+                var zoom = appointments[0];
+                Assert.Null(zoom.Error);
+                Assert.Equal("https://us02web.zoom.us/j/8812?pwd=k", zoom.JoinOnlineMeetingUrl);
+                Assert.Equal(ConferenceSystemType.Zoom, zoom.JoinOnlineType);
+                Assert.Equal("Room 1", zoom.Organizer.FullName);
+                Assert.Equal(day.AddHours(9), zoom.Start);
+                Assert.Equal(CalendarProviderType.Google, zoom.CalendarProvider);
+                Assert.Equal(ConferenceSystemType.GoogleMeet, appointments[1].JoinOnlineType);
+                Assert.True(appointments[1].IsOnlineMeeting);
+            }
+        }
+
+        [Fact]
+        public void JoinLink_TableBeatsCustomPatterns_ImagesSkipped_WebexPasswordRead()
+        {
+            var patterns = new List<AvCustomPattern> { new AvCustomPattern { Type = "Microsoft Teams", Mode = "endswith", Value = "/room/42" } };
+            using (var rms = new RmsManagerService(patterns, false))
+            {
+                var webex = new RoomAppointment
+                {
+                    BodyText = "Logo https://cdn.webex.com/logo.png\r\nJoin https://acme.webex.com/acme/j.php?MTID=m1\r\n\r\nMeeting number: 2740\r\nMeeting password: Xy12\r\n",
+                    Location = "https://meet.example.org/room/42"
+                };
+                rms.FillAppointementJoinUrl(webex);
+                Assert.Equal("https://acme.webex.com/acme/j.php?MTID=m1", webex.JoinOnlineMeetingUrl);
+                Assert.Equal(ConferenceSystemType.CiscoWebEx, webex.JoinOnlineType);
+                Assert.Equal("Xy12", webex.JoinPassword);
+
+                // A link no provider knows is taken by the custom pattern, its type looked up by the display name.
+                var custom = new RoomAppointment { BodyText = "", Location = "Room / https://meet.example.org/room/42" };
+                rms.FillAppointementJoinUrl(custom);
+                Assert.Equal("https://meet.example.org/room/42", custom.JoinOnlineMeetingUrl);
+                Assert.Equal(ConferenceSystemType.Teams, custom.JoinOnlineType);
+                Assert.Null(custom.JoinPassword);
+
+                var none = new RoomAppointment { BodyText = "See https://example.org/agenda" };
+                rms.FillAppointementJoinUrl(none);
+                Assert.Null(none.JoinOnlineMeetingUrl);
+                Assert.Equal(ConferenceSystemType.Other, none.JoinOnlineType);
             }
         }
     }

@@ -7,6 +7,7 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Office365,
+        Microsoft = Office365,
         Google,
         Exchange
     }

@@ -10,6 +10,7 @@ namespace Galvitia.State.Enum
     {
         [Description("Cisco WebEx")]
         CiscoWebEx,
+        Webex = CiscoWebEx,
         [Description("Google Meet")]
         GoogleMeet,
         [Description("GoToMeeting")]
@@ -22,6 +23,7 @@ namespace Galvitia.State.Enum
         Lifesize,
         [Description("Microsoft Teams")]
         Teams,
+        MsTeams = Teams,
         [Description("Skype for Business")]
         SkypeForBusiness,
         [Description("Zoom")]
@@ -30,6 +32,7 @@ namespace Galvitia.State.Enum
         BlueJeans,
         [Description("COLLABORATE® Space")]
         ClearOneCollabSpace,
+        ClearOneCollaborateSpace = ClearOneCollabSpace,
         [Description("Cisco Jabber Sber")]
         CiscoJabberSber,
         [Description("Jazz Sber")]
@@ -46,6 +49,7 @@ namespace Galvitia.State.Enum
         Zoho,
         [Description("8x8")]
         OttoXOtto,
+        _8x8 = OttoXOtto,
         [Description("Whereby")]
         Whereby,
         [Description("TrueConf")]
@@ -53,6 +57,7 @@ namespace Galvitia.State.Enum
         [Description("Velvevo")]
         Velvevo,
         [Description("Other/unknown")]
-        Other
+        Other,
+        NotSet = Other
     }
 }

@@ -1,0 +1,8 @@
+// Stands in for Microsoft.Exchange.WebServices.Data.WellKnownFolderName of the EWS Managed API (not served): only the members the room app calls.
+namespace Microsoft.Exchange.WebServices.Data
+{
+    public enum WellKnownFolderName
+    {
+        Calendar, Inbox, SentItems, DeletedItems
+    }
+}
