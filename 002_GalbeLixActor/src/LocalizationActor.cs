@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Galvitia.Core.Entity;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;

@@ -14,7 +14,6 @@ using Galvitia.Core.Enum;
 using Galvitia.Service;
 using Galvitia.Service.Automation;
 using Galvitia.Service.Data;
-using Galvitia.Service.Graph;
 using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using Galvitia.State;

@@ -18,10 +18,7 @@ using GalbeLix.State.SubState;
 using Newtonsoft.Json.Converters;
 using Galvitia.Google;
 using Galvitia.VC.Webex;
-using MeetingService = GalbeLix.Service.MeetingService;
-using TimeZone = Galvitia.State.Data.TimeZone;
 using System.Windows;
-using Galvitia.State.Utils;
 
 
 namespace GalbeLix.Actor

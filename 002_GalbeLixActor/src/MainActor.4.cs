@@ -9,7 +9,6 @@ using Galvitia.State.Data;
 using Galvitia.State.Enum;
 using System;
 using System.Collections.Generic;
-using System.Collections.Immutable;
 using System.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;

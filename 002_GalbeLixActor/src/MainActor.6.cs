@@ -1,11 +1,9 @@
 using Optional.Collections;
 using Galvitia.Service;
 using Galvitia.Service.Data;
-using Galvitia.Service.Enum;
 using Galvitia.Service.Extension;
 using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
-using Galvitia.Service.Properties;
 using Galvitia.State;
 using Galvitia.State.Data;
 using Galvitia.State.Enum;
@@ -20,12 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalbeLix.Actor.Interface;
 using GalbeLix.Service;
-using GalbeLix.Service.Content;
-using GalbeLix.Service.Content.ViewModel;
-using GalbeLix.Service.Handler;
-using GalbeLix.Service.Helpers;
 using GalbeLix.State;
-using GalbeLix.State.Interface;
 using AppointmentType = Galvitia.State.Enum.AppointmentType;
 
 namespace GalbeLix.Actor

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Text.RegularExpressions;
-using GalbeLix.Actor.Command;
-using GalbeLix.Actor.Event;
 using GalbeLix.Actor.Interface;
 using GalbeLix.Service;
 using GalbeLix.State;

@@ -12,7 +12,6 @@ using Galvitia.Service.Helper;
 using IO = System.IO;
 using System.Windows.Forms;
 using GalbeLix.State.Enum;
-using GalbeLix.Service.Helper;
 
 namespace GalbeLix.Actor
 {

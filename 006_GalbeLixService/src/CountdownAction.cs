@@ -3,6 +3,9 @@ namespace GalbeLix.Service
     public enum CountdownAction
     {
         Close,
-        Extend
+        Extend,
+        TerminateAndDropMeeting,
+        TerminateMeeting = Close,
+        ExtendMeeting = Extend
     }
 }

@@ -13,7 +13,6 @@ using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Galvitia.Core;
-using Galvitia.MVVM.Event;
 using Galvitia.Service;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;

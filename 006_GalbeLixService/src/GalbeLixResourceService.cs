@@ -22,7 +22,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
 using GalbeLix.State.Wizard;
-using Galvitia.MVVM.Attribute;
 using System.Reflection;
 using Galvitia.Service.Data;
 

@@ -8,6 +8,8 @@ namespace Galvitia.State.Enum
         Undefined,
         Office365,
         Google,
-        Exchange
+        Exchange,
+        ActiveDirectory,
+        EWS = Exchange
     }
 }

@@ -53,6 +53,15 @@ namespace Galvitia.State.Enum
         [Description("Velvevo")]
         Velvevo,
         [Description("Other/unknown")]
-        Other
+        Other,
+        // No conference system chosen (the actors' "nothing selected").
+        [Description("None")]
+        None,
+        Undefined = None,
+        // Directory searches that stand in for a conference system's own participant search.
+        [Description("Pexip Directory")]
+        PexipDirectory,
+        [Description("Active Directory")]
+        ActiveDirectory
     }
 }

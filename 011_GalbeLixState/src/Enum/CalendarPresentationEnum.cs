@@ -5,6 +5,8 @@ namespace GalbeLix.State.Enum
     /// </summary>
     public enum CalendarPresentationEnum
     {
-        Title, TitleAndOrganizer, Organizer, Blank
+        Title, TitleAndOrganizer, Organizer, Blank,
+        // Names the meeting cards sent to the mobile apps use for the settings above.
+        Everything = Title, Teamers = TitleAndOrganizer, Title_Training = Organizer, Hide_Time_and_Organizer_Information = Blank
     }
 }

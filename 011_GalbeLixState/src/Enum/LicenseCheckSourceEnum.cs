@@ -5,6 +5,7 @@ namespace GalbeLix.State.Enum
     /// </summary>
     public enum LicenseCheckSourceEnum
     {
-        CurrentVersion, NewVersion
+        CurrentVersion, NewVersion, ConfigurationFile,
+        Configuration = CurrentVersion
     }
 }

@@ -19,6 +19,29 @@ namespace GalbeLix.State.Enum
         PassiveMonitorPresentation,
         DeleteMeeting,
         CefBrowser,
-        MeetingRequired
+        MeetingRequired,
+        WhiteboardSavingPreparationPopup,
+        ScreenSharing,
+        SettingsMenu,
+        Proxy,
+        AboutSettings,
+
+        // Names the actors and view models use for the popups above.
+        None = Closed,
+        Undefined = Closed,
+        INITIALIZING = AppLoading,
+        INITIALIZED = CefBrowser,
+        Screensaver = CefBrowser,
+        LeaveSession = LeaveMeeting,
+        VideoConferencesStep1 = VideoConferences,
+        JoinMeetingConfirmation = VideoConferencesSecondStep,
+        OpenSearchParticipantsSecondStep = VideoConferencesSecondStep,
+        OpenSearchParticipantsAndJoin = VideoConferenceParticipantsOrJoin,
+        OpenSearch = VideoConferenceAddParticipants,
+        CallOut = VideoConferenceAddParticipants,
+        SelectScreen = ScreenShare,
+        RoomExpirationPopUp = ExtendMeeting,
+        PassiveMonitorUsage = PassiveMonitorPresentation,
+        ConfirmDeleteMeeting = DeleteMeeting
     }
 }

@@ -5,6 +5,7 @@ namespace GalbeLix.State.Enum
     /// </summary>
     public enum StartInstantMode
     {
-        Always, WhenFree
+        Always, WhenFree, OngoingCheck, None,
+        AlwaysStart = Always, Presence = WhenFree
     }
 }

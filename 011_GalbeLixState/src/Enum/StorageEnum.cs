@@ -7,6 +7,9 @@ namespace GalbeLix.State.Enum
     {
         OneDrive,
         DropBox,
-        GoogleDrive
+        GoogleDrive,
+        ModifiedNotCommited = DropBox,
+        ModifiedCommited = GoogleDrive,
+        NotModifiedCommited = OneDrive
     };
 }

@@ -1,0 +1,102 @@
+using System;
+using System.Reactive.Subjects;
+using System.Linq;
+using GalbeLix.Actor;
+using GalbeLix.Service;
+using GalbeLix.State;
+using GalbeLix.State.Enum;
+using GalbeLix.State.SubState;
+using Galvitia.Service.Data;
+using Galvitia.Service.Helper;
+using Galvitia.State;
+using Galvitia.State.Enum;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class GalbeLixActorTests
+    {
+        private static SearchUserData User(string name, string email) => new SearchUserData { DisplayName = name, Email = email };
+
+        [Fact]
+        public void SearchSuggestionProvider_MergesByEmail_CalendarWins_SortedByName()
+        {
+            var provider = new SearchSuggestionProvider();
+            provider.SetupCalendarSearch(s => new[] { User("Zoe Calendar", "zoe@example.com"), User("Adam", "adam@example.com") }, CalendarProviderType.Office365);
+            provider.SetupThirdPartySearch(s => new[] { User("Zoe Conference", "zoe@example.com"), User("Bob", "bob@example.com") }, ConferenceSystemType.Zoom);
+
+            var result = provider.GetSuggestions("a").ToList();
+
+            Assert.Equal(new[] { "Adam", "Bob", "Zoe Calendar" }, result.Select(r => r.DisplayName));
+            Assert.Null(provider.GetSuggestions(" "));
+        }
+
+        [Fact]
+        public void SearchSuggestionProvider_FallsBackToTypedEmail_OnlyWhenNothingFound()
+        {
+            var provider = new SearchSuggestionProvider();
+            provider.SetupCalendarSearch(s => Enumerable.Empty<SearchUserData>(), CalendarProviderType.Google);
+
+            Assert.Equal("guest@example.com", provider.GetSuggestions("guest@example.com").Single().Email);
+            Assert.Empty(provider.GetSuggestions("guest"));
+        }
+
+        [Fact]
+        public void ToastActor_PushIgnoresKnownUid_PopRemovesExpiredToast()
+        {
+            var actor = new ToastActor();
+            ToastState last = null;
+            actor.StateStream.Subscribe(s => last = s);
+
+            actor.Push(new ToastMessageState("t1", "Title", "Text", delay: 0));
+            actor.Push(new ToastMessageState("t1", "Title", "Again", delay: 0));
+            Assert.Equal("Text", last.Messages.Values.Single().Text);
+
+            actor.Pop("t1");
+            Assert.Empty(last.Messages);
+        }
+
+        [Fact]
+        public void ToastActor_TogglePanel_HidesVisibleToasts_ThenShowsThem()
+        {
+            var actor = new ToastActor();
+            actor.Push(new ToastMessageState("t1", "Title", "Text"));
+
+            actor.TogglePanel();
+            Assert.False(actor.StateStream.Value.Messages.Values.Single().Visible);
+            actor.TogglePanel();
+            Assert.True(actor.StateStream.Value.Messages.Values.Single().Visible);
+        }
+
+        [Fact]
+        public void PopupActor_OpenReplacesCurrent_CloseSetsNone()
+        {
+            var actor = new PopupActor();
+            Assert.Equal(PopupEnum.Undefined, actor.CurrentPopup().Key);
+
+            actor.OpenPopup(PopupEnum.LeaveSession, "state");
+            Assert.Equal(PopupEnum.LeaveMeeting, actor.CurrentPopup().Key);
+            Assert.Equal("state", actor.CurrentPopup().Value);
+
+            actor.ClosePopups();
+            Assert.Equal(PopupEnum.None, actor.CurrentPopup().Key);
+        }
+
+        [Fact]
+        public void ConferenceManagerActor_SelectsOneType_UnselectAllGivesNone()
+        {
+            var apps = new[] { ConferenceSystemType.Teams, ConferenceSystemType.Zoom }
+                .Select((t, i) => new ConferenceApplicationState(t, i, t.ToString(), null, true, false));
+            var config = new MainState(null, null, null, null, null, null, null, new ApplicationManagerState(null), new ConferenceSystemState(apps),
+                false, false, false, false, false, false);
+            var actor = new ConferenceManagerActor(new BehaviorSubject<MainState>(config).ToBehavior(null));
+
+            actor.SetSelected(ConferenceSystemType.Zoom);
+            Assert.Equal(ConferenceSystemType.Zoom, actor.GetSelected());
+            Assert.Equal(ConferenceSystemType.Teams, actor.GetSelected(ConferenceSystemType.Teams));
+
+            actor.UnselectAll();
+            Assert.Equal(ConferenceSystemType.None, ((GalbeLix.Actor.Interface.IConferenceManagerCommandHandler)actor).GetSelected());
+        }
+    }
+}
