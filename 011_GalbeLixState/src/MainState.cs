@@ -44,6 +44,10 @@ namespace GalbeLix.State
 
         public bool PassiveMonitorUsage { get; }
 
+        public bool IsCollocatedLightMeeting { get; private set; }
+
+        public bool JoinMeetNow { get; private set; }
+
         public MainState(string roomTitle, IEnumerable<MeetingState> meetings, IEnumerable<MeetingState> personalMeetings, IEnumerable<SearchUserData> meetingParticipants, ScreenState screenState, LocalizationState localizationState, ImmutableDictionary<string, string> configurationValues, ApplicationManagerState applicationManagerState, ConferenceSystemState conferenceSystemState, bool dropBoxIsConnected, bool googleDriveIsConnected, bool oneDriveIsConnected, bool startVcAfterJoinRequested, bool videoMeetingLaunched, bool passiveMonitorUsage)
         {
             RoomTitle = roomTitle;
@@ -68,33 +72,44 @@ namespace GalbeLix.State
         /// reference member can be reset to null this way, and the bool? parameters let false be
         /// set explicitly.
         /// </summary>
-        public MainState With(string roomTitle = null, IEnumerable<MeetingState> meetings = null, IEnumerable<MeetingState> personalMeetings = null, IEnumerable<SearchUserData> meetingParticipants = null, ScreenState screenState = null, LocalizationState localizationState = null, ImmutableDictionary<string, string> configurationValues = null, ApplicationManagerState applicationManagerState = null, ConferenceSystemState conferenceSystemState = null, bool? dropBoxIsConnected = null, bool? googleDriveIsConnected = null, bool? oneDriveIsConnected = null, bool? startVcAfterJoinRequested = null, bool? videoMeetingLaunched = null, bool? passiveMonitorUsage = null)
+        public MainState With(string roomTitle = null, IEnumerable<MeetingState> meetings = null, IEnumerable<MeetingState> personalMeetings = null, IEnumerable<SearchUserData> meetingParticipants = null, ScreenState screenState = null, LocalizationState localizationState = null, ImmutableDictionary<string, string> configurationValues = null, ApplicationManagerState applicationManagerState = null, ConferenceSystemState conferenceSystemState = null, bool? dropBoxIsConnected = null, bool? googleDriveIsConnected = null, bool? oneDriveIsConnected = null, bool? startVcAfterJoinRequested = null, bool? videoMeetingLaunched = null, bool? passiveMonitorUsage = null,
+            ImmutableDictionary<string, string> configValues = null, IEnumerable<SearchUserData> searchUserData = null, bool? launchedVideoMeeting = null, bool? isCollocatedLightMeeting = null, bool? joinMeetNow = null)
         {
+            // configValues, searchUserData and launchedVideoMeeting are the names some callers use
+            // for configurationValues, meetingParticipants and videoMeetingLaunched.
             return new MainState(
                 roomTitle ?? RoomTitle,
                 meetings ?? Meetings,
                 personalMeetings ?? PersonalMeetings,
-                meetingParticipants ?? MeetingParticipants,
+                meetingParticipants ?? searchUserData ?? MeetingParticipants,
                 screenState ?? ScreenState,
                 localizationState ?? LocalizationState,
-                configurationValues ?? ConfigurationValues,
+                configurationValues ?? configValues ?? ConfigurationValues,
                 applicationManagerState ?? ApplicationManagerState,
                 conferenceSystemState ?? ConferenceSystemState,
                 dropBoxIsConnected ?? DropBoxIsConnected,
                 googleDriveIsConnected ?? GoogleDriveIsConnected,
                 oneDriveIsConnected ?? OneDriveIsConnected,
                 startVcAfterJoinRequested ?? StartVcAfterJoinRequested,
-                videoMeetingLaunched ?? VideoMeetingLaunched,
-                passiveMonitorUsage ?? PassiveMonitorUsage);
+                videoMeetingLaunched ?? launchedVideoMeeting ?? VideoMeetingLaunched,
+                passiveMonitorUsage ?? PassiveMonitorUsage)
+            {
+                IsCollocatedLightMeeting = isCollocatedLightMeeting ?? IsCollocatedLightMeeting,
+                JoinMeetNow = joinMeetNow ?? JoinMeetNow
+            };
         }
 
         /// <summary>
         /// Rebuilds the state with only ScreenState replaced by the modifier's result; all other
         /// members, including the sequences, are passed through by reference.
         /// </summary>
-        public MainState With(Func<ScreenState, ScreenState> screenStateModifier)
+        public MainState With(Func<ScreenState, ScreenState> screenState)
         {
-            return new MainState(RoomTitle, Meetings, PersonalMeetings, MeetingParticipants, screenStateModifier(ScreenState), LocalizationState, ConfigurationValues, ApplicationManagerState, ConferenceSystemState, DropBoxIsConnected, GoogleDriveIsConnected, OneDriveIsConnected, StartVcAfterJoinRequested, VideoMeetingLaunched, PassiveMonitorUsage);
+            return new MainState(RoomTitle, Meetings, PersonalMeetings, MeetingParticipants, screenState(ScreenState), LocalizationState, ConfigurationValues, ApplicationManagerState, ConferenceSystemState, DropBoxIsConnected, GoogleDriveIsConnected, OneDriveIsConnected, StartVcAfterJoinRequested, VideoMeetingLaunched, PassiveMonitorUsage)
+            {
+                IsCollocatedLightMeeting = IsCollocatedLightMeeting,
+                JoinMeetNow = JoinMeetNow
+            };
         }
     }
 }

@@ -79,6 +79,25 @@ namespace GalbeLix.State
 
         public bool IngoingVideoMeeting { get; }
 
+        /// <summary>
+        /// A meeting is started once a current room or personal meeting has checked in.
+        /// </summary>
+        public bool IsMeetingStarted => HasCurrentMeeting;
+
+        public bool EventMeetingHandledWhenStarted { get; private set; }
+
+        public bool IsQuickStartMeetingStarted { get; private set; }
+
+        public bool ShowVideoConferenceJoinButton { get; private set; }
+
+        public bool RequestedStartPluginProcess { get; private set; }
+
+        public ConferenceSystemType LastPluginName { get; private set; }
+
+        public bool ExtendVideoconferenceBtnLoader { get; private set; }
+
+        public bool DoNotUpdateScreenState { get; private set; }
+
         public ScreenState(Option<MeetingState> currentRoomMeeting, Option<MeetingState> nextRoomMeeting, Option<MeetingState> currentPersonalMeeting, bool firstLoadHasFinished, bool isLightMeetingStarted, bool healthCheckIsExpanded, DateTime lightMeetingStartDate, string lightMeetingId, ConferenceSystemType lightMeetingConfereceType, bool loadingVideoConference, bool ingoingVideoMeeting)
         {
             CurrentRoomMeeting = currentRoomMeeting;
@@ -98,20 +117,33 @@ namespace GalbeLix.State
         /// Option&lt;MeetingState&gt;? lets a caller pass Option.None to clear a meeting, while a
         /// plain null keeps it.
         /// </summary>
-        public ScreenState With(Option<MeetingState>? currentRoomMeeting = null, Option<MeetingState>? nextRoomMeeting = null, Option<MeetingState>? currentPersonalMeeting = null, bool? firstLoadHasFinished = null, bool? isLightMeetingStarted = null, bool? healthCheckIsExpanded = null, DateTime? lightMeetingStartDate = null, string lightMeetingId = null, ConferenceSystemType? lightMeetingConfereceType = null, bool? loadingVideoConference = null, bool? ingoingVideoMeeting = null)
+        public ScreenState With(Option<MeetingState>? currentRoomMeeting = null, Option<MeetingState>? nextRoomMeeting = null, Option<MeetingState>? currentPersonalMeeting = null, bool? firstLoadHasFinished = null, bool? isLightMeetingStarted = null, bool? healthCheckIsExpanded = null, DateTime? lightMeetingStartDate = null, string lightMeetingId = null, ConferenceSystemType? lightMeetingConfereceType = null, bool? loadingVideoConference = null, bool? ingoingVideoMeeting = null,
+            bool? lightMeetingStarted = null, DateTime? checkInDate = null, bool? eventMeetingHandledWhenStarted = null, bool? isQuickStartMeetingStarted = null, bool? showVideoConferenceJoinButton = null,
+            bool? requestedStartPluginProcess = null, ConferenceSystemType? lastPluginName = null, bool? extendVideoconferenceBtnLoader = null, bool? doNotUpdateScreenState = null)
         {
+            // lightMeetingStarted and checkInDate are the names some callers use for
+            // isLightMeetingStarted and lightMeetingStartDate.
             return new ScreenState(
                 currentRoomMeeting ?? CurrentRoomMeeting,
                 nextRoomMeeting ?? NextRoomMeeting,
                 currentPersonalMeeting ?? CurrentPersonalMeeting,
                 firstLoadHasFinished ?? FirstLoadHasFinished,
-                isLightMeetingStarted ?? IsLightMeetingStarted,
+                isLightMeetingStarted ?? lightMeetingStarted ?? IsLightMeetingStarted,
                 healthCheckIsExpanded ?? HealthCheckIsExpanded,
-                lightMeetingStartDate ?? LightMeetingStartDate,
+                lightMeetingStartDate ?? checkInDate ?? LightMeetingStartDate,
                 lightMeetingId ?? LightMeetingId,
                 lightMeetingConfereceType ?? LightMeetingConfereceType,
                 loadingVideoConference ?? LoadingVideoConference,
-                ingoingVideoMeeting ?? IngoingVideoMeeting);
+                ingoingVideoMeeting ?? IngoingVideoMeeting)
+            {
+                EventMeetingHandledWhenStarted = eventMeetingHandledWhenStarted ?? EventMeetingHandledWhenStarted,
+                IsQuickStartMeetingStarted = isQuickStartMeetingStarted ?? IsQuickStartMeetingStarted,
+                ShowVideoConferenceJoinButton = showVideoConferenceJoinButton ?? ShowVideoConferenceJoinButton,
+                RequestedStartPluginProcess = requestedStartPluginProcess ?? RequestedStartPluginProcess,
+                LastPluginName = lastPluginName ?? LastPluginName,
+                ExtendVideoconferenceBtnLoader = extendVideoconferenceBtnLoader ?? ExtendVideoconferenceBtnLoader,
+                DoNotUpdateScreenState = doNotUpdateScreenState ?? DoNotUpdateScreenState
+            };
         }
 
         /// <summary>

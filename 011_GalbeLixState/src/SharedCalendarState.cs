@@ -38,14 +38,14 @@ namespace GalbeLix.State
         /// Null keeps the current value, so the user, avatar and lists cannot be cleared through
         /// With.
         /// </summary>
-        public SharedCalendarState With(bool? connected = null, string userId = null, string overridenUserName = null,  string email = null, byte[] userAvatar = null, IEnumerable<MeetingState> personalMeetings = null, IEnumerable<StorageEnum> connectedStorages = null)
+        public SharedCalendarState With(bool? connected = null, string connectedUserId = null, string connectedDisplayName = null,  string connectedEmail = null, byte[] connectedAvatar = null, IEnumerable<MeetingState> personalMeetings = null, IEnumerable<StorageEnum> connectedStorages = null)
         {
             return new SharedCalendarState(
                 connected ?? Connected,
-                userId ?? UserId,
-                overridenUserName ?? OverridenUserName,
-                email ?? Email,
-                userAvatar ?? UserAvatar,
+                connectedUserId ?? UserId,
+                connectedDisplayName ?? OverridenUserName,
+                connectedEmail ?? Email,
+                connectedAvatar ?? UserAvatar,
                 personalMeetings ?? PersonalMeetings,
                 connectedStorages ?? ConnectedStorages);
         }

@@ -48,8 +48,8 @@ namespace Program.Tests
             ToastState last = null;
             actor.StateStream.Subscribe(s => last = s);
 
-            actor.Push(new ToastMessageState("t1", "Title", "Text", delay: 0));
-            actor.Push(new ToastMessageState("t1", "Title", "Again", delay: 0));
+            actor.Push(new ToastMessageState("t1", "Title", "Text", timeoutFromView: 0));
+            actor.Push(new ToastMessageState("t1", "Title", "Again", timeoutFromView: 0));
             Assert.Equal("Text", last.Messages.Values.Single().Text);
 
             actor.Pop("t1");

@@ -25,10 +25,11 @@ namespace GalbeLix.State.Enum
         SettingsMenu,
         Proxy,
         AboutSettings,
+        // The state before any popup was opened or closed.
+        Undefined,
 
         // Names the actors and view models use for the popups above.
         None = Closed,
-        Undefined = Closed,
         INITIALIZING = AppLoading,
         INITIALIZED = CefBrowser,
         Screensaver = CefBrowser,

@@ -12,7 +12,7 @@ namespace GalbeLix.State.SubState
 
         public int OrderInList { get; }
 
-        public string Name { get; }
+        public string Name { get; protected set; }
 
         public string Path { get; }
 
@@ -25,7 +25,7 @@ namespace GalbeLix.State.SubState
         /// <summary>
         /// Type defaults to the first AppType value when not given.
         /// </summary>
-        public ApplicationState(Guid id, int orderInList, string name, string path, string parameter, string iconValue, AppType type = default(AppType))
+        public ApplicationState(Guid id, int orderInList, string name, string path, string parameter, string iconValue, AppType appType = default(AppType))
         {
             Id = id;
             OrderInList = orderInList;
@@ -33,7 +33,7 @@ namespace GalbeLix.State.SubState
             Path = path;
             Parameter = parameter;
             IconValue = iconValue;
-            Type = type;
+            Type = appType;
         }
 
         /// <summary>

@@ -26,10 +26,13 @@ namespace GalbeLix.State.SubState
 
         public bool Dismissed { get; }
 
+        public bool IsError { get; }
+
         /// <summary>
         /// Delay defaults to 10.0; by default a toast is visible and removable but not dismissible.
+        /// forceView sets Visible and timeoutFromView the Delay.
         /// </summary>
-        public ToastMessageState(string uid, string title, string text, bool canRemove=true, double delay=10.0,  bool visible=true, bool canDismiss=false, bool dismissed=false)
+        public ToastMessageState(string uid, string title, string text, bool canRemove=true, double timeoutFromView=10.0,  bool forceView=true, bool canDismiss=false, bool dismissed=false, bool isError=false)
         {
             this.Created = DateTime.Now;
 
@@ -37,11 +40,12 @@ namespace GalbeLix.State.SubState
             this.Title = title;
             this.Text = text;
             this.CanRemove = canRemove;
-            this.Delay = delay;
-            this.Visible = visible;
+            this.Delay = timeoutFromView;
+            this.Visible = forceView;
 
             this.CanDismiss = canDismiss;
             this.Dismissed = dismissed;
+            this.IsError = isError;
         }
 
         /// <summary>
@@ -55,10 +59,11 @@ namespace GalbeLix.State.SubState
                 title: title ?? Title,
                 text: text ?? Text,
                 canRemove: canRemove ?? CanRemove,
-                delay: delay ?? Delay,
-                visible: visible ?? Visible,
+                timeoutFromView: delay ?? Delay,
+                forceView: visible ?? Visible,
                 canDismiss: canDismiss ?? CanDismiss,
-                dismissed: dismissed ?? Dismissed
+                dismissed: dismissed ?? Dismissed,
+                isError: IsError
             )
             { Created = Created };
         }

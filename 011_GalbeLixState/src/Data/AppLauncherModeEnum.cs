@@ -1,0 +1,10 @@
+namespace GalbeLix.State.Data
+{
+    /// <summary>
+    /// How an application entry is launched.
+    /// </summary>
+    public enum AppLauncherModeEnum
+    {
+        Frontal
+    }
+}
