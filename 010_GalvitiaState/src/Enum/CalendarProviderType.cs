@@ -9,6 +9,8 @@ namespace Galvitia.State.Enum
         Office365,
         Microsoft = Office365,
         Google,
-        Exchange
+        Exchange,
+        ActiveDirectory,
+        EWS = Exchange
     }
 }

@@ -58,6 +58,15 @@ namespace Galvitia.State.Enum
         Velvevo,
         [Description("Other/unknown")]
         Other,
+        // No conference system chosen (the actors' "nothing selected").
+        [Description("None")]
+        None,
+        Undefined = None,
+        // Directory searches that stand in for a conference system's own participant search.
+        [Description("Pexip Directory")]
+        PexipDirectory,
+        [Description("Active Directory")]
+        ActiveDirectory,
         NotSet = Other
     }
 }

@@ -19,6 +19,30 @@ namespace GalbeLix.State.Enum
         PassiveMonitorPresentation,
         DeleteMeeting,
         CefBrowser,
-        MeetingRequired
+        MeetingRequired,
+        WhiteboardSavingPreparationPopup,
+        ScreenSharing,
+        SettingsMenu,
+        Proxy,
+        AboutSettings,
+        // The state before any popup was opened or closed.
+        Undefined,
+
+        // Names the actors and view models use for the popups above.
+        None = Closed,
+        INITIALIZING = AppLoading,
+        INITIALIZED = CefBrowser,
+        Screensaver = CefBrowser,
+        LeaveSession = LeaveMeeting,
+        VideoConferencesStep1 = VideoConferences,
+        JoinMeetingConfirmation = VideoConferencesSecondStep,
+        OpenSearchParticipantsSecondStep = VideoConferencesSecondStep,
+        OpenSearchParticipantsAndJoin = VideoConferenceParticipantsOrJoin,
+        OpenSearch = VideoConferenceAddParticipants,
+        CallOut = VideoConferenceAddParticipants,
+        SelectScreen = ScreenShare,
+        RoomExpirationPopUp = ExtendMeeting,
+        PassiveMonitorUsage = PassiveMonitorPresentation,
+        ConfirmDeleteMeeting = DeleteMeeting
     }
 }
