@@ -11,6 +11,7 @@ namespace Galvitia.State.Enum
         Google,
         Exchange,
         ActiveDirectory,
-        EWS = Exchange
+        EWS = Exchange,
+        GOOGLE = Google
     }
 }

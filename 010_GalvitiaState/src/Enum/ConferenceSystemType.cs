@@ -4,13 +4,12 @@ namespace Galvitia.State.Enum
 {
     /// <summary>
     /// The Description attribute holds the display name. Changing member order changes the numeric
-    /// values of later members, and Other, the fallback, is last.
+    /// values of later members; Other, the fallback, ends the original list.
     /// </summary>
     public enum ConferenceSystemType
     {
         [Description("Cisco WebEx")]
         CiscoWebEx,
-        Webex = CiscoWebEx,
         [Description("Google Meet")]
         GoogleMeet,
         [Description("GoToMeeting")]
@@ -23,7 +22,6 @@ namespace Galvitia.State.Enum
         Lifesize,
         [Description("Microsoft Teams")]
         Teams,
-        MsTeams = Teams,
         [Description("Skype for Business")]
         SkypeForBusiness,
         [Description("Zoom")]
@@ -32,7 +30,6 @@ namespace Galvitia.State.Enum
         BlueJeans,
         [Description("COLLABORATE® Space")]
         ClearOneCollabSpace,
-        ClearOneCollaborateSpace = ClearOneCollabSpace,
         [Description("Cisco Jabber Sber")]
         CiscoJabberSber,
         [Description("Jazz Sber")]
@@ -49,7 +46,6 @@ namespace Galvitia.State.Enum
         Zoho,
         [Description("8x8")]
         OttoXOtto,
-        _8x8 = OttoXOtto,
         [Description("Whereby")]
         Whereby,
         [Description("TrueConf")]
@@ -58,6 +54,18 @@ namespace Galvitia.State.Enum
         Velvevo,
         [Description("Other/unknown")]
         Other,
+        [Description("Blizz")]
+        Blizz,
+        [Description("Cisco Jabber Video")]
+        JabberVideo,
+        [Description("Vidyo")]
+        VidyoConferencingIn,
+        [Description("Link RT3")]
+        LinkRT3,
+        [Description("SMART Meeting Pro")]
+        SMARTMeetingPro,
+        [Description("Microsoft Teams (web)")]
+        MicrosoftTeamsWeb,
         // No conference system chosen (the actors' "nothing selected").
         [Description("None")]
         None,
@@ -67,6 +75,18 @@ namespace Galvitia.State.Enum
         PexipDirectory,
         [Description("Active Directory")]
         ActiveDirectory,
+        // Other names used by 008 for the systems above.
+        Webex = CiscoWebEx,
+        MsTeams = Teams,
+        ClearOneCollaborateSpace = ClearOneCollabSpace,
+        _8x8 = OttoXOtto,
+        MicrosoftTeams = Teams,
+        Google = GoogleMeet,
+        GOOGLE_MEET = GoogleMeet,
+        Chime = AmazonChime,
+        Skype = SkypeForBusiness,
+        Skype4Business = SkypeForBusiness,
+        Default = Other,
         NotSet = Other
     }
 }
