@@ -271,3 +271,57 @@ namespace Program.Tests
         }
     }
 }
+
+namespace Program.Tests
+{
+    using System.Collections.Generic;
+
+    public class RMSServiceTests
+    {
+        [Fact]
+        public async Task Mail_ServiceTokenThenRenderAndSend_RefusedTokenIsFalse()
+        {
+            var seen = new List<string>();
+            var refuseToken = false;
+            using (var server = new LoopbackServer((request, body) =>
+            {
+                var path = request.Url.AbsolutePath;
+                seen.Add(path + " " + request.Headers["Authorization"]);
+                if (path == "/portal/token")
+                {
+                    return refuseToken ? (400, "{\"error\":\"invalid_grant\",\"error_description\":\"bad password\"}")
+                        : (200, body.Contains("grant_type=password") ? "{\"access_token\":\"T1\"}" : "{}");
+                }
+                if (path == "/portal/api/EmailService/Render" && body.Contains("\"template\":\"Invite\"") && body.Contains("{\"key\":\"room\",\"val\":\"R1\"}"))
+                {
+                    return (200, "{\"Subject\":\"Join R1\",\"Body\":\"<p>R1</p>\"}");
+                }
+                if (path == "/portal/api/Service/GetCurrentUserProfile")
+                {
+                    return (200, "{\"FirstName\":\"Ann\",\"Email\":\"ann@example.org\"}");
+                }
+                return (path == "/portal/api/EmailService/Send" && body.Contains("\"to\":[\"a@example.org\"]") ? 200 : 500, "{}");
+            }))
+            {
+                var rms = new RMSService(server.Url + "portal/");
+                var args = new Dictionary<string, string> { ["room"] = "R1" };
+
+                var template = await rms.GetMailTemplateAsync("Invite", args, "room@example.org");
+                Assert.Equal("Join R1", template.Subject);
+                Assert.True(await ((Galvitia.Service.Interface.IMailService)rms).TrySendEmailTemplateAsync("Invite", args, "room@example.org", new[] { "a@example.org" }));
+                Assert.Equal(new[] { "/portal/token ", "/portal/api/EmailService/Render Bearer T1", "/portal/token ", "/portal/api/EmailService/Send Bearer T1" }, seen);
+
+                refuseToken = true;
+                Assert.False(await rms.TrySendEmailTemplateAsync("Invite", args, "room@example.org", new[] { "a@example.org" }));
+                var error = await Assert.ThrowsAsync<Exception>(() => rms.GetMailTemplateAsync("Invite", args, "room@example.org"));
+                Assert.Equal("bad password", error.Message);
+
+                // The user's own token (from the portal sign-in) is sent for the profile.
+                rms.RefreshClientId("U9");
+                seen.Clear();
+                Assert.Equal("Ann", rms.GetCurrentUserProfile().FirstName);
+                Assert.Equal(new[] { "/portal/api/Service/GetCurrentUserProfile Bearer U9" }, seen);
+            }
+        }
+    }
+}

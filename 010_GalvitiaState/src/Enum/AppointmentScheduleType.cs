@@ -6,7 +6,9 @@ namespace Galvitia.State.Enum
     public enum AppointmentScheduleType
     {
         Instant,
+        Immediate = Instant,
         Booked,
+        Normal = Booked,
         Local
     }
 }

@@ -6,6 +6,7 @@ namespace Galvitia.State.Enum
     public enum AppointmentScope
     {
         Undefined,
+        None = Undefined,
         Internal,
         External
     }

@@ -87,6 +87,7 @@ namespace Galvitia.State.Enum
         Skype = SkypeForBusiness,
         Skype4Business = SkypeForBusiness,
         Default = Other,
-        NotSet = Other
+        NotSet = Other,
+        Unknown = Other
     }
 }

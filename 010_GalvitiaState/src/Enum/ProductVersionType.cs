@@ -6,7 +6,10 @@ namespace Galvitia.State.Enum
     public enum ProductVersionType
     {
         Enterprise,
+        Galvitia = Enterprise,
         Education,
-        Healthcare
+        Koperator = Education,
+        Healthcare,
+        Teamworks
     }
 }
