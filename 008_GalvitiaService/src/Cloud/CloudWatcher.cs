@@ -103,7 +103,7 @@ namespace Galvitia.Service.Cloud
         public CloudFileWatcher(string path, ICloudService cloudService, ADManagerFile adManagerFile)
             : base(path, adManagerFile.Name)
         {
-            FilePath = Path.Combine(path, adManagerFile.Name);
+            FilePath = System.IO.Path.Combine(path, adManagerFile.Name);
             CloudService = cloudService;
             ManagerFile = adManagerFile;
 

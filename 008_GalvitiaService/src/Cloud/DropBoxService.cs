@@ -15,7 +15,6 @@ using System.Net;
 using System.Security.AccessControl;
 using Galvitia.Core;
 using System.Net.Http;
-using CoreLibraries.Helper;
 using Dropbox.Api.Files;
 using System.IO;
 using Newtonsoft.Json;

@@ -671,7 +671,7 @@ namespace Galvitia.Service.Cloud
                             // The download URL is read from the item JSON when the download runs,
                             // not when the listing is built.
                             var o365dwlUrl = child.ToObject<O365DownloadUrl>();
-                            retByte = await ImageUtils.GetByteFromUriAsync(Converter.ToUri(o365dwlUrl.WebUrl), cancelDownload);
+                            retByte = await ImageUtils.GetByteFromUriAsync(CoreLibraries.Common.Converter.ToUri(o365dwlUrl.WebUrl), cancelDownload);
                         }
                         catch (Exception exp)
                         {
@@ -734,7 +734,7 @@ namespace Galvitia.Service.Cloud
                         try
                         {
                             var o365dwlUrl = childChild.ToObject<O365DownloadUrl>();
-                            retByte = await ImageUtils.GetByteFromUriAsync(Converter.ToUri(o365dwlUrl.WebUrl), cancelDownload);
+                            retByte = await ImageUtils.GetByteFromUriAsync(CoreLibraries.Common.Converter.ToUri(o365dwlUrl.WebUrl), cancelDownload);
                         }
                         catch (Exception exp)
                         {

@@ -1,5 +1,4 @@
 using CoreLibraries.Common;
-using CoreLibraries.Common.Loggers;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,0 +1,9 @@
+namespace Galvitia.Service.Cloud
+{
+    public class ADManagerFolder : ADManagerItem
+    {
+        public override ADItemType Type => ADItemType.Folder;
+
+        public string DriveId { get; set; }
+    }
+}
