@@ -7,8 +7,11 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Office365,
+        Microsoft = Office365,
         Google,
         Exchange,
+        ActiveDirectory,
+        EWS = Exchange,
         GOOGLE = Google
     }
 }
