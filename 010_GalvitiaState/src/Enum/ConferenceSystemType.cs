@@ -10,6 +10,7 @@ namespace Galvitia.State.Enum
     {
         [Description("Cisco WebEx")]
         CiscoWebEx,
+        Webex = CiscoWebEx,
         [Description("Google Meet")]
         GoogleMeet,
         [Description("GoToMeeting")]
@@ -22,6 +23,7 @@ namespace Galvitia.State.Enum
         Lifesize,
         [Description("Microsoft Teams")]
         Teams,
+        MsTeams = Teams,
         [Description("Skype for Business")]
         SkypeForBusiness,
         [Description("Zoom")]
@@ -30,6 +32,7 @@ namespace Galvitia.State.Enum
         BlueJeans,
         [Description("COLLABORATE® Space")]
         ClearOneCollabSpace,
+        ClearOneCollaborateSpace = ClearOneCollabSpace,
         [Description("Cisco Jabber Sber")]
         CiscoJabberSber,
         [Description("Jazz Sber")]
@@ -46,6 +49,7 @@ namespace Galvitia.State.Enum
         Zoho,
         [Description("8x8")]
         OttoXOtto,
+        _8x8 = OttoXOtto,
         [Description("Whereby")]
         Whereby,
         [Description("TrueConf")]
@@ -53,8 +57,7 @@ namespace Galvitia.State.Enum
         [Description("Velvevo")]
         Velvevo,
         [Description("Other/unknown")]
-        Other
-        ,
+        Other,
         [Description("Blizz")]
         Blizz,
         [Description("Cisco Jabber Video")]
@@ -67,19 +70,23 @@ namespace Galvitia.State.Enum
         SMARTMeetingPro,
         [Description("Microsoft Teams (web)")]
         MicrosoftTeamsWeb,
+        // No conference system chosen (the actors' "nothing selected").
+        [Description("None")]
+        None,
+        Undefined = None,
+        // Directory searches that stand in for a conference system's own participant search.
+        [Description("Pexip Directory")]
+        PexipDirectory,
+        [Description("Active Directory")]
+        ActiveDirectory,
         // Other names used by 008 for the systems above.
-        Webex = CiscoWebEx,
-        MsTeams = Teams,
-        ClearOneCollaborateSpace = ClearOneCollabSpace,
-        _8x8 = OttoXOtto,
         MicrosoftTeams = Teams,
         Google = GoogleMeet,
         GOOGLE_MEET = GoogleMeet,
         Chime = AmazonChime,
         Skype = SkypeForBusiness,
         Skype4Business = SkypeForBusiness,
-        None = Other,
-        Undefined = Other,
-        Default = Other
+        Default = Other,
+        NotSet = Other
     }
 }
