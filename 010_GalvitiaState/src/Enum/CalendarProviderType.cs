@@ -10,6 +10,7 @@ namespace Galvitia.State.Enum
         Google,
         Exchange,
         ActiveDirectory,
-        EWS = Exchange
+        EWS = Exchange,
+        GOOGLE = Google
     }
 }

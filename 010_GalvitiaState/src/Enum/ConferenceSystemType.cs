@@ -4,7 +4,7 @@ namespace Galvitia.State.Enum
 {
     /// <summary>
     /// The Description attribute holds the display name. Changing member order changes the numeric
-    /// values of later members, and Other, the fallback, is last.
+    /// values of later members; Other, the fallback, ends the original list.
     /// </summary>
     public enum ConferenceSystemType
     {
@@ -53,15 +53,38 @@ namespace Galvitia.State.Enum
         [Description("Velvevo")]
         Velvevo,
         [Description("Other/unknown")]
-        Other,
-        // No conference system chosen (the actors' "nothing selected").
-        [Description("None")]
-        None,
-        Undefined = None,
+        Other
+        ,
+        [Description("Blizz")]
+        Blizz,
+        [Description("Cisco Jabber Video")]
+        JabberVideo,
+        [Description("Vidyo")]
+        VidyoConferencingIn,
+        [Description("Link RT3")]
+        LinkRT3,
+        [Description("SMART Meeting Pro")]
+        SMARTMeetingPro,
+        [Description("Microsoft Teams (web)")]
+        MicrosoftTeamsWeb,
         // Directory searches that stand in for a conference system's own participant search.
         [Description("Pexip Directory")]
         PexipDirectory,
         [Description("Active Directory")]
-        ActiveDirectory
+        ActiveDirectory,
+        // Other names used by 008 for the systems above.
+        Webex = CiscoWebEx,
+        MsTeams = Teams,
+        ClearOneCollaborateSpace = ClearOneCollabSpace,
+        _8x8 = OttoXOtto,
+        MicrosoftTeams = Teams,
+        Google = GoogleMeet,
+        GOOGLE_MEET = GoogleMeet,
+        Chime = AmazonChime,
+        Skype = SkypeForBusiness,
+        Skype4Business = SkypeForBusiness,
+        None = Other,
+        Undefined = Other,
+        Default = Other
     }
 }
