@@ -10,6 +10,7 @@ namespace Galvitia.State.Enum
     {
         [Description("Cisco WebEx")]
         CiscoWebEx,
+        Webex = CiscoWebEx,
         [Description("Google Meet")]
         GoogleMeet,
         [Description("GoToMeeting")]
@@ -22,6 +23,7 @@ namespace Galvitia.State.Enum
         Lifesize,
         [Description("Microsoft Teams")]
         Teams,
+        MsTeams = Teams,
         [Description("Skype for Business")]
         SkypeForBusiness,
         [Description("Zoom")]
@@ -30,6 +32,7 @@ namespace Galvitia.State.Enum
         BlueJeans,
         [Description("COLLABORATE® Space")]
         ClearOneCollabSpace,
+        ClearOneCollaborateSpace = ClearOneCollabSpace,
         [Description("Cisco Jabber Sber")]
         CiscoJabberSber,
         [Description("Jazz Sber")]
@@ -46,6 +49,7 @@ namespace Galvitia.State.Enum
         Zoho,
         [Description("8x8")]
         OttoXOtto,
+        _8x8 = OttoXOtto,
         [Description("Whereby")]
         Whereby,
         [Description("TrueConf")]
@@ -73,10 +77,6 @@ namespace Galvitia.State.Enum
         [Description("Active Directory")]
         ActiveDirectory,
         // Other names used by 008 for the systems above.
-        Webex = CiscoWebEx,
-        MsTeams = Teams,
-        ClearOneCollaborateSpace = ClearOneCollabSpace,
-        _8x8 = OttoXOtto,
         MicrosoftTeams = Teams,
         Google = GoogleMeet,
         GOOGLE_MEET = GoogleMeet,
@@ -85,6 +85,7 @@ namespace Galvitia.State.Enum
         Skype4Business = SkypeForBusiness,
         None = Other,
         Undefined = Other,
-        Default = Other
+        Default = Other,
+        NotSet = Other
     }
 }
