@@ -57,8 +57,7 @@ namespace Galvitia.State.Enum
         [Description("Velvevo")]
         Velvevo,
         [Description("Other/unknown")]
-        Other
-        ,
+        Other,
         [Description("Blizz")]
         Blizz,
         [Description("Cisco Jabber Video")]
@@ -71,6 +70,10 @@ namespace Galvitia.State.Enum
         SMARTMeetingPro,
         [Description("Microsoft Teams (web)")]
         MicrosoftTeamsWeb,
+        // No conference system chosen (the actors' "nothing selected").
+        [Description("None")]
+        None,
+        Undefined = None,
         // Directory searches that stand in for a conference system's own participant search.
         [Description("Pexip Directory")]
         PexipDirectory,
@@ -83,8 +86,6 @@ namespace Galvitia.State.Enum
         Chime = AmazonChime,
         Skype = SkypeForBusiness,
         Skype4Business = SkypeForBusiness,
-        None = Other,
-        Undefined = Other,
         Default = Other,
         NotSet = Other
     }
