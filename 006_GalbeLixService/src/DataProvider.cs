@@ -306,6 +306,25 @@ namespace GalbeLix.Service
         public static int CanJoinDelay => TryConvertToInt(configurationContent.TryGetValueOrDefault("CanJoinDelay"), 15);
 
         /// <summary>
+        /// Milliseconds between two reads of the room calendar.
+        /// </summary>
+        public static int CalendarRefreshInterval => TryConvertToInt(configurationContent.TryGetValueOrDefault("CalendarRefreshInterval"), 60000);
+
+        /// <summary>
+        /// Milliseconds without input after which the screensaver check runs.
+        /// </summary>
+        public static int ScreensaverTime => TryConvertToInt(configurationContent.TryGetValueOrDefault("ScreensaverTime"), 120000);
+
+        /// <summary>
+        /// Milliseconds between a check-in and the check-in end message to the occupation light.
+        /// </summary>
+        public static int WaitingTimeAfterCheckIn => TryConvertToInt(configurationContent.TryGetValueOrDefault("WaitingTimeAfterCheckIn"), 0);
+
+        public static string CheckInStartLightWithServerMessageDeviceSn => configurationContent.TryGetValueOrDefault("CheckInStartLightWithServerMessageDeviceSn");
+
+        public static string CheckInEndLightWithServerMessageDeviceSn => configurationContent.TryGetValueOrDefault("CheckInEndLightWithServerMessageDeviceSn");
+
+        /// <summary>
         /// Enum parsing in TryConvertToEnum is case-sensitive and also accepts numeric strings,
         /// even ones that match no defined member.
         /// </summary>

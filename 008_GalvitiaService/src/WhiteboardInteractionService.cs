@@ -372,6 +372,14 @@ namespace Galvitia.Service
             });
         }
 
+        public void RequestUpdateLeaveMeeting(CancellationToken ct)
+        {
+            if (ct.IsCancellationRequested)
+                return;
+
+            WhiteboardPipeClient.Default.TrySendRequest("UpdateLeaveMeeting");
+        }
+
         public void CloseCurrentMeetingWithParams(bool createRecap, bool saveToUserRms, string meetingName, Action onFinished)
         {
             if (isClosingRunning)

@@ -56,6 +56,10 @@ namespace Galvitia.Service.Interface
         void SetMonitorsScreenshots(Dictionary<int, string> monitors);
         void GetCurrentWhiteboardState(Action<WhiteboardMeetingState> state);
         /// <summary>
+        /// Asks the whiteboard to refresh its leave-meeting data; nothing is sent once the token is cancelled.
+        /// </summary>
+        void RequestUpdateLeaveMeeting(System.Threading.CancellationToken ct);
+        /// <summary>
         /// Completion is signalled through onFinished, not a returned task.
         /// </summary>
         void CloseCurrentMeetingWithParams(bool createRecap, bool saveToUserRms, string meetingName, Action onFinished);

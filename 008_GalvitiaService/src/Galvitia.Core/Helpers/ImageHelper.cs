@@ -26,5 +26,31 @@ namespace Galvitia.Core.Helpers
                 return Convert.ToBase64String(stream.ToArray());
             }
         }
+
+        /// <summary>
+        /// The image scaled to fit width x height (aspect kept) and encoded as JPEG of the given quality (1-100).
+        /// </summary>
+        public static byte[] CompressAndResizeByteImage(int quality, int width, int height, byte[] image)
+        {
+            var source = new BitmapImage();
+            using (var input = new MemoryStream(image))
+            {
+                source.BeginInit();
+                source.CacheOption = BitmapCacheOption.OnLoad;
+                source.StreamSource = input;
+                source.EndInit();
+            }
+
+            var scale = Math.Min((double)width / source.PixelWidth, (double)height / source.PixelHeight);
+            var resized = new TransformedBitmap(source, new ScaleTransform(scale, scale));
+
+            var encoder = new JpegBitmapEncoder { QualityLevel = quality };
+            encoder.Frames.Add(BitmapFrame.Create(resized));
+            using (var output = new MemoryStream())
+            {
+                encoder.Save(output);
+                return output.ToArray();
+            }
+        }
     }
 }
