@@ -13,7 +13,6 @@ using Galvitia.State;
 using Galvitia.State.Data;
 using Galvitia.State.Enum;
 using GalbeLix.Service;
-using GalbeLix.Service.Helper;
 using GalbeLix.State;
 using GalbeLix.State.Enum;
 using GalbeLix.State.SubState;

@@ -1,7 +1,6 @@
 using Optional.Collections;
 using Galvitia.Service;
 using Galvitia.Service.Data;
-using Galvitia.Service.Extension;
 using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using Galvitia.State;

@@ -13,7 +13,6 @@ using Optional;
 using Galvitia.Core;
 using Galvitia.Service;
 using Galvitia.Service.Data;
-using Galvitia.Service.Extension;
 using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using Galvitia.State;

@@ -20,7 +20,6 @@ using Galvitia.State.Data;
 using Galvitia.State.Enum;
 using GalbeLix.Actor.Interface;
 using GalbeLix.Service;
-using GalbeLix.Service.Helper;
 using GalbeLix.State;
 using GalbeLix.State.Enum;
 using GalbeLix.State.SubState;
@@ -50,103 +49,35 @@ namespace GalbeLix.Actor
 
             _systemResourceCommandHandler = _actorContext.GetActor<ISystemResourceCommandHandler>();
             var eventEmitter = _actorContext.RegisterEventStream<IEnumerable<StorageEnum>>();
-            eventEmitter.Subscribe(storages =>
-            {
-
-                // Each storage flag is true only when that enum value appears in the emitted set;
-                // an empty set clears all three flags.
-                var modifiedNotCommited = storages.Contains(StorageEnum.ModifiedNotCommited);
-                var notModifiedCommited = storages.Contains(StorageEnum.NotModifiedCommited);
-                // The nine leading nulls leave the other state parts unchanged, so only the three
-                // storage flags are replaced.
-                _stateStream.OnNext(_stateStream.Value.With(
-                    null, null, null, null, null, null, null, null, null,
-                    modifiedNotCommited,
-                    storages.Contains(StorageEnum.ModifiedCommited),
-                    notModifiedCommited
-                ));
-            });
+            eventEmitter.Subscribe(ConnectedStorageListChanged);
 
             _popupCommandHandler = _actorContext.GetActor<IPopupCommandHandler>();
             _toastCommandHandler = _actorContext.GetActor<IToastCommandHandler>();
-            _calendarCommandHandler = _actorContext.GetActor<ICalendarCommandHandler>();
+            _roomCalendarCommandHandler = _actorContext.GetActor<ICalendarCommandHandler>();
             _sharedCalendarCommandHandler = _actorContext.GetActor<ISharedCalendarCommandHandler>();
             _localizationCommandHandler = _actorContext.GetActor<ILocalizationCommandHandler>();
 
             #region Connected User
             _actorContext.RegisterEventStream<string>("ConnectedUserId")
-                         .Subscribe(userId =>
-                         {
-                             _connectedUserId = userId;
-                             TryUpdateLeaveMeetingPopup();
-                         });
+                         .Subscribe(UserIdChanged);
 
             _actorContext.RegisterEventStream<string>("ConnectedUserName")
-                         .Subscribe(userName =>
-                         {
-                             _connectedUserName = userName;
-                             TrySendUserSessionInfo();
-                         });
+                         .Subscribe(OverridenUserNameChanged);
 
             _actorContext.RegisterEventStream<string>("ConnectedUserEmail")
-                         .Subscribe(userEmail =>
-                         {
-                             _connectedUserEmail = userEmail;
-                             TrySendUserSessionInfo();
-                         });
+                         .Subscribe(EmailChanged);
 
             _actorContext.RegisterEventStream<byte[]>("ConnectedUserAvatar")
-                         .Subscribe(userAvatar =>
-                         {
-                             if (userAvatar != null && userAvatar.Length > 0)
-                             {
-                                 // Avatars are recompressed and resized to 200 by 200 before
-                                 // Base64 encoding; an empty or null array clears the avatar
-                                 // instead.
-                                 var bytes = ImageHelper.CompressAndResizeByteImage(50, 200, 200, userAvatar);
-                                 _connectedUserAvatar = Convert.ToBase64String(bytes);
-                             }
-                             else
-                             {
-                                 _connectedUserAvatar = null;
-                             }
-
-                             TrySendUserSessionInfo();
-                         });
+                         .Subscribe(UserAvatarChanged);
 
             _actorContext.RegisterEventStream<bool>("IsUserConnected")
-                         .Subscribe(isUserConnected =>
-                         {
-                             _isUserConnected = isUserConnected;
-
-                             // On sign-out every user field is reset and a pending
-                             // save-then-disconnect is dropped, so the next user never inherits
-                             // them.
-                             if (isUserConnected == false)
-                             {
-                                 _connectedUserId = string.Empty;
-                                 _connectedUserName = string.Empty;
-                                 _connectedUserEmail = string.Empty;
-                                 _connectedUserAvatar = string.Empty;
-
-                                 _disconnectAfterSaving = false;
-                             }
-
-                             TrySendUserSessionInfo();
-                             TryUpdateLeaveMeetingPopup();
-                         });
+                         .Subscribe(SharedCalendarUserConnectionState);
             #endregion
             _actorContext.RegisterEventStream<ApplicationManagerState>()
-                         .Subscribe(applicationManagerState =>
-                         {
-                             _stateStream.OnNext(_stateStream.Value.With(applicationManagerState: applicationManagerState));
-                         });
+                         .Subscribe(AppsListingChanged);
 
             _actorContext.RegisterEventStream<ConferenceSystemState>()
-                         .Subscribe(state =>
-                         {
-                             _stateStream.OnNext(_stateStream.Value.With(conferenceSystemState: state));
-                         });
+                         .Subscribe(AppsAllowingChanged);
 
             _actorContext.RegisterEventStream<IEnumerable<LocalizationLanguageState>>()
                          .Subscribe(localization =>
@@ -158,19 +89,9 @@ namespace GalbeLix.Actor
             // Only the selected language and configuration values are taken from an incoming main
             // state; the rest of the local state is kept.
             _actorContext.RegisterEventStream<MainState>()
-                         .Subscribe(m =>
-            {
-                // The helper language is set before the new state is published, so subscribers see
-                // strings in the new language.
-                LocalizationHelper.CurrentLanguage = m.LocalizationState.SelectedLanguage;
-                _stateStream.OnNext(
-                    _stateStream.Value.With(
-                        localizationState: _stateStream.Value.LocalizationState.With(selectedLanguage: m.LocalizationState.SelectedLanguage),
-                        configurationValues: m.ConfigurationValues
-                    ));
-            });
+                         .Subscribe(StateValueNexted);
 
-            _actorContext.RegisterEventStream<bool>(nameof(MeetingListHelper.CanStartInstantMeeting))
+            _actorContext.RegisterEventStream<bool>("CanStartInstantMeeting")
                          .Subscribe(v =>
                          {
                              _canStartInstantMeeting = v;
@@ -235,7 +156,7 @@ namespace GalbeLix.Actor
 
                                              var newList = _meetingListStream.Value.ValueOr(Enumerable.Empty<MeetingState>()).ToList();
                                              newList.Add(m);
-                                             _calendarCommandHandler.UpdateMeetingList(newList);
+                                             _roomCalendarCommandHandler.UpdateMeetingList(newList);
                                          }
                                      }
                                  }
@@ -266,53 +187,13 @@ namespace GalbeLix.Actor
                              _whiteboardInteractionService.SetSessionState(v ? "HasCurrentMeeting" : "Free");
                          });
 
-            _timerExtendCountdown.Elapsed += delegate(object sender, ElapsedEventArgs e)
-            {
-                // Counts down in one-second steps; the event fires on the tick after the countdown
-                // reaches zero, then the timer stops.
-                if (_extendCountdown == TimeSpan.Zero)
-                {
-                    _timerExtendCountdown.Stop();
-                    ExtendTimeElapsed?.Invoke(sender, e);
-                }
-                else
-                {
-                    _extendCountdown = _extendCountdown.Subtract(TimeSpan.FromSeconds(1));
-                }
-            };
+            _timerExtendCountdown.Elapsed += NotifyAnotherMeetingExtension;
 
             _timerUserIdle = new Timer();
             _timerUserIdle.Interval = DataProvider.ScreensaverTime;
             // Runs once per start; it must be restarted elsewhere to check idleness again.
             _timerUserIdle.AutoReset = false;
-            _timerUserIdle.Elapsed += delegate(object sender, ElapsedEventArgs e)
-            {
-                try
-                {
-                    // A meeting starting within five minutes either way suppresses the screensaver
-                    // and closes it if it is showing.
-                    if (_stateStream.Value.Meetings.Select(m => m.TimeSlot.StartDate.Subtract(DateTime.Now).TotalMinutes).Any(minutes => minutes >= -5 && minutes <= 5))
-                    {
-                        if (_popupCommandHandler.CurrentPopup().Key == PopupEnum.Screensaver)
-                        {
-                            _popupCommandHandler.ClosePopups();
-                        }
-                    }
-                    else if (Interop.GetIdleTime().TotalSeconds > 120
-                             && _stateStream.Value.ScreenState.FirstLoadHasFinished
-                             && _stateStream.Value.ScreenState.IsLightMeetingStarted == false
-                             && _stateStream.Value.Meetings.Any(m => m.HasCheckin) == false
-                             && _stateStream.Value.PersonalMeetings.Any(m => m.HasCheckin) == false)
-                    {
-                        _popupCommandHandler.OpenPopup(PopupEnum.Screensaver, DataProvider.DigitalSignageUrl);
-                        return;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Logger.Error(ex, "TimerUserIdle.Elapsed");
-                }
-            };
+            _timerUserIdle.Elapsed += UserIdleTimeout;
 
             _timerCalendar = new Timer();
             // Calendar refresh is clamped to at least ten seconds; with a configured value of 3000
@@ -330,10 +211,10 @@ namespace GalbeLix.Actor
                 timerCalendarDelay.AutoReset = true;
                 timerCalendarDelay.Elapsed += delegate
                 {
-                    if (!_isUserConnected.Value) return;
+                    if (!_isUserConnected) return;
                     try
                     {
-                        _calendarCommandHandler.FindTodayRoomAppointment();
+                        _roomCalendarCommandHandler.FindTodayRoomAppointment();
                     }
                     finally
                     {

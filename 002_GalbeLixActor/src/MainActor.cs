@@ -168,7 +168,7 @@ namespace GalbeLix.Actor
             {
                 // The health check is polled every nine seconds only when it is enabled in
                 // configuration.
-                Observable.Interval(TimeSpan.FromSeconds(9)).Subscribe(_ => { CheckAppHealth(); });
+                Observable.Interval(TimeSpan.FromSeconds(9)).Subscribe(_ => { PerformHealthCheck(); });
             }
 
             // Each change to either the room meeting list or the shared calendar state recomputes
@@ -235,7 +235,7 @@ namespace GalbeLix.Actor
                 });
                 // The localization state is published after the per-language entries, so
                 // subscribers to the selected language see it only once the email entries exist.
-                _stateStream.OnNext(_stateStream.Value.With(null, null, null, null, null, _stateStream.Value.LocalizationState.With(i)));
+                _stateStream.OnNext(_stateStream.Value.With(null, null, null, null, null, _stateStream.Value.LocalizationState.With(availableLanguages: i)));
             });
 
             mainStateStream.Where(m => m != null).DistinctUntilChanged().Subscribe(StateValueNexted);
@@ -267,7 +267,7 @@ namespace GalbeLix.Actor
             whiteboardPipeStream.Where(c => !string.IsNullOrWhiteSpace(c.Language)).Select(c => c.Language).DistinctUntilChanged()
                 .Subscribe(loc =>
                 {
-                    _stateStream.OnNext(_stateStream.Value.With(StaticState.AppSettingsPageState.With(loc)));
+                    _stateStream.OnNext(_stateStream.Value.With(localizationState: _stateStream.Value.LocalizationState.With(loc)));
                 });
 
             whiteboardPipeStream.Select(c => c.AppStarted).DistinctUntilChanged().Subscribe(res =>

@@ -14,7 +14,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using GalbeLix.Service.Helper;
 
 namespace GalbeLix.Actor
 {

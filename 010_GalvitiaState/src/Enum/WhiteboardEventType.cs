@@ -57,6 +57,31 @@ namespace Galvitia.State.Enum
         LoadSharedConnection = MeetingOpened,
         RMSUserStateChanged = RmsUser,
         ConnectedUserReceived = 34,
-        DisconnectedUserReceived = 35
+        DisconnectedUserReceived = 35,
+        // Names the room program's actors and view models handle, for the events above.
+        PipeRequest = PipeClientRequest,
+        StartCurrentMeeting = MeetingOpened,
+        StopCurrentMeeting = UserEndMeeting,
+        SwitchToHome = ShowPod,
+        OpenApplication = StartApplication,
+        LaunchWhiteboard = StartWorkspace,
+        LaunchVideoConference = StartVideoConference,
+        JoinVideoMeeting = JoinVideoConference,
+        LaunchHdmiPresentation = ShowHdmiPresentation,
+        VideoConferenceToggleCamera = ToggleCamera,
+        VideoConferenceToggleShare = ToggleShare,
+        GetVideoConferencesList = GetVideoConferenceSystems,
+        SearchVideoConferenceParticipants = SearchParticipants,
+        AddParticipantsToReservation = AddParticipants,
+        RefreshApplicationList = GetApplications,
+        SendConfigurationToMobileApp = GetConfiguration,
+        LaunchWebApp = OpenUri,
+        // Handled by the room program, raised by nothing in the whiteboard link yet.
+        StopVideoConference = 36,
+        UnlockStation = 37,
+        RunOsscreensaver = 38,
+        CloseNotification = 39,
+        RedirectNotification = 40,
+        SendLightInstantMeetingInformation = 41
     }
 }

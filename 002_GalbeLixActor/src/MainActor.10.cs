@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Timers;
+using Galvitia.Core;
+using Galvitia.Core.Helpers;
+using Galvitia.Service;
+using Galvitia.Service.Data;
+using Galvitia.Service.Helper;
+using Galvitia.State;
+using GalbeLix.Actor.Interface;
+using GalbeLix.Service;
+using GalbeLix.State;
+using GalbeLix.State.Enum;
+using GalbeLix.State.SubState;
+using Timer = System.Timers.Timer;
+
+namespace GalbeLix.Actor
+{
+    public partial class MainActor
+    {
+        private readonly MainActorContext _actorContext;
+        private readonly ILocalizationCommandHandler _localizationCommandHandler;
+        private Timer _timerCalendar;
+
+        /// <summary>
+        /// Publishes the room meetings and the connected user's meetings and picks the current and next meeting from
+        /// them. A missing room list (calendar not read yet) keeps the meetings shown so far; the first list read ends
+        /// the first load.
+        /// </summary>
+        private void SetCurrentMeeting(IEnumerable<MeetingState> meetings, SharedCalendarState sharedCalendarState)
+        {
+            var mainState = _stateStream.Value.With(meetings: meetings?.ToList(), personalMeetings: sharedCalendarState.PersonalMeetings);
+            if (meetings != null)
+            {
+                mainState = mainState.With(screenState: mainState.ScreenState.With(firstLoadHasFinished: true));
+            }
+
+            _stateStream.OnNext(UpdateScreenState(mainState, sharedCalendarState));
+            SendAppointmentsToMobileApps();
+        }
+
+        /// <summary>
+        /// Turns the running conference's screen sharing on when it is off and off when it is on.
+        /// </summary>
+        public void VideoConferenceToggleShare(int monitorIndex)
+        {
+            VideoConferenceShare(!GetCurrentVideoConferenceData().IsSharing, monitorIndex);
+        }
+
+        /// <summary>
+        /// Sends the localized message to the occupation light with the given serial number; nothing is sent when no
+        /// device is configured.
+        /// </summary>
+        private async Task<bool> SendOccupationMessage(string deviceSn, string messageResId)
+        {
+            if (string.IsNullOrWhiteSpace(deviceSn))
+                return false;
+
+            return await PipeWorkerService.Default.TrySendAsync(new PipeKeyMessage("OccupationMessage",
+                new { DeviceSn = deviceSn, Message = LocalizationHelper.GetLocalization(messageResId) }));
+        }
+
+        /// <summary>
+        /// The whiteboard's requests are answered by the main screen, which receives the same events; the actor only
+        /// logs them.
+        /// </summary>
+        private void TryProcessPipeRequestTrigger(PipeRequestTrigger requestTrigger)
+        {
+            Logger.Debug($"Whiteboard request: {requestTrigger?.Request?.RequestKey}");
+        }
+
+        private void ConnectedStorageListChanged(IEnumerable<StorageEnum> storages)
+        {
+            // Each storage flag is true only when that enum value appears in the emitted set;
+            // an empty set clears all three flags.
+            var modifiedNotCommited = storages.Contains(StorageEnum.ModifiedNotCommited);
+            var notModifiedCommited = storages.Contains(StorageEnum.NotModifiedCommited);
+            // The nine leading nulls leave the other state parts unchanged, so only the three
+            // storage flags are replaced.
+            _stateStream.OnNext(_stateStream.Value.With(
+                null, null, null, null, null, null, null, null, null,
+                modifiedNotCommited,
+                storages.Contains(StorageEnum.ModifiedCommited),
+                notModifiedCommited
+            ));
+        }
+
+        private void UserIdChanged(string userId)
+        {
+            _connectedUserId = userId;
+            TryUpdateLeaveMeetingPopup();
+        }
+
+        private void OverridenUserNameChanged(string userName)
+        {
+            _connectedUserName = userName;
+            TrySendUserSessionInfo();
+        }
+
+        private void EmailChanged(string userEmail)
+        {
+            _connectedUserEmail = userEmail;
+            TrySendUserSessionInfo();
+        }
+
+        private void UserAvatarChanged(byte[] userAvatar)
+        {
+            if (userAvatar != null && userAvatar.Length > 0)
+            {
+                // Avatars are recompressed and resized to 200 by 200 before
+                // Base64 encoding; an empty or null array clears the avatar
+                // instead.
+                var bytes = ImageHelper.CompressAndResizeByteImage(50, 200, 200, userAvatar);
+                _connectedUserAvatar = Convert.ToBase64String(bytes);
+            }
+            else
+            {
+                _connectedUserAvatar = null;
+            }
+
+            TrySendUserSessionInfo();
+        }
+
+        private void SharedCalendarUserConnectionState(bool isUserConnected)
+        {
+            _isUserConnected = isUserConnected;
+
+            // On sign-out every user field is reset and a pending
+            // save-then-disconnect is dropped, so the next user never inherits
+            // them.
+            if (isUserConnected == false)
+            {
+                _connectedUserId = string.Empty;
+                _connectedUserName = string.Empty;
+                _connectedUserEmail = string.Empty;
+                _connectedUserAvatar = string.Empty;
+
+                _disconnectAfterSaving = false;
+            }
+
+            TrySendUserSessionInfo();
+            TryUpdateLeaveMeetingPopup();
+        }
+
+        private void AppsListingChanged(ApplicationManagerState applicationManagerState)
+        {
+            _stateStream.OnNext(_stateStream.Value.With(applicationManagerState: applicationManagerState));
+        }
+
+        private void AppsAllowingChanged(ConferenceSystemState state)
+        {
+            _stateStream.OnNext(_stateStream.Value.With(conferenceSystemState: state));
+        }
+
+        private void StateValueNexted(MainState m)
+        {
+            // The helper language is set before the new state is published, so subscribers see
+            // strings in the new language.
+            LocalizationHelper.CurrentLanguage = m.LocalizationState.SelectedLanguage;
+            _stateStream.OnNext(
+                _stateStream.Value.With(
+                    localizationState: _stateStream.Value.LocalizationState.With(selectedLanguage: m.LocalizationState.SelectedLanguage),
+                    configurationValues: m.ConfigurationValues
+                ));
+        }
+
+        private void NotifyAnotherMeetingExtension(object sender, ElapsedEventArgs e)
+        {
+            // Counts down in one-second steps; the event fires on the tick after the countdown
+            // reaches zero, then the timer stops.
+            if (_extendCountdown == TimeSpan.Zero)
+            {
+                _timerExtendCountdown.Stop();
+                ExtendTimeElapsed?.Invoke(sender, e);
+            }
+            else
+            {
+                _extendCountdown = _extendCountdown.Subtract(TimeSpan.FromSeconds(1));
+            }
+
+        }
+
+        private void UserIdleTimeout(object sender, ElapsedEventArgs e)
+        {
+            try
+            {
+                // A meeting starting within five minutes either way suppresses the screensaver
+                // and closes it if it is showing.
+                if (_stateStream.Value.Meetings.Select(m => m.TimeSlot.StartDate.Subtract(DateTime.Now).TotalMinutes).Any(minutes => minutes >= -5 && minutes <= 5))
+                {
+                    if (_popupCommandHandler.CurrentPopup().Key == PopupEnum.Screensaver)
+                    {
+                        _popupCommandHandler.ClosePopups();
+                    }
+                }
+                else if (Interop.GetIdleTime().TotalSeconds > 120
+                         && _stateStream.Value.ScreenState.FirstLoadHasFinished
+                         && _stateStream.Value.ScreenState.IsLightMeetingStarted == false
+                         && _stateStream.Value.Meetings.Any(m => m.HasCheckin) == false
+                         && _stateStream.Value.PersonalMeetings.Any(m => m.HasCheckin) == false)
+                {
+                    _popupCommandHandler.OpenPopup(PopupEnum.Screensaver, DataProvider.DigitalSignageUrl);
+                    return;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "TimerUserIdle.Elapsed");
+            }
+
+        }
+    }
+}
