@@ -7,10 +7,12 @@ namespace CefSharp
 {
     public interface IBrowser
     {
+        IFrame MainFrame { get; }
     }
 
     public interface IFrame
     {
+        void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank", int startLine = 1);
     }
 
     public interface IWebBrowser
