@@ -1,4 +1,4 @@
-using ReactiveUI;
+using ReactiveObject = ReactiveUI.ReactiveObject;
 using GalbeLix.State;
 using Reactive.Bindings;
 using Galvitia.State;

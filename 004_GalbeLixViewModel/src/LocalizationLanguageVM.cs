@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using ReactiveUI;
+using ReactiveObject = ReactiveUI.ReactiveObject;
 
 using Galvitia.State;
 

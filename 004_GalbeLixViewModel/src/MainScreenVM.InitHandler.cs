@@ -1,5 +1,5 @@
 using Optional;
-using ReactiveUI;
+using ReactiveObject = ReactiveUI.ReactiveObject;
 using Reactive.Bindings;
 using Galvitia.Core;
 using Galvitia.Core.Helpers;

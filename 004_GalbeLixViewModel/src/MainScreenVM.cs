@@ -1,5 +1,5 @@
 using CoreLibraries.Common;
-using ReactiveUI;
+using ReactiveObject = ReactiveUI.ReactiveObject;
 using Reactive.Bindings;
 using Galvitia.Service.Actors.Interface;
 using Galvitia.Service.Data;

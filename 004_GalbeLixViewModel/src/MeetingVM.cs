@@ -1,6 +1,6 @@
 using System;
 
-using ReactiveUI;
+using ReactiveObject = ReactiveUI.ReactiveObject;
 using GalbeLix.State;
 using Reactive.Bindings;
 using Galvitia.State;

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 
-using ReactiveUI;
+using ReactiveObject = ReactiveUI.ReactiveObject;
 using Reactive.Bindings;
 
 using Galvitia.State;

@@ -1,7 +1,6 @@
 using System.Reactive.Linq;
 using Galvitia.Core;
 using Reactive.Bindings;
-using Galvitia.Service.Injection;
 using GalbeLix.State;
 using GalbeLix.State.SubState;
 

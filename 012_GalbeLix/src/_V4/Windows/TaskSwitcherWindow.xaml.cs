@@ -211,6 +211,20 @@ namespace GalbeLix._V4.Windows
         #region Helper methods
 
         /// <summary>
+        /// Lists the other processes' windows again; choosing one restores it and hides the
+        /// switcher, closing one hides the switcher too.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RefreshTaskSwitcherItems()
+        {
+            _taskSwitcherItems?.ForEach(i => i.Dispose());
+            _taskSwitcherItems = TaskSwitcherItemHelper.BuildTaskbarItems(this, _handle, _appWindowsHandles, HideTaskSwitcher, ShellChanged)
+                                                       .Where(filterCurrentWindow)
+                                                       .ToList();
+            TaskSwitcherDataContext.Items.Value = _taskSwitcherItems;
+        }
+
+        /// <summary>
         /// Places the window over the TaskSwitcherSpacer of the first TaskbarWindow on the target
         /// monitor. If none is found, the position and size stay unchanged.
         /// </summary>
