@@ -26,6 +26,11 @@ namespace Galvitia.Service
         #endregion
 
         
+        /// <summary>
+        /// The running service, for the view models; set by the main window.
+        /// </summary>
+        public static WhiteboardInteractionService Instance { get; set; }
+
         public WhiteboardInteractionService(IRMSService rmsService)
         {
             _rmsService = rmsService;

@@ -32,9 +32,14 @@ namespace Galvitia.Service.Actors {
     /// settings) and one-shot whiteboard events. It also answers some queries directly through the
     /// interaction service.
     /// </summary>
-    public class WhiteboardPipeServerActor : IWhiteboardPipeServerCommandHandler {
+    public class WhiteboardPipeServerActor : IWhiteboardPipeServerCommandHandler, IWhiteboardPipeServerActor {
 
         #region Fields
+
+        /// <summary>
+        /// The running actor, for the view models; set by the main window.
+        /// </summary>
+        public static WhiteboardPipeServerActor Instance { get; set; }
 
         private readonly BehaviorSubject<WhiteboardPipeState> _whiteboardPipeStateStream = new BehaviorSubject<WhiteboardPipeState>(DefaultWhiteboardPipeStateValue);
         private readonly BehaviorSubject<WhiteboardEventState> _whiteboardEventStream = new BehaviorSubject<WhiteboardEventState>(DefaultWhiteboardEventValue);

@@ -1,0 +1,12 @@
+using GalbeLix.Actor.Interface;
+
+namespace GalbeLix.ViewModel
+{
+    /// <summary>
+    /// Named by the main screen view model, which reads nothing from it; nothing sets it.
+    /// </summary>
+    public static class MainScreenPresentationCommandHandler
+    {
+        public static IMainScreenPresentationCommandHandler Instance { get; set; }
+    }
+}
