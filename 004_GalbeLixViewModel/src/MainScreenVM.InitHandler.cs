@@ -583,7 +583,7 @@ namespace GalbeLix.ViewModel
             this.VideoConferencesSecondStepChosen.Subscribe(action => mainCommandHandler.VideoConferencesSecondStepChosen(action));
             // Adding participants is possible only while the CallOut popup is open.
             popupCommandHandler.PopupState.Subscribe(popupState => this.CanAddParticipant.Value = popupState.StateValue == PopupEnum.CallOut);
-            this.VideoConferencesBackToSecondStep.Subscribe(o => mainCommandHandler.VideoConferencesBackToSecondStep());
+            this.VideoConferencesBackToSecondStep.Subscribe(o => mainCommandHandler.OpenVideoConferenceSecondStep());
             this.AddParticipantsToCurrentMeeting.Subscribe(o => this.VideoConferencesSecondStepChosen.Execute("add"));
 
             // Initialised to empty so that Replace in the join handlers never runs on null.

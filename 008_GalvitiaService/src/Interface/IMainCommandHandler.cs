@@ -1,4 +1,3 @@
-using AForge.Math;
 using Galvitia.Service.Data;
 using Galvitia.State;
 using Galvitia.State.Data;
