@@ -7,9 +7,11 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Office365,
+        Microsoft = Office365,
         Google,
         Exchange,
         ActiveDirectory,
-        EWS = Exchange
+        EWS = Exchange,
+        GOOGLE = Google
     }
 }
