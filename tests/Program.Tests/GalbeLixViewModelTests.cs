@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using GalbeLix.State;
+using GalbeLix.ViewModel;
+using GalbeLix.ViewModel.SubViewModel;
+using Galvitia.Service.Interface;
+using Galvitia.State;
+using Galvitia.State.Enum;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class GalbeLixViewModelTests
+    {
+        private static MainState State(string roomTitle) =>
+            new MainState(roomTitle, null, null, null, null, null, null, null, null, false, false, false, false, false, false);
+
+        [Fact]
+        public void MainStateStream_PartReplaysOnSubscribe_AndFollowsOnlyItsChanges()
+        {
+            var source = new BehaviorSubject<MainState>(State("Room A"));
+            var titles = new List<string>();
+
+            new MainStateStream(source).Create(c => c.RoomTitle).Subscribe(titles.Add);
+            // MainScreenVM's constructor blocks on the first value, so it must come during Subscribe.
+            Assert.Equal(new[] { "Room A" }, titles);
+
+            source.OnNext(State("Room A"));
+            source.OnNext(State("Room B"));
+            Assert.Equal(new[] { "Room A", "Room B" }, titles);
+        }
+    
+        /// <summary>Records the calls made on the main command handler; SetupVideoConferenceSearchParticipants answers canSearch.</summary>
+        private class MainCommandRecorder : RealProxy
+        {
+            public readonly List<string> Calls = new List<string>();
+            private readonly bool _canSearch;
+
+            public MainCommandRecorder(bool canSearch) : base(typeof(IMainCommandHandler)) { _canSearch = canSearch; }
+
+            public IMainCommandHandler Handler => (IMainCommandHandler)GetTransparentProxy();
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                Calls.Add(call.MethodName + "(" + string.Join(",", call.InArgs) + ")");
+                object result = call.MethodName == nameof(IMainCommandHandler.SetupVideoConferenceSearchParticipants) ? (object)_canSearch : null;
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        [Theory]
+        [InlineData(true, true, "OpenVideoConferenceSecondStep()")]
+        [InlineData(true, false, "VideoConferencesSecondStepChosen(join)")]
+        [InlineData(false, true, "StartJoinVideoMeeting(Zoom,)")]
+        public void ConferenceSystemVM_SetSelected_OpensTheStepTheSystemAllows(bool canSearch, bool allowed, string expected)
+        {
+            var recorder = new MainCommandRecorder(canSearch);
+            var system = new ConferenceApplicationState(ConferenceSystemType.Zoom, 2, "Zoom", "zoom.exe", allowed, false);
+            var vm = new ConferenceSystemVM(Observable.Return(system), recorder.Handler);
+
+            vm.SetSelected.Execute(ConferenceSystemType.Zoom);
+
+            Assert.Equal(new[] { "SetupVideoConferenceSearchParticipants(Zoom)", expected }, recorder.Calls);
+        }
+    }
+}
