@@ -10,6 +10,8 @@ using Galvitia.State.Data;
 
 namespace Galvitia.Service.Data
 {
+    using Interop = Galvitia.Service.Helper.Interop;
+
     /// <summary>
     /// Wraps one open window for the app switcher and owns a DWM thumbnail registration for it;
     /// Dispose must run to release that registration.
@@ -113,7 +115,7 @@ namespace Galvitia.Service.Data
 
                         // scaled window size
 
-                        var scaledWindowSize = ImageUtils.TransformSize(new Size(sourceSize.X, sourceSize.Y), new Size(containerRect.Width, containerRect.Height), true);
+                        var scaledWindowSize = CoreLibraries.Common.ImageUtils.TransformSize(new Size(sourceSize.X, sourceSize.Y), new Size(containerRect.Width, containerRect.Height), true);
 
                         // window rectangle
 

@@ -1,4 +1,3 @@
-using CoreLibraries.Imaging.AudioVideoHealthCheck;
 using System.Collections.Generic;
 
 namespace HealthCheckWindows

@@ -23,6 +23,7 @@ namespace Galvitia.State.Enum
         SW_SHOWNORMAL = Normal,
         ShowMinimized = Minimized,
         MINIMIZED = Minimized,
+        SW_SHOWMINIMIZED = Minimized,
         Maximize = Maximized,
         ShowMaximized = Maximized,
         SHOWMAXIMIZED = Maximized,
