@@ -88,6 +88,14 @@ namespace Galvitia.State.Enum
         Skype4Business = SkypeForBusiness,
         Default = Other,
         NotSet = Other,
-        Unknown = Other
+        Unknown = Other,
+        // ConferenceSystemHelper's older names; Vidyo3 is the slot whose path is Teams.exe.
+        Unkown = Other,
+        Cisco = CiscoWebEx,
+        GoogleMeetings = GoogleMeet,
+        GoToMeetings = GoToMeeting,
+        LifeSize = Lifesize,
+        Vidyo3 = Teams,
+        CollabrateSpace = ClearOneCollabSpace
     }
 }
