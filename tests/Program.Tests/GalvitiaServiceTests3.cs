@@ -325,3 +325,42 @@ namespace Program.Tests
         }
     }
 }
+
+namespace Program.Tests
+{
+    using Galvitia.Service.Helper;
+
+    public class LocalizationHelperTests
+    {
+        [Fact]
+        public void LanguageFiles_BesideTheAssembly_TranslateWithTitlesAndArgument_FallBackToEnglish()
+        {
+            var folder = Path.Combine(SystemResourceService.GetAssemblyDirectory(), "Localization");
+            Directory.CreateDirectory(folder);
+            var files = new[] { Path.Combine(folder, "gs3test-en.json"), Path.Combine(folder, "gs3test-de.json"), Path.Combine(folder, "gs3test-bad.json") };
+            File.WriteAllText(files[0], "{\"Language\":\"en-US\",\"Name\":\"English\",\"Flag\":\"us\",\"Translations\":{\"Welcome\":\"Welcome to {ProductTitle}, {0}\"}}");
+            File.WriteAllText(files[1], "{\"Language\":\"de-DE\",\"Name\":\"Deutsch\",\"Flag\":\"de\",\"Translations\":{\"Welcome\":\"Willkommen bei {ProductTitle}, {0}\"}}");
+            File.WriteAllText(files[2], "{\"Language\":\"xx\",\"Translations\":{}}");
+            var cache = typeof(LocalizationHelper).GetField("_localizations", BindingFlags.NonPublic | BindingFlags.Static);
+            var language = LocalizationHelper.CurrentLanguage;
+            try
+            {
+                cache.SetValue(null, null);
+                LocalizationHelper.Initialize("gs3test-", "Galvitia", "Galvitia Mobile");
+
+                Assert.Equal(new[] { "de-DE", "en-US" }, LocalizationHelper.Localizations.Select(l => l.Key).OrderBy(k => k));
+                LocalizationHelper.CurrentLanguage = "de";
+                Assert.Equal("Willkommen bei Galvitia, Ann", LocalizationHelper.GetLocalization("Welcome", "Ann"));
+                Assert.Equal("**Not translated**", LocalizationHelper.GetLocalization("Missing"));
+                LocalizationHelper.CurrentLanguage = "fr-FR";
+                Assert.Equal("en-US", LocalizationHelper.GetLocalizationState().Key);
+            }
+            finally
+            {
+                LocalizationHelper.CurrentLanguage = language;
+                cache.SetValue(null, null);
+                foreach (var file in files) File.Delete(file);
+            }
+        }
+    }
+}
