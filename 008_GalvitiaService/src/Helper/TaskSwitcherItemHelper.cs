@@ -162,7 +162,7 @@ namespace Galvitia.Service.Helper
             onCloseTaskAction?.Invoke(handle, success);
         }
 
-        public static void Restore(IntPtr handle, string executablePath, Action exitAction = null)
+        public static void Restore(IntPtr handle, string executablePath = "", Action exitAction = null)
         {
             if (executablePath.EndsWith("whiteboard.exe", StringComparison.OrdinalIgnoreCase))
             {
