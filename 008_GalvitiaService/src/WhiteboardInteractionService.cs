@@ -26,6 +26,11 @@ namespace Galvitia.Service
         #endregion
 
         
+        /// <summary>
+        /// The running service, for the view models; set by the main window.
+        /// </summary>
+        public static WhiteboardInteractionService Instance { get; set; }
+
         public WhiteboardInteractionService(IRMSService rmsService)
         {
             _rmsService = rmsService;
@@ -370,6 +375,14 @@ namespace Galvitia.Service
                 // exactly one callback.
                 state?.Invoke(new WhiteboardMeetingState());
             });
+        }
+
+        public void RequestUpdateLeaveMeeting(CancellationToken ct)
+        {
+            if (ct.IsCancellationRequested)
+                return;
+
+            WhiteboardPipeClient.Default.TrySendRequest("UpdateLeaveMeeting");
         }
 
         public void CloseCurrentMeetingWithParams(bool createRecap, bool saveToUserRms, string meetingName, Action onFinished)
