@@ -13,7 +13,6 @@ using Galvitia.Microsoft;
 
 using Galvitia.Service.Actors.Interface;
 using Galvitia.Service.Data;
-using Galvitia.Service.Data.ExchangeWebService;
 using Galvitia.Service.Interface;
 using Galvitia.Service.Helper;
 
@@ -32,7 +31,7 @@ namespace Galvitia.Service.Actors {
     /// settings) and one-shot whiteboard events. It also answers some queries directly through the
     /// interaction service.
     /// </summary>
-    public class WhiteboardPipeServerActor : IWhiteboardPipeServerCommandHandler {
+    public class WhiteboardPipeServerActor : IWhiteboardPipeServerActor, IWhiteboardPipeServerCommandHandler {
 
         #region Fields
 
@@ -50,6 +49,11 @@ namespace Galvitia.Service.Actors {
         public IBehavior<WhiteboardEventState> WhiteboardEventStream => _whiteboardEventStream.ToBehavior(DefaultWhiteboardEventValue);
 
         #endregion Fields
+
+        /// <summary>
+        /// The actor the main screen view model is handed; set by the main window.
+        /// </summary>
+        public static IWhiteboardPipeServerActor Instance { get; set; }
 
         #region Constructors
 
@@ -214,7 +218,7 @@ namespace Galvitia.Service.Actors {
                         _usersConnected.RemoveAll(u => u.Subscription != PodHubUserData.SubscriptionType.LocalHardware);
                     }
                     else {
-                        _usersConnected.RemoveAll(u => u.UniqueId != hubUser.UniqueId);
+                        _usersConnected.RemoveAll(u => u.UniqueId == hubUser.UniqueId);
                     }
 
                     // The user name and all account tokens are cleared unless the exiting user is

@@ -10,6 +10,8 @@ using Galvitia.State.Data;
 
 namespace Galvitia.Service.Data
 {
+    using Interop = Galvitia.Service.Helper.Interop;
+
     /// <summary>
     /// Wraps one open window for the app switcher and owns a DWM thumbnail registration for it;
     /// Dispose must run to release that registration.

@@ -15,6 +15,8 @@ namespace Galvitia.State.Data
             /// </summary>
             Unknown = 0,
             Console = 1,
+            // The room console's own connection, as the whiteboard reports it.
+            LocalHardware = Console,
             Free = 2,
             Enterprise = 3,
             EduTeacher = 4,

@@ -7,6 +7,7 @@ namespace Galvitia.State.Enum
     {
         Instant,
         Immediate = Instant,
+        Default = Instant,
         Booked,
         Normal = Booked,
         Local

@@ -7,6 +7,8 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Room,
-        Personal
+        RoomAppointment = Room,
+        Personal,
+        UserAppointment = Personal
     }
 }

@@ -1,0 +1,9 @@
+namespace Galvitia.Service.Actors.Interface
+{
+    /// <summary>
+    /// Actor side the main screen view model is handed; it reads no member of it.
+    /// </summary>
+    public interface IWhiteboardPipeServerActor
+    {
+    }
+}
