@@ -5,6 +5,8 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Interop;
 using Galvitia.Service.Data;
 using Galvitia.State.Enum;
 using Newtonsoft.Json;
@@ -18,6 +20,35 @@ namespace Galvitia.Service.Helper
     public static class ScreenHelper
     {
         private const uint MONITOR_DEFAULTTONEAREST = 2;
+        private const int WM_WINDOWPOSCHANGING = 0x0046;
+        private static readonly IntPtr HWND_BOTTOM = new IntPtr(1);
+
+        /// <summary>
+        /// Flags of SetWindowPos and of <see cref="WINDOWPOS"/>.
+        /// </summary>
+        [Flags]
+        public enum SetWindowPosFlags : uint
+        {
+            SWP_NOSIZE = 0x0001,
+            SWP_NOMOVE = 0x0002,
+            SWP_NOZORDER = 0x0004,
+            SWP_NOACTIVATE = 0x0010
+        }
+
+        /// <summary>
+        /// What WM_WINDOWPOSCHANGING and WM_WINDOWPOSCHANGED carry in lParam.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct WINDOWPOS
+        {
+            public IntPtr hwnd;
+            public IntPtr hwndInsertAfter;
+            public int x;
+            public int y;
+            public int cx;
+            public int cy;
+            public SetWindowPosFlags flags;
+        }
 
         [DllImport("user32.dll")]
         private static extern IntPtr MonitorFromPoint(POINT pt, uint dwFlags);
@@ -76,6 +107,37 @@ namespace Galvitia.Service.Helper
             }
 
             return JsonConvert.SerializeObject(screenshots);
+        }
+
+        /// <summary>
+        /// Covers the screen with the window (device pixels, so clones without a MainRatio work too),
+        /// shows or hides it as the screen says, and keeps it below every other window: each z-order
+        /// change the window goes through becomes a move to the bottom.
+        /// </summary>
+        public static void SetupBottomMostAndMoveToScreen(Window window, ScreenDefinition screen)
+        {
+            window.WindowState = WindowState.Normal;
+            window.Visibility = screen.Visible ? Visibility.Visible : Visibility.Collapsed;
+
+            var handle = new WindowInteropHelper(window).EnsureHandle();
+            var source = HwndSource.FromHwnd(handle);
+            source.RemoveHook(BottomMostHook);
+            source.AddHook(BottomMostHook);
+
+            Interop.SetWindowPos(handle, HWND_BOTTOM, screen.Left, screen.Top, screen.Width, screen.Height, (uint)SetWindowPosFlags.SWP_NOACTIVATE);
+        }
+
+        private static IntPtr BottomMostHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg == WM_WINDOWPOSCHANGING)
+            {
+                var pos = Marshal.PtrToStructure<WINDOWPOS>(lParam);
+                pos.hwndInsertAfter = HWND_BOTTOM;
+                pos.flags &= ~SetWindowPosFlags.SWP_NOZORDER;
+                Marshal.StructureToPtr(pos, lParam, false);
+            }
+
+            return IntPtr.Zero;
         }
 
         private static double GetScale(IntPtr monitor)
