@@ -115,7 +115,7 @@ namespace Galvitia.Service.Data
 
                         // scaled window size
 
-                        var scaledWindowSize = ImageUtils.TransformSize(new Size(sourceSize.X, sourceSize.Y), new Size(containerRect.Width, containerRect.Height), true);
+                        var scaledWindowSize = CoreLibraries.Common.ImageUtils.TransformSize(new Size(sourceSize.X, sourceSize.Y), new Size(containerRect.Width, containerRect.Height), true);
 
                         // window rectangle
 
