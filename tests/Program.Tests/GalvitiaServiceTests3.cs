@@ -241,6 +241,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void MeetingHelper_AppointmentsBecomeMeetings_ScopeByDomain_RoomDefaultWithoutLink()
+        {
+            var found = new RoomAppointment { Id = "z", Subject = "Zoom call", Location = "room@example.org", JoinOnlineMeetingUrl = "https://zoom.us/j/1\"",
+                JoinOnlineType = ConferenceSystemType.Zoom, Organizer = new MeetingRequestPerson { FullName = "Room 1", Email = "room@example.org" } };
+            var plain = new RoomAppointment { Id = "p", Subject = "Review", Location = "Hall",
+                Participants = new List<MeetingRequestParticipant> { new MeetingRequestParticipant { FullName = "X", Email = "x@partner.example" } } };
+
+            var meetings = Galvitia.Service.Helper.MeetingHelper.Convert(new[] { found, plain }, AppointmentType.Room, 5, "desk@example.org",
+                CalendarProviderType.Google, ConferenceSystemType.Teams, 10).ToList();
+
+            Assert.Equal("https://zoom.us/j/1", meetings[0].OnlineMeetingUrl);
+            Assert.Equal(ConferenceSystemType.Zoom, meetings[0].OnlineMeetingType);
+            Assert.Equal(AppointmentScope.Internal, meetings[0].AppointmentScope);
+            Assert.Equal("Room 1", meetings[0].Location);
+            // No join link found (Other): the room's default system; the first participant's domain decides the scope.
+            Assert.Equal(ConferenceSystemType.Teams, meetings[1].OnlineMeetingType);
+            Assert.Equal(AppointmentScope.External, meetings[1].AppointmentScope);
+            Assert.Equal(AppointmentScheduleType.Booked, meetings[1].ScheduleType);
+        }
+
+        [Fact]
         public void JoinLink_TableBeatsCustomPatterns_ImagesSkipped_WebexPasswordRead()
         {
             var patterns = new List<AvCustomPattern> { new AvCustomPattern { Type = "Microsoft Teams", Mode = "endswith", Value = "/room/42" } };
