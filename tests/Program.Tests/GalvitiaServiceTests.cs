@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Galvitia.Automation;
 using Galvitia.Service;
+using Galvitia.Service.Automation;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;
 using NamedPipeWrapper;
@@ -187,6 +188,30 @@ namespace Program.Tests
                 client.Stop();
                 server.Stop();
             }
+        }
+
+        // ZoomAutomation holds WPF windows in its fields, so Mono cannot load it; its CanHandle is not run here.
+        [Theory]
+        [InlineData("teams", @"C:\Users\room\AppData\Local\Microsoft\Teams\current\Teams.exe", "", true)]
+        [InlineData("teams", "chrome.exe", "https://teams.microsoft.com/l/meetup-join/19%3ameeting", true)]
+        [InlineData("teams", "chrome.exe", "https://meet.google.com/abc-defg-hij", false)]
+        [InlineData("webex", "chrome.exe", "https://acme.webex.com/meet/ann", true)]
+        [InlineData("webex", "chrome.exe", "https://zoom.us/j/123", false)]
+        [InlineData("meet", "https://meet.google.com/abc-defg-hij", "", true)]
+        [InlineData("meet", "chrome.exe", "https://teams.microsoft.com/l/meetup-join", false)]
+        [InlineData("gotomeeting", "chrome.exe", "https://global.GoToMeeting.com/join/123", true)]
+        [InlineData("gotomeeting", "chrome.exe", "https://whereby.com/room", false)]
+        public void Automation_CanHandleItsOwnMeetingLinksOnly(string automation, string path, string parameters, bool expected)
+        {
+            Func<string, string, bool> canHandle = automation switch
+            {
+                "teams" => TeamsAutomation.Default.CanHandle,
+                "webex" => WebexAutomation.Default.CanHandle,
+                "meet" => GoogleMeetAutomation.Default.CanHandle,
+                _ => GoToMeetingAutomation.Default.CanHandle,
+            };
+
+            Assert.Equal(expected, canHandle(path, parameters));
         }
     }
 }

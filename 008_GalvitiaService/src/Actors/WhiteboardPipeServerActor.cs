@@ -378,7 +378,7 @@ namespace Galvitia.Service.Actors {
 
                     //Task switcher
                     var strParam = message.Split(':')[1];
-                    TaskSwitcherItemHelper.Restore(new IntPtr(Convert.ToInt64(strParam)));
+                    TaskSwitcherItemHelper.Restore(new IntPtr(Convert.ToInt64(strParam)), "");
                 }
                 else if (message.StartsWith("TaskSwitcher", StringComparison.OrdinalIgnoreCase)) {
                 }
