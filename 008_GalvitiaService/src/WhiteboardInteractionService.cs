@@ -25,10 +25,11 @@ namespace Galvitia.Service
 
         #endregion
 
+        
         /// <summary>
-        /// The service the main screen view model reads; set by the main window.
+        /// The running service, for the view models; set by the main window.
         /// </summary>
-        public static IWhiteboardInteractionService Instance { get; set; }
+        public static WhiteboardInteractionService Instance { get; set; }
 
         public WhiteboardInteractionService(IRMSService rmsService)
         {

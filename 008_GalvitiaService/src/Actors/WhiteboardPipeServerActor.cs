@@ -31,7 +31,7 @@ namespace Galvitia.Service.Actors {
     /// settings) and one-shot whiteboard events. It also answers some queries directly through the
     /// interaction service.
     /// </summary>
-    public class WhiteboardPipeServerActor : IWhiteboardPipeServerActor, IWhiteboardPipeServerCommandHandler {
+    public class WhiteboardPipeServerActor : IWhiteboardPipeServerCommandHandler, IWhiteboardPipeServerActor {
 
         #region Fields
 
@@ -54,11 +54,6 @@ namespace Galvitia.Service.Actors {
         public IBehavior<WhiteboardEventState> WhiteboardEventStream => _whiteboardEventStream.ToBehavior(DefaultWhiteboardEventValue);
 
         #endregion Fields
-
-        /// <summary>
-        /// The actor the main screen view model is handed; set by the main window.
-        /// </summary>
-        public static IWhiteboardPipeServerActor Instance { get; set; }
 
         #region Constructors
 
@@ -383,7 +378,7 @@ namespace Galvitia.Service.Actors {
 
                     //Task switcher
                     var strParam = message.Split(':')[1];
-                    TaskSwitcherItemHelper.Restore(new IntPtr(Convert.ToInt64(strParam)), "");
+                    TaskSwitcherItemHelper.Restore(new IntPtr(Convert.ToInt64(strParam)));
                 }
                 else if (message.StartsWith("TaskSwitcher", StringComparison.OrdinalIgnoreCase)) {
                 }
