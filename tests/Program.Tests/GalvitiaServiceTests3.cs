@@ -241,6 +241,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void MeetingHelper_AppointmentsBecomeMeetings_ScopeByDomain_RoomDefaultWithoutLink()
+        {
+            var found = new RoomAppointment { Id = "z", Subject = "Zoom call", Location = "room@example.org", JoinOnlineMeetingUrl = "https://zoom.us/j/1\"",
+                JoinOnlineType = ConferenceSystemType.Zoom, Organizer = new MeetingRequestPerson { FullName = "Room 1", Email = "room@example.org" } };
+            var plain = new RoomAppointment { Id = "p", Subject = "Review", Location = "Hall",
+                Participants = new List<MeetingRequestParticipant> { new MeetingRequestParticipant { FullName = "X", Email = "x@partner.example" } } };
+
+            var meetings = Galvitia.Service.Helper.MeetingHelper.Convert(new[] { found, plain }, AppointmentType.Room, 5, "desk@example.org",
+                CalendarProviderType.Google, ConferenceSystemType.Teams, 10).ToList();
+
+            Assert.Equal("https://zoom.us/j/1", meetings[0].OnlineMeetingUrl);
+            Assert.Equal(ConferenceSystemType.Zoom, meetings[0].OnlineMeetingType);
+            Assert.Equal(AppointmentScope.Internal, meetings[0].AppointmentScope);
+            Assert.Equal("Room 1", meetings[0].Location);
+            // No join link found (Other): the room's default system; the first participant's domain decides the scope.
+            Assert.Equal(ConferenceSystemType.Teams, meetings[1].OnlineMeetingType);
+            Assert.Equal(AppointmentScope.External, meetings[1].AppointmentScope);
+            Assert.Equal(AppointmentScheduleType.Booked, meetings[1].ScheduleType);
+        }
+
+        [Fact]
         public void JoinLink_TableBeatsCustomPatterns_ImagesSkipped_WebexPasswordRead()
         {
             var patterns = new List<AvCustomPattern> { new AvCustomPattern { Type = "Microsoft Teams", Mode = "endswith", Value = "/room/42" } };
@@ -321,6 +342,45 @@ namespace Program.Tests
                 seen.Clear();
                 Assert.Equal("Ann", rms.GetCurrentUserProfile().FirstName);
                 Assert.Equal(new[] { "/portal/api/Service/GetCurrentUserProfile Bearer U9" }, seen);
+            }
+        }
+    }
+}
+
+namespace Program.Tests
+{
+    using Galvitia.Service.Helper;
+
+    public class LocalizationHelperTests
+    {
+        [Fact]
+        public void LanguageFiles_BesideTheAssembly_TranslateWithTitlesAndArgument_FallBackToEnglish()
+        {
+            var folder = Path.Combine(SystemResourceService.GetAssemblyDirectory(), "Localization");
+            Directory.CreateDirectory(folder);
+            var files = new[] { Path.Combine(folder, "gs3test-en.json"), Path.Combine(folder, "gs3test-de.json"), Path.Combine(folder, "gs3test-bad.json") };
+            File.WriteAllText(files[0], "{\"Language\":\"en-US\",\"Name\":\"English\",\"Flag\":\"us\",\"Translations\":{\"Welcome\":\"Welcome to {ProductTitle}, {0}\"}}");
+            File.WriteAllText(files[1], "{\"Language\":\"de-DE\",\"Name\":\"Deutsch\",\"Flag\":\"de\",\"Translations\":{\"Welcome\":\"Willkommen bei {ProductTitle}, {0}\"}}");
+            File.WriteAllText(files[2], "{\"Language\":\"xx\",\"Translations\":{}}");
+            var cache = typeof(LocalizationHelper).GetField("_localizations", BindingFlags.NonPublic | BindingFlags.Static);
+            var language = LocalizationHelper.CurrentLanguage;
+            try
+            {
+                cache.SetValue(null, null);
+                LocalizationHelper.Initialize("gs3test-", "Galvitia", "Galvitia Mobile");
+
+                Assert.Equal(new[] { "de-DE", "en-US" }, LocalizationHelper.Localizations.Select(l => l.Key).OrderBy(k => k));
+                LocalizationHelper.CurrentLanguage = "de";
+                Assert.Equal("Willkommen bei Galvitia, Ann", LocalizationHelper.GetLocalization("Welcome", "Ann"));
+                Assert.Equal("**Not translated**", LocalizationHelper.GetLocalization("Missing"));
+                LocalizationHelper.CurrentLanguage = "fr-FR";
+                Assert.Equal("en-US", LocalizationHelper.GetLocalizationState().Key);
+            }
+            finally
+            {
+                LocalizationHelper.CurrentLanguage = language;
+                cache.SetValue(null, null);
+                foreach (var file in files) File.Delete(file);
             }
         }
     }

@@ -13,7 +13,6 @@ using Galvitia.Microsoft;
 
 using Galvitia.Service.Actors.Interface;
 using Galvitia.Service.Data;
-using Galvitia.Service.Data.ExchangeWebService;
 using Galvitia.Service.Interface;
 using Galvitia.Service.Helper;
 
@@ -219,7 +218,7 @@ namespace Galvitia.Service.Actors {
                         _usersConnected.RemoveAll(u => u.Subscription != PodHubUserData.SubscriptionType.LocalHardware);
                     }
                     else {
-                        _usersConnected.RemoveAll(u => u.UniqueId != hubUser.UniqueId);
+                        _usersConnected.RemoveAll(u => u.UniqueId == hubUser.UniqueId);
                     }
 
                     // The user name and all account tokens are cleared unless the exiting user is
