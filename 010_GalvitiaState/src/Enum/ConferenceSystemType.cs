@@ -53,8 +53,7 @@ namespace Galvitia.State.Enum
         [Description("Velvevo")]
         Velvevo,
         [Description("Other/unknown")]
-        Other
-        ,
+        Other,
         [Description("Blizz")]
         Blizz,
         [Description("Cisco Jabber Video")]
@@ -67,6 +66,15 @@ namespace Galvitia.State.Enum
         SMARTMeetingPro,
         [Description("Microsoft Teams (web)")]
         MicrosoftTeamsWeb,
+        // No conference system chosen (the actors' "nothing selected").
+        [Description("None")]
+        None,
+        Undefined = None,
+        // Directory searches that stand in for a conference system's own participant search.
+        [Description("Pexip Directory")]
+        PexipDirectory,
+        [Description("Active Directory")]
+        ActiveDirectory,
         // Other names used by 008 for the systems above.
         Webex = CiscoWebEx,
         MsTeams = Teams,
@@ -78,8 +86,8 @@ namespace Galvitia.State.Enum
         Chime = AmazonChime,
         Skype = SkypeForBusiness,
         Skype4Business = SkypeForBusiness,
-        None = Other,
-        Undefined = Other,
-        Default = Other
+        Default = Other,
+        NotSet = Other,
+        Unknown = Other
     }
 }
