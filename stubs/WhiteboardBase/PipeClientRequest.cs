@@ -1,10 +1,10 @@
-// Stand-in for the whiteboard host SDK: the pipe request of the room program, with the fields
-// Galvitia.Service.Data.PipeClientRequest writes on the wire.
+// Stand-in for the whiteboard host SDK: the room program's pipe request, Galvitia.Service.Data.PipeClientRequest,
+// with the constructors the plug-ins call.
 using System;
 
 namespace WhiteboardBase
 {
-    public class PipeClientRequest
+    public class PipeClientRequest : Galvitia.Service.Data.PipeClientRequest
     {
         public PipeClientRequest()
         {
@@ -20,13 +20,5 @@ namespace WhiteboardBase
         {
             RequestData = requestData;
         }
-
-        public Guid RequestId { get; set; }
-
-        public string RequestKey { get; set; }
-
-        public object RequestData { get; set; }
-
-        public bool AttendResponse { get; set; }
     }
 }

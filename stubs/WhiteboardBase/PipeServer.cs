@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CoreLibraries.Common;
 using CoreLibraries.Logging;
+using Galvitia.Service.Data;
 using NamedPipeWrapper;
 using Newtonsoft.Json;
 
@@ -58,7 +59,7 @@ namespace WhiteboardBase
                     throw new TimeoutException($"No response to {request.RequestKey}");
                 }
 
-                return tcs.Task.Result.ResponseData.SerializeTo<T>();
+                return ((object)tcs.Task.Result.ResponseData).SerializeTo<T>();
             }
             finally
             {

@@ -1,14 +1,10 @@
-// Stand-in for the whiteboard host SDK: the window's DPI factor, as Galvitia.Service.Helper.Extensions computes it.
+// Stand-in for the whiteboard host SDK: the window's DPI factor, which is Galvitia.Service.Helper.Extensions.GetDpiFactor.
 using System.Windows;
 
 namespace WhiteboardBase
 {
     public static class WindowExtensions
     {
-        public static double GetDpiFactor(this Window window)
-        {
-            var source = PresentationSource.FromVisual(window);
-            return source != null ? 1.0 / source.CompositionTarget.TransformToDevice.M11 : (SystemParameters.PrimaryScreenHeight / System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height);
-        }
+        public static double GetDpiFactor(this Window window) => Galvitia.Service.Helper.Extensions.GetDpiFactor(window);
     }
 }

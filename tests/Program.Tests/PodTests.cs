@@ -13,6 +13,7 @@ using NamedPipeWrapper;
 using Newtonsoft.Json;
 using WhiteboardBase;
 using Xunit;
+using PipeServerResponse = Galvitia.Service.Data.PipeServerResponse;
 
 namespace Program.Tests
 {
