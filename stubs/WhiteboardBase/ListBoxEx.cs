@@ -1,9 +1,7 @@
-// Stand-in for the whiteboard host SDK: the host's list box control.
-using System.Windows.Controls;
-
+// Stand-in for the whiteboard host SDK: the host's list box control, which is CoreLibraries.Controls.ListBoxEx.
 namespace WhiteboardBase
 {
-    public class ListBoxEx : ListBox
+    public class ListBoxEx : CoreLibraries.Controls.ListBoxEx
     {
     }
 }

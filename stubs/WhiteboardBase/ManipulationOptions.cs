@@ -1,16 +1,16 @@
-// Stand-in for the whiteboard host SDK: the options of a manipulated element.
+// Stand-in for the whiteboard host SDK: the options of a manipulated element, which are CoreLibraries.Controls'
+// ManipulationOptions under the host's names. BoundingRect is kept, not applied: CoreLibraries bounds by the parent panel.
 using System.Windows;
-using System.Windows.Input;
 
 namespace WhiteboardBase
 {
-    public class ManipulationOptions
+    public class ManipulationOptions : CoreLibraries.Controls.ManipulationOptions
     {
-        public ManipulationModes ManipulationModes { get; set; }
-
-        public bool LimitDragInBounding { get; set; }
-
-        public BoundingMode BoundingMode { get; set; }
+        public bool LimitDragInBounding
+        {
+            get => LimitDragInBounds;
+            set => LimitDragInBounds = value;
+        }
 
         public Rect BoundingRect { get; set; }
     }

@@ -7,6 +7,8 @@ namespace CoreLibraries.Controls
     {
         Contained,
         Inside,
-        Outside
+        Outside,
+        // The whiteboard host's name for Inside.
+        InsideBoundaries = Inside
     }
 }
