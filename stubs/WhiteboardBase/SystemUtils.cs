@@ -1,4 +1,5 @@
-// Stand-in for the whiteboard host SDK: its Win32 wrappers (user32/psapi), called as the host calls them.
+// Stand-in for the whiteboard host SDK: its Win32 wrappers (user32/psapi), called as the host calls them; the computer's
+// description or name is Galvitia.Service.Helper.ComputerHelper's.
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -74,7 +75,7 @@ namespace WhiteboardBase
 
         public static Point GetCursorPos(UIElement relativeTo) => System.Windows.Input.Mouse.GetPosition(relativeTo);
 
-        public static string GetMachineComputerDescriptionOrName() => Environment.MachineName;
+        public static string GetMachineComputerDescriptionOrName() => Galvitia.Service.Helper.ComputerHelper.ExtractComputerName();
 
         /// <summary>
         /// Plain: the host shows the Windows task switcher; nothing is simulated here.
