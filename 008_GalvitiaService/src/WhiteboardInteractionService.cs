@@ -25,7 +25,11 @@ namespace Galvitia.Service
 
         #endregion
 
-        
+        /// <summary>
+        /// The service the main screen view model reads; set by the main window.
+        /// </summary>
+        public static IWhiteboardInteractionService Instance { get; set; }
+
         public WhiteboardInteractionService(IRMSService rmsService)
         {
             _rmsService = rmsService;
@@ -370,6 +374,14 @@ namespace Galvitia.Service
                 // exactly one callback.
                 state?.Invoke(new WhiteboardMeetingState());
             });
+        }
+
+        public void RequestUpdateLeaveMeeting(CancellationToken ct)
+        {
+            if (ct.IsCancellationRequested)
+                return;
+
+            WhiteboardPipeClient.Default.TrySendRequest("UpdateLeaveMeeting");
         }
 
         public void CloseCurrentMeetingWithParams(bool createRecap, bool saveToUserRms, string meetingName, Action onFinished)
