@@ -1,11 +1,14 @@
-// Stand-in for the whiteboard host SDK: its Win32 wrappers (user32/psapi), called as the host calls them; the computer's
-// description or name is Galvitia.Service.Helper.ComputerHelper's.
+// Stand-in for the whiteboard host SDK: its Win32 wrappers (user32/psapi), called as the host calls them; where
+// Galvitia.Service.Helper.Interop declares the call, and for the computer's description or name (ComputerHelper), they hand on.
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
+using Galvitia.Service.Helper;
+using Galvitia.State.Enum;
+using Win32 = Galvitia.Service.Helper.Interop;
 
 namespace WhiteboardBase
 {
@@ -33,39 +36,31 @@ namespace WhiteboardBase
         [DllImport("user32.dll")]
         public static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
-        [DllImport("user32.dll")]
-        public static extern IntPtr GetForegroundWindow();
+        public static IntPtr GetForegroundWindow() => Win32.GetForegroundWindow();
 
-        [DllImport("user32.dll")]
-        public static extern bool SetForegroundWindow(IntPtr hWnd);
+        public static bool SetForegroundWindow(IntPtr hWnd) => Win32.SetForegroundWindow(hWnd);
 
-        [DllImport("user32.dll")]
-        public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+        public static bool ShowWindow(IntPtr hWnd, int nCmdShow) => Win32.ShowWindow(hWnd, (ShowWindowCommands)nCmdShow);
 
         [DllImport("user32.dll")]
         public static extern bool GetWindowPlacement(IntPtr hWnd, ref WINDOWPLACEMENT lpwndpl);
 
-        [DllImport("user32.dll")]
-        public static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+        public static IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam) => Win32.SendMessageM(hWnd, (uint)msg, wParam, lParam);
 
-        [DllImport("user32.dll")]
-        public static extern bool SetWindowPos(IntPtr hWnd, int hWndInsertAfter, int x, int y, int cx, int cy, int uFlags);
+        public static bool SetWindowPos(IntPtr hWnd, int hWndInsertAfter, int x, int y, int cx, int cy, int uFlags) =>
+            Win32.SetWindowPos(hWnd, new IntPtr(hWndInsertAfter), x, y, cx, cy, (uint)uFlags);
 
-        [DllImport("user32.dll")]
-        public static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+        public static int GetWindowLong(IntPtr hWnd, int nIndex) => Win32.GetWindowLong(hWnd, nIndex);
 
         [DllImport("user32.dll")]
         public static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
-
-        [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
         public static string GetProcessImageFileName(IntPtr hWnd)
         {
             try
             {
-                GetWindowThreadProcessId(hWnd, out var processId);
-                return Process.GetProcessById((int)processId).MainModule?.FileName;
+                Win32.GetWindowThreadProcessId(hWnd, out var processId);
+                return Process.GetProcessById(processId).MainModule?.FileName;
             }
             catch
             {
@@ -75,7 +70,7 @@ namespace WhiteboardBase
 
         public static Point GetCursorPos(UIElement relativeTo) => System.Windows.Input.Mouse.GetPosition(relativeTo);
 
-        public static string GetMachineComputerDescriptionOrName() => Galvitia.Service.Helper.ComputerHelper.ExtractComputerName();
+        public static string GetMachineComputerDescriptionOrName() => ComputerHelper.ExtractComputerName();
 
         /// <summary>
         /// Plain: the host shows the Windows task switcher; nothing is simulated here.
