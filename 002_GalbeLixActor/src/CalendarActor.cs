@@ -146,7 +146,7 @@ namespace GalbeLix.Actor
                 // The extend prompt flags are cleared and the override date is stamped.
                 // MergeAppointments uses that date to keep the local end date for
                 // NotifyEndMeetingTimeout seconds.
-                current = current.WithFlag("MustCheckExtend", false).WithFlag("HasExtendChecked", false).With(timeSlot: current.TimeSlot.With(endDate: extendedEndDate), hasBeenExtended: true, overrideDate: DateTime.Now);
+                current = current.WithFlag("MustCheckExtend", false).WithFlag("HasExtendChecked", false).With(timeSlot: current.TimeSlot.With(endDate: extendedEndDate), overrideHasBeenExtended: true, overrideDate: DateTime.Now);
 
                 Logger.Debug($"ExtendMeeting - meeting '{meeting.Title}' with {minutes} minutes.");
 
@@ -163,7 +163,7 @@ namespace GalbeLix.Actor
                         }
                         else if (_googleCalendarManager != null)
                         {
-                            await _googleCalendarManager.UpdateCalendarEvent(meeting.Id, DataProvider.GoogleCalendarId, endDate: extendedEndDate);
+                            await _googleCalendarManager.UpdateCalendarEvent(meeting.Id, DataProvider.GoogleCalendarId, end: extendedEndDate);
                         }
                         else if (!string.IsNullOrWhiteSpace(DataProvider.ExchangeAccountName) && !string.IsNullOrWhiteSpace(DataProvider.ExchangeAccountPassword) && !string.IsNullOrWhiteSpace(DataProvider.ExchangeUrl))
                         {
@@ -261,7 +261,7 @@ namespace GalbeLix.Actor
             // timeSlot null keeps the current slot when nothing is removed from the calendar.
             var updated = UpdateMeetingInMemory(meeting.Id, (current, next) =>
             {
-                return current.With(hasCheckin: false, hasBeenDeleted: removeFromCalendar, timeSlot: removeFromCalendar ? current.TimeSlot.With(endDate: endingTime) : null, overrideDate: endingTime);
+                return current.With(hasCheckin: false, overrideHasBeenDeleted: removeFromCalendar, timeSlot: removeFromCalendar ? current.TimeSlot.With(endDate: endingTime) : null, overrideDate: endingTime);
             });
 
             if (updated || deleted)
@@ -395,7 +395,7 @@ namespace GalbeLix.Actor
                         // taken with the local flags laid over it.
                         if (oldMeeting.OverrideHasBeenDeleted)
                         {
-                            merged = newMeeting.With(hasBeenDeleted: true);
+                            merged = newMeeting.With(overrideHasBeenDeleted: true);
                         }
                         else if (oldMeeting.HasCheckin)
                         {
@@ -667,13 +667,13 @@ namespace GalbeLix.Actor
         /// </summary>
         private static MeetingState OverrideMeetingWithOverlap(MeetingState newMeeting, MeetingState overLapMeeting, MeetingState newMeetingOverriden)
         {
-            newMeetingOverriden = newMeetingOverriden.With(hasCheckin: overLapMeeting.HasCheckin, attendees: newMeeting.Attendees ?? overLapMeeting.Attendees, onlineMeetingUrl: newMeeting.OnlineMeetingUrl ?? overLapMeeting.OnlineMeetingUrl, onlineMeetingType: newMeeting.OnlineMeetingType != ConferenceSystemType.UNKNOWN ? newMeeting.OnlineMeetingType : overLapMeeting.OnlineMeetingType, extendDelay: null, hasBeenDeleted: null, hasBeenExtended: null, overrideDate: null).WithFlag("isFakeFromInstant", false).WithFlag("MustCheckExtend", overLapMeeting.ExtraBooleanFlags["MustCheckExtend"]).WithFlag("HasExtendChecked", overLapMeeting.ExtraBooleanFlags["HasExtendChecked"]);
+            newMeetingOverriden = newMeetingOverriden.With(hasCheckin: overLapMeeting.HasCheckin, attendees: newMeeting.Attendees ?? overLapMeeting.Attendees, onlineMeetingUrl: newMeeting.OnlineMeetingUrl ?? overLapMeeting.OnlineMeetingUrl, onlineMeetingType: newMeeting.OnlineMeetingType != ConferenceSystemType.UNKNOWN ? newMeeting.OnlineMeetingType : overLapMeeting.OnlineMeetingType, overrideHasBeenDeleted: null, overrideHasBeenExtended: null, overrideDate: null).WithFlag("isFakeFromInstant", false).WithFlag("MustCheckExtend", overLapMeeting.ExtraBooleanFlags["MustCheckExtend"]).WithFlag("HasExtendChecked", overLapMeeting.ExtraBooleanFlags["HasExtendChecked"]);
 
             // A local extension wins over the online end date because the server may not yet show
             // it. The start and the other fields still come from the online copy.
             if (overLapMeeting.OverrideHasBeenExtended)
             {
-                newMeetingOverriden = newMeetingOverriden.With(hasBeenExtended: true, overrideDate: overLapMeeting.OverrideDate, timeSlot: newMeeting.TimeSlot.With(endDate: overLapMeeting.TimeSlot.EndDate), hasCheckin: null, attendees: null, extendDelay: null, hasBeenDeleted: null, onlineMeetingUrl: null, onlineMeetingType: null);
+                newMeetingOverriden = newMeetingOverriden.With(overrideHasBeenExtended: true, overrideDate: overLapMeeting.OverrideDate, timeSlot: newMeeting.TimeSlot.With(endDate: overLapMeeting.TimeSlot.EndDate), hasCheckin: null, attendees: null, overrideHasBeenDeleted: null, onlineMeetingUrl: null, onlineMeetingType: null);
 
                 // While the extension is less than NotifyEndMeetingTimeout seconds old, the extend
                 // prompt stays suppressed. After that the check flag is cleared so the prompt can
@@ -781,7 +781,7 @@ namespace GalbeLix.Actor
                             // stored value is updated to match.
                             if (accountEmail != DataProvider.MicrosoftOfficeUsername)
                             {
-                                _resourceService.ChangeRoomCalendarUsername(key: "MsGraphUsername", value: accountEmail);
+                                _resourceService.ChangeRoomCalendarUsername(key: "MsGraphUsername", username: accountEmail);
                             }
                         }
 
@@ -797,7 +797,7 @@ namespace GalbeLix.Actor
 
                             if (accountEmail != DataProvider.GoogleCalendarUsername)
                             {
-                                _resourceService.ChangeRoomCalendarUsername(key: nameof(DataProvider.GoogleCalendarUsername), value: accountEmail);
+                                _resourceService.ChangeRoomCalendarUsername(key: nameof(DataProvider.GoogleCalendarUsername), username: accountEmail);
                             }
                         }
 
@@ -846,7 +846,7 @@ namespace GalbeLix.Actor
 
                             if (_googleCalendarManager != null && accountEmail != DataProvider.GoogleCalendarUsername)
                             {
-                                _resourceService.ChangeRoomCalendarUsername(key: nameof(DataProvider.GoogleCalendarUsername), value: accountEmail);
+                                _resourceService.ChangeRoomCalendarUsername(key: nameof(DataProvider.GoogleCalendarUsername), username: accountEmail);
                             }
                         }
 
@@ -870,7 +870,7 @@ namespace GalbeLix.Actor
 
                             if (_officeCalendarManager != null && accountEmail != DataProvider.MicrosoftOfficeUsername)
                             {
-                                _resourceService.ChangeRoomCalendarUsername(key: "MsGraphUsername", value: accountEmail);
+                                _resourceService.ChangeRoomCalendarUsername(key: "MsGraphUsername", username: accountEmail);
                             }
                         }
 
@@ -955,7 +955,7 @@ namespace GalbeLix.Actor
                         Logger.Debug("CheckMeetingSkipped - remove expired meeting \"" + expiredOnline.Title + "\" start time " + expiredOnline.TimeSlot.StartDate.ToString("HH:mm:ss"));
 
                         meetingsFromOnline.Remove(expiredOnline);
-                        meetingsFromOnline.Add(expiredOnline.With(hasBeenDeleted: true, overrideDate: DateTime.Now, timeSlot: expiredOnline.TimeSlot.With(endDate: DateTime.Now)));
+                        meetingsFromOnline.Add(expiredOnline.With(overrideHasBeenDeleted: true, overrideDate: DateTime.Now, timeSlot: expiredOnline.TimeSlot.With(endDate: DateTime.Now)));
                     }
                 }
             }
@@ -1133,7 +1133,7 @@ namespace GalbeLix.Actor
                 }
                 else if (_googleCalendarManager != null)
                 {
-                    await _googleCalendarManager.UpdateCalendarEvent(meetingId, DataProvider.GoogleCalendarId, endDate: endDate);
+                    await _googleCalendarManager.UpdateCalendarEvent(meetingId, DataProvider.GoogleCalendarId, end: endDate);
                 }
                 else if (string.IsNullOrWhiteSpace(DataProvider.ExchangeAccountName) || string.IsNullOrWhiteSpace(DataProvider.ExchangeAccountPassword) || string.IsNullOrWhiteSpace(DataProvider.ExchangeUrl))
                 {

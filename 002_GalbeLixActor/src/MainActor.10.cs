@@ -195,7 +195,7 @@ namespace GalbeLix.Actor
                         _popupCommandHandler.ClosePopups();
                     }
                 }
-                else if (Interop.GetIdleTime().TotalSeconds > 120
+                else if (Galvitia.Service.Helper.Interop.GetIdleTime().TotalSeconds > 120
                          && _stateStream.Value.ScreenState.FirstLoadHasFinished
                          && _stateStream.Value.ScreenState.IsLightMeetingStarted == false
                          && _stateStream.Value.Meetings.Any(m => m.HasCheckin) == false

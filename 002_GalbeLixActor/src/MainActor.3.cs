@@ -38,7 +38,7 @@ namespace GalbeLix.Actor
                     var state = StateStream.Value.With(startVcAfterJoinRequested: true);
                     // A personal meeting takes precedence over the room meeting; with neither
                     // present this yields null and nothing is launched.
-                    var meetingToLaunch = state.ScreenState.CurrentPersonalMeeting.ValueOr(state.ScreenState.CurrentRoomMeeting.ValueOr(null));
+                    var meetingToLaunch = state.ScreenState.CurrentPersonalMeeting.ValueOr(state.ScreenState.CurrentRoomMeeting.ValueOr((MeetingState)null));
                     if (meetingToLaunch != null && meetingToLaunch.OnlineMeetingType != ConferenceSystemType.None)
                     {
                         state.With(screenState: state.ScreenState.With(showVideoConferenceJoinButton: true));
@@ -277,7 +277,7 @@ namespace GalbeLix.Actor
             else
             {
                 var personalMeeting = _stateStream.Value.ScreenState.CurrentPersonalMeeting.ValueOr(
-                                          _stateStream.Value.ScreenState.CurrentRoomMeeting.ValueOr(null));
+                                          _stateStream.Value.ScreenState.CurrentRoomMeeting.ValueOr((MeetingState)null));
                 if (personalMeeting != null && personalMeeting.OnlineMeetingType != ConferenceSystemType.None)
                 {
                     type = personalMeeting.OnlineMeetingType;

@@ -48,9 +48,9 @@ namespace GalbeLix.Actor
             // instant meeting is built from the light meeting id and the free-room delay.
             var meeting = personalMeeting.ValueOr(roomMeeting.ValueOr(new MeetingState(
                 id: _stateStream.Value.ScreenState.LightMeetingId,
-                title: VersionPropertiesDefinition.Instance.ReservationInstantString,
-                organizerName: VersionPropertiesDefinition.Instance.InstantMeetingString,
-                freeTime: DataProvider.FreeRoomDelay)));
+                reservationInstantString: VersionPropertiesDefinition.Instance.ReservationInstantString,
+                instantMeetingString: VersionPropertiesDefinition.Instance.InstantMeetingString,
+                freeRoomDelay: DataProvider.FreeRoomDelay)));
 
             // The same URL, attendee and conference-system overrides are applied to this local
             // copy, because it is read from screen state and not from the updated current meeting.
@@ -99,7 +99,7 @@ namespace GalbeLix.Actor
                 // end-light message, all in this order on a background task.
                 Task.Run(async () =>
                 {
-                    await DataProvider.Shared.CalendarProvider.AddParticipantToEventAsync(calendarName: meeting.Organizer.Email, appointmentId: meeting.Id, data: new EventAttendee()
+                    await DataProvider.Shared.CalendarProvider.AddParticipantToEventAsync(calendarName: meeting.Host.Email, appointmentId: meeting.Id, data: new EventAttendee()
                     {
                         Email = DataProvider.Shared.CalendarProvider.EmailAddress,
                         Self = true
@@ -145,7 +145,7 @@ namespace GalbeLix.Actor
 
         private DateTime GetAvailableEndDate(DateTime requestedEndDate)
         {
-            var roomMeetingState = _stateStream.Value.ScreenState.NextRoomMeeting.ValueOr<MeetingState>(null);
+            var roomMeetingState = _stateStream.Value.ScreenState.NextRoomMeeting.ValueOr((MeetingState)null);
             if(roomMeetingState != null)
             {
                 var nextMeetingTime = roomMeetingState.TimeSlot.StartDate;

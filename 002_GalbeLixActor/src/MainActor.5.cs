@@ -52,7 +52,7 @@ namespace GalbeLix.Actor
                 if (StateStream.Value.ScreenState.IsLightMeetingStarted)
                 {
                     _stateStream.OnNext(UpdateScreenState(_stateStream.Value,
-                        s => s.With(currentRoomMeeting: (ConferenceSystemType?)selectedVc)));
+                        s => s.With(lightMeetingConfereceType: (ConferenceSystemType?)selectedVc)));
                     // A blank URL means there is no join link to share, so no mail is sent.
                     if (!string.IsNullOrWhiteSpace(conferenceMeetingUrl))
                     {

@@ -68,7 +68,7 @@ public partial class MainActor : IMainCommandHandler
       // sent.
       _stateStream.OnNext(UpdateScreenState(_stateStream.Value, s => s.With(
         isLightMeetingStarted: false,
-        onlineMeetingType: ConferenceSystemType.NONE)));
+        lightMeetingConfereceType: ConferenceSystemType.NONE)));
 
       CloseProcessLaunchedInSession();
 

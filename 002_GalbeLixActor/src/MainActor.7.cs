@@ -1,4 +1,5 @@
 using System;
+using CoreLibraries.Common;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
@@ -53,11 +54,11 @@ namespace GalbeLix.Actor
 							{
 								UpdateCurrentMeeting(current => current.With(
 									null, null, null, null, null, null, true,
-									serverUrl: sharedConn.ServerUrl,
+									authorizationServerUrl: sharedConn.ServerUrl,
 									meetingId: sharedConn.MeetingId,
 									pin: sharedConn.PIN,
 									moderatorPin: sharedConn.ModeratorPIN,
-									isShared: true));
+									hasWhiteBoard: true));
 							}
 						}
 						break;
@@ -178,7 +179,7 @@ namespace GalbeLix.Actor
 							SendAppointmentsToMobileApps();
 						}
 
-						LaunchWhiteboard();
+						LaunchWhiteboard(LaunchWhiteboardState.Undefined);
 						break;
 
 					case WhiteboardEventType.LaunchVideoConference:

@@ -152,7 +152,7 @@ namespace GalbeLix.Actor
                                              // tentative and flagged to skip the calendar server,
                                              // so the room list keeps it while the shared state is
                                              // cleared.
-                                             var m = personalCurrentMeeting.With(tentative: true).WithFlag("IgnoreExchange");
+                                             var m = personalCurrentMeeting.With(tentative: true).WithFlag("IgnoreExchange", true);
 
                                              var newList = _meetingListStream.Value.ValueOr(Enumerable.Empty<MeetingState>()).ToList();
                                              newList.Add(m);
@@ -175,7 +175,7 @@ namespace GalbeLix.Actor
             _actorContext.RegisterEventStreamObservable<WhiteboardEventState>("WhiteboardServiceMessageReceived")
                          .Subscribe(state =>
                          {
-                             Logger.Info($"Whiteboard App action: {state.Button} (key: {state.Key}).");
+                             Logger.Info($"Whiteboard App action: {state.EventType} ({state.Parameter}).");
 
                              ProcessWhiteboardStateStream(state);
                          });

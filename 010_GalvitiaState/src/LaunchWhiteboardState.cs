@@ -7,6 +7,8 @@ namespace Galvitia.State
     {
         Undefined,
         Room,
-        Personal
+        Personal,
+        RoomMeeting = Room,
+        PersonalMeeting = Personal
     }
 }

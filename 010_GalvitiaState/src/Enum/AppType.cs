@@ -12,6 +12,7 @@ namespace Galvitia.State.Enum
         Win32 = Classic,
         None = Classic,
         TestApp = Classic,
-        Production = Classic
+        Production = Classic,
+        GalbeLix = Classic
     }
 }

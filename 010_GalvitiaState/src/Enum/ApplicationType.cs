@@ -20,7 +20,9 @@ namespace Galvitia.State.Enum
         Zoom = VideoConference,
         Primary = VideoConference,
         Secondary = 3,
-        Presentation = 4
-
+        Presentation = 4,
+        // Names the room program uses.
+        Default = Normal,
+        Window = Normal
     }
 }

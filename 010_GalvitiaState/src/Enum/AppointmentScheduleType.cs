@@ -7,6 +7,10 @@ namespace Galvitia.State.Enum
     {
         Instant,
         Booked,
-        Local
+        Local,
+        // Names the room program uses: an instant meeting is made once, a booked one by its creator.
+        Once = Instant,
+        Creator = Booked,
+        Attendee = Local
     }
 }

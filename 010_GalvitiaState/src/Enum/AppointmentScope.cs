@@ -7,6 +7,7 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Internal,
-        External
+        External,
+        Default = Undefined
     }
 }

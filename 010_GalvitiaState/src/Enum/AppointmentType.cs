@@ -7,6 +7,13 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Room,
-        Personal
+        Personal,
+        // An instant appointment of the room program; nothing else has this type.
+        Instant,
+        // Names the room program uses for the types above.
+        Public = Room,
+        PersonalBooking = Personal,
+        Shared = Personal,
+        RecurringAppointment = Personal
     }
 }

@@ -12,6 +12,7 @@ namespace Galvitia.State.Enum
         Exchange,
         ActiveDirectory,
         EWS = Exchange,
-        GOOGLE = Google
+        GOOGLE = Google,
+        MicrosoftOffice = Office365
     }
 }

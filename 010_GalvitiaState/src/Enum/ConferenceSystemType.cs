@@ -87,6 +87,17 @@ namespace Galvitia.State.Enum
         Skype = SkypeForBusiness,
         Skype4Business = SkypeForBusiness,
         Default = Other,
-        NotSet = Other
+        NotSet = Other,
+        // Names the room program (GalbeLix) uses for the systems above.
+        Meet = GoogleMeet,
+        GotoMeeting = GoToMeeting,
+        ZoomPhone = Zoom,
+        ZoomNinja = Zoom,
+        GalvitiaMobile = Velvevo,
+        UNKNOWN = Other,
+        Auto = Default,
+        NONE = None,
+        Uninitialized = None,
+        Local = None
     }
 }

@@ -17,6 +17,9 @@ namespace Galvitia.State.Enum
         Secondary = Extended,
         SecondaryLeft = Extended,
         SecondaryRight = Extended,
-        Presentation = Extended
+        Presentation = Extended,
+        // Screens the room program leaves out of screen sharing.
+        Taskbar = 3,
+        Hdmi = 4
     }
 }
