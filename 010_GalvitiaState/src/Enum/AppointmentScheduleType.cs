@@ -6,7 +6,10 @@ namespace Galvitia.State.Enum
     public enum AppointmentScheduleType
     {
         Instant,
+        Immediate = Instant,
+        Default = Instant,
         Booked,
+        Normal = Booked,
         Local,
         // Names the room program uses: an instant meeting is made once, a booked one by its creator.
         Once = Instant,

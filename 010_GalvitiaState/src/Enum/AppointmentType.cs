@@ -7,9 +7,11 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Room,
+        RoomAppointment = Room,
         Personal,
+        UserAppointment = Personal,
         // An instant appointment of the room program; nothing else has this type.
-        Instant,
+        Instant = 3,
         // Names the room program uses for the types above.
         Public = Room,
         PersonalBooking = Personal,

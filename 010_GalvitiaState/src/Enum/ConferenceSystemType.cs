@@ -98,6 +98,15 @@ namespace Galvitia.State.Enum
         Auto = Default,
         NONE = None,
         Uninitialized = None,
-        Local = None
+        Local = None,
+        Unknown = Other,
+        // ConferenceSystemHelper's older names; Vidyo3 is the slot whose path is Teams.exe.
+        Unkown = Other,
+        Cisco = CiscoWebEx,
+        GoogleMeetings = GoogleMeet,
+        GoToMeetings = GoToMeeting,
+        LifeSize = Lifesize,
+        Vidyo3 = Teams,
+        CollabrateSpace = ClearOneCollabSpace
     }
 }
