@@ -35,6 +35,11 @@ namespace Galvitia.Service.Actors {
 
         #region Fields
 
+        /// <summary>
+        /// The running actor, for the view models; set by the main window.
+        /// </summary>
+        public static WhiteboardPipeServerActor Instance { get; set; }
+
         private readonly BehaviorSubject<WhiteboardPipeState> _whiteboardPipeStateStream = new BehaviorSubject<WhiteboardPipeState>(DefaultWhiteboardPipeStateValue);
         private readonly BehaviorSubject<WhiteboardEventState> _whiteboardEventStream = new BehaviorSubject<WhiteboardEventState>(DefaultWhiteboardEventValue);
         private readonly List<PodHubUserData> _usersConnected = new List<PodHubUserData>();

@@ -10,7 +10,6 @@ namespace Galvitia.State.Enum
     {
         [Description("Cisco WebEx")]
         CiscoWebEx,
-        Webex = CiscoWebEx,
         [Description("Google Meet")]
         GoogleMeet,
         [Description("GoToMeeting")]
@@ -23,7 +22,6 @@ namespace Galvitia.State.Enum
         Lifesize,
         [Description("Microsoft Teams")]
         Teams,
-        MsTeams = Teams,
         [Description("Skype for Business")]
         SkypeForBusiness,
         [Description("Zoom")]
@@ -32,7 +30,6 @@ namespace Galvitia.State.Enum
         BlueJeans,
         [Description("COLLABORATE® Space")]
         ClearOneCollabSpace,
-        ClearOneCollaborateSpace = ClearOneCollabSpace,
         [Description("Cisco Jabber Sber")]
         CiscoJabberSber,
         [Description("Jazz Sber")]
@@ -49,7 +46,6 @@ namespace Galvitia.State.Enum
         Zoho,
         [Description("8x8")]
         OttoXOtto,
-        _8x8 = OttoXOtto,
         [Description("Whereby")]
         Whereby,
         [Description("TrueConf")]
@@ -80,6 +76,10 @@ namespace Galvitia.State.Enum
         [Description("Active Directory")]
         ActiveDirectory,
         // Other names used by 008 for the systems above.
+        Webex = CiscoWebEx,
+        MsTeams = Teams,
+        ClearOneCollaborateSpace = ClearOneCollabSpace,
+        _8x8 = OttoXOtto,
         MicrosoftTeams = Teams,
         Google = GoogleMeet,
         GOOGLE_MEET = GoogleMeet,
