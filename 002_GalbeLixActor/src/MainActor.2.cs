@@ -74,7 +74,7 @@ namespace GalbeLix.Actor
                         await Task.Run(() => { ZoomAutomation.Default.PressCameraButton(); }).ConfigureAwait(false);
                         break;
 
-                    case ConferenceSystemType.Meet:
+                    case ConferenceSystemType.GoogleMeet:
                         await Task.Run(() => { GoogleMeetAutomation.Default.PressCameraButton(); }).ConfigureAwait(false);
                         break;
 
@@ -82,7 +82,7 @@ namespace GalbeLix.Actor
                         await Task.Run(() => { WebexAutomation.Default.PressCameraButton(); }).ConfigureAwait(false);
                         break;
 
-                    case ConferenceSystemType.GotoMeeting:
+                    case ConferenceSystemType.GoToMeeting:
                         await Task.Run(() => { GoToMeetingAutomation.Default.PressCameraButton(); }).ConfigureAwait(false);
                         break;
 
@@ -144,12 +144,12 @@ namespace GalbeLix.Actor
                     return new VideoConferenceData(ConferenceSystemType.Teams, TeamsAutomation.Default.IsShareRunning());
                 case ConferenceSystemType.Zoom:
                     return new VideoConferenceData(ConferenceSystemType.Zoom, ZoomAutomation.Default.IsShareRunning());
-                case ConferenceSystemType.Meet:
-                    return new VideoConferenceData(ConferenceSystemType.Meet, GoogleMeetAutomation.Default.IsShareRunning());
+                case ConferenceSystemType.GoogleMeet:
+                    return new VideoConferenceData(ConferenceSystemType.GoogleMeet, GoogleMeetAutomation.Default.IsShareRunning());
                 case ConferenceSystemType.Webex:
                     return new VideoConferenceData(ConferenceSystemType.Webex, WebexAutomation.Default.IsShareRunning());
-                case ConferenceSystemType.GotoMeeting:
-                    return new VideoConferenceData(ConferenceSystemType.GotoMeeting, GoToMeetingAutomation.Default.IsShareRunning());
+                case ConferenceSystemType.GoToMeeting:
+                    return new VideoConferenceData(ConferenceSystemType.GoToMeeting, GoToMeetingAutomation.Default.IsShareRunning());
                 case ConferenceSystemType.Dialpad:
                     return new VideoConferenceData(ConferenceSystemType.Dialpad, DialpadAutomation.Default.IsShareRunning());
                 case ConferenceSystemType.RingCentral:
@@ -195,11 +195,11 @@ namespace GalbeLix.Actor
                         await Task.Run(() => { WebexAutomation.Default.PressShareButton(activate, monitorIndex, OnShareScrenComplete); });
                         break;
 
-                    case ConferenceSystemType.Meet:
+                    case ConferenceSystemType.GoogleMeet:
                         await Task.Run(() => { GoogleMeetAutomation.Default.PressShareButton(activate, monitorIndex, OnShareScrenComplete); });
                         break;
 
-                    case ConferenceSystemType.GotoMeeting:
+                    case ConferenceSystemType.GoToMeeting:
                         await Task.Run(() => { GoToMeetingAutomation.Default.PressShareButton(activate, monitorIndex, OnShareScrenComplete); });
                         break;
 

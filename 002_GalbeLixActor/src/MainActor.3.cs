@@ -70,7 +70,7 @@ namespace GalbeLix.Actor
                 case ConferenceSystemType.MicrosoftTeams:
                     SearchSuggestionProvider.Default.SetupThirdPartySearch(search => _calendarSharingService.SearchTeamsParticipant(search), type);
                     break;
-                case ConferenceSystemType.ZoomNinja:
+                case ConferenceSystemType.Zoom:
                     SearchSuggestionProvider.Default.SetupThirdPartySearch(search => _calendarSharingService.SearchZoomParticipant(search), type);
                     break;
                 case ConferenceSystemType.Webex:
@@ -147,7 +147,7 @@ namespace GalbeLix.Actor
                     url =
                         $"https://teams.microsoft.com/meet/{joinId}?launchAgent=marketing_join&laentry=hero&p={joinPassword}&anon=true&launchAgent=marketing_join&type=meet&directDl=true&msLaunch=true&enableMobilePage=true&suppressPrompt=true&fqdn=teams.microsoft.com";
                     break;
-                case ConferenceSystemType.ZoomNinja:
+                case ConferenceSystemType.Zoom:
                     // The password parameter is left out of the Zoom link when no password was
                     // given.
                     if (!string.IsNullOrWhiteSpace(joinPassword))

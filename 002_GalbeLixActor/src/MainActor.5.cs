@@ -156,7 +156,7 @@ namespace GalbeLix.Actor
                     case ConferenceSystemType.Webex:
                         _calendarSharingService.EndWebexMeeting(_meetNowId);
                         break;
-                    case ConferenceSystemType.ZoomPhone:
+                    case ConferenceSystemType.Zoom:
                         // A Zoom meeting Id is numeric. If it does not parse as a long, the end
                         // call is skipped without an error.
                         if (long.TryParse(_meetNowId, out var id))
@@ -213,7 +213,7 @@ namespace GalbeLix.Actor
                             case ConferenceSystemType.Teams:
                                 openned = TeamsAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
                                 break;
-                            case ConferenceSystemType.ZoomPhone:
+                            case ConferenceSystemType.Zoom:
                                 openned = ZoomAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
                                 break;
                             case ConferenceSystemType.Webex:
@@ -296,7 +296,7 @@ namespace GalbeLix.Actor
 
                         break;
 
-                    case ConferenceSystemType.ZoomPhone:
+                    case ConferenceSystemType.Zoom:
 
                         if (!string.IsNullOrWhiteSpace(_meetNowUrl))
                         {

@@ -816,7 +816,7 @@ namespace GalbeLix.Service
                     {
                         Mode = "contains",
                         Value = new Uri(RMSServerUrl).Host,
-                        Type = ConferenceSystemType.GalvitiaMobile.ToString()
+                        Type = ConferenceSystemType.Velvevo.ToString()
                     });
                 }
 

@@ -98,5 +98,15 @@ namespace Program.Tests
             actor.UnselectAll();
             Assert.Equal(ConferenceSystemType.None, ((GalbeLix.Actor.Interface.IConferenceManagerCommandHandler)actor).GetSelected());
         }
+    
+        [Fact]
+        public void LocalizationActor_LoadLocalization_PublishesTheLanguagesFound()
+        {
+            var actor = new LocalizationActor();
+            Assert.Empty(actor.LocalizationStream.Value);
+
+            actor.LoadLocalization();
+            Assert.Same(LocalizationHelper.Localizations, actor.LocalizationStream.Value);
+        }
     }
 }

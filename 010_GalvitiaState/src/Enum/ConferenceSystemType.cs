@@ -89,11 +89,6 @@ namespace Galvitia.State.Enum
         Default = Other,
         NotSet = Other,
         // Names the room program (GalbeLix) uses for the systems above.
-        Meet = GoogleMeet,
-        GotoMeeting = GoToMeeting,
-        ZoomPhone = Zoom,
-        ZoomNinja = Zoom,
-        GalvitiaMobile = Velvevo,
         UNKNOWN = Other,
         Auto = Default,
         NONE = None,
