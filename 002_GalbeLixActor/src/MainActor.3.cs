@@ -38,7 +38,7 @@ namespace GalbeLix.Actor
                     var state = StateStream.Value.With(startVcAfterJoinRequested: true);
                     // A personal meeting takes precedence over the room meeting; with neither
                     // present this yields null and nothing is launched.
-                    var meetingToLaunch = state.ScreenState.CurrentPersonalMeeting.ValueOr(state.ScreenState.CurrentRoomMeeting.ValueOr(null));
+                    var meetingToLaunch = state.ScreenState.CurrentPersonalMeeting.ValueOr(state.ScreenState.CurrentRoomMeeting.ValueOr((MeetingState)null));
                     if (meetingToLaunch != null && meetingToLaunch.OnlineMeetingType != ConferenceSystemType.None)
                     {
                         state.With(screenState: state.ScreenState.With(showVideoConferenceJoinButton: true));
@@ -70,7 +70,7 @@ namespace GalbeLix.Actor
                 case ConferenceSystemType.MicrosoftTeams:
                     SearchSuggestionProvider.Default.SetupThirdPartySearch(search => _calendarSharingService.SearchTeamsParticipant(search), type);
                     break;
-                case ConferenceSystemType.ZoomNinja:
+                case ConferenceSystemType.Zoom:
                     SearchSuggestionProvider.Default.SetupThirdPartySearch(search => _calendarSharingService.SearchZoomParticipant(search), type);
                     break;
                 case ConferenceSystemType.Webex:
@@ -147,7 +147,7 @@ namespace GalbeLix.Actor
                     url =
                         $"https://teams.microsoft.com/meet/{joinId}?launchAgent=marketing_join&laentry=hero&p={joinPassword}&anon=true&launchAgent=marketing_join&type=meet&directDl=true&msLaunch=true&enableMobilePage=true&suppressPrompt=true&fqdn=teams.microsoft.com";
                     break;
-                case ConferenceSystemType.ZoomNinja:
+                case ConferenceSystemType.Zoom:
                     // The password parameter is left out of the Zoom link when no password was
                     // given.
                     if (!string.IsNullOrWhiteSpace(joinPassword))
@@ -277,7 +277,7 @@ namespace GalbeLix.Actor
             else
             {
                 var personalMeeting = _stateStream.Value.ScreenState.CurrentPersonalMeeting.ValueOr(
-                                          _stateStream.Value.ScreenState.CurrentRoomMeeting.ValueOr(null));
+                                          _stateStream.Value.ScreenState.CurrentRoomMeeting.ValueOr((MeetingState)null));
                 if (personalMeeting != null && personalMeeting.OnlineMeetingType != ConferenceSystemType.None)
                 {
                     type = personalMeeting.OnlineMeetingType;

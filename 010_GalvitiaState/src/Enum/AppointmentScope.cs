@@ -8,6 +8,7 @@ namespace Galvitia.State.Enum
         Undefined,
         None = Undefined,
         Internal,
-        External
+        External,
+        Default = Undefined
     }
 }

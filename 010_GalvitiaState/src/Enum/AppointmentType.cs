@@ -9,6 +9,13 @@ namespace Galvitia.State.Enum
         Room,
         RoomAppointment = Room,
         Personal,
-        UserAppointment = Personal
+        UserAppointment = Personal,
+        // An instant appointment of the room program; nothing else has this type.
+        Instant = 3,
+        // Names the room program uses for the types above.
+        Public = Room,
+        PersonalBooking = Personal,
+        Shared = Personal,
+        RecurringAppointment = Personal
     }
 }

@@ -88,6 +88,12 @@ namespace Galvitia.State.Enum
         Skype4Business = SkypeForBusiness,
         Default = Other,
         NotSet = Other,
+        // Names the room program (GalbeLix) uses for the systems above.
+        UNKNOWN = Other,
+        Auto = Default,
+        NONE = None,
+        Uninitialized = None,
+        Local = None,
         Unknown = Other,
         // ConferenceSystemHelper's older names; Vidyo3 is the slot whose path is Teams.exe.
         Unkown = Other,
