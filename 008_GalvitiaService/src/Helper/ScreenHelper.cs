@@ -9,6 +9,7 @@ using Galvitia.Service.Data;
 using Galvitia.State.Enum;
 using Newtonsoft.Json;
 using Forms = System.Windows.Forms;
+using Wpf = System.Windows;
 
 namespace Galvitia.Service.Helper
 {
@@ -18,6 +19,33 @@ namespace Galvitia.Service.Helper
     public static class ScreenHelper
     {
         private const uint MONITOR_DEFAULTTONEAREST = 2;
+        private static readonly IntPtr HWND_BOTTOM = new IntPtr(1);
+
+        /// <summary>
+        /// Flags of SetWindowPos and of the WINDOWPOS a window receives while it is moved.
+        /// </summary>
+        [Flags]
+        public enum SetWindowPosFlags : uint
+        {
+            SWP_NOSIZE = 0x0001,
+            SWP_NOMOVE = 0x0002,
+            SWP_NOACTIVATE = 0x0010
+        }
+
+        /// <summary>
+        /// The position a window is about to take (WM_WINDOWPOSCHANGING).
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
+        public struct WINDOWPOS
+        {
+            public IntPtr hwnd;
+            public IntPtr hwndInsertAfter;
+            public int x;
+            public int y;
+            public int cx;
+            public int cy;
+            public SetWindowPosFlags flags;
+        }
 
         [DllImport("user32.dll")]
         private static extern IntPtr MonitorFromPoint(POINT pt, uint dwFlags);
@@ -76,6 +104,24 @@ namespace Galvitia.Service.Helper
             }
 
             return JsonConvert.SerializeObject(screenshots);
+        }
+
+        /// <summary>
+        /// Shows the window over the whole display and puts it below the other windows, so the
+        /// applications started from it open in front.
+        /// </summary>
+        public static void SetupBottomMostAndMoveToScreen(Wpf.Window window, ScreenDefinition screen)
+        {
+            // A maximized window ignores Left and Top: it is set to Normal, moved onto the display,
+            // then maximized there.
+            window.Visibility = Wpf.Visibility.Visible;
+            window.WindowState = Wpf.WindowState.Normal;
+            window.Left = screen.Left / screen.MainRatio.X + 1;
+            window.Top = screen.Top / screen.MainRatio.Y + 1;
+            window.WindowState = Wpf.WindowState.Maximized;
+
+            var handle = new Wpf.Interop.WindowInteropHelper(window).EnsureHandle();
+            Interop.SetWindowPos(handle, HWND_BOTTOM, 0, 0, 0, 0, (uint)(SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE | SetWindowPosFlags.SWP_NOACTIVATE));
         }
 
         private static double GetScale(IntPtr monitor)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Microsoft.Win32;
 
 namespace Galvitia.Core.Helpers
 {
@@ -25,6 +26,40 @@ namespace Galvitia.Core.Helpers
                 encoder.Save(stream);
                 return Convert.ToBase64String(stream.ToArray());
             }
+        }
+
+        /// <summary>
+        /// The image the bytes hold; null when there are none. A frozen image can be used on any
+        /// thread.
+        /// </summary>
+        public static ImageSource ByteArrayToImageSource(byte[] bytes, bool freeze = false)
+        {
+            if (bytes == null || bytes.Length == 0)
+                return null;
+
+            var image = new BitmapImage();
+            using (var stream = new MemoryStream(bytes))
+            {
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = stream;
+                image.EndInit();
+            }
+
+            if (freeze)
+                image.Freeze();
+
+            return image;
+        }
+
+        /// <summary>
+        /// The bytes of a PNG file the user picks; throws when none is picked.
+        /// </summary>
+        public static byte[] SelectPNG()
+        {
+            var dialog = new OpenFileDialog { Filter = "PNG|*.png" };
+            dialog.ShowDialog();
+            return File.ReadAllBytes(dialog.FileName);
         }
     }
 }

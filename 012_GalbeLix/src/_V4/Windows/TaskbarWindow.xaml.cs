@@ -3,7 +3,7 @@ using Galvitia.Service;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
-using static Galvitia.Service.Interop;
+using static Galvitia.Service.Helper.Interop;
 using Galvitia.State.Enum;
 using Galvitia.State.StateModel;
 using CefSharp;
@@ -324,7 +324,7 @@ namespace GalbeLix._V4.Windows
         while (numOfParents-- > 0)
         {
           visibleWindow = Interop.GetWindow(visibleWindow, GetWindowCmd.GW_HWNDNEXT);
-          Interop.GetWindowThreadProcessId(visibleWindow, ref processId);
+          Interop.GetWindowThreadProcessId(visibleWindow, out processId);
           Process proc = Process.GetProcessById(processId);
           if (proc.ProcessName == "Whiteboard")
           {
