@@ -530,7 +530,7 @@ namespace GalbeLix.ViewModel
                 if (this.RunningMeeting.Value != null && DataProvider.DefaultExtendCountdownAction == CountdownAction.ExtendMeeting)
                 {
                     mainCommandHandler.CancelExtendCurrentMeeting();
-                    mainCommandHandler.ExtendCurrentMeeting(this.RunningMeeting.Value.RawState.Value);
+                    mainCommandHandler.ExtendCurrentMeeting(this.RunningMeeting.Value.RawState.Value, DataProvider.MeetingExtensionTime);
                 }
                 else
                 {

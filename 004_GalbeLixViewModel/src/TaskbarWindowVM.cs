@@ -10,7 +10,6 @@ using Galvitia.Service.Interface;
 using Galvitia.State.Enum;
 using Reactive.Bindings;
 using GalbeLix.Actor.Interface;
-using GalbeLix.Service.Helper;
 
 namespace GalbeLix.ViewModel
 {

@@ -7,6 +7,8 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Room,
-        Personal
+        Personal,
+        // Name GalbeLix's view models use.
+        ROOM = Room
     }
 }

@@ -88,6 +88,13 @@ namespace Galvitia.State.Enum
         Skype4Business = SkypeForBusiness,
         Default = Other,
         NotSet = Other,
-        Unknown = Other
+        Unknown = Other,
+        // Names GalbeLix's view models use.
+        NONE = None,
+        NotHandled = None,
+        TEAMS = Teams,
+        ZOOM = Zoom,
+        WEBEX = CiscoWebEx,
+        HANGOUT = GoogleMeet
     }
 }

@@ -17,6 +17,8 @@ namespace Galvitia.State.Enum
         Secondary = Extended,
         SecondaryLeft = Extended,
         SecondaryRight = Extended,
-        Presentation = Extended
+        Presentation = Extended,
+        // The touch panel GalbeLix's taskbar opens the trackpad and keyboard on.
+        Panel = Console
     }
 }

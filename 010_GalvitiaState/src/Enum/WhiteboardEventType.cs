@@ -57,6 +57,8 @@ namespace Galvitia.State.Enum
         LoadSharedConnection = MeetingOpened,
         RMSUserStateChanged = RmsUser,
         ConnectedUserReceived = 34,
-        DisconnectedUserReceived = 35
+        DisconnectedUserReceived = 35,
+        // Name GalbeLix's main screen view model uses.
+        PipeRequest = PipeClientRequest
     }
 }

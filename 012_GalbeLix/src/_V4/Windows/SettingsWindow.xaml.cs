@@ -10,7 +10,7 @@ using Galvitia.Service.Actors.Interface;
 using Galvitia.Service.Interface;
 using GalbeLix.Actor;
 using GalbeLix.ViewModel;
-using Interop = Galvitia.Service.Helper.Interop;
+using Interop = Galvitia.Service.Interop;
 
 namespace GalbeLix._V4.Windows;
 

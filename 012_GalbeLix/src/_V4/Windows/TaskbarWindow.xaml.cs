@@ -3,7 +3,7 @@ using Galvitia.Service;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
-using static Galvitia.Service.Helper.Interop;
+using static Galvitia.Service.Interop;
 using Galvitia.State.Enum;
 using Galvitia.State.StateModel;
 using CefSharp;
