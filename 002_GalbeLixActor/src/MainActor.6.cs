@@ -1,7 +1,6 @@
 using Optional.Collections;
 using Galvitia.Service;
 using Galvitia.Service.Data;
-using Galvitia.Service.Extension;
 using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using Galvitia.State;
@@ -69,7 +68,7 @@ public partial class MainActor : IMainCommandHandler
       // sent.
       _stateStream.OnNext(UpdateScreenState(_stateStream.Value, s => s.With(
         isLightMeetingStarted: false,
-        onlineMeetingType: ConferenceSystemType.NONE)));
+        lightMeetingConfereceType: ConferenceSystemType.NONE)));
 
       CloseProcessLaunchedInSession();
 

@@ -5,11 +5,12 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Interop;
 using Galvitia.Service.Data;
 using Galvitia.State.Enum;
 using Newtonsoft.Json;
 using Forms = System.Windows.Forms;
-using Wpf = System.Windows;
 
 namespace Galvitia.Service.Helper
 {
@@ -19,21 +20,23 @@ namespace Galvitia.Service.Helper
     public static class ScreenHelper
     {
         private const uint MONITOR_DEFAULTTONEAREST = 2;
+        private const int WM_WINDOWPOSCHANGING = 0x0046;
         private static readonly IntPtr HWND_BOTTOM = new IntPtr(1);
 
         /// <summary>
-        /// Flags of SetWindowPos and of the WINDOWPOS a window receives while it is moved.
+        /// Flags of SetWindowPos and of <see cref="WINDOWPOS"/>.
         /// </summary>
         [Flags]
         public enum SetWindowPosFlags : uint
         {
             SWP_NOSIZE = 0x0001,
             SWP_NOMOVE = 0x0002,
+            SWP_NOZORDER = 0x0004,
             SWP_NOACTIVATE = 0x0010
         }
 
         /// <summary>
-        /// The position a window is about to take (WM_WINDOWPOSCHANGING).
+        /// What WM_WINDOWPOSCHANGING and WM_WINDOWPOSCHANGED carry in lParam.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct WINDOWPOS
@@ -107,21 +110,34 @@ namespace Galvitia.Service.Helper
         }
 
         /// <summary>
-        /// Shows the window over the whole display and puts it below the other windows, so the
-        /// applications started from it open in front.
+        /// Covers the screen with the window (device pixels, so clones without a MainRatio work too),
+        /// shows or hides it as the screen says, and keeps it below every other window: each z-order
+        /// change the window goes through becomes a move to the bottom.
         /// </summary>
-        public static void SetupBottomMostAndMoveToScreen(Wpf.Window window, ScreenDefinition screen)
+        public static void SetupBottomMostAndMoveToScreen(Window window, ScreenDefinition screen)
         {
-            // A maximized window ignores Left and Top: it is set to Normal, moved onto the display,
-            // then maximized there.
-            window.Visibility = Wpf.Visibility.Visible;
-            window.WindowState = Wpf.WindowState.Normal;
-            window.Left = screen.Left / screen.MainRatio.X + 1;
-            window.Top = screen.Top / screen.MainRatio.Y + 1;
-            window.WindowState = Wpf.WindowState.Maximized;
+            window.WindowState = WindowState.Normal;
+            window.Visibility = screen.Visible ? Visibility.Visible : Visibility.Collapsed;
 
-            var handle = new Wpf.Interop.WindowInteropHelper(window).EnsureHandle();
-            Interop.SetWindowPos(handle, HWND_BOTTOM, 0, 0, 0, 0, (uint)(SetWindowPosFlags.SWP_NOSIZE | SetWindowPosFlags.SWP_NOMOVE | SetWindowPosFlags.SWP_NOACTIVATE));
+            var handle = new WindowInteropHelper(window).EnsureHandle();
+            var source = HwndSource.FromHwnd(handle);
+            source.RemoveHook(BottomMostHook);
+            source.AddHook(BottomMostHook);
+
+            Interop.SetWindowPos(handle, HWND_BOTTOM, screen.Left, screen.Top, screen.Width, screen.Height, (uint)SetWindowPosFlags.SWP_NOACTIVATE);
+        }
+
+        private static IntPtr BottomMostHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            if (msg == WM_WINDOWPOSCHANGING)
+            {
+                var pos = Marshal.PtrToStructure<WINDOWPOS>(lParam);
+                pos.hwndInsertAfter = HWND_BOTTOM;
+                pos.flags &= ~SetWindowPosFlags.SWP_NOZORDER;
+                Marshal.StructureToPtr(pos, lParam, false);
+            }
+
+            return IntPtr.Zero;
         }
 
         private static double GetScale(IntPtr monitor)

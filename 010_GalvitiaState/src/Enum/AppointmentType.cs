@@ -7,8 +7,16 @@ namespace Galvitia.State.Enum
     {
         Undefined,
         Room,
+        RoomAppointment = Room,
         Personal,
-        // Name GalbeLix's view models use.
+        UserAppointment = Personal,
+        // An instant appointment of the room program; nothing else has this type.
+        Instant = 3,
+        // Names the room program uses for the types above.
+        Public = Room,
+        PersonalBooking = Personal,
+        Shared = Personal,
+        RecurringAppointment = Personal,
         ROOM = Room
     }
 }

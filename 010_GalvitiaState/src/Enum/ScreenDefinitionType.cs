@@ -18,6 +18,9 @@ namespace Galvitia.State.Enum
         SecondaryLeft = Extended,
         SecondaryRight = Extended,
         Presentation = Extended,
+        // Screens the room program leaves out of screen sharing.
+        Taskbar = 3,
+        Hdmi = 4,
         // The touch panel GalbeLix's taskbar opens the trackpad and keyboard on.
         Panel = Console
     }
