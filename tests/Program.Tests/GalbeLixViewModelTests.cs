@@ -65,7 +65,9 @@ namespace Program.Tests
 
             vm.SetSelected.Execute(ConferenceSystemType.Zoom);
 
-            Assert.Equal(new[] { "SetupVideoConferenceSearchParticipants(Zoom)", expected }, recorder.Calls);
+            // The enum prints under whichever of its aliases ToString picks.
+            var zoom = ConferenceSystemType.Zoom.ToString();
+            Assert.Equal(new[] { $"SetupVideoConferenceSearchParticipants({zoom})", expected.Replace("Zoom", zoom) }, recorder.Calls);
         }
     }
 }
