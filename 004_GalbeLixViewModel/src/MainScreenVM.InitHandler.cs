@@ -302,7 +302,7 @@ namespace GalbeLix.ViewModel
             this.LeaveCurrentMeeting.Subscribe(o => Task.Run(() => mainCommandHandler.TerminateCurrentMeeting()));
             // Blocks until the first emission. CurrentVideoConference is assigned further down, so
             // at this point it still holds its default value.
-            LaunchVideoConferenceEnabled.Value = StateStream.Create(c => c.VideoMeetingLaunched).Select(vcLaunched => vcLaunched && new ConferenceSystemType[] { ConferenceSystemType.TEAMS }.Contains(CurrentVideoConference.Value)).FirstAsync().Wait();
+            LaunchVideoConferenceEnabled.Value = StateStream.Create(c => c.VideoMeetingLaunched).Select(vcLaunched => vcLaunched && new ConferenceSystemType[] { ConferenceSystemType.Teams }.Contains(CurrentVideoConference.Value)).FirstAsync().Wait();
 
             // Microphones 
             this.MicrophoneToggleMute.Subscribe(o =>
@@ -353,25 +353,25 @@ namespace GalbeLix.ViewModel
                 {
                     switch (mainCommandHandler.GetCurrentVideoMeetingType())
                     {
-                        case ConferenceSystemType.TEAMS:
+                        case ConferenceSystemType.Teams:
                             if (string.IsNullOrWhiteSpace(DataProvider.MicrosoftOfficeUsername))
                             {
                                 return false;
                             }
                             break;
-                        case ConferenceSystemType.ZOOM:
+                        case ConferenceSystemType.Zoom:
                             if (string.IsNullOrWhiteSpace(DataProvider.ZoomEmail))
                             {
                                 return false;
                             }
                             break;
-                        case ConferenceSystemType.WEBEX:
+                        case ConferenceSystemType.CiscoWebEx:
                             if (string.IsNullOrWhiteSpace(DataProvider.WebexEmail))
                             {
                                 return false;
                             }
                             break;
-                        case ConferenceSystemType.HANGOUT:
+                        case ConferenceSystemType.GoogleMeet:
                             if (string.IsNullOrWhiteSpace(DataProvider.GoogleCalendarUsername))
                             {
                                 return false;
@@ -530,7 +530,7 @@ namespace GalbeLix.ViewModel
                 if (this.RunningMeeting.Value != null && DataProvider.DefaultExtendCountdownAction == CountdownAction.ExtendMeeting)
                 {
                     mainCommandHandler.CancelExtendCurrentMeeting();
-                    mainCommandHandler.ExtendCurrentMeeting(this.RunningMeeting.Value.RawState.Value);
+                    mainCommandHandler.ExtendCurrentMeeting(this.RunningMeeting.Value.RawState.Value, DataProvider.MeetingExtensionTime);
                 }
                 else
                 {

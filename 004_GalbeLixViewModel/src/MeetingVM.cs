@@ -174,7 +174,7 @@ namespace GalbeLix.ViewModel
                 return defaultAv;
             }
 
-            if (currentMeetingOption.OnlineMeetingType != ConferenceSystemType.NotHandled)
+            if (currentMeetingOption.OnlineMeetingType != ConferenceSystemType.None)
             {
                 return currentMeetingOption.OnlineMeetingType;
             }

@@ -25,11 +25,10 @@ namespace Galvitia.Service
 
         #endregion
 
-        
         /// <summary>
-        /// The running service, for the view models; set by the main window.
+        /// The service the main screen view model reads; set by the main window.
         /// </summary>
-        public static WhiteboardInteractionService Instance { get; set; }
+        public static IWhiteboardInteractionService Instance { get; set; }
 
         public WhiteboardInteractionService(IRMSService rmsService)
         {

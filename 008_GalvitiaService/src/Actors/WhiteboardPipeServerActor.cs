@@ -31,14 +31,9 @@ namespace Galvitia.Service.Actors {
     /// settings) and one-shot whiteboard events. It also answers some queries directly through the
     /// interaction service.
     /// </summary>
-    public class WhiteboardPipeServerActor : IWhiteboardPipeServerCommandHandler, IWhiteboardPipeServerActor {
+    public class WhiteboardPipeServerActor : IWhiteboardPipeServerActor, IWhiteboardPipeServerCommandHandler {
 
         #region Fields
-
-        /// <summary>
-        /// The running actor, for the view models; set by the main window.
-        /// </summary>
-        public static WhiteboardPipeServerActor Instance { get; set; }
 
         private readonly BehaviorSubject<WhiteboardPipeState> _whiteboardPipeStateStream = new BehaviorSubject<WhiteboardPipeState>(DefaultWhiteboardPipeStateValue);
         private readonly BehaviorSubject<WhiteboardEventState> _whiteboardEventStream = new BehaviorSubject<WhiteboardEventState>(DefaultWhiteboardEventValue);
@@ -54,6 +49,11 @@ namespace Galvitia.Service.Actors {
         public IBehavior<WhiteboardEventState> WhiteboardEventStream => _whiteboardEventStream.ToBehavior(DefaultWhiteboardEventValue);
 
         #endregion Fields
+
+        /// <summary>
+        /// The actor the main screen view model is handed; set by the main window.
+        /// </summary>
+        public static IWhiteboardPipeServerActor Instance { get; set; }
 
         #region Constructors
 

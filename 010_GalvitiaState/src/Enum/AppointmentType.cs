@@ -16,6 +16,7 @@ namespace Galvitia.State.Enum
         Public = Room,
         PersonalBooking = Personal,
         Shared = Personal,
-        RecurringAppointment = Personal
+        RecurringAppointment = Personal,
+        ROOM = Room
     }
 }

@@ -20,6 +20,8 @@ namespace Galvitia.State.Enum
         Presentation = Extended,
         // Screens the room program leaves out of screen sharing.
         Taskbar = 3,
-        Hdmi = 4
+        Hdmi = 4,
+        // The touch panel GalbeLix's taskbar opens the trackpad and keyboard on.
+        Panel = Console
     }
 }
