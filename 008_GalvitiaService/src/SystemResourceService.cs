@@ -78,7 +78,7 @@ namespace Galvitia.Service
                 "zoomautomationservice",
                 "SMARTTeamWorks-trackpad",
                 "SMARTTeamWorks-keyboard",
-                "SMARTTeamWorks-camera",
+                "peldalix",
                 "settings"
             };
 

@@ -34,7 +34,7 @@ namespace Galvitia.Service.Helper
         /// </summary>
         private List<int> _countRecords = new List<int>();
         private readonly string _assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        private readonly string _panaCastApp = "SMARTTeamWorks-Panacast";
+        private readonly string _panaCastApp = "AlviTec";
         private readonly string _huddlyApp = "HuddlyPeopleCount";
 
         /// <summary>
