@@ -17,6 +17,7 @@ using GalbeLix.State.Enum;
 using Galvitia.Service.Cloud;
 using GalbeLix.State.SubState;
 using GalbeLix.Service;
+using GoogleDriveService = WhiteboardBase.GoogleDriveService;
 
 namespace GalbeLix.Actor
 {
@@ -163,7 +164,7 @@ namespace GalbeLix.Actor
                     // The ended meeting goes back to not-started with no extension and both
                     // instant flags cleared. That way the next refresh's union no longer keeps it
                     // as a local instant meeting.
-                    meetings[i] = meetingState.With(hasStarted: false, lastExtendedEndTime: DateTime.MinValue).WithFlag("isFakeFromInstant", false).WithFlag("isFakeFromInstantPersonal", false);
+                    meetings[i] = meetingState.With(hasCheckin: false, overrideDate: DateTime.MinValue).WithFlag("isFakeFromInstant", false).WithFlag("isFakeFromInstantPersonal", false);
                     break;
                 }
             }
@@ -199,7 +200,7 @@ namespace GalbeLix.Actor
                 // replace its slot.
                 if (meetingState.Title == meeting.Title && meetingState.TimeSlot.StartDate == meeting.TimeSlot.StartDate)
                 {
-                    meetings[i] = meetingState.With(timeSlot: meetingState.TimeSlot.With(startDate, endDate), hasStarted: true, lastExtendedEndTime: DateTime.Now);
+                    meetings[i] = meetingState.With(timeSlot: meetingState.TimeSlot.With(startDate, endDate), hasCheckin: true, overrideDate: DateTime.Now);
                     break;
                 }
             }

@@ -108,5 +108,24 @@ namespace Program.Tests
             actor.LoadLocalization();
             Assert.Same(LocalizationHelper.Localizations, actor.LocalizationStream.Value);
         }
+
+        [Fact]
+        public void ApplicationManagerActor_MoveUpAndRemove_RenumberTheList_UnknownIdChangesNothing()
+        {
+            var apps = new[] { "A", "B", "C" }.Select((n, i) => new ApplicationState(Guid.NewGuid(), i, n, n + ".exe", "", "")).ToList();
+            var config = new MainState(null, null, null, null, null, null, null, new ApplicationManagerState(apps), new ConferenceSystemState(null),
+                false, false, false, false, false, false);
+            var actor = new ApplicationManagerActor(new BehaviorSubject<MainState>(config).ToBehavior(null), null, new GalbeLixResourceService());
+            ApplicationManagerState last = null;
+            actor.ApplicationManagerStream.Subscribe(s => last = s);
+
+            actor.MoveApplicationUp(apps[2].Id);
+            actor.MoveApplicationUp(Guid.NewGuid());
+            actor.RemoveApplication(apps[0].Id);
+            actor.AddApplication();
+
+            Assert.Equal(new[] { "C", "B", "" }, last.Applications.Select(a => a.Name));
+            Assert.Equal(new[] { 0, 1, 2 }, last.Applications.Select(a => a.OrderInList));
+        }
     }
 }
