@@ -87,6 +87,7 @@ namespace GalbeLix.Actor
         {
             _officeCalendarManager = officeCalendarManager;
             _googleCalendarManager = googleCalendarManager;
+            DataProvider.Shared.CalendarProvider.Manager = googleCalendarManager;
         }
 
         /// <summary>

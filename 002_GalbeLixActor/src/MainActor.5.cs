@@ -211,40 +211,40 @@ namespace GalbeLix.Actor
                         switch (meeting.OnlineMeetingType)
                         {
                             case ConferenceSystemType.Teams:
-                                openned = TeamsAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = TeamsAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.Zoom:
-                                openned = ZoomAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = ZoomAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.Webex:
-                                openned = WebexAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = WebexAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.GoogleMeet:
-                                openned = GoogleMeetAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = GoogleMeetAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.GoToMeeting:
-                                openned = GoToMeetingAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = GoToMeetingAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.Dialpad:
-                                openned = DialpadAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = DialpadAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.RingCentral:
-                                openned = RingCentralAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = RingCentralAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.AmazonChime:
-                                openned = AmazonChimeAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = AmazonChimeAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.Skype:
-                                openned = SkypeAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = SkypeAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.Zoho:
-                                openned = ZohoAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = ZohoAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.Whereby:
-                                openned = WherebyAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = WherebyAutomation.Default.HandleWindows(2);
                                 break;
                             case ConferenceSystemType.TrueConf:
-                                openned = TrueConfAutomation.Default.HandleWindows(2, monitorUsage:DataProvider.PassiveMonitorUsage);
+                                openned = TrueConfAutomation.Default.HandleWindows(2);
                                 break;
                         }
 
@@ -252,7 +252,7 @@ namespace GalbeLix.Actor
                         // system resource service.
                         if (!openned)
                         {
-                            _systemResourceService.LaunchOnlineMeeting(meeting, true, "", monitorUsage:DataProvider.PassiveMonitorUsage);
+                            _systemResourceService.LaunchOnlineMeeting(meeting, true, "", passiveMonitor:DataProvider.PassiveMonitorUsage);
                         }
 
                         // Null Id and path tell the caller that no new meeting was created.
@@ -282,7 +282,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                             {
-                                if (!TeamsAutomation.Default.HandleWindows(1, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                if (!TeamsAutomation.Default.HandleWindows(1))
                                 {
                                     TeamsAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                 }
@@ -302,7 +302,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                             {
-                                if (!ZoomAutomation.Default.HandleWindows(1, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                if (!ZoomAutomation.Default.HandleWindows(1))
                                 {
                                     ZoomAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                 }
@@ -321,7 +321,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                             {
-                                if (!WebexAutomation.Default.HandleWindows(1, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                if (!WebexAutomation.Default.HandleWindows(1))
                                 {
                                     WebexAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                 }
@@ -341,7 +341,7 @@ namespace GalbeLix.Actor
                             {
                                 // Google Meet and the types after it pass 10 to HandleWindows,
                                 // where Teams, Zoom and Webex pass 1.
-                                if (!GoogleMeetAutomation.Default.HandleWindows(10, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                if (!GoogleMeetAutomation.Default.HandleWindows(10))
                                 {
                                      GoogleMeetAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                 }
@@ -359,7 +359,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                                 {
-                                    if (!DialpadAutomation.Default.HandleWindows(10, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                    if (!DialpadAutomation.Default.HandleWindows(10))
                                     {
                                         DialpadAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                     }
@@ -379,7 +379,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                                 {
-                                    if (!RingCentralAutomation.Default.HandleWindows(10, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                    if (!RingCentralAutomation.Default.HandleWindows(10))
                                     {
                                         RingCentralAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                     }
@@ -399,7 +399,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                                 {
-                                    if (!AmazonChimeAutomation.Default.HandleWindows(10, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                    if (!AmazonChimeAutomation.Default.HandleWindows(10))
                                     {
                                         AmazonChimeAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                     }
@@ -419,7 +419,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                                 {
-                                    if (!SkypeAutomation.Default.HandleWindows(10, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                    if (!SkypeAutomation.Default.HandleWindows(10))
                                     {
                                         SkypeAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                     }
@@ -439,7 +439,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                                 {
-                                    if (!ZohoAutomation.Default.HandleWindows(10, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                    if (!ZohoAutomation.Default.HandleWindows(10))
                                     {
                                         ZohoAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                     }
@@ -459,7 +459,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                                 {
-                                    if (!WherebyAutomation.Default.HandleWindows(10, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                    if (!WherebyAutomation.Default.HandleWindows(10))
                                     {
                                         WherebyAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                     }
@@ -479,7 +479,7 @@ namespace GalbeLix.Actor
                         {
                             await Task.Run(() =>
                                 {
-                                    if (!TrueConfAutomation.Default.HandleWindows(10, monitorUsage:DataProvider.PassiveMonitorUsage))
+                                    if (!TrueConfAutomation.Default.HandleWindows(10))
                                     {
                                         TrueConfAutomation.Default.CreateInstantMeeting(defaultPath, _systemResourceService, _calendarSharingService, meeting, DataProvider.InstantMeetingDefaultDuration, DataProvider.PassiveMonitorUsage, DataProvider.FreeRoomDelay, callbackUpdateMeeting);
                                     }
@@ -499,7 +499,7 @@ namespace GalbeLix.Actor
                         var path = ConferenceSystemHelper.GetDefaultPath(selected, defaultPath);
                         callbackUpdateMeeting?.Invoke(string.Empty, path);
                          _systemResourceService.LaunchSessionApplicationAsync(meeting?.Id, defaultPath,
-                             "", "", false, true, monitorUsage: Galvitia.State.Enum.ApplicationType.Window);
+                             "", "", false, true, appType: Galvitia.State.Enum.ApplicationType.Window);
                         break;
                 }
 

@@ -118,9 +118,9 @@ namespace GalbeLix.Actor
 
                                  _whiteboardInteractionService
                                      .SetPodPluginSettings(
-                                         keepMobileSessionAlive: DataProvider.KeepMobileSessionAlive,
-                                         defaultHomeVersion: VersionPropertiesDefinition.Instance.Version.ToString(),
-                                         screens: DataProvider.ScreenDefinitions
+                                         keepAlive: DataProvider.KeepMobileSessionAlive,
+                                         productVersion: VersionPropertiesDefinition.Instance.Version.ToString(),
+                                         screenDefinitions: DataProvider.ScreenDefinitions
                                      );
                              }
                          });
@@ -152,7 +152,7 @@ namespace GalbeLix.Actor
                                              // tentative and flagged to skip the calendar server,
                                              // so the room list keeps it while the shared state is
                                              // cleared.
-                                             var m = personalCurrentMeeting.With(tentative: true).WithFlag("IgnoreExchange", true);
+                                             var m = personalCurrentMeeting.With(isFakeFromInstantPersonal: true).WithFlag("IgnoreExchange", true);
 
                                              var newList = _meetingListStream.Value.ValueOr(Enumerable.Empty<MeetingState>()).ToList();
                                              newList.Add(m);

@@ -205,7 +205,7 @@ namespace GalbeLix.Actor
             conferenceSystemStream.Subscribe(AppsAllowingChanged);
             localizationStream.Subscribe(i =>
             {
-                ((List<LocalizationLanguageState>) i).ForEach(lls =>
+                i.ToList().ForEach(lls =>
                 {
                     // Each language is stored as a hidden, non-launchable application entry
                     // matched by name, carrying that language's email recipients.
@@ -218,7 +218,7 @@ namespace GalbeLix.Actor
                                 IsCmd = false,
                                 IsBrowser = false,
                                 MonitorNumbers = new List<int>(),
-                                Name = lls.Language,
+                                Name = lls.Key,
                                 IsCollaborationApp = false,
                                 IsPreMeetingApp = false,
                                 LaunchArgs = null,
@@ -231,7 +231,7 @@ namespace GalbeLix.Actor
                                 ZOrder = 0,
                                 Emails = new List<EmailUserState>(lls.Emails.Select(em => new EmailUserState
                                     {EmailAddress = em.EmailAddress, Id = em.Id}))
-                            }, application => application.Name == lls.Language))));
+                            }, application => application.Name == lls.Key))));
                 });
                 // The localization state is published after the per-language entries, so
                 // subscribers to the selected language see it only once the email entries exist.

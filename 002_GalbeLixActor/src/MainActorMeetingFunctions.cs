@@ -352,8 +352,7 @@ namespace GalbeLix.Actor
             }, appointmentType, DataProvider.CanJoinDelay, string.Empty, default(CalendarProviderType),
                 ConferenceSystemType.Uninitialized, DataProvider.FreeRoomDelay);
 
-            _meetNowState = _meetNowState.With(isLocal: true, hasCheckin: true, canJoinRoom: true,
-                isLightMeetingStarted: _stateStream.Value.ScreenState.IsLightMeetingStarted);
+            _meetNowState = _meetNowState.With(isFakeMeeting: true, hasCheckin: true, canJoinDelay: 0);
 
             return _meetNowState;
         }

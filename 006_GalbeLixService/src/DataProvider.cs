@@ -33,6 +33,14 @@ namespace GalbeLix.Service
     /// </summary>
     public static class DataProvider
     {
+        /// <summary>
+        /// Providers shared by the actors.
+        /// </summary>
+        public static class Shared
+        {
+            public static SharedCalendarProvider CalendarProvider { get; } = new SharedCalendarProvider();
+        }
+
         private static readonly GalbeLixResourceService _resourceService = new GalbeLixResourceService();
         private static readonly CryptographicService _cryptographicService = new CryptographicService();
         private static ImmutableDictionary<string, string> configurationContent;

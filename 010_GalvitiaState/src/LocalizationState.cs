@@ -15,6 +15,10 @@ namespace Galvitia.State
         public string Name { get; set; }
         public string Flag { get; set; }
         public IDictionary<string, string> Translations { get; set; }
+        /// <summary>
+        /// The e-mail recipients of this language; none unless set.
+        /// </summary>
+        public IList<LocalizationEmailState> Emails { get; set; } = new List<LocalizationEmailState>();
 
         public LocalizationLanguageState(
             string key,

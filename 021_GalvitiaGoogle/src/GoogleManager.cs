@@ -461,6 +461,18 @@ namespace Galvitia.Google
             return await request.ExecuteAsync(cancelToken);
         }
 
+        /// <summary>
+        /// Adds the attendee to the event's attendee list and writes the event back.
+        /// </summary>
+        public async Task<Event> AddParticipantToEventAsync(string calendarName, string appointmentId, EventAttendee data, CancellationToken cancelToken = default)
+        {
+            var theEvent = await GoogleCalendar.Events.Get(calendarName, appointmentId).ExecuteAsync(cancelToken);
+
+            theEvent.Attendees = (theEvent.Attendees ?? new List<EventAttendee>()).Append(data).ToList();
+
+            return await GoogleCalendar.Events.Update(theEvent, calendarName, appointmentId).ExecuteAsync(cancelToken);
+        }
+
         public async Task RemoveCalendarEvent(string id, string calendarId, string flag = null, CancellationToken cancelToken = default)
         {
             var theEvent = await GoogleCalendar.Events.Get(calendarId, id).ExecuteAsync(cancelToken);

@@ -9,6 +9,7 @@ using GalbeLix.State.SubState;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;
 using Galvitia.State;
+using Galvitia.State.Data;
 using Galvitia.State.Enum;
 using Xunit;
 
@@ -126,6 +127,36 @@ namespace Program.Tests
 
             Assert.Equal(new[] { "C", "B", "" }, last.Applications.Select(a => a.Name));
             Assert.Equal(new[] { 0, 1, 2 }, last.Applications.Select(a => a.OrderInList));
+        }
+
+        private static MeetingState RoomMeeting(string id, double startInMinutes, double endInMinutes, bool hasCheckin)
+        {
+            var now = DateTime.Now;
+            return new MeetingState(id, id, "Room 1", new TimeSlotState(now.AddMinutes(startInMinutes), now.AddMinutes(endInMinutes)),
+                null, null, hasCheckin, 10, false, false, DateTime.MinValue, null, ConferenceSystemType.Other, null, false,
+                new ImmutableDictionary<string, bool>(), new ImmutableDictionary<string, string>(), null, null, null, null, false,
+                AppointmentType.Room, false, AppointmentScope.Internal, CalendarProviderType.Google, AppointmentScheduleType.Booked,
+                "Instant reservation", "Meet now", 10, null, null);
+        }
+
+        [Fact]
+        public void SharedCalendarActor_CheckInMatchesTitleAndStart_TerminateDropsInstantMeetings()
+        {
+            var actor = new SharedCalendarActor(new Subject<WhiteboardPipeState>(), null, null, null, new Subject<ConferenceSystemState>());
+            ISharedCalendarCommandHandler handler = actor;
+            var weekly = RoomMeeting("weekly", -10, 20, false);
+            var instant = RoomMeeting("instant", -5, 10, false).With(isFakeMeeting: true);
+            handler.UpdateMeetingList(new[] { RoomMeeting("other", -10, 20, false), weekly, instant });
+
+            var end = DateTime.Now.AddMinutes(40);
+            handler.CheckIn(weekly, weekly.TimeSlot.StartDate, end);
+            var checkedIn = handler.GetMeetings().Single(m => m.HasCheckin);
+            Assert.Equal("weekly", checkedIn.Id);
+            Assert.Equal(end, checkedIn.TimeSlot.EndDate);
+
+            handler.TerminateMeeting(checkedIn);
+            Assert.Equal(new[] { "other", "weekly" }, handler.GetMeetings().Select(m => m.Id));
+            Assert.DoesNotContain(handler.GetMeetings(), m => m.HasCheckin);
         }
     }
 }
