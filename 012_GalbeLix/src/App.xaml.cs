@@ -400,7 +400,7 @@ namespace GalbeLix
 
                 if (!string.IsNullOrEmpty(_sizeableScreenModel))
                 {
-                    var touchScreen = fixedScreens?.FirstOrDefault(s => s.ScreenType == ScreenDefinitionType.Touchpanel && s.Model == _sizeableScreenModel);
+                    var touchScreen = fixedScreens?.FirstOrDefault(s => s.ScreenType == ScreenDefinitionType.Panel && s.Model == _sizeableScreenModel);
                     // A screen with the model recorded as Sizeable at startup keeps that role even
                     // if reloading reports it as a touch panel.
                     if (touchScreen != null) touchScreen.ScreenType = ScreenDefinitionType.Sizeable;
@@ -427,7 +427,7 @@ namespace GalbeLix
 
                         // A touch-panel window that was still hidden causes one more full pass
                         // after another delay.
-                        if (!mWindow.IsVisible && ((IScreenDefinition)mWindow).ScreenType == ScreenDefinitionType.Touchpanel)
+                        if (!mWindow.IsVisible && ((IScreenDefinition)mWindow).ScreenType == ScreenDefinitionType.Panel)
                         {
                             appearOpen = true;
                         }

@@ -22,6 +22,8 @@ namespace Galvitia.State.Enum
         Taskbar = 3,
         Hdmi = 4,
         // The touch panel GalbeLix's taskbar opens the trackpad and keyboard on.
-        Panel = Console
+        Panel = Console,
+        // A screen GalbeLix records at start and keeps in that role when reloading calls it a touch panel.
+        Sizeable = 5
     }
 }
