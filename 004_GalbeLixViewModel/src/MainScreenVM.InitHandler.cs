@@ -560,16 +560,16 @@ namespace GalbeLix.ViewModel
                 }
             });
             this.CanDisplayIncomingMeeting = proxyScreenState.Select(c => c.CanDisplayIncomingMeeting).ToReactiveProperty();
-            popupCommandHandler.PopupState.Subscribe(c => this.PopupState.Value = c);
+            popupCommandHandler.StateStream.Subscribe(c => this.PopupState.Value = c);
             this.OpenSettingsMenu.Subscribe(o => popupCommandHandler.OpenPopup(PopupEnum.SettingsMenu));
             this.ClosePopups.Subscribe(o => popupCommandHandler.ClosePopups());
 
             //toast messages
-            this.ToggleToastMessages.Subscribe(o => toastMessageCommandHandler.Toggle());
+            this.ToggleToastMessages.Subscribe(o => toastMessageCommandHandler.TogglePanel());
             // Hidden messages stay in this list. HasToastMessage counts only messages that are not
             // dismissed.
-            this.ToastMessages = toastMessageCommandHandler.ToastState.Select(t => t.Messages.Select(i => new ToastMessageVM(i.Value))).ToReactiveProperty();
-            this.HasToastMessage = toastMessageCommandHandler.ToastState.Select(t => t.Messages.Any(m => !m.Value.Dismissed)).ToReactiveProperty();
+            this.ToastMessages = toastMessageCommandHandler.StateStream.Select(t => t.Messages.Select(i => new ToastMessageVM(i.Value))).ToReactiveProperty();
+            this.HasToastMessage = toastMessageCommandHandler.StateStream.Select(t => t.Messages.Any(m => !m.Value.Dismissed)).ToReactiveProperty();
             this.RemoveToastMessage.Subscribe(uid => toastMessageCommandHandler.Update(uid, message => message.With(visible:false)));
             this.DismissToastMessage.Subscribe(uid => toastMessageCommandHandler.Update(uid, message => message.With(dismissed:true)));
 
@@ -582,7 +582,7 @@ namespace GalbeLix.ViewModel
             var sbscribeConferenceSystemAllowed = StateStream.Create(c => c.ConferenceSystemState.Applications).Select(apps => apps.FirstOrDefault(a => a.Selected)?.Allowed == true).Subscribe(v => SelectedConferenceSystemAllowed.Value = v);
             this.VideoConferencesSecondStepChosen.Subscribe(action => mainCommandHandler.VideoConferencesSecondStepChosen(action));
             // Adding participants is possible only while the CallOut popup is open.
-            popupCommandHandler.PopupState.Subscribe(popupState => this.CanAddParticipant.Value = popupState.StateValue == PopupEnum.CallOut);
+            popupCommandHandler.StateStream.Subscribe(popupState => this.CanAddParticipant.Value = popupState.StateValue == PopupEnum.CallOut);
             this.VideoConferencesBackToSecondStep.Subscribe(o => mainCommandHandler.OpenVideoConferenceSecondStep());
             this.AddParticipantsToCurrentMeeting.Subscribe(o => this.VideoConferencesSecondStepChosen.Execute("add"));
 

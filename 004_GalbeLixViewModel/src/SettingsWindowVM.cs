@@ -66,7 +66,7 @@ namespace GalbeLix.ViewModel
             // Recomputed only when the localization state object changes.
             LanguageSelected = mainStateStream.Select(c => c.LocalizationState).DistinctUntilChanged().Select(c => c.GetSelectedLanguage()).ToReactiveProperty();
 
-            OpenRoomSettingsCommand.Subscribe(action: () =>
+            OpenRoomSettingsCommand.Subscribe(onNext: () =>
             {
                 try
                 {

@@ -9,6 +9,11 @@ namespace Galvitia.State
         Room,
         Personal,
         RoomMeeting = Room,
-        PersonalMeeting = Personal
+        PersonalMeeting = Personal,
+        // Where the room screen asks to open the whiteboard; the main actor shows it without a meeting.
+        Home = 3,
+        Workspace,
+        Spotlight,
+        InstantMeetingExtension
     }
 }

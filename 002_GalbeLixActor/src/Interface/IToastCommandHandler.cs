@@ -1,10 +1,12 @@
 using GalbeLix.State.SubState;
 using System;
+using Galvitia.Service.Interface;
 
 namespace GalbeLix.Actor.Interface
 {
     public interface IToastCommandHandler
     {
+        IBehavior<ToastState> StateStream { get; }
 
         /// <summary>
         /// Toasts are identified by Uid; pushing an existing Uid has no effect.
