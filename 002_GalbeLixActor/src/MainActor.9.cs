@@ -148,8 +148,9 @@ namespace GalbeLix.Actor
 
                                          if (personalCurrentMeeting != null)
                                          {
-                                             // The checked-in personal meeting is re-added as
-                                             // tentative and flagged to skip the calendar server,
+                                             // The checked-in personal meeting is re-added as a
+                                             // local copy of a personal meeting
+                                             // (isFakeFromInstantPersonal) and flagged to skip the calendar server,
                                              // so the room list keeps it while the shared state is
                                              // cleared.
                                              var m = personalCurrentMeeting.With(isFakeFromInstantPersonal: true).WithFlag("IgnoreExchange", true);
