@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Galvitia.Automation;
@@ -7,6 +10,7 @@ using Galvitia.Service;
 using Galvitia.Service.Automation;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;
+using Galvitia.State.Enum;
 using NamedPipeWrapper;
 using Newtonsoft.Json;
 using Xunit;
@@ -149,7 +153,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public async Task WhiteboardPipeClient_QueuesUntilAppStartedThenMatchesResponses()
+        public async Task WhiteboardPipeClient_QueuesUntilAppStartedThenMatchesResponses_InteractionServiceReadsThem()
         {
             var server = new NamedPipeServer<string>("WhiteboardPipeServer");
             var received = new BlockingCollection<(NamedPipeConnection<string, string> Connection, string Message)>();
@@ -182,11 +186,91 @@ namespace Program.Tests
                 plain.Connection.PushMessage(JsonConvert.SerializeObject(new PipeServerResponse { RequestId = request.RequestId, ResponseData = new { DropBox = true }, Success = true }));
                 Assert.Same(answered.Task, await Task.WhenAny(answered.Task, Task.Delay(Wait)));
                 Assert.True((bool)(await answered.Task).ResponseData.DropBox);
+
+                // The interaction service (the client is started now): the matched answer becomes the meeting state,
+                // CanSave falling back to IsLocal; without an answer the caller still gets one, default, state.
+                var service = new WhiteboardInteractionService(null);
+                var states = new BlockingCollection<WhiteboardMeetingState>();
+                service.GetCurrentWhiteboardState(states.Add);
+                var stateRequest = JsonConvert.DeserializeObject<PipeClientRequest>(received.Take(new CancellationTokenSource(Wait).Token).Message);
+                Assert.Equal("GetCurrentWhiteboardState", stateRequest.RequestKey);
+                plain.Connection.PushMessage(JsonConvert.SerializeObject(new PipeServerResponse { RequestId = request.RequestId, ResponseData = new { CurrentMeeting = new { IsLocal = false, HasData = false } }, Success = true }));
+                plain.Connection.PushMessage(JsonConvert.SerializeObject(new PipeServerResponse { RequestId = stateRequest.RequestId, ResponseData = new { CurrentMeeting = new { IsLocal = true, HasData = true } }, Success = true }));
+                Assert.True(states.TryTake(out var state, Wait));
+                Assert.True(state.IsLocal && state.HasData && state.CanSave);
+
+                service.GetCurrentWhiteboardState(states.Add);
+                Assert.True(states.TryTake(out state, Wait));
+                Assert.False(state.IsLocal || state.HasData || state.CanSave);
+                Assert.False(states.TryTake(out _, TimeSpan.FromMilliseconds(500)));
             }
             finally
             {
                 client.Stop();
                 server.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task PipeWorkerService_WithoutPmcWorkerGivesFalseWithinItsLimit()
+        {
+            using (var service = new PipeWorkerService())
+            {
+                var sent = service.TrySendAsync(new PipeKeyMessage("StatsAppStarted", new { MeetingId = "m1" }));
+
+                Assert.Same(sent, await Task.WhenAny(sent, Task.Delay(TimeSpan.FromSeconds(5))));
+                Assert.False(await sent);
+            }
+        }
+
+        [Fact]
+        public void MonitoredProcessService_RewritesPathAndParametersBeforeStarting()
+        {
+            // Stand-ins for chrome.exe and a tool, on the PATH, writing down the arguments they were started with.
+            var dir = Path.Combine(Path.GetTempPath(), "GalvitiaServiceTests." + Guid.NewGuid());
+            var log = Path.Combine(dir, "args.txt");
+            Directory.CreateDirectory(dir);
+            foreach (var name in new[] { "chrome.exe", "tool.exe" })
+            {
+                File.WriteAllText(Path.Combine(dir, name), "#!/bin/sh\necho \"$(basename \"$0\") $@\" >> \"$(dirname \"$0\")/args.txt\"\n");
+                Process.Start("chmod", $"+x \"{Path.Combine(dir, name)}\"").WaitForExit();
+            }
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            var service = new MonitoredProcessService(new List<string>(), false, 0, new List<ScreenDefinition>());
+
+            // The line the launch wrote, or null. Under Mono, listing the running processes first fails when one of them
+            // exits meanwhile (the launch is then not tried nor remembered), so it is asked again. After starting, the
+            // service waits for a window on the calling thread, so each launch runs on its own.
+            string Launch(string appPath, string parameters, ApplicationType appType = ApplicationType.BROWSER, int tries = 5)
+            {
+                for (var i = 0; i < tries; i++)
+                {
+                    var count = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+                    Task.Run(() => service.LaunchedAppAndMonitor(null, appPath, parameters, null, appType: appType));
+                    for (var until = DateTime.UtcNow.AddSeconds(3); DateTime.UtcNow < until; Thread.Sleep(50))
+                    {
+                        var lines = File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+                        if (lines.Length > count)
+                            return lines[count];
+                    }
+                }
+                return null;
+            }
+
+            try
+            {
+                Assert.Equal("chrome.exe https://127.0.0.1/meeting --incognito --new-window --kiosk", Launch("https://127.0.0.1/meeting", "--kiosk"));
+                Assert.Equal("chrome.exe https://127.0.0.1/conference", Launch("https://127.0.0.1/conference", "", ApplicationType.VC));
+                Assert.Equal("tool.exe -a -b", Launch(Path.Combine(dir, "tool.exe") + " -a", "-b"));
+                // The same path again within ten seconds is not started again.
+                Assert.Null(Launch(Path.Combine(dir, "tool.exe") + " -a", "-b", tries: 1));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                MonitoredProcessService.KeepAliveVideoConferenceMonitoring = false;
+                Directory.Delete(dir, true);
             }
         }
 
