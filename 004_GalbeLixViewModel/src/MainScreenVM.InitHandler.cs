@@ -232,7 +232,7 @@ namespace GalbeLix.ViewModel
                 }
             });
             //other
-            CanStartInstantMeeting.Value = PEInterop.CurrentVideoConference == ConferenceSystemType.NONE;
+            CanStartInstantMeeting.Value = CurrentVideoConference.Value == ConferenceSystemType.NONE;
             // An instant meeting becomes startable only when no video conference is active. That
             // state also starts or stops AirServer monitoring and is reported to the pod camera.
             // The subscription fires immediately with the initial value.
@@ -301,7 +301,7 @@ namespace GalbeLix.ViewModel
             // Termination runs on a thread-pool thread so the UI thread is not blocked.
             this.LeaveCurrentMeeting.Subscribe(o => Task.Run(() => mainCommandHandler.TerminateCurrentMeeting()));
             // Blocks until the first emission. CurrentVideoConference is assigned further down, so
-            // at this point it still holds its default value.
+            // at this point it still holds NONE.
             LaunchVideoConferenceEnabled.Value = StateStream.Create(c => c.VideoMeetingLaunched).Select(vcLaunched => vcLaunched && new ConferenceSystemType[] { ConferenceSystemType.Teams }.Contains(CurrentVideoConference.Value)).FirstAsync().Wait();
 
             // Microphones 

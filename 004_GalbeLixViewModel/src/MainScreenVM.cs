@@ -103,7 +103,8 @@ namespace GalbeLix.ViewModel
         public ReactiveProperty<bool> CanAddParticipant { get; } = new ReactiveProperty<bool>();
         public ReactiveProperty<bool> VideoConferenceRecognized { get; } = new ReactiveProperty<bool>();
         public ReactiveProperty<bool> VideoMeetingLaunched { get; } = new ReactiveProperty<bool>();
-        public ReactiveProperty<ConferenceSystemType> CurrentVideoConference { get; } = new ReactiveProperty<ConferenceSystemType>();
+        // NONE until the constructor follows the screen state: no conference runs when the room screen starts.
+        public ReactiveProperty<ConferenceSystemType> CurrentVideoConference { get; } = new ReactiveProperty<ConferenceSystemType>(ConferenceSystemType.NONE);
         public ReactiveProperty<bool> LoadingVideoConference { get; } = new ReactiveProperty<bool>();
         public ReactiveProperty<ConferenceSystemType> SingleConferenceSystem { get; } = new ReactiveProperty<ConferenceSystemType>(ConferenceSystemType.NONE);
         public ReactiveProperty<bool> IsLightMeetingStarted { get; } = new ReactiveProperty<bool>();

@@ -18,11 +18,12 @@ namespace GalbeLix.ViewModel
         }
 
         /// <summary>
-        /// The part the selector picks, each time it changes.
+        /// The part the selector picks, each time it changes; a part not set yet (null, such as an
+        /// event that has not happened) is skipped.
         /// </summary>
         public IObservable<T> Create<T>(Func<MainState, T> selector)
         {
-            return _stateStream.Select(selector).DistinctUntilChanged();
+            return _stateStream.Select(selector).Where(part => part != null).DistinctUntilChanged();
         }
     }
 }

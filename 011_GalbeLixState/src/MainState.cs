@@ -48,6 +48,18 @@ namespace GalbeLix.State
 
         public bool JoinMeetNow { get; private set; }
 
+        // The other actors' states the room screen reads beside the main actor's; the composition
+        // sets them on each main state. The events stay null until the first one.
+        public SharedCalendarState SharedCalendarState { get; private set; }
+
+        public WhiteboardPipeState WhiteboardPipeState { get; private set; }
+
+        public WhiteboardEventState WhiteboardState { get; private set; }
+
+        public WindowsManagementState WindowsManagementState { get; private set; }
+
+        public EventArgs ExtendCurrentMeetingCountdownEvent { get; private set; }
+
         public MainState(string roomTitle, IEnumerable<MeetingState> meetings, IEnumerable<MeetingState> personalMeetings, IEnumerable<SearchUserData> meetingParticipants, ScreenState screenState, LocalizationState localizationState, ImmutableDictionary<string, string> configurationValues, ApplicationManagerState applicationManagerState, ConferenceSystemState conferenceSystemState, bool dropBoxIsConnected, bool googleDriveIsConnected, bool oneDriveIsConnected, bool startVcAfterJoinRequested, bool videoMeetingLaunched, bool passiveMonitorUsage)
         {
             RoomTitle = roomTitle;
@@ -73,7 +85,8 @@ namespace GalbeLix.State
         /// set explicitly.
         /// </summary>
         public MainState With(string roomTitle = null, IEnumerable<MeetingState> meetings = null, IEnumerable<MeetingState> personalMeetings = null, IEnumerable<SearchUserData> meetingParticipants = null, ScreenState screenState = null, LocalizationState localizationState = null, ImmutableDictionary<string, string> configurationValues = null, ApplicationManagerState applicationManagerState = null, ConferenceSystemState conferenceSystemState = null, bool? dropBoxIsConnected = null, bool? googleDriveIsConnected = null, bool? oneDriveIsConnected = null, bool? startVcAfterJoinRequested = null, bool? videoMeetingLaunched = null, bool? passiveMonitorUsage = null,
-            ImmutableDictionary<string, string> configValues = null, IEnumerable<SearchUserData> searchUserData = null, bool? launchedVideoMeeting = null, bool? isCollocatedLightMeeting = null, bool? joinMeetNow = null)
+            ImmutableDictionary<string, string> configValues = null, IEnumerable<SearchUserData> searchUserData = null, bool? launchedVideoMeeting = null, bool? isCollocatedLightMeeting = null, bool? joinMeetNow = null,
+            SharedCalendarState sharedCalendarState = null, WhiteboardPipeState whiteboardPipeState = null, WhiteboardEventState whiteboardState = null, WindowsManagementState windowsManagementState = null, EventArgs extendCurrentMeetingCountdownEvent = null)
         {
             // configValues, searchUserData and launchedVideoMeeting are the names some callers use
             // for configurationValues, meetingParticipants and videoMeetingLaunched.
@@ -95,7 +108,12 @@ namespace GalbeLix.State
                 passiveMonitorUsage ?? PassiveMonitorUsage)
             {
                 IsCollocatedLightMeeting = isCollocatedLightMeeting ?? IsCollocatedLightMeeting,
-                JoinMeetNow = joinMeetNow ?? JoinMeetNow
+                JoinMeetNow = joinMeetNow ?? JoinMeetNow,
+                SharedCalendarState = sharedCalendarState ?? SharedCalendarState,
+                WhiteboardPipeState = whiteboardPipeState ?? WhiteboardPipeState,
+                WhiteboardState = whiteboardState ?? WhiteboardState,
+                WindowsManagementState = windowsManagementState ?? WindowsManagementState,
+                ExtendCurrentMeetingCountdownEvent = extendCurrentMeetingCountdownEvent ?? ExtendCurrentMeetingCountdownEvent
             };
         }
 
@@ -108,7 +126,12 @@ namespace GalbeLix.State
             return new MainState(RoomTitle, Meetings, PersonalMeetings, MeetingParticipants, screenState(ScreenState), LocalizationState, ConfigurationValues, ApplicationManagerState, ConferenceSystemState, DropBoxIsConnected, GoogleDriveIsConnected, OneDriveIsConnected, StartVcAfterJoinRequested, VideoMeetingLaunched, PassiveMonitorUsage)
             {
                 IsCollocatedLightMeeting = IsCollocatedLightMeeting,
-                JoinMeetNow = JoinMeetNow
+                JoinMeetNow = JoinMeetNow,
+                SharedCalendarState = SharedCalendarState,
+                WhiteboardPipeState = WhiteboardPipeState,
+                WhiteboardState = WhiteboardState,
+                WindowsManagementState = WindowsManagementState,
+                ExtendCurrentMeetingCountdownEvent = ExtendCurrentMeetingCountdownEvent
             };
         }
     }

@@ -33,7 +33,23 @@ namespace Program.Tests
             source.OnNext(State("Room B"));
             Assert.Equal(new[] { "Room A", "Room B" }, titles);
         }
-    
+
+        [Fact]
+        public void MainStateStream_EventPartComesOnlyWhenTheEventHappens()
+        {
+            var source = new BehaviorSubject<MainState>(State("Room A"));
+            var events = new List<EventArgs>();
+
+            // MainScreenVM ends or extends the meeting on each countdown event, so none may come at start.
+            new MainStateStream(source).Create(c => c.ExtendCurrentMeetingCountdownEvent).Subscribe(events.Add);
+            Assert.Empty(events);
+
+            var elapsed = new EventArgs();
+            source.OnNext(source.Value.With(extendCurrentMeetingCountdownEvent: elapsed));
+            source.OnNext(source.Value.With(roomTitle: "Room B"));
+            Assert.Equal(new[] { elapsed }, events);
+        }
+
         /// <summary>Records the calls made on the main command handler; SetupVideoConferenceSearchParticipants answers canSearch.</summary>
         private class MainCommandRecorder : RealProxy
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Interop;
@@ -109,7 +110,13 @@ namespace GalbeLix._V4.Windows
             }
 
             // What the view models read
-            GalbeLixMainStateStream.MainStateStream = new MainStateStream(mainActor.StateStream);
+            // The main state carries the other actors' states and the events the room screen reads.
+            GalbeLixMainStateStream.MainStateStream = new MainStateStream(mainActor.StateStream.CombineLatest(
+                sharedCalendarActor.SharedStateStream, whiteboardPipeServerActor.WhiteboardPipeStateStream, systemResourceActor.WindowsManagementStream,
+                whiteboardPipeServerActor.WhiteboardEventStream,
+                Observable.FromEventPattern(h => mainActor.ExtendTimeElapsed += h, h => mainActor.ExtendTimeElapsed -= h).Select(e => e.EventArgs).StartWith((EventArgs)null),
+                (main, shared, pipe, windows, whiteboard, countdown) => main.With(sharedCalendarState: shared, whiteboardPipeState: pipe,
+                    windowsManagementState: windows, whiteboardState: whiteboard, extendCurrentMeetingCountdownEvent: countdown)));
             GalbeLixMainCommandHandler.Instance = mainActor;
             GalbeLixApplicationManagerCommandHandler.Instance = applicationManagerActor;
             GalbeLixToastCommandHandler.Instance = toastActor;
