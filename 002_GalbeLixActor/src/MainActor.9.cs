@@ -118,9 +118,9 @@ namespace GalbeLix.Actor
 
                                  _whiteboardInteractionService
                                      .SetPodPluginSettings(
-                                         keepMobileSessionAlive: DataProvider.KeepMobileSessionAlive,
-                                         defaultHomeVersion: VersionPropertiesDefinition.Instance.Version.ToString(),
-                                         screens: DataProvider.ScreenDefinitions
+                                         keepAlive: DataProvider.KeepMobileSessionAlive,
+                                         productVersion: VersionPropertiesDefinition.Instance.Version.ToString(),
+                                         screenDefinitions: DataProvider.ScreenDefinitions
                                      );
                              }
                          });
@@ -148,11 +148,12 @@ namespace GalbeLix.Actor
 
                                          if (personalCurrentMeeting != null)
                                          {
-                                             // The checked-in personal meeting is re-added as
-                                             // tentative and flagged to skip the calendar server,
+                                             // The checked-in personal meeting is re-added as a
+                                             // local copy of a personal meeting
+                                             // (isFakeFromInstantPersonal) and flagged to skip the calendar server,
                                              // so the room list keeps it while the shared state is
                                              // cleared.
-                                             var m = personalCurrentMeeting.With(tentative: true).WithFlag("IgnoreExchange", true);
+                                             var m = personalCurrentMeeting.With(isFakeFromInstantPersonal: true).WithFlag("IgnoreExchange", true);
 
                                              var newList = _meetingListStream.Value.ValueOr(Enumerable.Empty<MeetingState>()).ToList();
                                              newList.Add(m);
