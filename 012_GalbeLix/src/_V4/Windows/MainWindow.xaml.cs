@@ -104,7 +104,7 @@ namespace GalbeLix._V4.Windows
             whiteboardPipeServerActor.LateInitialization(mainActor);
 
             // The conference windows each automation watches report to the main actor.
-            foreach (IAutomationService automation in new IAutomationService[] { ZoomAutomation.Default, TeamsAutomation.Default, WebexAutomation.Default, GoogleMeetAutomation.Default })
+            foreach (IConferenceAutomationService automation in new IConferenceAutomationService[] { ZoomAutomation.Default, TeamsAutomation.Default, WebexAutomation.Default, GoogleMeetAutomation.Default })
             {
                 automation.AttachWindowsEvents(screens, whiteboardInteractionService, mainActor.OnVideoMeetingLaunched, mainActor.OnVideoMeetingClosed);
             }
@@ -114,7 +114,7 @@ namespace GalbeLix._V4.Windows
             GalbeLixMainStateStream.MainStateStream = new MainStateStream(mainActor.StateStream.CombineLatest(
                 sharedCalendarActor.SharedStateStream, whiteboardPipeServerActor.WhiteboardPipeStateStream, systemResourceActor.WindowsManagementStream,
                 whiteboardPipeServerActor.WhiteboardEventStream,
-                Observable.FromEventPattern(h => mainActor.ExtendTimeElapsed += h, h => mainActor.ExtendTimeElapsed -= h).Select(e => e.EventArgs).StartWith((EventArgs)null),
+                Observable.FromEventPattern(h => mainActor.ExtendTimeElapsed += h, h => mainActor.ExtendTimeElapsed -= h).Select(e => (EventArgs)e.EventArgs).StartWith((EventArgs)null),
                 (main, shared, pipe, windows, whiteboard, countdown) => main.With(sharedCalendarState: shared, whiteboardPipeState: pipe,
                     windowsManagementState: windows, whiteboardState: whiteboard, extendCurrentMeetingCountdownEvent: countdown)));
             GalbeLixMainCommandHandler.Instance = mainActor;

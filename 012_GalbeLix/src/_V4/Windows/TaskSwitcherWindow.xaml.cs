@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using Artefact.Interface;
 using CoreLibraries.Extensions;
 using Galvitia.Service;
 using Galvitia.Service.Data;
@@ -19,7 +18,6 @@ using Galvitia.State.Enum;
 using GalbeLix.Actor;
 using GalbeLix.ArtefactEx;
 using GalbeLix.Service;
-using GalbeLix.Service.Communication;
 using GalbeLix.State.SubState;
 using GalbeLix.ViewModel;
 
@@ -305,7 +303,7 @@ namespace GalbeLix._V4.Windows
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void pplicationsCallback(IEnumerable<SubViewModel.ApplicationVM> obj)
+        private void pplicationsCallback(IEnumerable<ViewModel.SubViewModel.ApplicationVM> obj)
         {
             // The list is replaced as a whole. Each entry also hides the switcher when its app
             // launches.
@@ -313,7 +311,7 @@ namespace GalbeLix._V4.Windows
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private SubViewModel.ApplicationVM subscribeApp(SubViewModel.ApplicationVM a)
+        private ViewModel.SubViewModel.ApplicationVM subscribeApp(ViewModel.SubViewModel.ApplicationVM a)
         {
             a.LaunchApplication.Subscribe(_ => HideTaskSwitcher());
 

@@ -5,7 +5,6 @@ using Galvitia.Service.Helper;
 using Galvitia.Service.Interface;
 using static Galvitia.Service.Helper.Interop;
 using Galvitia.State.Enum;
-using Galvitia.State.StateModel;
 using CefSharp;
 using CefSharp.Wpf;
 using CoreLibraries.Extensions;
@@ -25,7 +24,6 @@ using GalbeLix.Behaviors;
 using GalbeLix.Service;
 using GalbeLix.State.Enum;
 using GalbeLix.ViewModel;
-using IEvent = GalbeLix.Actor.IEvent;
 
 namespace GalbeLix._V4.Windows
 {
