@@ -140,6 +140,9 @@ namespace GalbeLix._V4.Windows
             }
             var appWindowsHandles = appWindows.Select(w => new WindowInteropHelper(w).EnsureHandle()).ToList();
 
+            // The taskbar's volume and microphone controls, the whiteboard's audio commands and the
+            // health check read the devices once their watchers are up.
+            HealthCheckWindows.AudioVideoHealth.Default.EnsureInitialized();
             var taskbarWindowVM = new TaskbarWindowVM(mainScreenVM, whiteboardInteractionService, systemResourceActor, owner => TaskSwitcherWindow.Default.Show(owner));
             var taskbarWindows = screens.Where(s => s.ScreenType == ScreenDefinitionType.Main || s.ScreenType == ScreenDefinitionType.Console)
                                         .Select(s => new TaskbarWindow(taskbarWindowVM, appWindowsHandles, s))
