@@ -41,6 +41,8 @@ namespace Program.Tests
             var folder = NewFolder();
             var expiration = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero);
             var cache = new WebexCache(folder);
+            // Its own load runs on a background task and would overwrite values set while it runs: let it finish first.
+            await Task.Delay(500);
             Write(() => cache.AccessToken = "webex-access");
             Write(() => cache.RefreshToken = "webex-refresh");
             Write(() => cache.UserAccessTokenExpiration = expiration);
