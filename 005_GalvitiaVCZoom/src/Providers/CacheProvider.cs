@@ -1,10 +1,10 @@
 using CoreLibraries.Common;
+using Galvitia.Service;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Security.AccessControl;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 
@@ -22,6 +22,7 @@ namespace Galvitia.VC.Zoom.Providers
 
       private readonly string _cachePath;
       private readonly object _lockFile = new object();
+      private readonly CryptographicService _cryptographicService = new CryptographicService();
 
       public CacheProvider(string path)
       {
@@ -91,55 +92,17 @@ namespace Galvitia.VC.Zoom.Providers
       /// </summary>
       private string Decrypt(string cipherText)
       {
-         try
+         var text = _cryptographicService.Decrypt(cipherText);
+         if (string.IsNullOrEmpty(text) && !string.IsNullOrEmpty(cipherText) && File.Exists(_cachePath))
          {
-            if (string.IsNullOrEmpty(cipherText))
-            {
-               return string.Empty;
-            }
-
-            using (var aes = CreateCipher())
-            {
-               var encryptedData = Convert.FromBase64String(cipherText);
-               return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(encryptedData, 0, encryptedData.Length));
-            }
+            File.Delete(_cachePath);
          }
-         catch
-         {
-            if (File.Exists(_cachePath))
-            {
-               File.Delete(_cachePath);
-            }
-            return string.Empty;
-         }
+         return text;
       }
 
       private string Encrypt(string plainText)
       {
-         if (string.IsNullOrEmpty(plainText))
-         {
-            return string.Empty;
-         }
-
-         using (var aes = CreateCipher())
-         {
-            var plainBytes = Encoding.UTF8.GetBytes(plainText);
-            return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plainBytes, 0, plainBytes.Length));
-         }
-      }
-
-      /// <summary>
-      /// Rijndael-192 with the same placeholder key and IV as the Webex cache.
-      /// </summary>
-      private static RijndaelManaged CreateCipher()
-      {
-         return new RijndaelManaged
-         {
-            KeySize = 192,
-            BlockSize = 192,
-            Key = Encoding.ASCII.GetBytes("PLACEHOLDER_KEY__0123456789".Substring(0, 24)),
-            IV = Encoding.ASCII.GetBytes("PLACEHOLDER_IV_012345678"),
-         };
+         return _cryptographicService.Encrypt(plainText);
       }
    }
 }
