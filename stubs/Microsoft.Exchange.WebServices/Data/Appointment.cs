@@ -1,10 +1,15 @@
 // Stands in for Microsoft.Exchange.WebServices.Data.Appointment of the EWS Managed API (not served): only the members the room app calls.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.Exchange.WebServices.Data
 {
     public class Appointment : Item
     {
+        /// <summary>The properties the callers write, in the order of the EWS CalendarItem schema.</summary>
+        private static readonly PropertyDefinition[] Writable = { ItemSchema.Subject, ItemSchema.Body, AppointmentSchema.Start, AppointmentSchema.End, AppointmentSchema.RequiredAttendees, AppointmentSchema.OptionalAttendees };
+
         public Appointment(ExchangeService service) : base(service)
         {
             Set(AppointmentSchema.RequiredAttendees, new AttendeeCollection());
@@ -58,17 +63,32 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public void Save(FolderId destinationFolderId, SendInvitationsMode sendInvitationsMode)
         {
-            Service.Unavailable("CreateItem");
+            Service.CreateItem(this, destinationFolderId, sendInvitationsMode);
         }
 
         public void Update(ConflictResolutionMode conflictResolutionMode, SendInvitationsOrCancellationsMode sendInvitationsOrCancellationsMode)
         {
-            Service.Unavailable("UpdateItem");
+            Service.UpdateItem(this, conflictResolutionMode, sendInvitationsOrCancellationsMode);
         }
 
         public void Delete(DeleteMode deleteMode)
         {
-            Service.Unavailable("DeleteItem");
+            Service.DeleteItem(Id, deleteMode);
+        }
+
+        /// <summary>
+        /// A new appointment sends every property it holds (attendee lists when not empty), a bound
+        /// one only those set since it was loaded.
+        /// </summary>
+        internal IEnumerable<KeyValuePair<PropertyDefinition, object>> Changes(bool isNew)
+        {
+            foreach (var property in Writable)
+            {
+                if (TryGetProperty(property, out var value) && value != null && (isNew ? !(value is AttendeeCollection attendees) || attendees.Any() : IsChanged(property)))
+                {
+                    yield return new KeyValuePair<PropertyDefinition, object>(property, value);
+                }
+            }
         }
     }
 }

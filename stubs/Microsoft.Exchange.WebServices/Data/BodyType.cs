@@ -3,6 +3,6 @@ namespace Microsoft.Exchange.WebServices.Data
 {
     public enum BodyType
     {
-        Text
+        HTML, Text
     }
 }

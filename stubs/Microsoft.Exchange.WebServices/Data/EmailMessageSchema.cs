@@ -3,7 +3,7 @@ namespace Microsoft.Exchange.WebServices.Data
 {
     public class EmailMessageSchema : ItemSchema
     {
-        public static readonly PropertyDefinition From = new PropertyDefinition("From");
+        public static readonly PropertyDefinition From = new PropertyDefinition("From", "message:From");
 
         private EmailMessageSchema()
         {

@@ -2,7 +2,7 @@
 namespace Microsoft.Exchange.WebServices.Data
 {
     /// <summary>
-    /// A well-known folder of a mailbox.
+    /// A well-known folder of a mailbox, or a folder the server names by its id.
     /// </summary>
     public class FolderId
     {
@@ -10,6 +10,11 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             FolderName = folderName;
             Mailbox = mailbox;
+        }
+
+        internal FolderId(string uniqueId)
+        {
+            UniqueId = uniqueId;
         }
 
         public WellKnownFolderName FolderName { get; }

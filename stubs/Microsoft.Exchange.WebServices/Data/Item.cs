@@ -6,11 +6,13 @@ namespace Microsoft.Exchange.WebServices.Data
 {
     /// <summary>
     /// A mailbox item: its properties live in a bag keyed by schema property, so TryGetProperty
-    /// answers only for properties that were set.
+    /// answers only for properties that were set or that the server's answer held. The properties
+    /// the caller set since then are the ones an update sends.
     /// </summary>
     public class Item
     {
         private readonly Dictionary<PropertyDefinition, object> _properties = new Dictionary<PropertyDefinition, object>();
+        private readonly HashSet<PropertyDefinition> _changed = new HashSet<PropertyDefinition>();
 
         internal Item(ExchangeService service)
         {
@@ -67,6 +69,24 @@ namespace Microsoft.Exchange.WebServices.Data
         protected void Set(PropertyDefinition propertyDefinition, object value)
         {
             _properties[propertyDefinition] = value;
+            _changed.Add(propertyDefinition);
+        }
+
+        internal bool IsChanged(PropertyDefinition propertyDefinition)
+        {
+            return _changed.Contains(propertyDefinition);
+        }
+
+        /// <summary>
+        /// Takes the values the server sent (element by element) and forgets the pending changes.
+        /// </summary>
+        internal void Load(IEnumerable<KeyValuePair<PropertyDefinition, object>> values)
+        {
+            foreach (var value in values)
+            {
+                _properties[value.Key] = value.Value;
+            }
+            _changed.Clear();
         }
     }
 }

@@ -8,7 +8,14 @@ namespace Microsoft.Exchange.WebServices.Data
             UniqueId = uniqueId;
         }
 
+        internal ItemId(string uniqueId, string changeKey) : this(uniqueId)
+        {
+            ChangeKey = changeKey;
+        }
+
         public string UniqueId { get; }
+
+        internal string ChangeKey { get; }
 
         public static implicit operator ItemId(string uniqueId)
         {

@@ -11,5 +11,7 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             _orderBy.Add(new KeyValuePair<PropertyDefinition, SortDirection>(propertyDefinition, sortDirection));
         }
+
+        internal IEnumerable<KeyValuePair<PropertyDefinition, SortDirection>> Entries => _orderBy;
     }
 }
