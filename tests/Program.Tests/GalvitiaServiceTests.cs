@@ -299,3 +299,123 @@ namespace Program.Tests
         }
     }
 }
+
+namespace Program.Tests
+{
+    using System.Linq;
+    using System.Xml.Linq;
+    using Galvitia.State.Data;
+    using Microsoft.Exchange.WebServices.Data;
+
+    public class ExchangeServiceManagerTests
+    {
+        private static readonly XNamespace T = "http://schemas.microsoft.com/exchange/services/2006/types";
+        private static readonly XNamespace M = "http://schemas.microsoft.com/exchange/services/2006/messages";
+
+        /// <summary>An EWS answer: one response message of the operation holding the given XML.</summary>
+        private static (int, string) Answer(string operation, string inner, string responseClass = "Success", string code = "NoError") => (200,
+            "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:m=\"" + M + "\" xmlns:t=\"" + T + "\"><s:Body>"
+            + $"<m:{operation}Response><m:ResponseMessages><m:{operation}ResponseMessage ResponseClass=\"{responseClass}\"><m:ResponseCode>{code}</m:ResponseCode>"
+            + $"{inner}</m:{operation}ResponseMessage></m:ResponseMessages></m:{operation}Response></s:Body></s:Envelope>");
+
+        private static ExchangeServiceManager Connect(LoopbackServer server)
+        {
+            var ews = new ExchangeServiceManager("svc@example.org", "pw", server.Url + "EWS/Exchange.asmx", "room@example.org", null);
+            ews.Initialize(ExchangeVersion.Exchange2013, TimeZoneInfo.Local, null);
+            ews.SetConnection("svc@example.org", "pw", null, new Uri(server.Url + "EWS/Exchange.asmx"));
+            return ews;
+        }
+
+        [Fact]
+        public void RoomAppointments_ReadFromEws_OrganizerResolved_JoinLinkFromOrganizerCopy()
+        {
+            var day = DateTime.Today;
+            var requests = new List<XElement>();
+            using (var server = new LoopbackServer((request, body) =>
+            {
+                var operation = XDocument.Parse(body).Root.Elements().Last().Elements().First();
+                lock (requests) requests.Add(operation);
+                var id = (string)operation.Descendants(T + "ItemId").FirstOrDefault()?.Attribute("Id");
+                switch (operation.Name.LocalName)
+                {
+                    case "FindItem" when operation.Element(M + "CalendarView") != null:
+                        return Answer("FindItem", "<m:RootFolder><t:Items><t:CalendarItem><t:ItemId Id=\"cal1\" ChangeKey=\"k1\"/><t:Subject>Budget</t:Subject>"
+                            + $"<t:Start>{day.ToUniversalTime().AddHours(9):yyyy-MM-ddTHH:mm:ssZ}</t:Start><t:End>{day.ToUniversalTime().AddHours(10):yyyy-MM-ddTHH:mm:ssZ}</t:End>"
+                            + "<t:Organizer><t:Mailbox><t:Name>ann</t:Name><t:EmailAddress>ann@example.org</t:EmailAddress></t:Mailbox></t:Organizer>"
+                            + "<t:ConversationId Id=\"conv1\"/></t:CalendarItem></t:Items></m:RootFolder>");
+                    case "ResolveNames":
+                        return Answer("ResolveNames", "<m:ResolutionSet><t:Resolution><t:Mailbox><t:Name>Ann Lee</t:Name><t:EmailAddress>ann@example.org</t:EmailAddress></t:Mailbox>"
+                            + "<t:Contact><t:DisplayName>Ann Lee</t:DisplayName></t:Contact></t:Resolution></m:ResolutionSet>");
+                    case "FindItem":
+                        return Answer("FindItem", "<m:RootFolder><t:Items><t:MeetingRequest><t:ItemId Id=\"msg1\"/></t:MeetingRequest></t:Items></m:RootFolder>");
+                    case "GetItem" when id == "cal1":
+                        return Answer("GetItem", "<m:Items><t:CalendarItem><t:ItemId Id=\"cal1\" ChangeKey=\"k1\"/><t:TextBody>room copy</t:TextBody><t:RequiredAttendees>"
+                            + "<t:Attendee><t:Mailbox><t:Name>Bob</t:Name><t:EmailAddress>bob@example.org</t:EmailAddress></t:Mailbox></t:Attendee></t:RequiredAttendees></t:CalendarItem></m:Items>");
+                    case "GetItem":
+                        return Answer("GetItem", "<m:Items><t:MeetingRequest><t:ItemId Id=\"msg1\"/><t:TextBody>Join https://acme.zoom.us/j/5550123 now</t:TextBody></t:MeetingRequest></m:Items>");
+                    default:
+                        return Answer(operation.Name.LocalName, "", "Error", "ErrorInvalidOperation");
+                }
+            }))
+            using (var ews = Connect(server))
+            {
+                var appointment = ews.GetRoomAppointments("room@example.org", day, day.AddHours(23).AddMinutes(59)).Single();
+
+                Assert.Equal("Budget", appointment.Subject);
+                Assert.Equal(day.AddHours(9), appointment.Start);
+                Assert.Equal(day.AddHours(10), appointment.End);
+                Assert.Equal("Ann Lee", appointment.Organizer.FullName);
+                Assert.Equal("bob@example.org", appointment.Participants.Single().Email);
+                Assert.Equal("https://acme.zoom.us/j/5550123", appointment.JoinOnlineMeetingUrl);
+                Assert.Equal(ConferenceSystemType.Zoom, appointment.JoinOnlineType);
+                Assert.Equal("msg1", appointment.AttachmentsItemId);
+
+                // The calendar is the room's; the organizer's copy is looked up in the inbox by sender and conversation.
+                var calendar = requests[0];
+                Assert.Equal("Exchange2013", (string)calendar.Document.Descendants(T + "RequestServerVersion").Single().Attribute("Version"));
+                Assert.Equal("room@example.org", (string)calendar.Descendants(T + "EmailAddress").Single());
+                Assert.Equal(day.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"), (string)calendar.Element(M + "CalendarView").Attribute("StartDate"));
+                var inbox = requests.First(r => (string)r.Descendants(T + "DistinguishedFolderId").FirstOrDefault()?.Attribute("Id") == "inbox");
+                Assert.Equal(new[] { "ann@example.org", "conv1" }, inbox.Descendants(T + "Constant").Select(c => (string)c.Attribute("Value")));
+            }
+        }
+        [Fact]
+        public void ExtendEndAndInstantBooking_SendTheChangesTheCallerMeant()
+        {
+            var requests = new List<XElement>();
+            using (var server = new LoopbackServer((request, body) =>
+            {
+                var operation = XDocument.Parse(body).Root.Elements().Last().Elements().First();
+                lock (requests) requests.Add(operation);
+                var id = (string)operation.Descendants(T + "ItemId").FirstOrDefault()?.Attribute("Id") ?? "new1";
+                var item = $"<m:Items><t:CalendarItem><t:ItemId Id=\"{id}\" ChangeKey=\"c2\"/><t:Subject>Review</t:Subject><t:IsMeeting>true</t:IsMeeting></t:CalendarItem></m:Items>";
+                return Answer(operation.Name.LocalName, operation.Name.LocalName == "DeleteItem" ? "" : item);
+            }))
+            using (var ews = Connect(server))
+            {
+                var start = DateTime.Today.AddHours(14);
+                string Utc(DateTime time) => time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+
+                ews.ModifyAppointment("cal7", start.AddHours(2));
+                var update = requests.Single(r => r.Name == M + "UpdateItem");
+                Assert.Equal("SendToAllAndSaveCopy", (string)update.Attribute("SendMeetingInvitationsOrCancellations"));
+                Assert.Equal("c2", (string)update.Descendants(T + "ItemId").Single().Attribute("ChangeKey"));
+                var change = update.Descendants(T + "SetItemField").Single();
+                Assert.Equal("calendar:End", (string)change.Element(T + "FieldURI").Attribute("FieldURI"));
+                Assert.Equal(Utc(start.AddHours(2)), (string)change.Descendants(T + "End").Single());
+
+                ews.DeleteAppointment("cal7");
+                var delete = requests.Last();
+                Assert.Equal(new[] { "MoveToDeletedItems", "cal7" }, new[] { (string)delete.Attribute("DeleteType"), (string)delete.Descendants(T + "ItemId").Single().Attribute("Id") });
+
+                var booked = ews.CreateAppointment(start, start.AddMinutes(30), "room@example.org", "Instant");
+                Assert.Equal("new1", booked.Id);
+                var create = requests.Single(r => r.Name == M + "CreateItem");
+                Assert.Equal("room@example.org", (string)create.Element(M + "SavedItemFolderId").Descendants(T + "EmailAddress").Single());
+                var created = create.Descendants(T + "CalendarItem").Single();
+                Assert.Equal(new[] { "Instant", Utc(start), Utc(start.AddMinutes(30)), "room@example.org" },
+                    new[] { "Subject", "Start", "End", "RequiredAttendees" }.Select(name => created.Element(T + name).Value));
+            }
+        }
+    }
+}
