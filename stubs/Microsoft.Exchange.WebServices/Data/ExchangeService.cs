@@ -133,10 +133,10 @@ namespace Microsoft.Exchange.WebServices.Data
                 new XElement(M + "ItemIds", Id(id))));
         }
 
-        private FindItemsResults<TItem> FindItems<TItem>(FolderId folderId, PropertySet propertySet, XElement view, XElement restriction, ItemView order, XElement queryString) where TItem : Item
+        private FindItemsResults<TItem> FindItems<TItem>(FolderId folderId, PropertySet propertySet, XElement view, XElement restriction, ItemView itemView, XElement queryString) where TItem : Item
         {
-            var sortOrder = order?.OrderBy.Entries.Select(entry => new XElement(T + "FieldOrder", new XAttribute("Order", entry.Value), Field(entry.Key))).ToList();
-            var answer = Call(new XElement(M + "FindItem", new XAttribute("Traversal", order?.Traversal ?? ItemTraversal.Shallow),
+            var sortOrder = itemView?.OrderBy.Entries.Select(entry => new XElement(T + "FieldOrder", new XAttribute("Order", entry.Value), Field(entry.Key))).ToList();
+            var answer = Call(new XElement(M + "FindItem", new XAttribute("Traversal", itemView?.Traversal ?? ItemTraversal.Shallow),
                 Shape(propertySet ?? new PropertySet(BasePropertySet.FirstClassProperties)), view, restriction,
                 sortOrder?.Count > 0 ? new XElement(M + "SortOrder", sortOrder) : null,
                 new XElement(M + "ParentFolderIds", Folder(folderId)), queryString));
