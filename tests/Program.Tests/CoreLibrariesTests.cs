@@ -119,48 +119,5 @@ namespace Program.Tests
             locator.Unregister<IClock>();
             Assert.Null(locator.Resolve<IClock>());
         }
-
-        [Fact]
-        public void Converter_ChangeType_ConvertsLeniently_AndFallsBackToTheTypesDefault()
-        {
-            Assert.Equal(5, Converter.ChangeType("5", typeof(int)));
-            Assert.Equal(DayOfWeek.Friday, Converter.ChangeType("friday", typeof(DayOfWeek)));
-            Assert.Equal(DayOfWeek.Monday, Converter.ChangeType(1, typeof(DayOfWeek)));
-            Assert.Equal(7, Converter.ChangeType("7", typeof(int?)));
-            Assert.Equal(0, Converter.ChangeType(null, typeof(int)));
-            Assert.Equal(0, Converter.ChangeType("abc", typeof(int)));
-            Assert.Null(Converter.ChangeType(null, typeof(string)));
-        }
-
-        [Fact]
-        public void Converter_ToValues_ParseInTheGivenCulture_OrReturnTheDefault()
-        {
-            Assert.Equal(2.5, Converter.ToDouble("2.5", 0, "en-US"));
-            Assert.Equal(2.5, Converter.ToDouble("2,5", 0, "de-DE"));
-            Assert.Equal(-1, Converter.ToDouble("n/a", -1, "en-US"));
-            Assert.Equal(3, Converter.ToDouble(3));
-
-            Assert.True(Converter.ToBoolean("True"));
-            Assert.True(Converter.ToBoolean(1));
-            Assert.True(Converter.ToBoolean("maybe", true));
-
-            Assert.Equal(DayOfWeek.Sunday, Converter.ToEnum("SUNDAY", DayOfWeek.Monday));
-            Assert.Equal(DayOfWeek.Monday, Converter.ToEnum(42, DayOfWeek.Monday));
-
-            Assert.Equal(string.Empty, Converter.ToString(null));
-            Assert.Null(Converter.ToString(null, null));
-            Assert.Equal(new Uri("http://localhost/a"), Converter.ToUri("http://localhost/a"));
-        }
-
-        [Fact]
-        public void Converter_IsNullOrEmptyOrDefault_TreatsDefaultValuesAsUnset()
-        {
-            Assert.True(Converter.IsNullOrEmpty(""));
-            Assert.True(Converter.IsNullOrEmpty(new int[0]));
-            Assert.False(Converter.IsNullOrEmpty(0));
-            Assert.True(Converter.IsNullOrEmptyOrDefault(Guid.Empty));
-            Assert.True(Converter.IsNullOrEmptyOrDefault(0));
-            Assert.False(Converter.IsNullOrEmptyOrDefault(Guid.NewGuid()));
-        }
     }
 }

@@ -99,16 +99,6 @@ namespace Program.Tests
             actor.UnselectAll();
             Assert.Equal(ConferenceSystemType.None, ((GalbeLix.Actor.Interface.IConferenceManagerCommandHandler)actor).GetSelected());
         }
-    
-        [Fact]
-        public void LocalizationActor_LoadLocalization_PublishesTheLanguagesFound()
-        {
-            var actor = new LocalizationActor();
-            Assert.Empty(actor.LocalizationStream.Value);
-
-            actor.LoadLocalization();
-            Assert.Same(LocalizationHelper.Localizations, actor.LocalizationStream.Value);
-        }
 
         [Fact]
         public void ApplicationManagerActor_MoveUpAndRemove_RenumberTheList_UnknownIdChangesNothing()

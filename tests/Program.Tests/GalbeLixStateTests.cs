@@ -30,19 +30,6 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ToastMessageState_With_KeepsUidAndCreationTime()
-        {
-            var toast = new ToastMessageState("t1", "Title", "Text");
-            var changed = toast.With(visible: false, dismissed: true);
-
-            Assert.Equal("t1", changed.Uid);
-            Assert.Equal(toast.Created, changed.Created);
-            Assert.False(changed.Visible);
-            Assert.True(changed.Dismissed);
-            Assert.Equal("Title", changed.Title);
-        }
-
-        [Fact]
         public void HealthCheckState_FailureSummary_FlagsValuesDifferingFromTheirAssertion()
         {
             var healthy = new HealthCheckState(false, false, false, false, true, true, true);

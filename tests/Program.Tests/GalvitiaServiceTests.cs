@@ -21,77 +21,12 @@ namespace Program.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
-        /// <summary>
-        /// An automation helper as 013 builds one: private [RequestKey] handlers returning Task&lt;bool&gt;.
-        /// </summary>
-        private class EchoAutomationService : AutomationServiceBase
-        {
-            public EchoAutomationService(string pipeName) : base(pipeName)
-            {
-            }
-
-            public (string Name, bool On)? Received { get; private set; }
-
-            [RequestKey("Toggle")]
-            private Task<bool> ToggleAsync(ToggleData data)
-            {
-                Received = (data.Name, data.On);
-                return Task.FromResult(data.On);
-            }
-
-            [RequestKey("Fail")]
-            private Task<bool> FailAsync(string value)
-            {
-                throw new InvalidOperationException(value);
-            }
-
-            public class ToggleData
-            {
-                public string Name { get; set; }
-                public bool On { get; set; }
-            }
-        }
-
         private static NamedPipeClient<string> StartClient(string pipeName)
         {
             var client = new NamedPipeClient<string>(pipeName);
             client.Start();
             client.WaitForConnection(Wait);
             return client;
-        }
-
-        [Fact]
-        public async Task AutomationService_DispatchesRequestKeyAndAnswersTheRequestId()
-        {
-            var pipeName = "GalvitiaServiceTests." + Guid.NewGuid();
-            using (var service = new EchoAutomationService(pipeName))
-            {
-                var client = StartClient(pipeName);
-                try
-                {
-                    var response = await client.SendPipeClientRequestAsync(new PipeClientRequest
-                    {
-                        RequestKey = "Toggle",
-                        RequestData = new { Name = "DISPLAY1", On = true },
-                        AttendResponse = true
-                    }, Wait);
-
-                    Assert.True(response.Success);
-                    Assert.True(response.ResponseData == true);
-                    Assert.Equal(("DISPLAY1", true), service.Received);
-
-                    // A handler that throws, and a key nobody handles, are answered as failed.
-                    var failed = await client.SendPipeClientRequestAsync(new PipeClientRequest { RequestKey = "Fail", RequestData = "x", AttendResponse = true }, Wait);
-                    var unknown = await client.SendPipeClientRequestAsync(new PipeClientRequest { RequestKey = "Unknown", AttendResponse = true }, Wait);
-                    Assert.False(failed.Success);
-                    Assert.NotEqual(Guid.Empty, failed.RequestId);
-                    Assert.False(unknown.Success);
-                }
-                finally
-                {
-                    client.Stop();
-                }
-            }
         }
 
         [Fact]

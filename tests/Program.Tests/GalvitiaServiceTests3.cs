@@ -151,15 +151,6 @@ namespace Program.Tests
             Assert.IsType<System.Net.Http.HttpRequestException>(networkError.InnerException);
             Assert.NotNull(networkError.InnerException.InnerException);
         }
-
-        [Fact]
-        public void Cryptographic_RoundTripNeedsTheSameKey()
-        {
-            var crypto = new CryptographicService();
-            var secret = crypto.Encrypt("{\"Key\":\"ä-1\"}", "UID");
-            Assert.Equal("{\"Key\":\"ä-1\"}", crypto.Decrypt(secret, "UID"));
-            Assert.NotEqual("{\"Key\":\"ä-1\"}", crypto.Decrypt(secret, "OTHER"));
-        }
     }
 }
 

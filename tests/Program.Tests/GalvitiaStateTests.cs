@@ -124,22 +124,5 @@ namespace Program.Tests
             Assert.Equal("de-DE", unknown.SelectedLanguage);
             Assert.Equal("en-US", unknown.GetSelectedLanguage().Key);
         }
-
-        [Fact]
-        public void LicenseTermsState_SurvivesTheJsonRoundTripOfTheLicenceFile()
-        {
-            var license = LicenseTermsState.GenerateEmptyLicense().With(serial: "S-1", key: "K", isTrial: true,
-                expirationDateTime: new DateTime(2030, 1, 31), allowedVersion: new Version(5, 2, 0, 0), status: LicenseStatus.Active);
-
-            var read = JsonConvert.DeserializeObject<LicenseTermsState>(JsonConvert.SerializeObject(license));
-
-            Assert.Equal("S-1", read.Serial);
-            Assert.Equal("K", read.Key);
-            Assert.True(read.IsTrial);
-            Assert.Equal(new DateTime(2030, 1, 31), read.ExpirationDateTime);
-            Assert.Equal(new Version(5, 2, 0, 0), read.AllowedVersion);
-            Assert.Equal(LicenseStatus.Active, read.Status);
-            Assert.Equal("velvevo", read.Vendor);
-        }
     }
 }

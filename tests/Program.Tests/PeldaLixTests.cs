@@ -1,7 +1,10 @@
 using System;
+using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Galvitia.Core;
 using Galvitia.Service.Helper;
 using PeldaLix;
 using Xunit;
@@ -86,14 +89,29 @@ namespace Program.Tests
                 Assert.True(await OnDispatcher(dispatcher, () => detector.TryStartAsync()));
                 Assert.True(detector.IsStarted);
 
-                // A tick reads no frame statistics from the camera: the stream is not reported active.
-                await Task.Delay(TimeSpan.FromSeconds(2.5));
+                // Each tick's frame read fails on the camera-less stand-in and is logged: the log counts the polls.
+                int FailedFrameReads()
+                {
+                    var log = Path.Combine(ConstantData.CacheFolder, "Galvitia.log");
+                    using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                        return Regex.Matches(reader.ReadToEnd(), @"\[ERROR\] GetCamDeviceFrameInfoAsync").Count;
+                }
+                var polls = FailedFrameReads();
+                for (var i = 0; i < 20 && FailedFrameReads() - polls < 2; i++)
+                    await Task.Delay(500);
+
+                // Ticks read no frame statistics from the camera: the stream is not reported active.
+                Assert.True(FailedFrameReads() - polls >= 2);
                 Assert.False(detector.StreamActive);
                 Assert.Equal(0, streamChanges);
 
                 Assert.True(await OnDispatcher(dispatcher, () => detector.TryStopAsync()));
                 Assert.False(detector.IsStarted);
                 Assert.Equal(2, startedChanges);
+
+                polls = FailedFrameReads();
+                await Task.Delay(TimeSpan.FromSeconds(2.5));
+                Assert.Equal(polls, FailedFrameReads());
             }
             finally
             {

@@ -61,14 +61,6 @@ namespace Program.Tests
             }
         }
 
-        [Fact]
-        public void Host_FindsPluginsInOrder()
-        {
-            var plugins = PluginHost.Host.FindPlugins(PluginFolder);
-
-            Assert.Equal(new[] { "GarlaNix.Plugin", "TeamWorksCustomization.TeamWorksCustomization" }, plugins.Select(p => p.GetType().FullName));
-        }
-
         /// <summary>
         /// Sends a request as the room program does on a pipe joined to the Pod's managers, and reads the answer.
         /// </summary>

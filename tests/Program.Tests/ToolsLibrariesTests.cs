@@ -29,6 +29,11 @@ namespace Program.Tests
             Directory.CreateDirectory(folder);
             var file = Path.Combine(folder, Process.GetCurrentProcess().ProcessName + "_fr.json");
             File.WriteAllText(file, "{\"TimeMessage\":\"Ligne 1§Ligne 2\"}");
+            // The dictionary sets the process culture: later tests get it back.
+            var culture = CultureInfo.CurrentCulture;
+            var uiCulture = CultureInfo.CurrentUICulture;
+            var defaultCulture = CultureInfo.DefaultThreadCurrentCulture;
+            var defaultUiCulture = CultureInfo.DefaultThreadCurrentUICulture;
             try
             {
                 var loaded = await LanguageDictionary.Default.TryInitializeAsync(new CultureInfo("fr-CA"));
@@ -40,18 +45,39 @@ namespace Program.Tests
             finally
             {
                 File.Delete(file);
+                CultureInfo.CurrentCulture = culture;
+                CultureInfo.CurrentUICulture = uiCulture;
+                CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
+                CultureInfo.DefaultThreadCurrentUICulture = defaultUiCulture;
             }
         }
 
         [Fact]
-        public async Task SetCurrentLanguage_WithoutLauncherConfig_IsEnGb()
+        public async Task SetCurrentLanguage_IsTheLauncherConfigsSelectedLanguage_ElseEnGb()
         {
             var config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalbeLix", "Launcher", "config.json");
             Assert.False(File.Exists(config));
+            var culture = CultureInfo.CurrentCulture;
+            var uiCulture = CultureInfo.CurrentUICulture;
+            var defaultCulture = CultureInfo.DefaultThreadCurrentCulture;
+            var defaultUiCulture = CultureInfo.DefaultThreadCurrentUICulture;
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config, "{\"SelectedLanguage\":\"fr-FR\"}");
+            try
+            {
+                Assert.Equal("fr-FR", (await AppUtils.SetCurrentLanguageAsync()).Name);
 
-            var culture = await AppUtils.SetCurrentLanguageAsync();
-
-            Assert.Equal("en-GB", culture.Name);
+                File.Delete(config);
+                Assert.Equal("en-GB", (await AppUtils.SetCurrentLanguageAsync()).Name);
+            }
+            finally
+            {
+                File.Delete(config);
+                CultureInfo.CurrentCulture = culture;
+                CultureInfo.CurrentUICulture = uiCulture;
+                CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
+                CultureInfo.DefaultThreadCurrentUICulture = defaultUiCulture;
+            }
         }
     }
 }
