@@ -28,7 +28,7 @@ using Task = System.Threading.Tasks.Task;
 namespace Galvitia.Service
 {
     using Galvitia.Service.Helper;
-    public partial class SystemResourceService : ISystemResourceService
+    public class SystemResourceService : ISystemResourceService
     {
         public static bool SideAppKilled { get; private set; }
 
@@ -88,6 +88,12 @@ namespace Galvitia.Service
 
             MonitoredSession = new MonitoredProcessService(whitelistProcessesList, cleanUpProcesses, forcefullyCleanUpTimeout, screenDefinitions);
             MonitoredProfile = new MonitoredProcessService(whitelistProcessesList, cleanUpProcesses, forcefullyCleanUpTimeout, screenDefinitions);
+        }
+
+        public static string GetAssemblyDirectory()
+        {
+            UriBuilder uriBuilder = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
+            return Path.GetDirectoryName(Uri.UnescapeDataString(uriBuilder.Path));
         }
 
         public static void KillSideApplications()

@@ -62,7 +62,6 @@ namespace Galvitia.State.Enum
         VidyoConferencingIn,
         [Description("Link RT3")]
         LinkRT3,
-        [Description("SMART Meeting Pro")]
         SMARTMeetingPro,
         [Description("Microsoft Teams (web)")]
         MicrosoftTeamsWeb,
