@@ -1,6 +1,7 @@
 // Stand-in for the Katana AppBuilder: holds what the Startup class configured for WebApp.
 using System.Collections.Generic;
 using System.Web.Http;
+using Microsoft.AspNet.SignalR;
 using Microsoft.Owin.StaticFiles;
 
 namespace Owin
@@ -15,9 +16,9 @@ namespace Owin
 
         public HttpConfiguration WebApiConfiguration { get; set; }
 
-        public object SignalRConfiguration { get; private set; }
+        public HubConfiguration SignalRConfiguration { get; private set; }
 
-        public IAppBuilder MapSignalR(object configuration)
+        public IAppBuilder MapSignalR(HubConfiguration configuration)
         {
             SignalRConfiguration = configuration;
             return this;

@@ -1,6 +1,7 @@
 // Stand-in for Owin's IAppBuilder: what a Startup class asked the pipeline for, in the order asked.
 using System.Collections.Generic;
 using System.Web.Http;
+using Microsoft.AspNet.SignalR;
 using Microsoft.Owin.StaticFiles;
 
 namespace Owin
@@ -15,13 +16,13 @@ namespace Owin
 
         HttpConfiguration WebApiConfiguration { get; set; }
 
-        object SignalRConfiguration { get; }
+        HubConfiguration SignalRConfiguration { get; }
 
         /// <summary>
         /// A member here rather than an extension, so SignalR.Core's own MapSignalR (built against the
         /// strong-named Owin) is not looked at. The real SignalR middleware needs the Katana runtime, which is
-        /// not served: the hub configuration is kept, and the hub is reached in-process only.
+        /// not served: WebApp hands requests under /signalr to SignalR.Core's hub dispatcher itself.
         /// </summary>
-        IAppBuilder MapSignalR(object configuration);
+        IAppBuilder MapSignalR(HubConfiguration configuration);
     }
 }

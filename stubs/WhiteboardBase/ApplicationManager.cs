@@ -9,6 +9,7 @@ namespace WhiteboardBase
     {
         private static readonly Lazy<ApplicationManager> defaultInstance = new Lazy<ApplicationManager>(() => new ApplicationManager());
         private Meeting currentMeeting = new Meeting();
+        private Rectangle screenBounds;
 
         public static ApplicationManager Default => defaultInstance.Value;
 
@@ -20,6 +21,7 @@ namespace WhiteboardBase
             set
             {
                 currentMeeting = value;
+                OnPropertyChanged(nameof(CurrentMeeting));
                 CurrentMeetingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -62,6 +64,10 @@ namespace WhiteboardBase
 
         public bool HasFixedScreenBounds { get; set; }
 
-        public Rectangle ScreenBounds { get; set; }
+        public Rectangle ScreenBounds
+        {
+            get => screenBounds;
+            set => SetProperty(ref screenBounds, value);
+        }
     }
 }

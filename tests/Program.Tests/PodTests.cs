@@ -126,5 +126,37 @@ namespace Program.Tests
             public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => values.GetEnumerator();
             System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => values.GetEnumerator();
         }
+
+        [Fact]
+        public async Task PodHub_ServedThroughStartup_TakesAPhoneCall()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}";
+            listener.Stop();
+
+            string token = null;
+            var owner = new object();
+            Messenger.Default.RegisterAction(owner, "PodSetRmsToken", (string value) => { token = value; });
+            try
+            {
+                using (Microsoft.Owin.Hosting.WebApp.Start<Startup>(url))
+                using (var connection = new Microsoft.AspNet.SignalR.Client.HubConnection(url))
+                {
+                    connection.Headers.Add("UserUniqueId", "phone-1");
+                    connection.Headers.Add("Subscription", "Free");
+                    var hub = connection.CreateHubProxy(nameof(PodHub));
+                    await connection.Start();
+
+                    Assert.True(await hub.Invoke<bool>(nameof(PodHub.SetRmsToken), "token-1"));
+                    Assert.Equal("token-1", token);
+                }
+            }
+            finally
+            {
+                Messenger.Default.UnregisterAction(owner);
+                PodHub.CurrentUsers.Clear();
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.Owin.Hosting.WebApp: runs a Startup class and serves its pipeline on HttpListener
-// (static files, default file, CORS header and Web API; SignalR requests are answered 404).
+// (static files, default file, CORS headers and preflight, SignalR hubs under /signalr through SignalR.Core's
+// HubDispatcher, and Web API).
 using System;
 using System.IO;
 using System.Linq;
@@ -8,12 +9,17 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
+using Microsoft.AspNet.SignalR.Hosting;
+using Microsoft.AspNet.SignalR.Hubs;
+using Microsoft.AspNet.SignalR.Infrastructure;
 using Owin;
 
 namespace Microsoft.Owin.Hosting
 {
     public static class WebApp
     {
+        private const string SignalRPath = "/signalr";
+
         public static IDisposable Start<TStartup>(string url)
         {
             var app = new AppBuilder();
@@ -27,6 +33,14 @@ namespace Microsoft.Owin.Hosting
             var server = app.WebApiConfiguration != null ? new HttpServer(app.WebApiConfiguration) : null;
             var invoker = server != null ? new HttpMessageInvoker(server) : null;
             var cts = new CancellationTokenSource();
+            if (app.SignalRConfiguration != null)
+            {
+                // As Katana's MapSignalR does when the host brings no data protection of its own.
+                var protectedData = new DefaultProtectedData();
+                app.SignalRConfiguration.Resolver.Register(typeof(IProtectedData), () => protectedData);
+                app.SignalRConfiguration.Resolver.InitializeHost(typeof(TStartup).FullName, cts.Token);
+            }
+
             Task.Run(async () =>
             {
                 while (!cts.IsCancellationRequested)
@@ -55,7 +69,25 @@ namespace Microsoft.Owin.Hosting
             {
                 if (app.AllowAllOrigins)
                 {
-                    response.AddHeader("Access-Control-Allow-Origin", context.Request.Headers["Origin"] ?? "*");
+                    var origin = context.Request.Headers["Origin"];
+                    response.AddHeader("Access-Control-Allow-Origin", origin ?? "*");
+                    if (origin != null)
+                    {
+                        response.AddHeader("Access-Control-Allow-Credentials", "true");
+                    }
+
+                    var preflight = context.Request.Headers["Access-Control-Request-Method"];
+                    if (context.Request.HttpMethod == "OPTIONS" && preflight != null)
+                    {
+                        response.AddHeader("Access-Control-Allow-Methods", preflight);
+                        var headers = context.Request.Headers["Access-Control-Request-Headers"];
+                        if (headers != null)
+                        {
+                            response.AddHeader("Access-Control-Allow-Headers", headers);
+                        }
+
+                        return;
+                    }
                 }
 
                 var path = context.Request.Url.AbsolutePath;
@@ -72,6 +104,15 @@ namespace Microsoft.Owin.Hosting
                 {
                     var bytes = File.ReadAllBytes(file);
                     await response.OutputStream.WriteAsync(bytes, 0, bytes.Length, cancel).ConfigureAwait(false);
+                    return;
+                }
+
+                var hubs = app.SignalRConfiguration;
+                if (hubs != null && (path.Equals(SignalRPath, StringComparison.OrdinalIgnoreCase) || path.StartsWith(SignalRPath + "/", StringComparison.OrdinalIgnoreCase)))
+                {
+                    var dispatcher = new HubDispatcher(hubs);
+                    dispatcher.Initialize(hubs.Resolver);
+                    await dispatcher.ProcessRequest(new HostContext(new SignalRRequest(context), new SignalRResponse(response, cancel))).ConfigureAwait(false);
                     return;
                 }
 
