@@ -3,15 +3,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows;
 using WhiteboardBase;
 
 namespace PluginHost
 {
     /// <summary>
-    /// The host's part for plug-ins: finds the IPlugin types in the plug-in assemblies and initializes
-    /// them in Order, hands the room program's pipe commands and requests to the plug-ins' IPipeCommand
-    /// and IPipeClientRequestManager classes, forwards "AppPipeEvents" to the pipe, raises the App*
-    /// events and sends "AppStarted" on the "WhiteboardPipeServer" pipe.
+    /// The host's part for plug-ins: a WPF application whose startup finds the IPlugin types in the plug-in
+    /// assemblies and initializes them in Order, hands the room program's pipe commands and requests to the
+    /// plug-ins' IPipeCommand and IPipeClientRequestManager classes, forwards "AppPipeEvents" to the pipe,
+    /// raises "AppApplicationServicesInitialized", sends "AppStarted" to each client of the
+    /// "WhiteboardPipeServer" pipe as it connects, and opens the plug-ins' always-active windows.
     /// </summary>
     public static class Host
     {
@@ -70,30 +72,31 @@ namespace PluginHost
             Messenger.Default.RegisterAction(pipe, "AppPipeEvents", (string message) => pipe.SendMessage(message));
         }
 
+        [STAThread]
         public static void Main()
         {
             var folder = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (var plugin in FindPlugins(folder))
+            var app = new Application();
+            app.Startup += (sender, e) =>
             {
-                try
+                foreach (var plugin in FindPlugins(folder))
                 {
                     plugin.Initialize();
                 }
-                catch (Exception ex)
+
+                JoinPipe(PipeServer.Default, folder);
+                PipeServer.Default.ClientConnected += connection => connection.PushMessage("AppStarted");
+                // Not waited on: its handlers continue on this thread's dispatcher once Run pumps it.
+                _ = Messenger.Default.NotifyAsync("AppApplicationServicesInitialized");
+                PipeServer.Default.Start();
+
+                foreach (var window in Find<IAlwaysActiveWindow>(folder).OfType<Window>())
                 {
-                    // Without a WPF application (as under Mono) a plug-in's theme merge throws.
-                    Console.WriteLine($"{plugin.GetType().FullName}.Initialize: {ex.Message}");
+                    window.Show();
+                    Messenger.Default.Notify("AppWindowOpened", window);
                 }
-            }
-
-            JoinPipe(PipeServer.Default, folder);
-            PipeServer.Default.Start();
-
-            Messenger.Default.Notify("AppApplicationServicesInitialized");
-            PipeServer.Default.SendMessage("AppStarted");
-
-            Console.WriteLine("Plug-ins loaded; press Enter to stop.");
-            Console.ReadLine();
+            };
+            app.Run();
             PipeServer.Default.Stop();
         }
     }

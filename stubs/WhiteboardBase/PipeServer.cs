@@ -1,6 +1,7 @@
 // Stand-in for the whiteboard host SDK: the host's "WhiteboardPipeServer" pipe to the room program. A JSON
 // PipeClientRequest goes to the first request manager that can apply it and is answered with a PipeServerResponse;
-// any other text goes to the first pipe command that can apply it. SendMessage writes to every connected client.
+// any other text goes to the first pipe command that can apply it. SendMessage writes to every connected client;
+// ClientConnected tells of each client as it connects.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -36,6 +37,15 @@ namespace WhiteboardBase
         public List<IPipeClientRequestManager> RequestManagers { get; } = new List<IPipeClientRequestManager>();
 
         public TimeSpan ResponseTimeout { get; set; } = TimeSpan.FromSeconds(5);
+
+        /// <summary>
+        /// Raised for each client as it connects, before its messages are read.
+        /// </summary>
+        public event ConnectionEventHandler<string, string> ClientConnected
+        {
+            add => server.ClientConnected += value;
+            remove => server.ClientConnected -= value;
+        }
 
         public void Start() => server.Start();
 
