@@ -109,6 +109,8 @@ namespace Program.Tests
                 Assert.False(detector.IsStarted);
                 Assert.Equal(2, startedChanges);
 
+                // A read already under way when stopping may still log; then no tick follows.
+                await Task.Delay(500);
                 polls = FailedFrameReads();
                 await Task.Delay(TimeSpan.FromSeconds(2.5));
                 Assert.Equal(polls, FailedFrameReads());
