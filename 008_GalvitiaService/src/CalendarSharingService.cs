@@ -51,7 +51,7 @@ namespace Galvitia.Service
             _profileOfficeCalendarManager = new MicrosoftManager(
                 Path.Combine(ConstantData.CacheFolder, "MicrosoftCalendar.Personal"), 8040,
                 "YOUR_MICROSOFT_CLIENT_ID", "YOUR_MICROSOFT_CLIENT_SECRET", "common",
-                "https://oauth-redirect.example/oauth",
+                "http://localhost:8040/microsoft_oauth",
                 LocalizationHelper.GetLocalizationState(),
                 "graph.microsoft.com", "login.microsoftonline.com");
             _profileGoogleCalendarManager = new GoogleManager(

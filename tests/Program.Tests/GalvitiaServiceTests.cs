@@ -297,5 +297,22 @@ namespace Program.Tests
 
             Assert.Equal(expected, canHandle(path, parameters));
         }
+
+        // The rule EnumScreenDefinitions applies to what Windows reports: only a small touch display beside the primary is the console.
+        [Fact]
+        public void ScreenHelper_SmallTouchDisplayBesideThePrimaryIsTheConsole()
+        {
+            var main = new ScreenDefinition { IsPrimary = true, IsTouchscreen = true, PhysicalSizeInInches = 27 };
+            var large = new ScreenDefinition { IsTouchscreen = true, PhysicalSizeInInches = 75 };
+            var plain = new ScreenDefinition { PhysicalSizeInInches = 24 };
+            var unknown = new ScreenDefinition { IsTouchscreen = true };
+            var console = new ScreenDefinition { IsTouchscreen = true, PhysicalSizeInInches = 15 };
+
+            ScreenHelper.AssignScreenTypes(new List<ScreenDefinition> { main, large, plain, unknown, console });
+
+            Assert.Equal(ScreenDefinitionType.Main, main.ScreenType);
+            Assert.Equal(ScreenDefinitionType.Console, console.ScreenType);
+            Assert.All(new[] { large, plain, unknown }, s => Assert.Equal(ScreenDefinitionType.Extended, s.ScreenType));
+        }
     }
 }

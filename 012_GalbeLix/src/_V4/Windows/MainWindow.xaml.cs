@@ -49,7 +49,6 @@ namespace GalbeLix._V4.Windows
         public MainWindow()
         {
             InitializeComponent();
-            Title = "SMART TeamWorks";
 
             LocalizationHelper.Initialize("Launcher", "Meeting Suite", "Meeting Suite");
             var screens = DataProvider.ScreenDefinitions;
@@ -77,12 +76,20 @@ namespace GalbeLix._V4.Windows
 
             var calendarActor = new CalendarActor(whiteboardPipeServerActor.WhiteboardPipeStateStream, avCustomPatterns, galbeLixResourceService,
                 conferenceManagerActor.ManagerStream, rmsService, toastActor);
-            calendarActor.SetupCalendarManager(
-                new MicrosoftManager(Path.Combine(ConstantData.CacheFolder, "MicrosoftCalendar.Room"), 8040,
-                    "YOUR_MICROSOFT_CLIENT_ID", "YOUR_MICROSOFT_CLIENT_SECRET", "common", "https://oauth-redirect.example/oauth",
-                    translations, DataProvider.MicrosoftGraphEndpoint, DataProvider.GraphLoginEndpoint),
-                new GoogleManager(Path.Combine(ConstantData.CacheFolder, "GoogleCalendar.Room"), 8040,
-                    "YOUR_GOOGLE_CLIENT_ID", "YOUR_GOOGLE_CLIENT_SECRET", "http://localhost:8040/google_oauth", translations));
+            // Only the provider the settings name gets a manager (Office before Google, as RoomEmail reads them); Exchange
+            // and no-provider rooms get none and take their own branches.
+            var isOfficeCalendar = DataProvider.CalendarProvider.Contains("Office");
+            var isGoogleCalendar = !isOfficeCalendar && DataProvider.CalendarProvider.Contains("Google");
+            var roomOfficeManager = isOfficeCalendar
+                ? new MicrosoftManager(Path.Combine(ConstantData.CacheFolder, "MicrosoftCalendar.Room"), 8040,
+                    "YOUR_MICROSOFT_CLIENT_ID", "YOUR_MICROSOFT_CLIENT_SECRET", "common", "http://localhost:8040/microsoft_oauth",
+                    translations, DataProvider.MicrosoftGraphEndpoint, DataProvider.GraphLoginEndpoint)
+                : null;
+            var roomGoogleManager = isGoogleCalendar
+                ? new GoogleManager(Path.Combine(ConstantData.CacheFolder, "GoogleCalendar.Room"), 8040,
+                    "YOUR_GOOGLE_CLIENT_ID", "YOUR_GOOGLE_CLIENT_SECRET", "http://localhost:8040/google_oauth", translations)
+                : null;
+            calendarActor.SetupCalendarManager(roomOfficeManager, roomGoogleManager);
             var sharedCalendarActor = new SharedCalendarActor(whiteboardPipeServerActor.WhiteboardPipeStateStream, calendarSharingService, rmsService,
                 whiteboardInteractionService, conferenceManagerActor.ManagerStream);
 
@@ -99,14 +106,32 @@ namespace GalbeLix._V4.Windows
                 "YOUR_WEBEX_CLIENT_ID", "YOUR_WEBEX_CLIENT_SECRET", translations, DataProvider.UseWebExDesktopClient);
             systemResourceService.SetupZoomManager(zoomManager);
             calendarSharingService.SetupZoomManager(zoomManager);
+            // Teams and Meet instant meetings and the participant search go through the room's own calendar account.
+            calendarSharingService.SetupTeamsManager(roomOfficeManager);
+            calendarSharingService.SetupWebexManager(webexManager);
+            calendarSharingService.SetupGoogleMeetManager(roomGoogleManager, DataProvider.GoogleCalendarId);
+            SearchSuggestionProvider.Default.SetupCalendarSearch(
+                isOfficeCalendar ? calendarSharingService.SearchTeamsParticipant : isGoogleCalendar ? calendarSharingService.SearchGoogleMeetParticipant : null,
+                isOfficeCalendar ? CalendarProviderType.Office365 : isGoogleCalendar ? CalendarProviderType.Google
+                    : DataProvider.CalendarProvider.Contains("Exchange") ? CalendarProviderType.Exchange : CalendarProviderType.Undefined);
             systemResourceService.SetupWebexManager(webexManager);
             mainActor.SetupWebexManager(webexManager);
             whiteboardPipeServerActor.LateInitialization(mainActor);
 
             // The conference windows each automation watches report to the main actor.
-            foreach (IConferenceAutomationService automation in new IConferenceAutomationService[] { ZoomAutomation.Default, TeamsAutomation.Default, WebexAutomation.Default, GoogleMeetAutomation.Default })
+            // Teams and Webex read their configuration; the others take none.
+            var automations = new Dictionary<IConferenceAutomationService, object>
             {
-                automation.AttachWindowsEvents(screens, whiteboardInteractionService, mainActor.OnVideoMeetingLaunched, mainActor.OnVideoMeetingClosed);
+                { ZoomAutomation.Default, null },
+                { TeamsAutomation.Default, new TeamsAutomationConfiguration { UseDesktopClient = DataProvider.UseTeamsDesktopClient } },
+                { WebexAutomation.Default, new WebexAutomationConfiguration { UseDesktopClient = DataProvider.UseWebExDesktopClient } },
+                { GoogleMeetAutomation.Default, null }, { GoToMeetingAutomation.Default, null }, { DialpadAutomation.Default, null },
+                { RingCentralAutomation.Default, null }, { AmazonChimeAutomation.Default, null }, { SkypeAutomation.Default, null },
+                { ZohoAutomation.Default, null }, { WherebyAutomation.Default, null }, { TrueConfAutomation.Default, null },
+            };
+            foreach (var automation in automations)
+            {
+                automation.Key.AttachWindowsEvents(screens, whiteboardInteractionService, mainActor.OnVideoMeetingLaunched, mainActor.OnVideoMeetingClosed, automation.Value);
             }
 
             // What the view models read
