@@ -294,6 +294,7 @@ namespace GalbeLix.ViewModel
             });
 
             this.LaunchHome.Subscribe(o => mainCommandHandler.LaunchWhiteboard(LaunchWhiteboardState.Home));
+            this.LaunchHdmiPresentation.Subscribe(o => mainCommandHandler.LaunchHdmiPresentation());
 
             this.VideoConferenceToggleCamera.Subscribe(o => mainCommandHandler.VideoConferenceToggleCamera());
             this.VideoConferenceToggleRecording.Subscribe(o => mainCommandHandler.VideoConferenceToggleRecording());

@@ -19,6 +19,7 @@ using Galvitia.VC.Webex;
 using Galvitia.VC.Zoom;
 using GalbeLix.Actor;
 using GalbeLix.Service;
+using GalbeLix.State.Enum;
 using GalbeLix.ViewModel;
 
 namespace GalbeLix._V4.Windows
@@ -165,6 +166,24 @@ namespace GalbeLix._V4.Windows
             }
             var appWindowsHandles = appWindows.Select(w => new WindowInteropHelper(w).EnsureHandle()).ToList();
 
+            // What AirServer and the HDMI camera broadcast to the room program; the sender waits, so each is handled later.
+            Interop.AttachPodMessage(appWindowsHandles[0], message => Dispatcher.InvokeAsync(() =>
+            {
+                switch (message)
+                {
+                    case "ensuremeeting":
+                    case "ScreenMirroring=True":
+                        mainActor.StartLightCurrentMeeting();
+                        break;
+                    case "openmeetingrequiredpopup":
+                        popupActor.OpenPopup(PopupEnum.MeetingRequired);
+                        break;
+                    case "CameraWindowInitialized":
+                        Interop.SendMessageToPodCamera("CanStartInstantMeeting=" + mainScreenVM.CanStartInstantMeeting.Value);
+                        break;
+                }
+            }));
+
             // The taskbar's volume and microphone controls, the whiteboard's audio commands and the
             // health check read the devices once their watchers are up.
             HealthCheckWindows.AudioVideoHealth.Default.EnsureInitialized();
@@ -195,6 +214,11 @@ namespace GalbeLix._V4.Windows
                 if (DataProvider.PeopleCountEnabled)
                 {
                     PeopleCountHelper.Instance.Start();
+                }
+                // With the wired HDMI monitor on, the camera waits hidden in the background for the HDMI input.
+                if (DataProvider.WiredHdmiMonitorEnabled)
+                {
+                    systemResourceService.LaunchHdmiCamera(true, DataProvider.WiredHdmiVideoModel, DataProvider.WiredHdmiAudioModel, false, DataProvider.WiredHdmiFullscreenEnabled);
                 }
             };
 
