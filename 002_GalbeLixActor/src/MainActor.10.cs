@@ -42,11 +42,12 @@ namespace GalbeLix.Actor
         }
 
         /// <summary>
-        /// Turns the running conference's screen sharing on when it is off and off when it is on.
+        /// Turns the running conference's screen sharing on when it is off (asking for the screen when
+        /// none is given and there are several) and off when it is on.
         /// </summary>
         public void VideoConferenceToggleShare(int monitorIndex)
         {
-            VideoConferenceShare(!GetCurrentVideoConferenceData().IsSharing, monitorIndex);
+            VideoConferenceToggleShareInternal(GetCurrentVideoConferenceData().IsSharing, (activate, index, onComplete) => VideoConferenceShare(activate, index), monitorIndex);
         }
 
         /// <summary>
@@ -69,6 +70,141 @@ namespace GalbeLix.Actor
         private void TryProcessPipeRequestTrigger(PipeRequestTrigger requestTrigger)
         {
             Logger.Debug($"Whiteboard request: {requestTrigger?.Request?.RequestKey}");
+        }
+
+        /// <summary>
+        /// A request or event from the whiteboard app or the Pod.
+        /// </summary>
+        private void WhiteboardServiceMessageReceived(WhiteboardEventState state)
+        {
+            Logger.Info($"Whiteboard App action: {state.EventType} ({state.Parameter}).");
+
+            ProcessWhiteboardStateStream(state);
+        }
+
+        private void CurrentLanguageChanged(string lang)
+        {
+            _stateStream.OnNext(_stateStream.Value.With(localizationState: _stateStream.Value.LocalizationState.With(selectedLanguage: lang)));
+
+            // A language change is written to the configuration file immediately,
+            // so it survives a restart.
+            _systemResourceCommandHandler.SaveConfigurationToFile(_stateStream.Value);
+        }
+
+        private void WhiteboardAppWebsocketStatusChanged(bool started)
+        {
+            if (started)
+            {
+                Logger.Info("Whiteboard app started. Synchronizing...");
+
+                // The Pod's menu lists the room's applications.
+                _whiteboardInteractionService
+                    .SetPodPluginSettings(
+                        keepAlive: DataProvider.KeepMobileSessionAlive,
+                        productVersion: VersionPropertiesDefinition.Instance.Version.ToString(),
+                        screenDefinitions: DataProvider.ScreenDefinitions,
+                        appList: _stateStream.Value.ApplicationManagerState.Applications.OrderBy(a => a.OrderInList)
+                            .Select(a => new { a.Id, a.Name, Icon = a.IconValue }).ToList()
+                    );
+            }
+        }
+
+        /// <summary>
+        /// The phone user's RMS token was emptied (the user left).
+        /// </summary>
+        private void TerminateAllMeetings(string token)
+        {
+            // Only an empty or whitespace token triggers this cleanup; any real
+            // token is ignored.
+            if (string.IsNullOrWhiteSpace(token))
+            {
+                try
+                {
+                    if (DataProvider.KeepMobileSessionAlive)
+                    {
+                        MeetingState personalCurrentMeeting = null;
+
+                        // Relies on the shared calendar stream delivering its
+                        // current value synchronously on subscribe, otherwise the
+                        // meeting would still be null at the check below.
+                        _sharedCalendarStateStream.Subscribe(c =>
+                        {
+                            personalCurrentMeeting = c.PersonalMeetings.FirstOrDefault(m => m.HasCheckin);
+                        });
+
+                        if (personalCurrentMeeting != null)
+                        {
+                            // The checked-in personal meeting is re-added as a
+                            // local copy of a personal meeting
+                            // (isFakeFromInstantPersonal) and flagged to skip the calendar server,
+                            // so the room list keeps it while the shared state is
+                            // cleared.
+                            var m = personalCurrentMeeting.With(isFakeFromInstantPersonal: true).WithFlag("IgnoreExchange", true);
+
+                            var newList = _meetingListStream.Value.ValueOr(Enumerable.Empty<MeetingState>()).ToList();
+                            newList.Add(m);
+                            _roomCalendarCommandHandler.UpdateMeetingList(newList);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, "MainActor.DisconnectUser");
+                }
+
+                // Shared state is cleaned even when preserving the meeting
+                // failed, because the exception is only logged.
+                _sharedCalendarCommandHandler.CleanRMSState();
+            }
+        }
+
+        private void IsInMeetingChanged(bool v)
+        {
+            _whiteboardInteractionService.SetSessionState(v ? "HasCurrentMeeting" : "Free");
+        }
+
+        /// <summary>
+        /// The room calendar is fetched at start, then refreshed by the timers.
+        /// </summary>
+        private void StartCalendarTimers()
+        {
+            _roomCalendarCommandHandler.FindTodayRoomAppointment();
+
+            _timerCalendar = new Timer();
+            // Calendar refresh is clamped to at least ten seconds; with a configured value of 3000
+            // the timer still waits 10000 ms.
+            _timerCalendar.Interval = (double)Math.Max(DataProvider.CalendarRefreshInterval, 10_000);
+            _timerCalendar.AutoReset = false;
+            // The room calendar is fetched when it elapses, then it is started again: the refresh
+            // the clamp above speaks of, never overlapping itself.
+            _timerCalendar.Elapsed += (s, e) =>
+            {
+                _roomCalendarCommandHandler.FindTodayRoomAppointment();
+                _timerCalendar.Start();
+            };
+            _timerCalendar.Start();
+
+            // The repeating refresh timer exists only when the interval exceeds ten seconds, and
+            // it skips the lookup while no user is connected.
+            if (DataProvider.CalendarRefreshInterval > 10_000)
+            {
+                Timer timerCalendarDelay = new Timer();
+                timerCalendarDelay.Interval = DataProvider.CalendarRefreshInterval;
+                timerCalendarDelay.AutoReset = true;
+                timerCalendarDelay.Elapsed += delegate
+                {
+                    if (!_isUserConnected) return;
+                    try
+                    {
+                        _roomCalendarCommandHandler.FindTodayRoomAppointment();
+                    }
+                    finally
+                    {
+
+                    }
+                };
+                timerCalendarDelay.Start();
+            }
         }
 
         private void ConnectedStorageListChanged(IEnumerable<StorageEnum> storages)

@@ -100,93 +100,21 @@ namespace GalbeLix.Actor
                          });
 
             _actorContext.RegisterEventStream<string>("CurrentLanguage")
-                         .Subscribe(lang =>
-                         {
-                             _stateStream.OnNext(_stateStream.Value.With(localizationState: _stateStream.Value.LocalizationState.With(selectedLanguage: lang)));
-
-                             // A language change is written to the configuration file immediately,
-                             // so it survives a restart.
-                             _systemResourceCommandHandler.SaveConfigurationToFile(_stateStream.Value);
-                         });
+                         .Subscribe(CurrentLanguageChanged);
 
             _actorContext.RegisterEventStream<bool>("WhiteboardAppWebsocketStatus")
-                         .Subscribe((started) =>
-                         {
-                             if (started)
-                             {
-                                 Logger.Info("Whiteboard app started. Synchronizing...");
-
-                                 _whiteboardInteractionService
-                                     .SetPodPluginSettings(
-                                         keepAlive: DataProvider.KeepMobileSessionAlive,
-                                         productVersion: VersionPropertiesDefinition.Instance.Version.ToString(),
-                                         screenDefinitions: DataProvider.ScreenDefinitions
-                                     );
-                             }
-                         });
+                         .Subscribe(WhiteboardAppWebsocketStatusChanged);
 
             _actorContext.RegisterEventStream<string>("TerminateAllMeetings")
-                         .Subscribe((token) =>
-                         {
-                             // Only an empty or whitespace token triggers this cleanup; any real
-                             // token is ignored.
-                             if (string.IsNullOrWhiteSpace(token))
-                             {
-                                 try
-                                 {
-                                     if (DataProvider.KeepMobileSessionAlive)
-                                     {
-                                         MeetingState personalCurrentMeeting = null;
-
-                                         // Relies on the shared calendar stream delivering its
-                                         // current value synchronously on subscribe, otherwise the
-                                         // meeting would still be null at the check below.
-                                         _sharedCalendarStateStream.Subscribe(c =>
-                                         {
-                                             personalCurrentMeeting = c.PersonalMeetings.FirstOrDefault(m => m.HasCheckin);
-                                         });
-
-                                         if (personalCurrentMeeting != null)
-                                         {
-                                             // The checked-in personal meeting is re-added as a
-                                             // local copy of a personal meeting
-                                             // (isFakeFromInstantPersonal) and flagged to skip the calendar server,
-                                             // so the room list keeps it while the shared state is
-                                             // cleared.
-                                             var m = personalCurrentMeeting.With(isFakeFromInstantPersonal: true).WithFlag("IgnoreExchange", true);
-
-                                             var newList = _meetingListStream.Value.ValueOr(Enumerable.Empty<MeetingState>()).ToList();
-                                             newList.Add(m);
-                                             _roomCalendarCommandHandler.UpdateMeetingList(newList);
-                                         }
-                                     }
-                                 }
-                                 catch (Exception ex)
-                                 {
-                                     Logger.Error(ex, "MainActor.DisconnectUser");
-                                 }
-
-                                 // Shared state is cleaned even when preserving the meeting
-                                 // failed, because the exception is only logged.
-                                 _sharedCalendarCommandHandler.CleanRMSState();
-                             }
-                         });
+                         .Subscribe(TerminateAllMeetings);
 
 
             _actorContext.RegisterEventStreamObservable<WhiteboardEventState>("WhiteboardServiceMessageReceived")
-                         .Subscribe(state =>
-                         {
-                             Logger.Info($"Whiteboard App action: {state.EventType} ({state.Parameter}).");
-
-                             ProcessWhiteboardStateStream(state);
-                         });
+                         .Subscribe(WhiteboardServiceMessageReceived);
 
 
             _actorContext.RegisterEventStream<bool>("IsInMeeting")
-                         .Subscribe(v =>
-                         {
-                             _whiteboardInteractionService.SetSessionState(v ? "HasCurrentMeeting" : "Free");
-                         });
+                         .Subscribe(IsInMeetingChanged);
 
             _timerExtendCountdown.Elapsed += NotifyAnotherMeetingExtension;
 
@@ -196,34 +124,7 @@ namespace GalbeLix.Actor
             _timerUserIdle.AutoReset = false;
             _timerUserIdle.Elapsed += UserIdleTimeout;
 
-            _timerCalendar = new Timer();
-            // Calendar refresh is clamped to at least ten seconds; with a configured value of 3000
-            // the timer still waits 10000 ms.
-            _timerCalendar.Interval = (double)Math.Max(DataProvider.CalendarRefreshInterval, 10_000);
-            _timerCalendar.AutoReset = false;
-            _timerCalendar.Start();
-
-            // The repeating refresh timer exists only when the interval exceeds ten seconds, and
-            // it skips the lookup while no user is connected.
-            if (DataProvider.CalendarRefreshInterval > 10_000)
-            {
-                Timer timerCalendarDelay = new Timer();
-                timerCalendarDelay.Interval = DataProvider.CalendarRefreshInterval;
-                timerCalendarDelay.AutoReset = true;
-                timerCalendarDelay.Elapsed += delegate
-                {
-                    if (!_isUserConnected) return;
-                    try
-                    {
-                        _roomCalendarCommandHandler.FindTodayRoomAppointment();
-                    }
-                    finally
-                    {
-
-                    }
-                };
-                timerCalendarDelay.Start();
-            }
+            StartCalendarTimers();
 
             SharedCalendarCommandHandler.RegisterMeetingListAction();
         }

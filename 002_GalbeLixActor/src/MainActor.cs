@@ -265,10 +265,7 @@ namespace GalbeLix.Actor
             }
 
             whiteboardPipeStream.Where(c => !string.IsNullOrWhiteSpace(c.Language)).Select(c => c.Language).DistinctUntilChanged()
-                .Subscribe(loc =>
-                {
-                    _stateStream.OnNext(_stateStream.Value.With(localizationState: _stateStream.Value.LocalizationState.With(loc)));
-                });
+                .Subscribe(CurrentLanguageChanged);
 
             whiteboardPipeStream.Select(c => c.AppStarted).DistinctUntilChanged().Subscribe(res =>
             {
@@ -292,6 +289,13 @@ namespace GalbeLix.Actor
                     _timerUserIdle.Start();
                 }
             });
+
+            // The whiteboard's and the Pod's requests; the whiteboard app's start; the phone user's RMS token
+            // emptied (the first, default, value is no sign-out); the session state the whiteboard shows.
+            whiteboardStateStream.Subscribe(WhiteboardServiceMessageReceived);
+            whiteboardPipeStream.Select(c => c.AppStarted).DistinctUntilChanged().Subscribe(WhiteboardAppWebsocketStatusChanged);
+            whiteboardPipeStream.Select(c => c.RmsToken).DistinctUntilChanged().Skip(1).Subscribe(TerminateAllMeetings);
+            _stateStream.Select(s => s.ScreenState.HasCurrentMeeting || s.ScreenState.IsLightMeetingStarted).DistinctUntilChanged().Subscribe(IsInMeetingChanged);
 
             whiteboardStateStream.DistinctUntilChanged().Subscribe(res =>
             {
@@ -327,6 +331,8 @@ namespace GalbeLix.Actor
                 // The idle timer runs from startup only when digital signage is active.
                 _timerUserIdle.Start();
             }
+
+            StartCalendarTimers();
         }
 
         #endregion

@@ -189,6 +189,9 @@ namespace GalbeLix.ViewModel
                         case "GetUserCardVisible":
                             requestTrigger.SendResponse(this.CanDisplayQrCodeProfile.Value);
                             break;
+                        case "JoinLink":
+                            requestTrigger.SendResponse(JoinLink);
+                            break;
                         case "GetUserConnectionInfo":
                             // These stay empty unless the stream delivers its current value
                             // synchronously during Subscribe. The response is built right after

@@ -263,17 +263,16 @@ namespace Galvitia.Service
             WhiteboardPipeClient.Default.TrySendRequest("SetConfiguration", configuration);
         }
 
-        public void SetPodPluginSettings(bool keepAlive = false, string productVersion = null, List<ScreenDefinition> screenDefinitions = null)
+        public void SetPodPluginSettings(bool keepAlive = false, string productVersion = null, List<ScreenDefinition> screenDefinitions = null, object appList = null)
         {
-            // The screen parameters are accepted but not forwarded. The secondary screen is always
-            // reported as off with null bounds, and automaticMeetingStop is the inverse of
-            // keepAlive.
+            // Under the Pod's PodSettings names. The screen parameters are accepted but not forwarded:
+            // the default screen size is always null. AlwaysDisconnectUser is the inverse of keepAlive.
             WhiteboardPipeClient.Default.TrySendRequest("SetPodPluginSettings", new
             {
-                automaticMeetingStop = !keepAlive,
-                productVersion,
-                useSecondaryScreen = false,
-                secondaryScreenBounds = default(Rectangle?)
+                AlwaysDisconnectUser = !keepAlive,
+                AppList = appList,
+                ProductVersion = productVersion,
+                DefaultScreenSize = default(Rectangle?)
             });
         }
 

@@ -126,5 +126,39 @@ namespace Program.Tests
             public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => values.GetEnumerator();
             System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => values.GetEnumerator();
         }
+
+        // The room's plug-in settings, sent when the whiteboard app starts, fill the Pod menu's app list.
+        [Fact]
+        public void RoomPodPluginSettings_FillThePodsAppList()
+        {
+            var pipe = new PipeServer(PipeServer.PipeName);
+            PluginHost.Host.JoinPipe(pipe, PluginFolder);
+            pipe.Start();
+            var client = Galvitia.Service.WhiteboardPipeClient.Default;
+            client.Start();
+            try
+            {
+                client.WaitForConnection(TimeSpan.FromSeconds(5));
+                var id = Guid.NewGuid();
+                var deadline = DateTime.Now.AddSeconds(5);
+                while (AppsService.Default.Apps?.Any(a => a.Id == id) != true && DateTime.Now < deadline)
+                {
+                    new Galvitia.Service.WhiteboardInteractionService(null).SetPodPluginSettings(true, "1.0", null, new[] { new { Id = id, Name = "Word", Icon = "aWNvbg==" } });
+                    // Until the host's "AppStarted" the room holds its requests; they are let go here without it, so the
+                    // client's own start stays for the test of that.
+                    if (!client.IsStarted)
+                        ((EventHandler)typeof(Galvitia.Service.WhiteboardPipeClient).GetField("OnStarted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client))?.Invoke(client, EventArgs.Empty);
+                    System.Threading.Thread.Sleep(100);
+                }
+                var app = Assert.Single(AppsService.Default.Apps);
+                Assert.Equal(("Word", "aWNvbg=="), (app.Name, app.Icon));
+            }
+            finally
+            {
+                client.Stop();
+                pipe.Stop();
+                Messenger.Default.UnregisterAction(pipe);
+            }
+        }
     }
 }

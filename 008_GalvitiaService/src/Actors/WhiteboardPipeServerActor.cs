@@ -404,7 +404,9 @@ namespace Galvitia.Service.Actors {
                         // The segments after the first colon are rejoined with ':', because the
                         // JSON payload can itself contain colons. The same rejoin is used in the
                         // join, search and participant branches.
-                        srt = JsonConvert.DeserializeObject<VideoConferenceState>(string.Join(":", app.Skip(1)));
+                        // The Pod sends its (type, participants) pair as {Item1, Item2}.
+                        var pair = JsonConvert.DeserializeObject<Tuple<string, string[]>>(string.Join(":", app.Skip(1)));
+                        srt = new VideoConferenceState { ConferenceType = pair.Item1, Participants = pair.Item2 };
                     }
 
                     _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.CreateVideoConference, srt));
@@ -519,7 +521,9 @@ namespace Galvitia.Service.Actors {
                     VideoConferenceState srt = null;
 
                     if (app.Length > 1) {
-                        srt = JsonConvert.DeserializeObject<VideoConferenceState>(string.Join(":", app.Skip(1)));
+                        // The Pod sends its (type, search term) pair as {Item1, Item2}.
+                        var pair = JsonConvert.DeserializeObject<Tuple<string, string>>(string.Join(":", app.Skip(1)));
+                        srt = new VideoConferenceState { ConferenceType = pair.Item1, SearchTerm = pair.Item2 };
                     }
 
                     _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.SearchParticipants, srt));

@@ -35,7 +35,7 @@ namespace Galvitia.Service.Interface
         void SetCanStartInstantMeeting(bool value);
         void SetApplications(object applications);
         void SetConfiguration(object configurations);
-        void SetPodPluginSettings(bool keepAlive = false, string productVersion = null, List<ScreenDefinition> screenDefinitions = null);
+        void SetPodPluginSettings(bool keepAlive = false, string productVersion = null, List<ScreenDefinition> screenDefinitions = null, object appList = null);
         /// <summary>
         /// The defaults leave a 10 dB gap between the in-range threshold (-85) and the out-of-range
         /// threshold (-95). A reading of -90 crosses neither.
