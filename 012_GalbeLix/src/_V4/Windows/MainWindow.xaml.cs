@@ -19,6 +19,7 @@ using Galvitia.VC.Webex;
 using Galvitia.VC.Zoom;
 using GalbeLix.Actor;
 using GalbeLix.Service;
+using GalbeLix.State.Enum;
 using GalbeLix.ViewModel;
 
 namespace GalbeLix._V4.Windows
@@ -49,7 +50,6 @@ namespace GalbeLix._V4.Windows
         public MainWindow()
         {
             InitializeComponent();
-            Title = "SMART TeamWorks";
 
             LocalizationHelper.Initialize("Launcher", "Meeting Suite", "Meeting Suite");
             var screens = DataProvider.ScreenDefinitions;
@@ -77,12 +77,20 @@ namespace GalbeLix._V4.Windows
 
             var calendarActor = new CalendarActor(whiteboardPipeServerActor.WhiteboardPipeStateStream, avCustomPatterns, galbeLixResourceService,
                 conferenceManagerActor.ManagerStream, rmsService, toastActor);
-            calendarActor.SetupCalendarManager(
-                new MicrosoftManager(Path.Combine(ConstantData.CacheFolder, "MicrosoftCalendar.Room"), 8040,
-                    "YOUR_MICROSOFT_CLIENT_ID", "YOUR_MICROSOFT_CLIENT_SECRET", "common", "https://oauth-redirect.example/oauth",
-                    translations, DataProvider.MicrosoftGraphEndpoint, DataProvider.GraphLoginEndpoint),
-                new GoogleManager(Path.Combine(ConstantData.CacheFolder, "GoogleCalendar.Room"), 8040,
-                    "YOUR_GOOGLE_CLIENT_ID", "YOUR_GOOGLE_CLIENT_SECRET", "http://localhost:8040/google_oauth", translations));
+            // Only the provider the settings name gets a manager (Office before Google, as RoomEmail reads them); Exchange
+            // and no-provider rooms get none and take their own branches.
+            var isOfficeCalendar = DataProvider.CalendarProvider.Contains("Office");
+            var isGoogleCalendar = !isOfficeCalendar && DataProvider.CalendarProvider.Contains("Google");
+            var roomOfficeManager = isOfficeCalendar
+                ? new MicrosoftManager(Path.Combine(ConstantData.CacheFolder, "MicrosoftCalendar.Room"), 8040,
+                    "YOUR_MICROSOFT_CLIENT_ID", "YOUR_MICROSOFT_CLIENT_SECRET", "common", "http://localhost:8040/microsoft_oauth",
+                    translations, DataProvider.MicrosoftGraphEndpoint, DataProvider.GraphLoginEndpoint)
+                : null;
+            var roomGoogleManager = isGoogleCalendar
+                ? new GoogleManager(Path.Combine(ConstantData.CacheFolder, "GoogleCalendar.Room"), 8040,
+                    "YOUR_GOOGLE_CLIENT_ID", "YOUR_GOOGLE_CLIENT_SECRET", "http://localhost:8040/google_oauth", translations)
+                : null;
+            calendarActor.SetupCalendarManager(roomOfficeManager, roomGoogleManager);
             var sharedCalendarActor = new SharedCalendarActor(whiteboardPipeServerActor.WhiteboardPipeStateStream, calendarSharingService, rmsService,
                 whiteboardInteractionService, conferenceManagerActor.ManagerStream);
 
@@ -99,14 +107,32 @@ namespace GalbeLix._V4.Windows
                 "YOUR_WEBEX_CLIENT_ID", "YOUR_WEBEX_CLIENT_SECRET", translations, DataProvider.UseWebExDesktopClient);
             systemResourceService.SetupZoomManager(zoomManager);
             calendarSharingService.SetupZoomManager(zoomManager);
+            // Teams and Meet instant meetings and the participant search go through the room's own calendar account.
+            calendarSharingService.SetupTeamsManager(roomOfficeManager);
+            calendarSharingService.SetupWebexManager(webexManager);
+            calendarSharingService.SetupGoogleMeetManager(roomGoogleManager, DataProvider.GoogleCalendarId);
+            SearchSuggestionProvider.Default.SetupCalendarSearch(
+                isOfficeCalendar ? calendarSharingService.SearchTeamsParticipant : isGoogleCalendar ? calendarSharingService.SearchGoogleMeetParticipant : null,
+                isOfficeCalendar ? CalendarProviderType.Office365 : isGoogleCalendar ? CalendarProviderType.Google
+                    : DataProvider.CalendarProvider.Contains("Exchange") ? CalendarProviderType.Exchange : CalendarProviderType.Undefined);
             systemResourceService.SetupWebexManager(webexManager);
             mainActor.SetupWebexManager(webexManager);
             whiteboardPipeServerActor.LateInitialization(mainActor);
 
             // The conference windows each automation watches report to the main actor.
-            foreach (IConferenceAutomationService automation in new IConferenceAutomationService[] { ZoomAutomation.Default, TeamsAutomation.Default, WebexAutomation.Default, GoogleMeetAutomation.Default })
+            // Teams and Webex read their configuration; the others take none.
+            var automations = new Dictionary<IConferenceAutomationService, object>
             {
-                automation.AttachWindowsEvents(screens, whiteboardInteractionService, mainActor.OnVideoMeetingLaunched, mainActor.OnVideoMeetingClosed);
+                { ZoomAutomation.Default, null },
+                { TeamsAutomation.Default, new TeamsAutomationConfiguration { UseDesktopClient = DataProvider.UseTeamsDesktopClient } },
+                { WebexAutomation.Default, new WebexAutomationConfiguration { UseDesktopClient = DataProvider.UseWebExDesktopClient } },
+                { GoogleMeetAutomation.Default, null }, { GoToMeetingAutomation.Default, null }, { DialpadAutomation.Default, null },
+                { RingCentralAutomation.Default, null }, { AmazonChimeAutomation.Default, null }, { SkypeAutomation.Default, null },
+                { ZohoAutomation.Default, null }, { WherebyAutomation.Default, null }, { TrueConfAutomation.Default, null },
+            };
+            foreach (var automation in automations)
+            {
+                automation.Key.AttachWindowsEvents(screens, whiteboardInteractionService, mainActor.OnVideoMeetingLaunched, mainActor.OnVideoMeetingClosed, automation.Value);
             }
 
             // What the view models read
@@ -140,6 +166,24 @@ namespace GalbeLix._V4.Windows
             }
             var appWindowsHandles = appWindows.Select(w => new WindowInteropHelper(w).EnsureHandle()).ToList();
 
+            // What AirServer and the HDMI camera broadcast to the room program; the sender waits, so each is handled later.
+            Interop.AttachPodMessage(appWindowsHandles[0], message => Dispatcher.InvokeAsync(() =>
+            {
+                switch (message)
+                {
+                    case "ensuremeeting":
+                    case "ScreenMirroring=True":
+                        mainActor.StartLightCurrentMeeting();
+                        break;
+                    case "openmeetingrequiredpopup":
+                        popupActor.OpenPopup(PopupEnum.MeetingRequired);
+                        break;
+                    case "CameraWindowInitialized":
+                        Interop.SendMessageToPodCamera("CanStartInstantMeeting=" + mainScreenVM.CanStartInstantMeeting.Value);
+                        break;
+                }
+            }));
+
             // The taskbar's volume and microphone controls, the whiteboard's audio commands and the
             // health check read the devices once their watchers are up.
             HealthCheckWindows.AudioVideoHealth.Default.EnsureInitialized();
@@ -170,6 +214,11 @@ namespace GalbeLix._V4.Windows
                 if (DataProvider.PeopleCountEnabled)
                 {
                     PeopleCountHelper.Instance.Start();
+                }
+                // With the wired HDMI monitor on, the camera waits hidden in the background for the HDMI input.
+                if (DataProvider.WiredHdmiMonitorEnabled)
+                {
+                    systemResourceService.LaunchHdmiCamera(true, DataProvider.WiredHdmiVideoModel, DataProvider.WiredHdmiAudioModel, false, DataProvider.WiredHdmiFullscreenEnabled);
                 }
             };
 
