@@ -149,6 +149,8 @@ namespace GalbeLix.ViewModel
             // Each MeetingVM captures the language and single conference system current at
             // creation. Later changes to those values do not update existing cards.
             RunningMeeting = screenStateStream.Select(selectCurrentMeeting).Select(meeting => meeting != null ? new MeetingVM(meeting, this.LanguageSelected.Value, this.SingleConferenceSystem.Value, mainCommandHandler) : null).ToReactiveProperty();
+            // True while a booked meeting is checked in or a light meeting runs, as the settings window reads it.
+            HasCurrentMeeting = screenStateStream.Select(c => c.HasCurrentMeeting || c.IsLightMeetingStarted).DistinctUntilChanged().ToReactiveProperty();
             // standalone mode
             StateStream.Create(c => c?.Meetings == null || c.Meetings.Any(m => m.HasCheckin) || !c.Meetings.Any(m => m.CanJoinRoom)).Subscribe(running =>
             {
@@ -247,6 +249,7 @@ namespace GalbeLix.ViewModel
             FirstLoadHasFinished = screenStateStream.Select(c => c.FirstLoadHasFinished).ToReactiveProperty();
 
             RoomName = StateStream.Create(c => c.RoomTitle).ToReactiveProperty();
+            BackgroundPicture = new ReactiveProperty<Uri>(DataProvider.NextBackground());
 
             this.NewWorkspace.Subscribe(c => mainCommandHandler.LaunchWhiteboard(LaunchWhiteboardState.Workspace));
             this.LaunchWhiteboard.Subscribe(o =>
@@ -562,6 +565,9 @@ namespace GalbeLix.ViewModel
             this.CanDisplayIncomingMeeting = proxyScreenState.Select(c => c.CanDisplayIncomingMeeting).ToReactiveProperty();
             popupCommandHandler.StateStream.Subscribe(c => this.PopupState.Value = c);
             this.OpenSettingsMenu.Subscribe(o => popupCommandHandler.OpenPopup(PopupEnum.SettingsMenu));
+            this.OpenSettings.Subscribe(o => mainCommandHandler.OpenSettings());
+            this.ConfirmDeleteMeeting.Subscribe(o => mainCommandHandler.ConfirmDeleteMeeting());
+            this.CancelExtendCurrentMeeting.Subscribe(o => mainCommandHandler.CancelExtendCurrentMeeting());
             this.ClosePopups.Subscribe(o => popupCommandHandler.ClosePopups());
 
             //toast messages

@@ -121,6 +121,7 @@ namespace GalbeLix.ViewModel
         public ReactiveProperty<PopupState> PopupState { get; } = new ReactiveProperty<PopupState>();
         public ReactiveCommand<string> OpenPopup { get; } = new ReactiveCommand<string>();
         public ReactiveCommand OpenSettingsMenu { get; } = new ReactiveCommand();
+        public ReactiveCommand OpenSettings { get; } = new ReactiveCommand();
         public ReactiveCommand ClosePopups { get; } = new ReactiveCommand();
         public ReactiveCommand<int> ExtendCurrentMeeting { get; } = new ReactiveCommand<int>();
         public ReactiveCommand CancelExtendCurrentMeeting { get; } = new ReactiveCommand();

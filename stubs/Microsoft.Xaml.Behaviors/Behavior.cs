@@ -1,14 +1,28 @@
-// Stand-in for Microsoft.Xaml.Behaviors.Wpf: a behaviour attached to an element of type T.
+// Stand-in for Microsoft.Xaml.Behaviors.Wpf: a behaviour attached to an element of type T. Behaviours are Freezables, as
+// in the real library, so bindings on their properties find the DataContext of the element they sit on.
 using System;
 using System.Windows;
+using System.Windows.Media.Animation;
 
 namespace Microsoft.Xaml.Behaviors
 {
-    public abstract class Behavior<T> : DependencyObject where T : DependencyObject
+    public abstract class Behavior : Animatable
+    {
+        public abstract void Attach(DependencyObject dependencyObject);
+
+        public abstract void Detach();
+
+        protected override Freezable CreateInstanceCore()
+        {
+            return (Freezable)Activator.CreateInstance(GetType());
+        }
+    }
+
+    public abstract class Behavior<T> : Behavior where T : DependencyObject
     {
         public T AssociatedObject { get; private set; }
 
-        public void Attach(DependencyObject dependencyObject)
+        public override void Attach(DependencyObject dependencyObject)
         {
             if (dependencyObject == AssociatedObject)
             {
@@ -22,7 +36,7 @@ namespace Microsoft.Xaml.Behaviors
             OnAttached();
         }
 
-        public void Detach()
+        public override void Detach()
         {
             if (AssociatedObject == null)
             {
