@@ -275,6 +275,8 @@ namespace GalbeLix.Actor
                 {
                     _whiteboardInteractionService.SetCanStartInstantMeeting(_canStartInstantMeeting);
                 }
+
+                WhiteboardAppWebsocketStatusChanged(res);
             });
 
             whiteboardPipeStream.Select(c => c.RmsToken).DistinctUntilChanged().Subscribe(val =>
@@ -290,12 +292,10 @@ namespace GalbeLix.Actor
                 }
             });
 
-            // The whiteboard's and the Pod's requests; the whiteboard app's start; the phone user's RMS token
-            // emptied (the first, default, value is no sign-out); the session state the whiteboard shows.
+            // The whiteboard's and the Pod's requests; the phone user's RMS token emptied (the first, default,
+            // value is no sign-out).
             whiteboardStateStream.Subscribe(WhiteboardServiceMessageReceived);
-            whiteboardPipeStream.Select(c => c.AppStarted).DistinctUntilChanged().Subscribe(WhiteboardAppWebsocketStatusChanged);
             whiteboardPipeStream.Select(c => c.RmsToken).DistinctUntilChanged().Skip(1).Subscribe(TerminateAllMeetings);
-            _stateStream.Select(s => s.ScreenState.HasCurrentMeeting || s.ScreenState.IsLightMeetingStarted).DistinctUntilChanged().Subscribe(IsInMeetingChanged);
 
             whiteboardStateStream.DistinctUntilChanged().Subscribe(res =>
             {
@@ -310,6 +310,8 @@ namespace GalbeLix.Actor
             // begins, not on every state update.
             _stateStream.Select(s => s.ScreenState.HasCurrentMeeting || s.ScreenState.IsLightMeetingStarted).DistinctUntilChanged().Subscribe(val =>
             {
+                // The whiteboard shows the session state.
+                IsInMeetingChanged(val);
                 if (val)
                 {
                     updateLeaveMeetingCTS?.Cancel();
