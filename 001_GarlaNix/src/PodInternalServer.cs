@@ -1374,8 +1374,12 @@ namespace GarlaNix
 
             cancel.Register(() =>
             {
-                //remove handlers
+                //remove handlers, keeping the discovery toggle registered by the constructor
                 Messenger.Default.UnregisterAction(this);
+                if (!this.isDisposed)
+                {
+                    this.RegisterPodCommands();
+                }
             });
         }
 

@@ -140,6 +140,7 @@ namespace Program.Tests
                     var hub = connection.CreateHubProxy(nameof(PodHub));
                     await connection.Start();
 
+                    Assert.Contains(PodHub.CurrentUsers, u => u.UniqueId == "phone-1");
                     Assert.True(await hub.Invoke<bool>(nameof(PodHub.SetRmsToken), "token-1"));
                     Assert.Equal("token-1", token);
                 }
@@ -148,6 +149,29 @@ namespace Program.Tests
             {
                 Messenger.Default.UnregisterAction(owner);
                 PodHub.CurrentUsers.Clear();
+            }
+        }
+
+        // The room restarts the Pod's server at each whiteboard start; discovery can still be toggled afterwards.
+        [Fact]
+        public async Task ToggleDiscovery_AfterARestart_StopsAndStartsTheServer()
+        {
+            var server = PodInternalServer.Default;
+            try
+            {
+                await server.TryStartAsync();
+                await server.TryStartAsync();
+                Assert.True(server.IsStarted);
+
+                Assert.True((await RequestOverPipeAsync(new PipeClientRequest("ToggleDiscovery", false))).Success);
+                Assert.False(server.IsStarted);
+
+                Assert.True((await RequestOverPipeAsync(new PipeClientRequest("ToggleDiscovery", true))).Success);
+                Assert.True(server.IsStarted);
+            }
+            finally
+            {
+                await server.TryStopAsync();
             }
         }
 

@@ -112,7 +112,15 @@ namespace Microsoft.Owin.Hosting
                 {
                     var dispatcher = new HubDispatcher(hubs);
                     dispatcher.Initialize(hubs.Resolver);
-                    await dispatcher.ProcessRequest(new HostContext(new SignalRRequest(context), new SignalRResponse(response, cancel))).ConfigureAwait(false);
+                    var hostContext = new HostContext(new SignalRRequest(context), new SignalRResponse(response, cancel));
+                    // As Katana's SignalR middleware: Authorize registers the hubs the client names and runs their authorization.
+                    if (!dispatcher.Authorize(hostContext.Request))
+                    {
+                        response.StatusCode = 403;
+                        return;
+                    }
+
+                    await dispatcher.ProcessRequest(hostContext).ConfigureAwait(false);
                     return;
                 }
 
