@@ -12,6 +12,7 @@ using Galvitia.State;
 using GalbeLix.Actor.Interface;
 using GalbeLix.Service;
 using GalbeLix.State;
+using GalbeLix.State.Data;
 using GalbeLix.State.Enum;
 using GalbeLix.State.SubState;
 using Timer = System.Timers.Timer;
@@ -97,13 +98,13 @@ namespace GalbeLix.Actor
             {
                 Logger.Info("Whiteboard app started. Synchronizing...");
 
-                // The Pod's menu lists the room's applications.
+                // The Pod's menu lists the room's applications the launcher shows (not the hidden per-language email entries).
                 _whiteboardInteractionService
                     .SetPodPluginSettings(
                         keepAlive: DataProvider.KeepMobileSessionAlive,
                         productVersion: VersionPropertiesDefinition.Instance.Version.ToString(),
                         screenDefinitions: DataProvider.ScreenDefinitions,
-                        appList: _stateStream.Value.ApplicationManagerState.Applications.OrderBy(a => a.OrderInList)
+                        appList: _stateStream.Value.ApplicationManagerState.Applications.Where(a => (a as EmailApplicationState)?.ShowInLauncherApps != false).OrderBy(a => a.OrderInList)
                             .Select(a => new { a.Id, a.Name, Icon = a.IconValue }).ToList()
                     );
             }

@@ -133,6 +133,12 @@ namespace GalbeLix.Actor
 						SendAppointmentsToMobileApps();
 						break;
 
+					// The phone's end session, with its removeFromCalendar choice.
+					case WhiteboardEventType.EndSession:
+						TerminateCurrentMeeting(state.Parameter as bool?);
+						SendAppointmentsToMobileApps();
+						break;
+
 					case WhiteboardEventType.SessionState:
 						_whiteboardInteractionService.SetSessionState(GetSessionState());
 						break;

@@ -82,6 +82,8 @@ namespace GalbeLix.Actor
                 var popupKeyValue = _popupCommandHandler.CurrentPopup();
                 if (popupKeyValue.Key != PopupEnum.RoomExpirationPopUp)
                 {
+                    // The countdown, and the end date sent below, start with this meeting's popup.
+                    GetExtendCurrentMeetingCountdown();
                     _popupCommandHandler.OpenPopup(PopupEnum.RoomExpirationPopUp);
                     // The countdown end is sent as a round-trip ISO 8601 UTC string, and the
                     // extension as seconds, e.g. 15 minutes gives 900.

@@ -29,7 +29,7 @@ namespace GalbeLix.Actor
         /// </summary>
         public void OpenPopup(PopupEnum state, object stateParam = null, int timerCountdown = 0)
         {
-            _stateStream.OnNext(_stateStream.Value.With(state, stateParam));
+            _stateStream.OnNext(new PopupState(state, stateParam));
 
             if (timerCountdown > 0)
             {
@@ -59,8 +59,8 @@ namespace GalbeLix.Actor
 
         public void ClosePopups()
         {
-            // Closing sets None rather than Undefined, which is the initial value.
-            _stateStream.OnNext(_stateStream.Value.With(PopupEnum.None, null));
+            // Closing sets None rather than Undefined, which is the initial value, and drops the parameter.
+            _stateStream.OnNext(new PopupState(PopupEnum.None, null));
         }
 
         public KeyValuePair<PopupEnum, object> CurrentPopup()

@@ -19,7 +19,7 @@ namespace GalbeLix.ViewModel
 
 
     /// <summary>
-    /// Rebuilds the monitor picker each time the popup state switches to Proxy.
+    /// Rebuilds the monitor picker each time the popup state switches to Proxy or to the screen choice of a share.
     /// </summary>
     public class ConsoleVM : System.ComponentModel.INotifyPropertyChanged
     {
@@ -27,9 +27,9 @@ namespace GalbeLix.ViewModel
 
         public ConsoleVM(MainScreenVM content)
         {
-            // Only the switch into Proxy triggers a refresh; other popup states leave the last
-            // list in place.
-            content.PopupState.Select(p => p.StateValue == PopupEnum.Proxy).Subscribe(screenShare =>
+            // Only the switch into Proxy or SelectScreen triggers a refresh; other popup states leave
+            // the last list in place.
+            content.PopupState.Select(p => p.StateValue == PopupEnum.Proxy || p.StateValue == PopupEnum.SelectScreen).Subscribe(screenShare =>
             {
                 if (screenShare)
                 {

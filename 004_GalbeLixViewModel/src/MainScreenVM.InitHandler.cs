@@ -525,7 +525,9 @@ namespace GalbeLix.ViewModel
                 c.ScreenState.NextRoomMeeting.Match<DateTime?>(m => m?.TimeSlot.StartDate, () => null));
             // The countdown is shown unless the default action terminates the meeting.
             this.ExtendCurrentMeetingCountdownEnabled = DataProvider.DefaultExtendCountdownAction != CountdownAction.TerminateMeeting && DataProvider.DefaultExtendCountdownAction != CountdownAction.TerminateAndDropMeeting;
-            this.ExtendCurrentMeetingCountdown = new ReactiveProperty<int>(mainCommandHandler.GetExtendCurrentMeetingCountdown());
+            // The countdown runs from the moment the expiration popup opens.
+            this.ExtendCurrentMeetingCountdown = popupCommandHandler.StateStream.Where(p => p.StateValue == PopupEnum.RoomExpirationPopUp)
+                .Select(p => mainCommandHandler.GetExtendCurrentMeetingCountdown()).ToReactiveProperty();
             this.ExtendCurrentMeetingMaxDelay = StateStream.Create(c => GetMaximumExtendDelay(c)).ToReactiveProperty();
             // When the countdown ends, the meeting is extended if one is running and the default
             // action is ExtendMeeting. Otherwise it is terminated on a background thread. The
@@ -567,6 +569,7 @@ namespace GalbeLix.ViewModel
             popupCommandHandler.StateStream.Subscribe(c => this.PopupState.Value = c);
             this.OpenSettingsMenu.Subscribe(o => popupCommandHandler.OpenPopup(PopupEnum.SettingsMenu));
             this.OpenSettings.Subscribe(o => mainCommandHandler.OpenSettings());
+            this.AskLeaveMeeting.Subscribe(o => mainCommandHandler.AskLeaveMeeting());
             this.ConfirmDeleteMeeting.Subscribe(o => mainCommandHandler.ConfirmDeleteMeeting());
             this.CancelExtendCurrentMeeting.Subscribe(o => mainCommandHandler.CancelExtendCurrentMeeting());
             this.ClosePopups.Subscribe(o => popupCommandHandler.ClosePopups());
@@ -591,7 +594,14 @@ namespace GalbeLix.ViewModel
             // Adding participants is possible only while the CallOut popup is open.
             popupCommandHandler.StateStream.Subscribe(popupState => this.CanAddParticipant.Value = popupState.StateValue == PopupEnum.CallOut);
             this.VideoConferencesBackToSecondStep.Subscribe(o => mainCommandHandler.OpenVideoConferenceSecondStep());
-            this.AddParticipantsToCurrentMeeting.Subscribe(o => this.VideoConferencesSecondStepChosen.Execute("add"));
+            // Opens the add-participants popup seeded with the meeting's attendees; from that popup it sends the invitations.
+            this.AddParticipantsToCurrentMeeting.Subscribe(o =>
+            {
+                if (this.CanAddParticipant.Value)
+                    mainCommandHandler.AddParticipantsToCurrentMeeting();
+                else
+                    mainCommandHandler.OpenAddParticipants();
+            });
 
             // Initialised to empty so that Replace in the join handlers never runs on null.
             this.JoinMeetingId.Value = string.Empty;

@@ -81,6 +81,11 @@ namespace Program.Tests
 
             actor.ClosePopups();
             Assert.Equal(PopupEnum.None, actor.CurrentPopup().Key);
+            // The parameter given is set, null included: a join step's "join" must not outlive it.
+            Assert.Null(actor.CurrentPopup().Value);
+            actor.OpenPopup(PopupEnum.OpenSearchParticipantsAndJoin, "join");
+            actor.OpenPopup(PopupEnum.OpenSearchParticipantsSecondStep);
+            Assert.Null(actor.CurrentPopup().Value);
         }
 
         [Fact]

@@ -59,8 +59,8 @@ namespace GalbeLix.ViewModel.SubViewModel
       Path            = captureDeviceStream.Select(c => c.Path).ToReactiveProperty();
       Parameter       = captureDeviceStream.Select(c => c.Parameter).ToReactiveProperty();
       IconValue       = captureDeviceStream.Select(c => c.IconValue).ToReactiveProperty();
-      // Decodes the base64 icon on every state update, on the thread that pushes the state.
-      Icon            = captureDeviceStream.Select(c => ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(c.IconValue))).ToReactiveProperty();
+      // Decodes the base64 icon on every state update, on the thread that pushes the state, frozen for the UI thread.
+      Icon            = captureDeviceStream.Select(c => ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(c.IconValue), true)).ToReactiveProperty();
 
       // Runs off the UI thread. mainCommandHandler and proxyScreenState may be null.
       LaunchApplication

@@ -13,7 +13,10 @@ namespace Galvitia.Service.Helper
             QrEncoder encoder = new QrEncoder(ErrorCorrectionLevel.L);
             QrCode barcode = encoder.Encode(text);
             var renderer = new DrawingBrushRenderer(new FixedModuleSize(5, QuietZoneModules.Two), Brushes.Black, Brushes.White);
-            return renderer.DrawBrush(barcode.Matrix);
+            // Frozen: drawn on the thread the connection URL arrives on, shown on the UI thread.
+            var brush = renderer.DrawBrush(barcode.Matrix);
+            brush.Freeze();
+            return brush;
         }
 
        

@@ -100,7 +100,8 @@ namespace Galvitia.Service.Helper
                     Top = screen.Bounds.Top,
                     Width = screen.Bounds.Width,
                     Height = screen.Bounds.Height,
-                    Index = index,
+                    // From 1: the share commands read 0 as "no screen chosen".
+                    Index = index + 1,
                     MonitorHandle = monitor,
                     Ratio = new System.Windows.Point(ratio, ratio),
                     Model = instance?.Item1,
@@ -192,7 +193,7 @@ namespace Galvitia.Service.Helper
         }
 
         /// <summary>
-        /// A PNG screenshot of every display, as JSON of display index to base64.
+        /// A PNG screenshot of every display, as JSON of display index (from 1, as <see cref="ScreenDefinition.Index"/>) to base64.
         /// </summary>
         public static string TakeMonitorsScreenshotsAsBase64External()
         {
@@ -207,7 +208,7 @@ namespace Galvitia.Service.Helper
                 {
                     graphics.CopyFromScreen(bounds.Left, bounds.Top, 0, 0, bounds.Size);
                     bitmap.Save(stream, ImageFormat.Png);
-                    screenshots[index] = Convert.ToBase64String(stream.ToArray());
+                    screenshots[index + 1] = Convert.ToBase64String(stream.ToArray());
                 }
             }
 

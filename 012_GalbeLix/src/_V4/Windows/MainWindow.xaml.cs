@@ -160,6 +160,11 @@ namespace GalbeLix._V4.Windows
             {
                 appWindows.Add(new ConsoleMainWindow(mainScreenVM));
             }
+            else
+            {
+                // Without a console screen the main screen's share still gets the screens listed.
+                _ = new ConsoleVM(mainScreenVM);
+            }
             if (screens.Any(s => s.ScreenType == ScreenDefinitionType.Extended))
             {
                 appWindows.Add(new ExtendedWindow(mainScreenVM));

@@ -36,10 +36,7 @@ namespace Gma.QrCodeNet.Encoding.Windows.Render
             var drawing = new DrawingGroup();
             drawing.Children.Add(new GeometryDrawing(lightBrush, null, new RectangleGeometry(new Rect(0, 0, side, side))));
             drawing.Children.Add(new GeometryDrawing(darkBrush, null, modules));
-            // Frozen: the room screen draws the code on the thread the connection URL arrives on and shows it on the UI thread.
-            var brush = new DrawingBrush(drawing);
-            brush.Freeze();
-            return brush;
+            return new DrawingBrush(drawing);
         }
     }
 }
