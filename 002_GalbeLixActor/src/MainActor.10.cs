@@ -177,7 +177,7 @@ namespace GalbeLix.Actor
             _timerCalendar.Interval = (double)Math.Max(DataProvider.CalendarRefreshInterval, 10_000);
             _timerCalendar.AutoReset = false;
             // The room calendar is fetched when it elapses, then it is started again: the refresh
-            // the clamp above speaks of, never overlapping itself.
+            // the clamp above speaks of (CalendarActor's running flag keeps fetches apart).
             _timerCalendar.Elapsed += (s, e) =>
             {
                 _roomCalendarCommandHandler.FindTodayRoomAppointment();
