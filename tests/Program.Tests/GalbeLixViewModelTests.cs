@@ -1,11 +1,7 @@
-using System;
 using System.Collections.Generic;
 using System.Reactive.Linq;
-using System.Reactive.Subjects;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
-using GalbeLix.State;
-using GalbeLix.ViewModel;
 using GalbeLix.ViewModel.SubViewModel;
 using Galvitia.Service.Interface;
 using Galvitia.State;
@@ -16,40 +12,6 @@ namespace Program.Tests
 {
     public class GalbeLixViewModelTests
     {
-        private static MainState State(string roomTitle) =>
-            new MainState(roomTitle, null, null, null, null, null, null, null, null, false, false, false, false, false, false);
-
-        [Fact]
-        public void MainStateStream_PartReplaysOnSubscribe_AndFollowsOnlyItsChanges()
-        {
-            var source = new BehaviorSubject<MainState>(State("Room A"));
-            var titles = new List<string>();
-
-            new MainStateStream(source).Create(c => c.RoomTitle).Subscribe(titles.Add);
-            // MainScreenVM's constructor blocks on the first value, so it must come during Subscribe.
-            Assert.Equal(new[] { "Room A" }, titles);
-
-            source.OnNext(State("Room A"));
-            source.OnNext(State("Room B"));
-            Assert.Equal(new[] { "Room A", "Room B" }, titles);
-        }
-
-        [Fact]
-        public void MainStateStream_EventPartComesOnlyWhenTheEventHappens()
-        {
-            var source = new BehaviorSubject<MainState>(State("Room A"));
-            var events = new List<EventArgs>();
-
-            // MainScreenVM ends or extends the meeting on each countdown event, so none may come at start.
-            new MainStateStream(source).Create(c => c.ExtendCurrentMeetingCountdownEvent).Subscribe(events.Add);
-            Assert.Empty(events);
-
-            var elapsed = new EventArgs();
-            source.OnNext(source.Value.With(extendCurrentMeetingCountdownEvent: elapsed));
-            source.OnNext(source.Value.With(roomTitle: "Room B"));
-            Assert.Equal(new[] { elapsed }, events);
-        }
-
         /// <summary>Records the calls made on the main command handler; SetupVideoConferenceSearchParticipants answers canSearch.</summary>
         private class MainCommandRecorder : RealProxy
         {

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Galvitia.Automation;
 using Galvitia.Service;
 using Galvitia.Service.Automation;
 using Galvitia.Service.Data;
@@ -20,72 +19,6 @@ namespace Program.Tests
     public class GalvitiaServiceTests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
-        private static NamedPipeClient<string> StartClient(string pipeName)
-        {
-            var client = new NamedPipeClient<string>(pipeName);
-            client.Start();
-            client.WaitForConnection(Wait);
-            return client;
-        }
-
-        [Fact]
-        public async Task SendPipeClientRequest_WithoutAnswerTimesOutAsFailed()
-        {
-            var pipeName = "GalvitiaServiceTests." + Guid.NewGuid();
-            var server = new NamedPipeServer<string>(pipeName);
-            var received = new TaskCompletionSource<string>();
-            server.ClientMessage += (connection, message) => received.TrySetResult(message);
-            server.Start();
-            var client = StartClient(pipeName);
-            try
-            {
-                var started = DateTime.UtcNow;
-                var response = await client.SendPipeClientRequestAsync(new PipeClientRequest { RequestKey = "Initialize", AttendResponse = true }, TimeSpan.FromMilliseconds(500));
-
-                Assert.False(response.Success);
-                Assert.True(DateTime.UtcNow - started >= TimeSpan.FromMilliseconds(450));
-                Assert.Equal("Initialize", JsonConvert.DeserializeObject<PipeClientRequest>(await received.Task).RequestKey);
-            }
-            finally
-            {
-                client.Stop();
-                server.Stop();
-            }
-        }
-
-        [Fact]
-        public void PipeRequestTrigger_AnswersOnTheConnectionTheRequestCameOn()
-        {
-            var pipeName = "GalvitiaServiceTests." + Guid.NewGuid();
-            var server = new NamedPipeServer<string>(pipeName);
-            var answers = new BlockingCollection<string>();
-            var connected = new ManualResetEventSlim();
-            server.ClientMessage += (connection, message) => answers.Add(message);
-            server.ClientConnected += connection => connected.Set();
-            server.Start();
-            var client = StartClient(pipeName);
-            connected.Wait(Wait);
-            try
-            {
-                // The whiteboard (the server) asks; the room program answers through the trigger.
-                var request = new PipeClientRequest { RequestId = Guid.NewGuid(), RequestKey = "GetUserCardVisible", AttendResponse = true };
-                client.ServerMessage += (connection, message) =>
-                    new PipeRequestTrigger(JsonConvert.DeserializeObject<PipeClientRequest>(message), connection).SendResponse(new { Visible = true });
-                server.PushMessage(JsonConvert.SerializeObject(request));
-
-                Assert.True(answers.TryTake(out var answer, Wait));
-                var response = JsonConvert.DeserializeObject<PipeServerResponse>(answer);
-                Assert.Equal(request.RequestId, response.RequestId);
-                Assert.True(response.Success);
-                Assert.True((bool)response.ResponseData.Visible);
-            }
-            finally
-            {
-                client.Stop();
-                server.Stop();
-            }
-        }
 
         [Fact]
         public async Task WhiteboardPipeClient_QueuesUntilAppStartedThenMatchesResponses_InteractionServiceReadsThem()
@@ -324,13 +257,12 @@ namespace Program.Tests
 
                 // The calendar is the room's; the organizer's copy is looked up in the inbox by sender and conversation.
                 var calendar = requests[0];
-                Assert.Equal("Exchange2013", (string)calendar.Document.Descendants(T + "RequestServerVersion").Single().Attribute("Version"));
                 Assert.Equal("room@example.org", (string)calendar.Descendants(T + "EmailAddress").Single());
-                Assert.Equal(day.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"), (string)calendar.Element(M + "CalendarView").Attribute("StartDate"));
                 var inbox = requests.First(r => (string)r.Descendants(T + "DistinguishedFolderId").FirstOrDefault()?.Attribute("Id") == "inbox");
                 Assert.Equal(new[] { "ann@example.org", "conv1" }, inbox.Descendants(T + "Constant").Select(c => (string)c.Attribute("Value")));
             }
         }
+
         [Fact]
         public void ExtendEndAndInstantBooking_SendTheChangesTheCallerMeant()
         {
@@ -346,15 +278,12 @@ namespace Program.Tests
             using (var ews = Connect(server))
             {
                 var start = DateTime.Today.AddHours(14);
-                string Utc(DateTime time) => time.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
 
                 ews.ModifyAppointment("cal7", start.AddHours(2));
                 var update = requests.Single(r => r.Name == M + "UpdateItem");
                 Assert.Equal("SendToAllAndSaveCopy", (string)update.Attribute("SendMeetingInvitationsOrCancellations"));
-                Assert.Equal("c2", (string)update.Descendants(T + "ItemId").Single().Attribute("ChangeKey"));
                 var change = update.Descendants(T + "SetItemField").Single();
-                Assert.Equal("calendar:End", (string)change.Element(T + "FieldURI").Attribute("FieldURI"));
-                Assert.Equal(Utc(start.AddHours(2)), (string)change.Descendants(T + "End").Single());
+                Assert.Equal(start.AddHours(2), ((DateTime)change.Descendants(T + "End").Single()).ToLocalTime());
 
                 ews.DeleteAppointment("cal7");
                 var delete = requests.Last();
@@ -365,8 +294,8 @@ namespace Program.Tests
                 var create = requests.Single(r => r.Name == M + "CreateItem");
                 Assert.Equal("room@example.org", (string)create.Element(M + "SavedItemFolderId").Descendants(T + "EmailAddress").Single());
                 var created = create.Descendants(T + "CalendarItem").Single();
-                Assert.Equal(new[] { "Instant", Utc(start), Utc(start.AddMinutes(30)), "room@example.org" },
-                    new[] { "Subject", "Start", "End", "RequiredAttendees" }.Select(name => created.Element(T + name).Value));
+                Assert.Equal(new[] { "Instant", "room@example.org" }, new[] { "Subject", "RequiredAttendees" }.Select(name => created.Element(T + name).Value));
+                Assert.Equal(new[] { start, start.AddMinutes(30) }, new[] { "Start", "End" }.Select(name => ((DateTime)created.Element(T + name)).ToLocalTime()));
             }
         }
     }

@@ -4,7 +4,6 @@ using System.Globalization;
 using Galvitia.State;
 using Galvitia.State.Data;
 using Galvitia.State.Enum;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace Program.Tests

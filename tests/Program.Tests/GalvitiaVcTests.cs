@@ -1,13 +1,14 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
-using System.Threading;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Galvitia.VC.LocalServer;
+using Galvitia.VC.Zoom;
 using Xunit;
 using WebexCache = Galvitia.VC.Webex.Providers.CacheProvider;
 using ZoomCache = Galvitia.VC.Zoom.Providers.CacheProvider;
+using ZoomOAuthService = Galvitia.VC.Zoom.Services.OAuthService;
 
 namespace Program.Tests
 {
@@ -83,37 +84,45 @@ namespace Program.Tests
         }
 
         [Fact]
-        public async Task OAuthProvider_HandsBackTheCodeOfTheBrowserRedirect_AndTimesOutWithoutOne()
+        public async Task ZoomSignIn_TheBrowsersRedirectToTheManagersPortGivesTheCode_AndTimesOutWithoutOne()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            var provider = OAuthProvider.Default;
-            provider.Start(port, null);
+            // A stand-in for chrome.exe on the PATH, writing down the address it was opened on.
+            var folder = NewFolder();
+            var opened = Path.Combine(folder, "opened.txt");
+            File.WriteAllText(Path.Combine(folder, "chrome.exe"), "#!/bin/sh\necho \"$2\" >> \"$(dirname \"$0\")/opened.txt\"\n");
+            Process.Start("chmod", $"+x \"{Path.Combine(folder, "chrome.exe")}\"").WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+            var port = LoopbackServer.FreePort();
+            var callbackUrl = $"http://localhost:{port}/zoom_oauth";
             try
             {
-                // A second manager starting the same listener is tolerated.
-                provider.Start(port, null);
-
-                var waiting = provider.WaitCallback(10);
-                using (var client = new WebClient())
+                // The manager starts the local server the browser is sent back to.
+                using (new ZoomManager(Path.Combine(folder, "ZoomLocal.cache"), port, "id", "secret", callbackUrl, null))
                 {
-                    var page = await client.DownloadStringTaskAsync($"http://localhost:{port}/zoom_oauth?code=abc123&state=x");
-                    Assert.Contains("Authorization received", page);
+                    var oAuth = new ZoomOAuthService("id", "secret", callbackUrl);
+                    var signIn = oAuth.RequestUserAuthorizationAsync(new[] { "user:read" }, 10);
+
+                    // The user signs in; the browser follows the page's redirect_uri with the code.
+                    string Opened() => File.Exists(opened) ? File.ReadAllText(opened) : "";
+                    for (int i = 0; i < 100 && !Opened().EndsWith("\n"); i++)
+                    {
+                        await Task.Delay(50);
+                    }
+                    var redirect = Uri.UnescapeDataString(Regex.Match(Opened(), "redirect_uri=([^&\\s]+)").Groups[1].Value);
+                    using (var browser = new WebClient())
+                    {
+                        Assert.Contains("Authorization received", await browser.DownloadStringTaskAsync(redirect + "?code=abc123&state=x"));
+                    }
+                    Assert.Equal("abc123", await signIn);
+
+                    await Assert.ThrowsAsync<TimeoutException>(() => oAuth.RequestUserAuthorizationAsync(new[] { "user:read" }, 1));
                 }
-
-                Assert.True(await waiting);
-                Assert.Equal("abc123", provider.GetUserAuthorizationCode());
-
-                Assert.False(await provider.WaitCallback(1));
-                Assert.Null(provider.GetUserAuthorizationCode());
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => provider.WaitCallback(10, new CancellationToken(true)));
             }
             finally
             {
-                provider.Dispose();
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(folder, true);
             }
         }
     }

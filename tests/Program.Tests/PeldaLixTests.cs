@@ -93,6 +93,9 @@ namespace Program.Tests
                 int FailedFrameReads()
                 {
                     var log = Path.Combine(ConstantData.CacheFolder, "Galvitia.log");
+                    // Nothing logged yet: on a fresh machine neither the log nor its folder exists.
+                    if (!File.Exists(log))
+                        return 0;
                     using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                         return Regex.Matches(reader.ReadToEnd(), @"\[ERROR\] GetCamDeviceFrameInfoAsync").Count;
                 }

@@ -181,23 +181,24 @@ namespace Program.Tests
         {
             var pipe = new PipeServer(PipeServer.PipeName);
             PluginHost.Host.JoinPipe(pipe, PluginFolder);
+            // As the host does: "AppStarted" goes to the room's client as it connects, which lets the room's requests go.
+            pipe.ClientConnected += connection => connection.PushMessage("AppStarted");
             pipe.Start();
+            var apps = AppsService.Default.Apps;
             var client = Galvitia.Service.WhiteboardPipeClient.Default;
             client.Start();
             try
             {
                 client.WaitForConnection(TimeSpan.FromSeconds(5));
                 var id = Guid.NewGuid();
+                new Galvitia.Service.WhiteboardInteractionService(null).SetPodPluginSettings(true, "1.0", null, new[] { new { Id = id, Name = "Word", Icon = "aWNvbg==" } });
                 var deadline = DateTime.Now.AddSeconds(5);
                 while (AppsService.Default.Apps?.Any(a => a.Id == id) != true && DateTime.Now < deadline)
                 {
-                    new Galvitia.Service.WhiteboardInteractionService(null).SetPodPluginSettings(true, "1.0", null, new[] { new { Id = id, Name = "Word", Icon = "aWNvbg==" } });
-                    // Until the host's "AppStarted" the room holds its requests; they are let go here without it, so the
-                    // client's own start stays for the test of that.
-                    if (!client.IsStarted)
-                        ((EventHandler)typeof(Galvitia.Service.WhiteboardPipeClient).GetField("OnStarted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client))?.Invoke(client, EventArgs.Empty);
                     System.Threading.Thread.Sleep(100);
                 }
+
+                Assert.True(client.IsStarted);
                 var app = Assert.Single(AppsService.Default.Apps);
                 Assert.Equal(("Word", "aWNvbg=="), (app.Name, app.Icon));
             }
@@ -206,6 +207,7 @@ namespace Program.Tests
                 client.Stop();
                 pipe.Stop();
                 Messenger.Default.UnregisterAction(pipe);
+                AppsService.Default.Apps = apps;
             }
         }
     }

@@ -120,7 +120,7 @@ namespace Galvitia.Service.Helper
         /// console (<see cref="ScreenDefinition.HasConsoleInches"/>) is the Console screen; the rest
         /// are Extended, until the settings assign them.
         /// </summary>
-        public static void AssignScreenTypes(List<ScreenDefinition> screens)
+        internal static void AssignScreenTypes(List<ScreenDefinition> screens)
         {
             var console = screens.FirstOrDefault(s => !s.IsPrimary && s.IsTouchscreen && s.HasConsoleInches);
             screens.ForEach(s => s.ScreenType = s.IsPrimary ? ScreenDefinitionType.Main : s == console ? ScreenDefinitionType.Console : ScreenDefinitionType.Extended);
