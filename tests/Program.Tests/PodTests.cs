@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using CoreLibraries.Common;
@@ -122,10 +121,7 @@ namespace Program.Tests
         [Fact]
         public async Task PodHub_ServedThroughStartup_TakesAPhoneCall()
         {
-            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var url = $"http://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}";
-            listener.Stop();
+            var url = $"http://localhost:{LoopbackServer.FreePort()}";
 
             string token = null;
             var owner = new object();

@@ -10,6 +10,21 @@ namespace Program.Tests
 {
     public class ToolsLibrariesTests
     {
+        /// <summary>Gives the process back the cultures it had when made.</summary>
+        private sealed class CultureRestore : IDisposable
+        {
+            private readonly CultureInfo culture = CultureInfo.CurrentCulture, uiCulture = CultureInfo.CurrentUICulture,
+                defaultCulture = CultureInfo.DefaultThreadCurrentCulture, defaultUiCulture = CultureInfo.DefaultThreadCurrentUICulture;
+
+            public void Dispose()
+            {
+                CultureInfo.CurrentCulture = culture;
+                CultureInfo.CurrentUICulture = uiCulture;
+                CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
+                CultureInfo.DefaultThreadCurrentUICulture = defaultUiCulture;
+            }
+        }
+
         [Fact]
         public void GetArgs_PairsDashKeysWithFollowingValues_CaseInsensitive()
         {
@@ -30,10 +45,7 @@ namespace Program.Tests
             var file = Path.Combine(folder, Process.GetCurrentProcess().ProcessName + "_fr.json");
             File.WriteAllText(file, "{\"TimeMessage\":\"Ligne 1§Ligne 2\"}");
             // The dictionary sets the process culture: later tests get it back.
-            var culture = CultureInfo.CurrentCulture;
-            var uiCulture = CultureInfo.CurrentUICulture;
-            var defaultCulture = CultureInfo.DefaultThreadCurrentCulture;
-            var defaultUiCulture = CultureInfo.DefaultThreadCurrentUICulture;
+            using (new CultureRestore())
             try
             {
                 var loaded = await LanguageDictionary.Default.TryInitializeAsync(new CultureInfo("fr-CA"));
@@ -45,10 +57,6 @@ namespace Program.Tests
             finally
             {
                 File.Delete(file);
-                CultureInfo.CurrentCulture = culture;
-                CultureInfo.CurrentUICulture = uiCulture;
-                CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
-                CultureInfo.DefaultThreadCurrentUICulture = defaultUiCulture;
             }
         }
 
@@ -57,12 +65,9 @@ namespace Program.Tests
         {
             var config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalbeLix", "Launcher", "config.json");
             Assert.False(File.Exists(config));
-            var culture = CultureInfo.CurrentCulture;
-            var uiCulture = CultureInfo.CurrentUICulture;
-            var defaultCulture = CultureInfo.DefaultThreadCurrentCulture;
-            var defaultUiCulture = CultureInfo.DefaultThreadCurrentUICulture;
             Directory.CreateDirectory(Path.GetDirectoryName(config));
             File.WriteAllText(config, "{\"SelectedLanguage\":\"fr-FR\"}");
+            using (new CultureRestore())
             try
             {
                 Assert.Equal("fr-FR", (await AppUtils.SetCurrentLanguageAsync()).Name);
@@ -73,10 +78,6 @@ namespace Program.Tests
             finally
             {
                 File.Delete(config);
-                CultureInfo.CurrentCulture = culture;
-                CultureInfo.CurrentUICulture = uiCulture;
-                CultureInfo.DefaultThreadCurrentCulture = defaultCulture;
-                CultureInfo.DefaultThreadCurrentUICulture = defaultUiCulture;
             }
         }
     }
