@@ -365,6 +365,7 @@ namespace GalbeLix.Actor
         private void SendApplicationsToMobileApps()
         {
             var data = _stateStream.Value.ApplicationManagerState.Applications
+                .Where(a => (a as GalbeLix.State.Data.EmailApplicationState)?.ShowInLauncherApps != false)
                 .OrderBy(a => a.OrderInList)
                 .Select(a => new
                 {

@@ -123,7 +123,7 @@ namespace GalbeLix.ViewModel
             // Applications
             var applicationsStream = StateStream.Create(c => c.ApplicationManagerState.Applications);
        
-            Applications = applicationsStream.Select(stream => stream
+            Applications = applicationsStream.Select(stream => stream.Where(a => (a as GalbeLix.State.Data.EmailApplicationState)?.ShowInLauncherApps != false)
                 .Select(applicationStream => new ApplicationVM(Observable.Return(applicationStream), applicationManagerCommandHandler, proxyScreenState, mainCommandHandler)).ToList()).ToReactiveProperty<IEnumerable<ApplicationVM>>();
 
             // RunningMeeting
@@ -279,6 +279,8 @@ namespace GalbeLix.ViewModel
                             return m.Id;
                         }, () => state.LightMeetingId)
                     ).ToReactiveProperty().Value));
+
+            this.AddApplication.Subscribe(o => applicationManagerCommandHandler.AddApplication());
 
             this.LaunchAddParticipantsPanel.Subscribe(o =>
             {

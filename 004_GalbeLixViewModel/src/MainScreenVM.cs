@@ -81,6 +81,7 @@ namespace GalbeLix.ViewModel
         public ReactiveCommand NewWorkspace { get; } = new ReactiveCommand();
         public ReactiveCommand LaunchWhiteboard { get; } = new ReactiveCommand();
         public ReactiveCommand LaunchBrowser { get; } = new ReactiveCommand();
+        public ReactiveCommand AddApplication { get; } = new ReactiveCommand();
         public ReactiveCommand LaunchAddParticipantsPanel { get; } = new ReactiveCommand();
         public ReactiveCommand LaunchHome { get; } = new ReactiveCommand();
         public ReactiveCommand VideoConferenceToggleCamera { get; } = new ReactiveCommand();
