@@ -8,6 +8,7 @@ using Galvitia.State.Data;
 using Galvitia.State.Enum;
 using GalbeLix.Service;
 using GalbeLix.State;
+using GalbeLix.State.Data;
 using Newtonsoft.Json;
 using Optional;
 using System;
@@ -365,7 +366,7 @@ namespace GalbeLix.Actor
         private void SendApplicationsToMobileApps()
         {
             var data = _stateStream.Value.ApplicationManagerState.Applications
-                .Where(a => (a as GalbeLix.State.Data.EmailApplicationState)?.ShowInLauncherApps != false)
+                .Where(a => (a as EmailApplicationState)?.ShowInLauncherApps != false)
                 .OrderBy(a => a.OrderInList)
                 .Select(a => new
                 {
