@@ -59,12 +59,20 @@ namespace GarlaNix
 						tcs.TrySetResult(true);
 						while (!stoppingToken.IsCancellationRequested)
 						{
-							byte[] recvBytes = udpServer.Receive(ref remoteEndPoint);
-							if (recvBytes.SequenceEqual(GetServiceUrl))
+							try
 							{
-								string response = UHWIDEngine.UID + "," + NetworkUtils.GetLocalIp();
-								byte[] sendBytes = Encoding.ASCII.GetBytes(response);
-								udpServer.Send(sendBytes, sendBytes.Length, remoteEndPoint);
+								byte[] recvBytes = udpServer.Receive(ref remoteEndPoint);
+								if (recvBytes.SequenceEqual(GetServiceUrl))
+								{
+									string response = UHWIDEngine.UID + "," + NetworkUtils.GetLocalIp();
+									byte[] sendBytes = Encoding.ASCII.GetBytes(response);
+									udpServer.Send(sendBytes, sendBytes.Length, remoteEndPoint);
+								}
+							}
+							catch (SocketException exc) when (!stoppingToken.IsCancellationRequested)
+							{
+								// A single failed exchange must not end the responder.
+								ServiceLocator.Default.Resolve<ILogger>()?.Error(exc);
 							}
 						}
 					}
