@@ -197,7 +197,7 @@ namespace GarlaNix
             lock (mThreadLock)
             {
                 // Starting twice is ignored while the watcher already reports Started.
-                if (Listening == true)
+                if (watcher == null || Listening == true)
                     return;
 
                 watcher.Start();
@@ -212,7 +212,7 @@ namespace GarlaNix
         {           
             lock (mThreadLock)
             {
-                watcher.Stop();
+                watcher?.Stop();
                 delayCheckTimer?.Stop();
                 delayCheckTimer?.Dispose();
                 delayCheckTimer = null;
