@@ -1286,7 +1286,14 @@ namespace GarlaNix
                         return;
                     }
 
-                    await this.StartOneDrivePresentationAsync(document);
+                    try
+                    {
+                        await this.StartOneDrivePresentationAsync(document);
+                    }
+                    catch (Exception ex)
+                    {
+                        (ServiceLocator.Default.Resolve<ILogger>())?.Error(ex);
+                    }
                 }, null);
             });
 
@@ -1299,7 +1306,14 @@ namespace GarlaNix
                         return;
                     }
 
-                    await this.StartOneDriveCollaborationAsync(document);
+                    try
+                    {
+                        await this.StartOneDriveCollaborationAsync(document);
+                    }
+                    catch (Exception ex)
+                    {
+                        (ServiceLocator.Default.Resolve<ILogger>())?.Error(ex);
+                    }
                 }, null);
             });
 
@@ -1312,7 +1326,14 @@ namespace GarlaNix
                         return;
                     }
 
-                    await this.StartGoogleDrivePresentationAsync(item);
+                    try
+                    {
+                        await this.StartGoogleDrivePresentationAsync(item);
+                    }
+                    catch (Exception ex)
+                    {
+                        (ServiceLocator.Default.Resolve<ILogger>())?.Error(ex);
+                    }
                 }, null);
             });
 
@@ -1325,7 +1346,14 @@ namespace GarlaNix
                         return;
                     }
 
-                    await this.StartGoogleDriveCollaborationAsync(item);
+                    try
+                    {
+                        await this.StartGoogleDriveCollaborationAsync(item);
+                    }
+                    catch (Exception ex)
+                    {
+                        (ServiceLocator.Default.Resolve<ILogger>())?.Error(ex);
+                    }
                 }, null);
             });
 
@@ -1635,21 +1663,29 @@ namespace GarlaNix
             }
 
             PresentationDocument document = null;
-            using (var client = new HttpClient())
+            try
             {
-                client.Timeout = TimeSpan.FromSeconds(10d);
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", serviceToken?.AccessToken);
-
-                string fieldsUrl = $"?fields=id,name,mimeType,webViewLink";
-                dynamic result = JsonConvert.DeserializeObject(await (await client.GetAsync($"https://www.googleapis.com/drive/v3/files/{item.Id}{fieldsUrl}", cancel)).Content.ReadAsStringAsync());
-                document = new PresentationDocument()
+                using (var client = new HttpClient())
                 {
-                    Id = result.id,
-                    FileName = result.name,
-                    MimeType = result.mimeType,
-                    Url = result.webViewLink,
-                    PreviewUrl = result.webViewLink
-                };
+                    client.Timeout = TimeSpan.FromSeconds(10d);
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", serviceToken?.AccessToken);
+
+                    string fieldsUrl = $"?fields=id,name,mimeType,webViewLink";
+                    dynamic result = JsonConvert.DeserializeObject(await (await client.GetAsync($"https://www.googleapis.com/drive/v3/files/{item.Id}{fieldsUrl}", cancel)).Content.ReadAsStringAsync());
+                    document = new PresentationDocument()
+                    {
+                        Id = result.id,
+                        FileName = result.name,
+                        MimeType = result.mimeType,
+                        Url = result.webViewLink,
+                        PreviewUrl = result.webViewLink
+                    };
+                }
+            }
+            catch
+            {
+                _ = RevokeGoogleDrivePermissionAsync(item.Id, permissionId);
+                throw;
             }
 
             Presentation presentation = new Presentation(document);
@@ -1687,21 +1723,29 @@ namespace GarlaNix
             }
 
             PresentationDocument document = null;
-            using (var client = new HttpClient())
+            try
             {
-                client.Timeout = TimeSpan.FromSeconds(10d);
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", serviceToken?.AccessToken);
-
-                string fieldsUrl = $"?fields=id,name,mimeType,webViewLink";
-                dynamic result = JsonConvert.DeserializeObject(await (await client.GetAsync($"https://www.googleapis.com/drive/v3/files/{item.Id}{fieldsUrl}", cancel)).Content.ReadAsStringAsync());
-                document = new PresentationDocument()
+                using (var client = new HttpClient())
                 {
-                    Id = result.id,
-                    FileName = result.name,
-                    MimeType = result.mimeType,
-                    Url = result.webViewLink,
-                    EditUrl = result.webViewLink
-                };
+                    client.Timeout = TimeSpan.FromSeconds(10d);
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", serviceToken?.AccessToken);
+
+                    string fieldsUrl = $"?fields=id,name,mimeType,webViewLink";
+                    dynamic result = JsonConvert.DeserializeObject(await (await client.GetAsync($"https://www.googleapis.com/drive/v3/files/{item.Id}{fieldsUrl}", cancel)).Content.ReadAsStringAsync());
+                    document = new PresentationDocument()
+                    {
+                        Id = result.id,
+                        FileName = result.name,
+                        MimeType = result.mimeType,
+                        Url = result.webViewLink,
+                        EditUrl = result.webViewLink
+                    };
+                }
+            }
+            catch
+            {
+                _ = RevokeGoogleDrivePermissionAsync(item.Id, permissionId);
+                throw;
             }
 
             Presentation presentation = new Presentation(document);
