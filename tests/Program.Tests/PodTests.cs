@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
+using System.Threading;
 using System.Threading.Tasks;
 using CoreLibraries.Common;
 using GarlaNix;
@@ -145,6 +146,43 @@ namespace Program.Tests
                 Messenger.Default.UnregisterAction(owner);
                 PodHub.CurrentUsers.Clear();
             }
+        }
+
+        /// <summary>
+        /// Records what an async void method hands to its context: its end, and an exception that escaped it.
+        /// </summary>
+        private class VoidMethodContext : SynchronizationContext
+        {
+            public readonly TaskCompletionSource<Exception> Ended = new TaskCompletionSource<Exception>();
+            private Exception escaped;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                try { d(state); }
+                catch (Exception ex) { escaped = ex; }
+            }
+
+            public override void OperationCompleted() => Ended.TrySetResult(escaped);
+        }
+
+        // Ending a OneDrive collaboration removes the link permission; a failed or cancelled request must not escape.
+        [Fact]
+        public async Task RemoveFilePermission_CancelledRequest_DoesNotEscape()
+        {
+            var context = new VoidMethodContext();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                GarlaNix.Services.Utility.RemoveFilePermission("token", new DocumentInfo { Id = "item-1" }, "permission-1", new CancellationToken(true));
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+
+            Assert.Same(context.Ended.Task, await Task.WhenAny(context.Ended.Task, Task.Delay(5000)));
+            Assert.Null(context.Ended.Task.Result);
         }
 
         // The room restarts the Pod's server at each whiteboard start; discovery can still be toggled afterwards.

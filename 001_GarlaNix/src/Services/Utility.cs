@@ -80,13 +80,15 @@ namespace GarlaNix.Services
     }
 
     /// <summary>
-    /// Unlike ExtendFileExpiration, nothing here is wrapped in try/catch, so a failed request
-    /// escapes an async void method.
+    /// Like ExtendFileExpiration, a failed request is logged rather than escaping the async
+    /// void method.
     /// </summary>
     public async static void RemoveFilePermission(string accessToken, DocumentInfo docInfo, string permissionId, CancellationToken cancel = default)
     {
       // https://learn.microsoft.com/en-us/graph/api/permission-delete?view=graph-rest-1.0&tabs=http#example
       // Removing the permission of the file if you need to set back to "anonymous" or "guests"
+      try
+      {
       using (var client = new HttpClient())
       {
         client.Timeout = TimeSpan.FromSeconds(10);
@@ -99,6 +101,11 @@ namespace GarlaNix.Services
         {
           ServiceLocator.Default.Resolve<ILogger>()?.Trace("Errore remove permissions");
         };
+      }
+      }
+      catch (Exception ex)
+      {
+        ServiceLocator.Default.Resolve<ILogger>()?.Error(ex);
       }
     }
   }
