@@ -110,6 +110,10 @@ namespace GarlaNix
         Messenger.Default.NotifyAsync("SaveLocalMeetingToRms", name, false, false, onCompleted, onError).Forget();
         return true;
       }
+      else
+      {
+        onCompleted(false);
+      }
 
       // Reached when no branch started a save, or after the room-meeting transfer was started.
       return false;
