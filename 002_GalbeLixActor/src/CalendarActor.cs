@@ -91,9 +91,8 @@ namespace GalbeLix.Actor
         }
 
         /// <summary>
-        /// The flag stops a second fetch from starting while one is running. The flag is only
-        /// cleared after the fetch returns, and InternalFindTodayRoomAppointment catches its own
-        /// exceptions.
+        /// The flag stops a second fetch from starting while one is running. The flag is
+        /// cleared after the fetch returns or throws.
         /// </summary>
         public void FindTodayRoomAppointment()
         {
@@ -103,8 +102,14 @@ namespace GalbeLix.Actor
 
                 Task.Run(async () =>
                 {
-                    await InternalFindTodayRoomAppointment();
-                    _findTodayAppointmentRunning = false;
+                    try
+                    {
+                        await InternalFindTodayRoomAppointment();
+                    }
+                    finally
+                    {
+                        _findTodayAppointmentRunning = false;
+                    }
                 });
             }
         }
@@ -284,7 +289,10 @@ namespace GalbeLix.Actor
 
                 await CreateMeetingOnServer(timeslot, async (string meetingId, CalendarProviderType calendarProviderType) =>
                 {
-                    CreateMeetingOnLocal(startDate, endDate, meetingId, calendarProviderType);
+                    if (!string.IsNullOrEmpty(meetingId))
+                    {
+                        CreateMeetingOnLocal(startDate, endDate, meetingId, calendarProviderType);
+                    }
 
                     if (DataProvider.PeopleCountEnabled)
                     {
