@@ -39,7 +39,7 @@ namespace GalbeLix.Actor
             // Each configuration that passes this filter replaces the conference list and keeps
             // the rest of the state.
             initialConfigurationStream.Where(
-                initialState => initialState != null && initialState.ApplicationManagerState != null
+                initialState => initialState != null && initialState.ConferenceSystemState != null
             ).Subscribe(
                 initialState =>
                 {
