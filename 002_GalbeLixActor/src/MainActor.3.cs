@@ -36,6 +36,7 @@ namespace GalbeLix.Actor
                 if (!StateStream.Value.StartVcAfterJoinRequested)
                 {
                     var state = StateStream.Value.With(startVcAfterJoinRequested: true);
+                    _stateStream.OnNext(state);
                     // A personal meeting takes precedence over the room meeting; with neither
                     // present this yields null and nothing is launched.
                     var meetingToLaunch = state.ScreenState.CurrentPersonalMeeting.ValueOr(state.ScreenState.CurrentRoomMeeting.ValueOr((MeetingState)null));
