@@ -495,10 +495,11 @@ namespace GalbeLix.Actor
                     }
                     default:
                         // For other types the callback gets an empty Id and the path resolved for
-                        // the selected type. The app is then opened as a session window.
+                        // the selected type. The app is then opened as a session window from the configured
+                        // path, or from the resolved one when none is configured.
                         var path = ConferenceSystemHelper.GetDefaultPath(selected, defaultPath);
                         callbackUpdateMeeting?.Invoke(string.Empty, path);
-                         _systemResourceService.LaunchSessionApplicationAsync(meeting?.Id, defaultPath,
+                         _systemResourceService.LaunchSessionApplicationAsync(meeting?.Id, string.IsNullOrWhiteSpace(defaultPath) ? path : defaultPath,
                              "", "", false, true, appType: Galvitia.State.Enum.ApplicationType.Window);
                         break;
                 }
