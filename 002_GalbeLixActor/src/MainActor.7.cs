@@ -163,7 +163,9 @@ namespace GalbeLix.Actor
 								                      : StateStream.Value.ScreenState.CurrentPersonalMeeting.Match(
 									                      pm => pm.HasCheckin ? pm.Id : null,
 									                      () => null),
-							                      () => null);
+							                      () => StateStream.Value.ScreenState.CurrentPersonalMeeting.Match(
+								                      pm => pm.HasCheckin ? pm.Id : null,
+								                      () => null));
 						if (string.IsNullOrWhiteSpace(meetingIdOrId))
 						{
 							meetingIdOrId = StateStream.Value.ScreenState.LightMeetingId;
@@ -461,7 +463,9 @@ namespace GalbeLix.Actor
 											: StateStream.Value.ScreenState.CurrentPersonalMeeting.Match(
 												pm => pm.HasCheckin ? pm.Id : null,
 												() => null),
-										() => null);
+										() => StateStream.Value.ScreenState.CurrentPersonalMeeting.Match(
+											pm => pm.HasCheckin ? pm.Id : null,
+											() => null));
 								if (string.IsNullOrWhiteSpace(meetingIdOrMobileID))
 								{
 									meetingIdOrMobileID = StateStream.Value.ScreenState.LightMeetingId;
