@@ -92,10 +92,10 @@ namespace GalbeLix.Actor
                 }
                 else
                 {
-                    // Index 0 or the taskbar screen's index is replaced with the first non-taskbar
+                    // An index of zero or less or the taskbar screen's index is replaced with the first non-taskbar
                     // screen, so the taskbar is never shared. FirstOrDefault followed by .Index
                     // throws when every definition is a taskbar; the catch below logs it.
-                    if (idx == 0 || DataProvider.ScreenDefinitions.FirstOrDefault(s => s.ScreenType == ScreenDefinitionType.Taskbar)?.Index == idx)
+                    if (idx <= 0 || DataProvider.ScreenDefinitions.FirstOrDefault(s => s.ScreenType == ScreenDefinitionType.Taskbar)?.Index == idx)
                         idx = DataProvider.ScreenDefinitions.FirstOrDefault(s => s.ScreenType != ScreenDefinitionType.Taskbar).Index;
 
                     _popupCommandHandler.OpenPopup(PopupEnum.ScreenSharing);
