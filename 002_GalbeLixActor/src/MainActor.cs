@@ -257,7 +257,7 @@ namespace GalbeLix.Actor
                     }
 
                     return true;
-                }).DistinctUntilChanged().Subscribe(result => { _whiteboardInteractionService.SetCanStartInstantMeeting(result); });
+                }).DistinctUntilChanged().Subscribe(result => { _canStartInstantMeeting = result; _whiteboardInteractionService.SetCanStartInstantMeeting(result); });
             }
             else
             {
