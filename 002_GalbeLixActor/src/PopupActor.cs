@@ -34,6 +34,11 @@ namespace GalbeLix.Actor
             if (timerCountdown > 0)
             {
                 counter = timerCountdown;
+                if (timer != null)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                }
                 timer = new System.Timers.Timer();
                 timer.Interval = 1000;
                 timer.Elapsed += new System.Timers.ElapsedEventHandler(this.timer_Tick);
@@ -48,11 +53,11 @@ namespace GalbeLix.Actor
         /// </summary>
         private void timer_Tick(object sender, EventArgs e)
         {
-            counter -= 1;
-            if (counter == 0)
+            if (System.Threading.Interlocked.Decrement(ref counter) <= 0)
             {
-                timer.Stop();
-                timer.Dispose();
+                var elapsedTimer = (System.Timers.Timer)sender;
+                elapsedTimer.Stop();
+                elapsedTimer.Dispose();
                 ClosePopups();
             }
         }
