@@ -70,16 +70,8 @@ namespace GalbeLix.Actor
             });
 
             whiteboardPipeServerStream.Select(c => c.GoogleCalendarId).DistinctUntilChanged().Subscribe(token => {
-                // An empty calendar id clears the whole Google state, including the Drive token
-                // and storage, not just the id.
-                if (string.IsNullOrWhiteSpace(token))
-                {
-                    CleanGoogleState();
-                }
-                else
-                {
-                    UpdateGoogleCalendarId(token);
-                }
+                // An empty calendar id clears only the id; the Google Drive token and storage stay.
+                UpdateGoogleCalendarId(token);
             });
 
             whiteboardPipeServerStream.Select(c => c.DropboxToken).DistinctUntilChanged().Subscribe(token => {
@@ -376,29 +368,37 @@ namespace GalbeLix.Actor
                 // most one 20-second tick away.
                 Task.Run(async () =>
                 {
-                    // The list is captured before the fetch so the merge compares the fetched
-                    // meetings with the state as it was when this refresh began.
-                    var currentMeetings = _sharedStateStream.Value.PersonalMeetings;
+                    try
+                    {
                     var result = (await _calendarSharingService.ExtractMeetings(DataProvider.RoomName, DataProvider.RoomEmail))
-                                               .Select(i => MeetingHelper.Convert(i, AppointmentType.Personal, DataProvider.CanJoinDelay, "", i.CalendarProvider, _defaultConferenceSystemType, DataProvider.FreeRoomDelay));
+                                               .Select(i => MeetingHelper.Convert(i, AppointmentType.Personal, DataProvider.CanJoinDelay, "", i.CalendarProvider, _defaultConferenceSystemType, DataProvider.FreeRoomDelay)).ToList();
 
                     if (result != null)
                     {
+                        lock (_lockAppointmentsUpdate)
+                        {
+                        // The list is read after the fetch so the merge compares the fetched
+                        // meetings with the current state.
+                        var currentMeetings = _sharedStateStream.Value.PersonalMeetings;
+                        IEnumerable<MeetingState> merged = result;
                         if (currentMeetings.Any())
                         {
                             // Meetings flagged "isFakeFromInstantPersonal" exist only on this
                             // screen, so a fresh calendar fetch would lose them; they are added
                             // back to the fetched list and re-sorted by start time before merging.
-                            result = result.Union(currentMeetings.Where(c => c.ExtraBooleanFlags.ContainsKey("isFakeFromInstantPersonal") && c.ExtraBooleanFlags["isFakeFromInstantPersonal"])).OrderBy(c => c.TimeSlot.StartDate).ToList();
+                            merged = result.Union(currentMeetings.Where(c => c.ExtraBooleanFlags.ContainsKey("isFakeFromInstantPersonal") && c.ExtraBooleanFlags["isFakeFromInstantPersonal"])).OrderBy(c => c.TimeSlot.StartDate).ToList();
                         }
 
-                        var meetings = CalendarActor.MergeAppointments(currentMeetings, result);
+                        var meetings = CalendarActor.MergeAppointments(currentMeetings, merged);
                         UpdateMeetingList(meetings);
+                        }
                     }
-
-                    // The flag is cleared only when the task body reaches this line; if the fetch
-                    // throws, it stays set and later refreshes are skipped.
-                    _findTodayAppointmentRunning = false;
+                    }
+                    finally
+                    {
+                        // The flag is cleared even if the fetch throws, so later refreshes still run.
+                        _findTodayAppointmentRunning = false;
+                    }
                 });
             }
         }

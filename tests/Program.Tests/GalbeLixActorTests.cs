@@ -1,6 +1,9 @@
 using System;
 using System.Reactive.Subjects;
 using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using GalbeLix.Actor;
 using GalbeLix.Service;
 using GalbeLix.State;
@@ -8,6 +11,7 @@ using GalbeLix.State.Enum;
 using GalbeLix.State.SubState;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;
+using Galvitia.Service.Interface;
 using Galvitia.State;
 using Galvitia.State.Data;
 using Galvitia.State.Enum;
@@ -152,6 +156,40 @@ namespace Program.Tests
             handler.TerminateMeeting(checkedIn);
             Assert.Equal(new[] { "other", "weekly" }, handler.GetMeetings().Select(m => m.Id));
             Assert.DoesNotContain(handler.GetMeetings(), m => m.HasCheckin);
+        }
+
+        /// <summary>
+        /// A calendar-sharing service that does nothing: every call returns null.
+        /// </summary>
+        private class IdleSharingService : RealProxy
+        {
+            public IdleSharingService() : base(typeof(ICalendarSharingService)) { }
+
+            public ICalendarSharingService Service => (ICalendarSharingService)GetTransparentProxy();
+
+            public override IMessage Invoke(IMessage msg) => new ReturnMessage(null, null, 0, null, (IMethodCallMessage)msg);
+        }
+
+        /// <summary>
+        /// Drops the cloud sign-in and sign-out calls the actor posts to its context.
+        /// </summary>
+        private class NoPostContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
+        }
+
+        [Fact]
+        public void SharedCalendarActor_DriveTokenWithoutCalendarId_KeepsTheDriveConnected()
+        {
+            var pipe = new Subject<WhiteboardPipeState>();
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new NoPostContext());
+            var actor = new SharedCalendarActor(pipe, new IdleSharingService().Service, null, null, new Subject<ConferenceSystemState>());
+            SynchronizationContext.SetSynchronizationContext(context);
+
+            pipe.OnNext(new WhiteboardPipeState(null, null, "drive-token", null, null, true, "en-US", false, false, null, null, null, false, null));
+
+            Assert.Contains(StorageEnum.GoogleDrive, actor.SharedStateStream.Value.ConnectedStorages);
         }
     }
 }
