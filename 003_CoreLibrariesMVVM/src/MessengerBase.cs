@@ -400,9 +400,9 @@ namespace CoreLibraries.MVVM
                     IsTask = Method.ReturnType.FullName.StartsWith("System.Threading.Tasks.Task");
                     Type[] genericTypeDefinition = (Type[])ParameterTypes.Clone();
                     Array.Resize(ref genericTypeDefinition, genericTypeDefinition.Length + 1);
-                    // The return type is bound as object, so a Func with an object result is used
-                    // for a method with a reference return type.
-                    genericTypeDefinition[genericTypeDefinition.Length - 1] = Type.GetType("System.Object");
+                    // A reference return type is bound as object, so a Func with an object result
+                    // is used; a value return type is bound as itself.
+                    genericTypeDefinition[genericTypeDefinition.Length - 1] = Method.ReturnType.IsValueType ? Method.ReturnType : Type.GetType("System.Object");
 
                     switch (genericTypeDefinition.Length)
                     {
