@@ -277,7 +277,7 @@ namespace GalbeLix.ViewModel
                                 return state.CurrentPersonalMeeting.Match(pm => pm.HasCheckin ? pm.Id : state.LightMeetingId, () => state.LightMeetingId);
                             }
                             return m.Id;
-                        }, () => state.LightMeetingId)
+                        }, () => state.CurrentPersonalMeeting.Match(pm => pm.HasCheckin ? pm.Id : state.LightMeetingId, () => state.LightMeetingId))
                     ).ToReactiveProperty().Value));
 
             this.AddApplication.Subscribe(o => applicationManagerCommandHandler.AddApplication());
