@@ -68,12 +68,10 @@ namespace GalbeLix.ViewModel.SubViewModel
                                               {
                                                 mainCommandHandler?.StartLightCurrentMeeting(false);
                                                 mainCommandHandler?.ClosePopups();
-                                                // Stays empty unless the selector below runs, and
-                                                // that happens only when the returned observable is
-                                                // subscribed; as written it is never subscribed, so
-                                                // an empty id is passed to LaunchApplication.
+                                                // The screen state replays its current value on subscription,
+                                                // so the id is set before the launch.
                                                 string currentMeetingId=string.Empty;
-                                                proxyScreenState?.Select(state => currentMeetingId=state.CurrentRoomMeeting.Match(m =>
+                                                proxyScreenState?.Take(1).Subscribe(state => currentMeetingId=state.CurrentRoomMeeting.Match(m =>
                                                                                                            {
                                                                                                              // Room meeting without check-in falls back to a
                                                                                                              // checked-in personal meeting, then to the light
@@ -88,7 +86,8 @@ namespace GalbeLix.ViewModel.SubViewModel
                                                                                                                return m.Id;
                                                                                                              
                                                                                                            },
-                                                                                                           () => state.LightMeetingId));
+                                                                                                           () => state.CurrentPersonalMeeting.Match(pm => pm.HasCheckin ? pm.Id : state.LightMeetingId,
+                                                                                                                                                     () => state.LightMeetingId)));
                                                 applicationManagerCommandHandler.LaunchApplication(currentMeetingId, Id.Value);
                                               }));
 
@@ -108,7 +107,7 @@ namespace GalbeLix.ViewModel.SubViewModel
       EditApplication
         .Subscribe(() => Task.Run(() => EditVisibility.Value = true));
 
-      // Cancelling the dialog clears icon and path but keeps the name.
+      // Cancelling the dialog keeps an existing path; otherwise it clears icon and path but keeps the name.
       BrowseExeApplication.Subscribe(() =>
                                      {
                                        var dialog = new OpenFileDialog {Filter = "Executable|*.exe"};
@@ -124,7 +123,7 @@ namespace GalbeLix.ViewModel.SubViewModel
                                          Name.Value  = System.IO.Path.GetFileName(dialog.FileName)
                                                                      .Replace(System.IO.Path.GetExtension(dialog.FileName), "");
                                        }
-                                       else
+                                       else if (string.IsNullOrEmpty(Path.Value))
                                        {
                                          IconValue.Value = string.Empty;
                                          Icon.Value      = ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(string.Empty));
