@@ -61,9 +61,11 @@ namespace Galvitia.VC.Zoom
       {
          // With requestUserInteraction false, no browser opens, so an empty cached code goes
          // straight to the exchange and relies on the fallback below.
+         var userAsked = false;
          if (string.IsNullOrWhiteSpace(_zoomCache.AuthenticationCode) && requestUserInteraction)
          {
             _zoomCache.AuthenticationCode = await _oAuthService.RequestUserAuthorizationAsync(new[] { "meeting:write", "user:read", "contact:read" }, 120, cancellation);
+            userAsked = true;
          }
 
          try
@@ -93,12 +95,11 @@ namespace Galvitia.VC.Zoom
                   return token.AccessToken;
                }
 
-               if (requestUserInteraction)
+               if (requestUserInteraction && !userAsked)
                {
-                  // Passing false here means the user is asked at most once: the first failed
-                  // exchange comes back to this point, and the repeat call cannot open the browser
-                  // again.
-                  return await AuthorizeZoomUser(false, cancellation);
+                  // The user is asked at most once: this repeat call opens the browser only when
+                  // this call has not already done so.
+                  return await AuthorizeZoomUser(true, cancellation);
                }
 
                throw e;
@@ -144,7 +145,9 @@ namespace Galvitia.VC.Zoom
       {
          try
          {
-            return await _userService.SearchContact(userAccessToken ?? _zoomCache.AccessToken, search, 10);
+            var result = await _userService.SearchContact(userAccessToken ?? _zoomCache.AccessToken, search, 10);
+            _refreshTries = 0;
+            return result;
          }
          catch (Exception e)
          {
@@ -166,7 +169,9 @@ namespace Galvitia.VC.Zoom
       {
          try
          {
-            return await _userService.CreateInstantMeeting(userAccessToken ?? _zoomCache.AccessToken, subject, durationInMinutes, 10);
+            var meeting = await _userService.CreateInstantMeeting(userAccessToken ?? _zoomCache.AccessToken, subject, durationInMinutes, 10);
+            _refreshTries = 0;
+            return meeting;
          }
          catch (Exception e)
          {
@@ -177,8 +182,8 @@ namespace Galvitia.VC.Zoom
                return await CreateInstantMeeting(subject, durationInMinutes, userAccessToken);
             }
 
-            // The counter goes back to zero only on a final failure here, so every retry taken
-            // before that counts toward the shared limit.
+            // The counter goes back to zero on success or on a final failure here, so every retry
+            // taken before that counts toward the shared limit.
             _refreshTries = 0;
             throw e;
          }
@@ -189,6 +194,7 @@ namespace Galvitia.VC.Zoom
          try
          {
             await _userService.AddMeetingRegistrant(userAccessToken ?? _zoomCache.AccessToken, meetingId, users, 10);
+            _refreshTries = 0;
          }
          catch (Exception e)
          {
