@@ -601,6 +601,7 @@ namespace GalbeLix.Service
                     catch
                     {
                         // Try to find exe in parent folders 
+                        break;
                     }
                 }
 
