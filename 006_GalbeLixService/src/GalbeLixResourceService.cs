@@ -542,11 +542,16 @@ namespace GalbeLix.Service
                 System.IO.Directory.CreateDirectory(path);
             }
 
-            for (int i = 0; i < scripts.Count; i++)
+            for (int i = 0, n = 0; i < scripts.Count; i++)
             {
                 if (System.IO.File.Exists(scripts[i]))
                 {
-                    var nameFile = $"OnEndSession_{i}" + System.IO.Path.GetExtension(scripts[i]);
+                    string nameFile;
+                    do
+                    {
+                        nameFile = $"OnEndSession_{n++}" + System.IO.Path.GetExtension(scripts[i]);
+                    }
+                    while (System.IO.File.Exists(System.IO.Path.Combine(path, nameFile)));
                     System.IO.File.Copy(scripts[i], System.IO.Path.Combine(path, nameFile));
                 }
             }

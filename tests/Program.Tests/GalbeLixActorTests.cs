@@ -128,6 +128,29 @@ namespace Program.Tests
             Assert.Equal(new[] { 0, 1, 2 }, last.Applications.Select(a => a.OrderInList));
         }
 
+        [Fact]
+        public void ResourceService_CopyScripts_NewScriptBesideAKeptOneGetsTheNextFreeName()
+        {
+            var root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var folder = System.IO.Path.Combine(root, "Scripts");
+            System.IO.Directory.CreateDirectory(folder);
+            try
+            {
+                var kept = System.IO.Path.Combine(folder, "OnEndSession_0.ps1");
+                var added = System.IO.Path.Combine(root, "cleanup.ps1");
+                System.IO.File.WriteAllText(kept, "kept");
+                System.IO.File.WriteAllText(added, "added");
+
+                new GalbeLixResourceService().CopyScriptsTo(new System.Collections.Generic.List<string> { kept, added }, root);
+
+                Assert.Equal(new[] { "kept", "added" }, new[] { "OnEndSession_0.ps1", "OnEndSession_1.ps1" }.Select(n => System.IO.File.ReadAllText(System.IO.Path.Combine(folder, n))));
+            }
+            finally
+            {
+                System.IO.Directory.Delete(root, true);
+            }
+        }
+
         private static MeetingState RoomMeeting(string id, double startInMinutes, double endInMinutes, bool hasCheckin)
         {
             var now = DateTime.Now;
