@@ -6,7 +6,17 @@ namespace UIAComWrapper
 {
     public abstract class Condition
     {
+        public static Condition TrueCondition => new AlwaysTrueCondition();
+
         internal IUIAutomationCondition Native { get; set; }
+
+        private sealed class AlwaysTrueCondition : Condition
+        {
+            internal AlwaysTrueCondition()
+            {
+                Native = Automation.Uia.CreateTrueCondition();
+            }
+        }
     }
 
     public class PropertyCondition : Condition

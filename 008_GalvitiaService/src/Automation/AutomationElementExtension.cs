@@ -60,7 +60,7 @@ namespace Galvitia.Service.Automation
         public static void GetAccessibility(this AutomationElement e, IntPtr hWnd)
         {
             var IID_IAccessibleServiceProvider = new Guid("618736E0-3C3D-11CF-810C-00AA00389B71");
-            IntPtr ptrWin = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(IntPtr)));
+            IntPtr ptrWin = IntPtr.Zero;
             // The object id is OBJID_CLIENT passed as an unsigned constant.
             int res = Interop.AccessibleObjectFromWindow(hWnd, 0xfffffffc, IID_IAccessibleServiceProvider.ToByteArray(), out ptrWin);
             Logger.Debug("GetIAccessible2 AccessibleObjectFromWindow: " + (res == 0 ? "OK" : res.ToString()));
@@ -76,9 +76,12 @@ namespace Galvitia.Service.Automation
             Guid ia = new Guid(0xE89F726Eu, 0xC4F4, 0x4c19, 0xbb, 0x19, 0xb6, 0x47, 0xD7, 0xFA, 0x84, 0x78);  // IID_IAccessible2
             win.QueryService(ref ia, ref ia, out iaccess);
 
-            // Only the service provider wrapper and the first buffer are released here.
+            // Only the service provider wrapper and the window object are released here.
             Marshal.FinalReleaseComObject(win);
-            Marshal.FreeCoTaskMem(ptrWin);
+            if (ptrWin != IntPtr.Zero)
+            {
+                Marshal.Release(ptrWin);
+            }
         }
 
         /// <summary>
@@ -275,7 +278,7 @@ namespace Galvitia.Service.Automation
 
         /// <summary>
         /// With one filter the single PropertyCondition is returned, because AndCondition needs at
-        /// least two. With no filters the AND is built from an empty array.
+        /// least two. With no filters every element matches.
         /// </summary>
         private static Condition BuildCondition(string className = null, string name = null, ControlType controlType = null, string automationId = null)
         {
@@ -298,6 +301,11 @@ namespace Galvitia.Service.Automation
             if (automationId != null)
             {
                 conditions.Add(new PropertyCondition(AutomationElement.AutomationIdProperty, automationId));
+            }
+
+            if (conditions.Count == 0)
+            {
+                return Condition.TrueCondition;
             }
 
             if (conditions.Count == 1)
