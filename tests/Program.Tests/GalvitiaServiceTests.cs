@@ -3,12 +3,16 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using System.Threading.Tasks;
 using Galvitia.Service;
 using Galvitia.Service.Automation;
 using Galvitia.Service.Data;
 using Galvitia.Service.Helper;
+using Galvitia.Service.Interface;
 using Galvitia.State.Enum;
 using NamedPipeWrapper;
 using Newtonsoft.Json;
@@ -164,6 +168,42 @@ namespace Program.Tests
             };
 
             Assert.Equal(expected, canHandle(path, parameters));
+        }
+
+        /// <summary>Records the calls made on a service; a call that takes a callback gets it answered with the given values.</summary>
+        private class CallRecorder<T> : RealProxy
+        {
+            public readonly List<string> Calls = new List<string>();
+            private readonly object[] _answer;
+
+            public CallRecorder(params object[] answer) : base(typeof(T)) { _answer = answer; }
+
+            public T Service => (T)GetTransparentProxy();
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                Calls.Add(call.MethodName + "(" + string.Join(",", call.InArgs) + ")");
+                (call.InArgs.LastOrDefault() as Delegate)?.DynamicInvoke(_answer);
+                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        // An instant meeting started with no meeting state, and the calendar gives no link: the default app opens.
+        [Theory]
+        [InlineData("meet")]
+        [InlineData("webex")]
+        public void Automation_InstantMeetingWithoutMeetingStateOrLink_OpensTheDefaultApp(string automation)
+        {
+            var calendar = new CallRecorder<ICalendarSharingService>(automation == "meet" ? new object[] { "", "" } : new object[] { null });
+            var system = new CallRecorder<ISystemResourceService>();
+            IConferenceAutomationService service = automation == "meet" ? GoogleMeetAutomation.Default : (IConferenceAutomationService)WebexAutomation.Default;
+            var updates = new List<string>();
+
+            service.CreateInstantMeeting("app.exe", system.Service, calendar.Service, null, 30, false, 0, (id, url) => updates.Add(id + "|" + url));
+
+            Assert.StartsWith("LaunchSessionApplicationAsync(,app.exe,", Assert.Single(system.Calls));
+            Assert.Equal(new[] { "|" }, updates);
         }
 
         // The rule EnumScreenDefinitions applies to what Windows reports: only a small touch display beside the primary is the console.

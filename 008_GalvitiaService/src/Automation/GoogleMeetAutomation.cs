@@ -271,7 +271,7 @@ namespace Galvitia.Service.Automation
                 startDate,
                 endDate,
                 participants,
-                meeting.CalendarProviderType == CalendarProviderType.GOOGLE ? meeting.Id : string.Empty,
+                meeting?.CalendarProviderType == CalendarProviderType.GOOGLE ? meeting.Id : string.Empty,
                 Organizer.Item1,
                 Organizer.Item2,
                 (onlineMeetingUrl, eventId) =>
@@ -296,7 +296,7 @@ namespace Galvitia.Service.Automation
                     {
                         if (!string.IsNullOrEmpty(defaultPath))
                         {
-                            systemResourceService.LaunchSessionApplicationAsync(meeting.Id, defaultPath, "", "", false, true, ApplicationType.BROWSER, false, true, passiveMonitor, false, 0);
+                            systemResourceService.LaunchSessionApplicationAsync(meeting?.Id, defaultPath, "", "", false, true, ApplicationType.BROWSER, false, true, passiveMonitor, false, 0);
                         }
                         callbackUpdateMeeting?.Invoke(string.Empty, string.Empty);
                     }
