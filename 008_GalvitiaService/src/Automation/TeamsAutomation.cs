@@ -1582,6 +1582,7 @@ namespace Galvitia.Service.Automation
                             Logger.Debug("More button not found");
                         }
 
+                        procMon.Cancel();
                         return;
                     }
                 });
