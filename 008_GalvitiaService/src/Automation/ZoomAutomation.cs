@@ -120,7 +120,7 @@ namespace Galvitia.Service.Automation
                                         WindowsHelper.MoveWindowToScreenByAppType(hWnd, _screenDefinitions, ApplicationType.Zoom, false, WindowAlignmentEnum.Left);
                                         Interop.ShowWindow(hWnd, ShowWindowCommands.ShowMaximized);
 
-                                        if (windowElement.FindAllDescendants("zWaitingRoomWndClass").ToList() == null)
+                                        if (windowElement.FindAllDescendants("zWaitingRoomWndClass")?.Any() != true)
                                         {
                                             Interop.ShowWindow(hWnd, ShowWindowCommands.ShowMinimized);
                                         }
@@ -303,9 +303,8 @@ namespace Galvitia.Service.Automation
                 {
                     if (!string.IsNullOrEmpty(defaultPath))
                     {
-                        // meeting is dereferenced here without a null check, so this path needs a
-                        // meeting.
-                        systemResourceService.LaunchSessionApplicationAsync(meeting.Id, defaultPath, string.Empty, string.Empty, false, true, ApplicationType.Zoom, false, true, passiveMonitor, false, AppType.Production);
+                        // Without a meeting, no meeting id is passed.
+                        systemResourceService.LaunchSessionApplicationAsync(meeting?.Id, defaultPath, string.Empty, string.Empty, false, true, ApplicationType.Zoom, false, true, passiveMonitor, false, AppType.Production);
                     }
                     callbackUpdateMeeting?.Invoke(string.Empty, string.Empty);
                 }
@@ -457,7 +456,7 @@ namespace Galvitia.Service.Automation
                                     WindowsHelper.MoveWindowToScreenByAppType(hWnd, _screenDefinitions, ApplicationType.Zoom, false, WindowAlignmentEnum.Left);
                                     Interop.ShowWindow(hWnd, ShowWindowCommands.ShowMaximized);
 
-                                    if (element.FindAllDescendants("zWaitingRoomWndClass").ToList() == null)
+                                    if (element.FindAllDescendants("zWaitingRoomWndClass")?.Any() != true)
                                     {
                                         Interop.ShowWindow(hWnd, ShowWindowCommands.ShowMinimized);
                                     }
@@ -548,14 +547,14 @@ namespace Galvitia.Service.Automation
                         var screenHandle = _screenDefinitions.FirstOrDefault(s => s.ScreenType == ScreenDefinitionType.Console)?.MonitorHandle;
                         if (screenHandle != null)
                         {
-                            recConfirmationZoomWindow = new RecConfirmationZoomWindow(screenHandle.Value);
-
                             var buttons = windowElement.FindAllDescendants(controlType: ControlType.Button)?.ToList();
                             // The first button found in the prompt is treated as confirm and the
                             // second as cancel. The console window shows their captions and
                             // invokes the matching one.
                             var confirmButton = buttons[0];
                             var cancelButton = buttons[1];
+
+                            recConfirmationZoomWindow = new RecConfirmationZoomWindow(screenHandle.Value);
 
                             recConfirmationZoomWindow.Unloaded += (sx, ex) =>
                             {
