@@ -403,9 +403,8 @@ namespace Galvitia.Service
             {
                 if (_webexManager != null)
                 {
-                    // Users without any email make First throw, which empties the whole result
-                    // through the catch.
-                    searchResult.AddRange(_webexManager.SearchParticipant(search).Result.Select(u => new SearchUserData
+                    // Users without any email are skipped.
+                    searchResult.AddRange(_webexManager.SearchParticipant(search).Result.Where(u => u.Emails?.Any() == true).Select(u => new SearchUserData
                     {
                         DisplayName = u.DisplayName,
                         Email = u.Emails.First(),
@@ -475,9 +474,9 @@ namespace Galvitia.Service
             {
                 if (_googleMeetManager != null)
                 {
-                    // The first email is used as both Email and Id. Contacts without email fail
-                    // the whole search.
-                    searchResult.AddRange(_googleMeetManager.SearchAllContacts(search).Result.Select(u => new SearchUserData
+                    // The first email is used as both Email and Id. Contacts without email are
+                    // skipped.
+                    searchResult.AddRange(_googleMeetManager.SearchAllContacts(search).Result.Where(u => u.Emails?.Any() == true).Select(u => new SearchUserData
                     {
                         DisplayName = u.DisplayName,
                         Email = u.Emails.First(),
