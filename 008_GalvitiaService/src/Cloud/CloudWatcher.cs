@@ -18,32 +18,38 @@ namespace Galvitia.Service.Cloud
 
         public void Dispose()
         {
-            _watchers.ForEach(w => w.Dispose());
-            _watchers.Clear();
+            lock (_watchers)
+            {
+                _watchers.ForEach(w => w.Dispose());
+                _watchers.Clear();
+            }
         }
 
         public void StartMonitor(string path, ICloudService cloudService, ADManagerFile adManagerFile)
         {
             var filePath = Path.Combine(path, adManagerFile.Name);
 
-            // A repeated start only renews the download time, so the write caused by the new
-            // download is not uploaded back.
-            if (_watchers.Any(w => w.FilePath == filePath))
+            lock (_watchers)
             {
-                _watchers.First(w => w.FilePath == filePath).LastDownloadTime = DateTime.Now;
-                return;
+                // A repeated start only renews the download time, so the write caused by the new
+                // download is not uploaded back.
+                if (_watchers.Any(w => w.FilePath == filePath))
+                {
+                    _watchers.First(w => w.FilePath == filePath).LastDownloadTime = DateTime.Now;
+                    return;
+                }
+
+                var watcher = new CloudFileWatcher(path, cloudService, adManagerFile);
+
+                watcher.Changed += OnChanged;
+                watcher.Error += OnError;
+
+                _watchers.Add(watcher);
             }
-
-            var watcher = new CloudFileWatcher(path, cloudService, adManagerFile);
-
-            watcher.Changed += OnChanged;
-            watcher.Error += OnError;
-
-            _watchers.Add(watcher);
         }
         /// <summary>
         /// Events are raised on FileSystemWatcher threads, while the watcher list is changed
-        /// without a lock.
+        /// under a lock.
         /// </summary>
         private void OnChanged(object sender, FileSystemEventArgs e)
         {
@@ -84,7 +90,10 @@ namespace Galvitia.Service.Cloud
 
             // After an error the file is no longer watched until StartMonitor is called again for
             // it.
-            _watchers.Remove(watcher);
+            lock (_watchers)
+            {
+                _watchers.Remove(watcher);
+            }
 
             watcher.Dispose();
         }
