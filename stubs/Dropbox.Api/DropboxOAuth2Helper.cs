@@ -43,7 +43,8 @@ namespace Dropbox.Api
             if (!values.TryGetValue("access_token", out var accessToken) || string.IsNullOrEmpty(accessToken))
                 throw new ArgumentException("The redirect holds no access token.", nameof(redirectedUri));
 
-            return new OAuth2Response(accessToken);
+            values.TryGetValue("state", out var state);
+            return new OAuth2Response(accessToken, state);
         }
     }
 }

@@ -6,11 +6,14 @@ namespace Dropbox.Api
     /// </summary>
     public class OAuth2Response
     {
-        internal OAuth2Response(string accessToken)
+        internal OAuth2Response(string accessToken, string state)
         {
             AccessToken = accessToken;
+            State = state;
         }
 
         public string AccessToken { get; }
+
+        public string State { get; }
     }
 }

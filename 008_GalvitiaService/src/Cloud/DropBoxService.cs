@@ -388,6 +388,8 @@ namespace Galvitia.Service.Cloud
 
                         await HandleOAuth2RedirectAsync(http);
                         var result = await HandleJSRedirect(http);
+                        if (result.State != state)
+                            throw new Exception("OAuth state mismatch");
 
                         this.lastToken = new ServiceToken()
                         {
@@ -530,6 +532,7 @@ namespace Galvitia.Service.Cloud
             if (this.lastToken != null)
             {
                 TryRevokeToken();
+                await ClearAsync();
                 this.RootDrive = null;
                 this.lastToken = null;
 
@@ -663,8 +666,18 @@ namespace Galvitia.Service.Cloud
                 )
                 .ToString(), Encoding.UTF8, "application/json");
 
-            var result = await PostHttpResponseAsync("https://api.dropbox.com/2/files/list_folder", parameter, this.lastToken.AccessToken);
-            JToken entries = JObject.Parse(result).SelectToken("entries");
+            var result = await PostHttpResponseAsync("https://api.dropbox.com/2/files/list_folder", parameter, this.lastToken.AccessToken, cancel);
+            var json = JObject.Parse(result);
+            JArray entries = (JArray)json.SelectToken("entries");
+            while ((bool?)json.SelectToken("has_more") == true)
+            {
+                var continueParameter = new StringContent(
+                    new JObject(new JProperty("cursor", (string)json.SelectToken("cursor"))).ToString(),
+                    Encoding.UTF8, "application/json");
+                json = JObject.Parse(await PostHttpResponseAsync("https://api.dropbox.com/2/files/list_folder/continue", continueParameter, this.lastToken.AccessToken, cancel));
+                foreach (JToken next in json.SelectToken("entries"))
+                    entries.Add(next);
+            }
 
             List<ADManagerItem> retval = new List<ADManagerItem>();
             foreach (JToken item in entries)
@@ -770,6 +783,9 @@ namespace Galvitia.Service.Cloud
                         catch
                         { }
                     });
+
+                    if (cancel.IsCancellationRequested)
+                        return;
 
                     this.Items = new ObservableCollection<ADManagerItem>(newItems);
                 }

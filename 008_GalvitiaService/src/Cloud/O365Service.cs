@@ -647,7 +647,14 @@ namespace Galvitia.Service.Cloud
             var token = await GetTokenAsync(false, cancel);
             var url = "https://graph.microsoft.com/v1.0/drives/" + driveId + "/root/children";
             var result = await GetHttpResponseAsync(url, token.AccessToken, cancel);
-            var children = JObject.Parse(result).SelectToken("value");
+            var json = JObject.Parse(result);
+            var children = (JArray)json.SelectToken("value");
+            while (json["@odata.nextLink"] != null)
+            {
+                json = JObject.Parse(await GetHttpResponseAsync((string)json["@odata.nextLink"], token.AccessToken, cancel));
+                foreach (var next in json.SelectToken("value"))
+                    children.Add(next);
+            }
             List<ADManagerFolder> lisFolders = new List<ADManagerFolder>();
             List<ADManagerFile> lisFiles = new List<ADManagerFile>();
             foreach(var child in children)
@@ -712,7 +719,14 @@ namespace Galvitia.Service.Cloud
             var token = await GetTokenAsync(false, cancel);
             var url = "https://graph.microsoft.com/v1.0/drives/" + child.DriveId + "/items/" + child.Id + "/children";
             var result = await GetHttpResponseAsync(url, token.AccessToken, cancel);
-            var children = JObject.Parse(result).SelectToken("value");
+            var json = JObject.Parse(result);
+            var children = (JArray)json.SelectToken("value");
+            while (json["@odata.nextLink"] != null)
+            {
+                json = JObject.Parse(await GetHttpResponseAsync((string)json["@odata.nextLink"], token.AccessToken, cancel));
+                foreach (var next in json.SelectToken("value"))
+                    children.Add(next);
+            }
             List<ADManagerFolder> lisFolders = new List<ADManagerFolder>();
             List<ADManagerFile> lisFiles = new List<ADManagerFile>();
             foreach (var childChild in children)
