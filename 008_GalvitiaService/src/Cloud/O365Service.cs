@@ -221,7 +221,7 @@ namespace Galvitia.Service.Cloud
                 {
                     client.DefaultRequestHeaders.Authorization =
                                 new AuthenticationHeaderValue("Bearer", authToken.AccessToken);
-                    var content = new StringContent("{\"item\":{\"@microsoft.graph.conflictBehavior\":\"replace\"},\"deferCommit\": false};", Encoding.UTF8, "application/json");
+                    var content = new StringContent("{\"item\":{\"@microsoft.graph.conflictBehavior\":\"replace\"},\"deferCommit\": false}", Encoding.UTF8, "application/json");
                     string url = string.Empty;
                     if (selectedItem is ADManagerDrive)
                     {
@@ -610,7 +610,14 @@ namespace Galvitia.Service.Cloud
             stream.Seek(startPos, SeekOrigin.Begin);
             // The read count is cast to int, which holds because it never exceeds the int count
             // passed in.
-            await stream.ReadAsync(retBytes, 0, (int)readCount);
+            int offset = 0;
+            while (offset < readCount)
+            {
+                int n = await stream.ReadAsync(retBytes, offset, (int)readCount - offset);
+                if (n == 0)
+                    break;
+                offset += n;
+            }
 
             return retBytes;
         }
