@@ -62,6 +62,7 @@ namespace Galvitia.Service.Data
             {
                 DeviceName = DeviceName,
                 IsPrimary = IsPrimary,
+                IsTouchscreen = IsTouchscreen,
                 Left = Left,
                 Width = Width,
                 Top = Top,
