@@ -37,8 +37,6 @@ namespace Galvitia.Service.Data
                     {
                         result += word.Substring(0, 1).ToUpper();
                     }
-
-                    result = "Z";
                 }
 
                 return result;
