@@ -214,6 +214,16 @@ namespace Galvitia.Service
                 // The caller may get an exception here if _office365Url is null, because new Uri
                 // rejects null.
                 var appt = rmsManagerService.TryCreateMeeting(meetingTitle, "", startDate, endDate, roomAccount, true, null, null);
+
+                // The conversion reads through this manager's own service, so it needs the same
+                // account and URL when it has not been connected yet.
+                if (ServiceAccount == null)
+                {
+                    ServiceAccount = UserDataSingleton.GetUserData(_accountName, _accountPassword, _accountDomainName);
+                    ServiceAccount.ServiceUrl = new Uri(_office365Url);
+                    ConnectToService(ServiceAccount);
+                }
+
                 return ConvertToRoomAppointment(appt);
             }
         }
