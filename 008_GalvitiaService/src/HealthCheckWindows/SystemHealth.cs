@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Diagnostics;
+using System.Threading;
 
 namespace HealthCheckWindows
 {
@@ -27,6 +28,8 @@ namespace HealthCheckWindows
             {
                 using (var cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total"))
                 {
+                    cpuCounter.NextValue();
+                    Thread.Sleep(1000);
                     return cpuCounter.NextValue();
                 }
             }
