@@ -339,7 +339,11 @@ namespace Galvitia.Service.Helper
             {
                 // sessionId is after W 20200703 11:36:36.728 session.airplay.server: Session created: 14693407366935504147 {discoveryId=509a0242-80d4-11ea-bbce-562001b2e131}
                 // or after W 20200703 11:36:36.737 session.airplay.server: {_:gOvu1mYM6scj1eH77PvxPmikQJqx2kspNt3H0B38r7U} Session destroyed: 14693407366935504147
-                Int64.TryParse(stateText.Split(new char[] { '[', ']' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(), out sessionId);
+                var idMatch = Regex.Match(completeText, @"session (?:created|destroyed):\s*\[?(\d+)", RegexOptions.IgnoreCase);
+                if (idMatch.Success && UInt64.TryParse(idMatch.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt64 unsignedSessionId))
+                {
+                    sessionId = unchecked((Int64)unsignedSessionId);
+                }
             }
             return Tuple.Create(sessionId, state);
         }
