@@ -15,17 +15,19 @@ namespace Galvitia.Service.Helper
     class Behavior<T> : IBehavior<T>
     {
         BehaviorSubject<T> _behaviorSubject;
+        IDisposable _subscription;
 
         public T Value { get { return _behaviorSubject.Value; } }
 
         public Behavior(IObservable<T> source, T defaultValue)
         {
             _behaviorSubject = new BehaviorSubject<T>(defaultValue);
-            source.Subscribe(_behaviorSubject);
+            _subscription = source.Subscribe(_behaviorSubject);
         }
 
         public void Dispose()
         {
+            _subscription.Dispose();
             _behaviorSubject.Dispose();
         }
 
