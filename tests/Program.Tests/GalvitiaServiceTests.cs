@@ -222,6 +222,16 @@ namespace Program.Tests
             Assert.Equal(ScreenDefinitionType.Console, console.ScreenType);
             Assert.All(new[] { large, plain, unknown }, s => Assert.Equal(ScreenDefinitionType.Extended, s.ScreenType));
         }
+
+        // Cameras are told apart by the vendor and product ids of their device path, composite (&mi_00) or not.
+        [Theory]
+        [InlineData(@"\\?\usb#vid_046d&pid_0876&mi_00#7&1b2c&0&0000#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global", CamDeviceType.Logitech)]
+        [InlineData(@"\\?\usb#vid_046d&pid_0876#5&2f3a&0&2#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global", CamDeviceType.Logitech)]
+        [InlineData(@"\\?\usb#vid_095d&pid_9160#5#{65e8773d-8f56-11d0-a3b9-00a0c9223196}\global", CamDeviceType.Poly)]
+        public void CamDevice_TypeFromVendorAndProductIds(string moniker, CamDeviceType expected)
+        {
+            Assert.Equal(expected, new CamDevice(moniker, "Camera").Type);
+        }
     }
 }
 

@@ -56,8 +56,8 @@ namespace Galvitia.Service.Helper
             if (p >= 0)
             {
                 pid = monikerString.Substring(p + pidSearchPrefix.Length);
-                p = pid.IndexOf("&", System.StringComparison.OrdinalIgnoreCase);
-                pid = pid.Substring(0, p);
+                p = pid.IndexOfAny(new[] { '&', '#', '\\' });
+                if (p >= 0) pid = pid.Substring(0, p);
             }
             return pid;
         }
