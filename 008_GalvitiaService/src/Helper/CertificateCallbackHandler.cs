@@ -43,7 +43,7 @@ namespace Galvitia.Service.Helper
                 isValid = true;
             }
             // If there are errors in the certificate chain, look at each error to determine the cause.
-            else if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            else if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null && chain.ChainStatus != null)
                 {
