@@ -146,6 +146,28 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void FileUtils_DeletesAPathGivenWithAVariable_AndWritesABareFileName()
+        {
+            var name = "GalvitiaServiceTests." + Guid.NewGuid().ToString("N") + ".txt";
+            var inAppFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+            File.WriteAllText(inAppFolder, "old");
+            try
+            {
+                Assert.True(FileUtils.TryDelete("{AppFolder}/" + name, 500));
+                Assert.False(File.Exists(inAppFolder));
+
+                // A name without a folder is written to the working folder.
+                FileUtils.WriteAllText(name, "text");
+                Assert.Equal("text", File.ReadAllText(name));
+            }
+            finally
+            {
+                File.Delete(inAppFolder);
+                File.Delete(name);
+            }
+        }
+
         // ZoomAutomation holds WPF windows in its fields, so Mono cannot load it; its CanHandle is not run here.
         [Theory]
         [InlineData("teams", @"C:\Users\room\AppData\Local\Microsoft\Teams\current\Teams.exe", "", true)]

@@ -237,6 +237,7 @@ namespace Galvitia.Service.Helper
             {
                 return false;
             }
+            path = GetAbsolutePath(path);
 
             var start = DateTime.Now;
             while (true)
@@ -359,7 +360,7 @@ namespace Galvitia.Service.Helper
             }
 
             string dirPath = Path.GetDirectoryName(filePath);
-            if (!Directory.Exists(dirPath))
+            if (!string.IsNullOrEmpty(dirPath) && !Directory.Exists(dirPath))
             {
                 Directory.CreateDirectory(dirPath);
             }
