@@ -55,7 +55,7 @@ namespace Galvitia.Service.Helper
         /// <summary>
         /// A string that contains the name of the file as it appears in the Windows Shell.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 254)]
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
         public string szDisplayName;
 
         /// <summary>
