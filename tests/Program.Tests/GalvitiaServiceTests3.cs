@@ -253,6 +253,19 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void MeetingHelper_NoOrganizerAndFirstParticipantWithoutEmail_ConvertsWithoutScope()
+        {
+            var booking = new RoomAppointment { Id = "n", Subject = "Walk-in", Location = "Hall",
+                Participants = new List<MeetingRequestParticipant> { new MeetingRequestParticipant { FullName = "Guest" } } };
+
+            var meeting = Galvitia.Service.Helper.MeetingHelper.Convert(new[] { booking }, AppointmentType.Room, 5, "desk@example.org",
+                CalendarProviderType.Exchange, ConferenceSystemType.Teams, 10).Single();
+
+            Assert.Equal("n", meeting.Id);
+            Assert.Equal(AppointmentScope.None, meeting.AppointmentScope);
+        }
+
+        [Fact]
         public void JoinLink_TableBeatsCustomPatterns_ImagesSkipped_WebexPasswordRead()
         {
             var patterns = new List<AvCustomPattern> { new AvCustomPattern { Type = "Microsoft Teams", Mode = "endswith", Value = "/room/42" } };

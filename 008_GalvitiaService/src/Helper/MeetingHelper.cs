@@ -89,8 +89,8 @@ namespace Galvitia.Service.Helper
             else if (appointment.Participants != null && appointment.Participants.Any())
             {
                 // Without an organiser email, the first participant stands in for the organiser;
-                // that participant's email may itself be null.
-                organizerMail = appointment.Participants.First().Email;
+                // a null email there gives no scope.
+                organizerMail = appointment.Participants.First().Email ?? string.Empty;
             }
             var organizerEmail = organizerMail.Split('@');
             // A null calendar account throws here.
