@@ -13,7 +13,7 @@ namespace Galvitia.Service.Helper
         {
             if (!string.IsNullOrEmpty(value))
             {
-                var values = value.Split(new[] { delimiter }, StringSplitOptions.None);
+                var values = string.IsNullOrEmpty(delimiter) ? new[] { value } : value.Split(new[] { delimiter }, StringSplitOptions.None);
                 var list = new List<T>();
                 for (var i = 0; i <= values.Length - 1; i++)
                 {
