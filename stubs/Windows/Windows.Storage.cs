@@ -25,6 +25,8 @@ namespace Windows.Storage.Streams
     {
         internal MemoryStream Stream { get; } = new MemoryStream();
 
+        public void Seek(ulong position) => Stream.Position = (long)position;
+
         public void Dispose() => Stream.Dispose();
     }
 

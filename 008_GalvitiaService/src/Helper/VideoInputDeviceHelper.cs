@@ -171,6 +171,7 @@ namespace Galvitia.Service.Helper
                         // analysed.
                         frameProcessing = false;
                         
+                        var linkedToken = linkedCancelTokenSource.Token;
                         reader.FrameArrived += async delegate(MediaFrameReader render, MediaFrameArrivedEventArgs args)
                         {
                             if (!frameProcessing)
@@ -180,7 +181,7 @@ namespace Galvitia.Service.Helper
                                     frameProcessing = true;
                                     linkedCancelTokenSource.Token.ThrowIfCancellationRequested();
 
-                                    MediaFrameReference reference = render.TryAcquireLatestFrame();
+                                    using MediaFrameReference reference = render.TryAcquireLatestFrame();
                                     if (reference != null)
                                     {
                                         SoftwareBitmap originalBitmap = reference.VideoMediaFrame.SoftwareBitmap;
@@ -200,7 +201,7 @@ namespace Galvitia.Service.Helper
                                 {
                                     // Errors are logged only when the failure is not due to
                                     // cancellation or the timeout.
-                                    if (!linkedCancelTokenSource.Token.IsCancellationRequested)
+                                    if (!linkedToken.IsCancellationRequested)
                                     {
                                         Logger.Debug("FrameArrived failed: " + exc.Message);
                                     }
@@ -253,6 +254,7 @@ namespace Galvitia.Service.Helper
                         var bitmapEncoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId, stream);
                         bitmapEncoder.SetSoftwareBitmap(softwareBitmap);
                         await bitmapEncoder.FlushAsync();
+                        stream.Seek(0);
                         using (var bitmap = new Bitmap(stream.AsStream()))
                         {
                             return GetFrameInfo(bitmap);
