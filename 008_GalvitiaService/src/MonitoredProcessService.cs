@@ -653,7 +653,7 @@ namespace Galvitia.Service
                     {
                         // This branch returns only the started process when it is still alive.
                         // Otherwise execution falls through to the snapshot difference below.
-                        var proc = Process.Start(new ProcessStartInfo(path, parameters));
+                        var proc = Process.Start(new ProcessStartInfo(path, parameters) { UseShellExecute = true });
                         if (proc != null && !proc.HasExited)
                             return new List<Process> { proc };
                     }
@@ -819,8 +819,13 @@ namespace Galvitia.Service
 
                     foreach (var wndHandle in mainWindowHandles)
                     {
-                        if(!workedHandles.Any(t => t == wndHandle))
-                            WorkOnMainWindowHandle(path, parameters, appType, setForeground, setMaximized, workedHandles, wndHandle, passiveMonitor);
+                        lock (workedHandles)
+                        {
+                            if (workedHandles.Any(t => t == wndHandle))
+                                continue;
+                            workedHandles.Add(wndHandle);
+                        }
+                        WorkOnMainWindowHandle(path, parameters, appType, setForeground, setMaximized, workedHandles, wndHandle, passiveMonitor);
                     }
 
                     // Retries continue even after handles are found, so windows that appear later
@@ -1086,12 +1091,15 @@ namespace Galvitia.Service
                         Interop.ShowWindow(wndHandle, ShowWindowCommands.Maximize);
                 }
 
-                // A handle is marked as done only after its setup has finished, so a failed setup
-                // is tried again on a later retry.
-                workedHandles.Add(wndHandle);
+                // A handle is marked before its setup starts and unmarked again if the setup
+                // fails, so a failed setup is tried again on a later retry.
             }
             catch (Exception ex)
             {
+                lock (workedHandles)
+                {
+                    workedHandles.Remove(wndHandle);
+                }
                 Logger.Error(ex, "WorkOnMainWindowHandle");
             }
         }
