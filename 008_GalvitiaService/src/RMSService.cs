@@ -75,8 +75,9 @@ namespace Galvitia.Service
                         return await httpRequest.GetAsync($"{_meetingUrl.TrimEnd('/')}/api/Service/GetCurrentUserProfile");
                     }).Result;
 
-                    // There is no status check here. An error response body is still deserialized,
-                    // so fields may be null rather than an exception being thrown.
+                    // A non-success status throws here, so an error response body is never
+                    // deserialized as a profile.
+                    response.EnsureSuccessStatusCode();
                     RMSUserState currentUserState = JsonConvert.DeserializeObject<RMSUserState>(Task.Run(async () =>
                     {
                         return await response.Content.ReadAsStringAsync();
