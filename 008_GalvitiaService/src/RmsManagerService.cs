@@ -303,6 +303,11 @@ namespace Galvitia.Service
                     appointment.End = endTime.Value;
                 }
 
+                if (location != null)
+                {
+                    appointment.Location = location;
+                }
+
                 var sendMode = appointment.IsMeeting ? SendInvitationsOrCancellationsMode.SendToAllAndSaveCopy : SendInvitationsOrCancellationsMode.SendToNone;
                 appointment.Update(ConflictResolutionMode.AlwaysOverwrite, sendMode);
 
@@ -923,8 +928,8 @@ namespace Galvitia.Service
             appointment.Subject = item.Summary;
             appointment.Location = item.Location;
 
-            appointment.Start = item.Start.DateTime.Value;
-            appointment.End = item.End.DateTime.Value;
+            appointment.Start = item.Start.DateTime ?? DateTime.Parse(item.Start.Date);
+            appointment.End = item.End.DateTime ?? DateTime.Parse(item.End.Date);
             appointment.IsAllDayEvent = appointment.Start.TimeOfDay.TotalSeconds == 0;
             appointment.Id = item.Id;
             appointment.JoinOnlineMeetingUrl = item.ConferenceData?.EntryPoints?.FirstOrDefault().Uri ?? item.HangoutLink;

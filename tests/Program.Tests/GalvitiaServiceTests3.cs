@@ -232,6 +232,24 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void GoogleEvents_AllDayEventHasOnlyDates_KeptAsAllDay()
+        {
+            var day = new DateTime(2026, 3, 2, 0, 0, 0, DateTimeKind.Local);
+            var json = "{\"items\":[{\"id\":\"d\",\"summary\":\"Offsite\",\"start\":{\"date\":\"2026-03-02\"},\"end\":{\"date\":\"2026-03-03\"},"
+                + "\"organizer\":{\"email\":\"y@example.org\"}}]}";
+            var events = JsonConvert.DeserializeObject<Google.Apis.Calendar.v3.Data.Events>(json);
+
+            using (var rms = new RmsManagerService(null, false))
+            {
+                var allDay = rms.ParseGoogleAppointmentsAsync("Room 1", "room@example.org", day, day.AddDays(1).AddSeconds(-1), events).Single();
+
+                Assert.Null(allDay.Error);
+                Assert.Equal(new[] { day, day.AddDays(1) }, new[] { allDay.Start, allDay.End });
+                Assert.True(allDay.IsAllDayEvent);
+            }
+        }
+
+        [Fact]
         public void MeetingHelper_AppointmentsBecomeMeetings_ScopeByDomain_RoomDefaultWithoutLink()
         {
             var found = new RoomAppointment { Id = "z", Subject = "Zoom call", Location = "room@example.org", JoinOnlineMeetingUrl = "https://zoom.us/j/1\"",

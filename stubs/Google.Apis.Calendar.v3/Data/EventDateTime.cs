@@ -10,6 +10,9 @@ namespace Google.Apis.Calendar.v3.Data
         [JsonProperty("dateTime")]
         public virtual string DateTimeRaw { get; set; }
 
+        [JsonProperty("date")]
+        public virtual string Date { get; set; }
+
         [JsonProperty("timeZone")]
         public virtual string TimeZone { get; set; }
 

@@ -8,7 +8,7 @@ namespace Microsoft.Exchange.WebServices.Data
     public class Appointment : Item
     {
         /// <summary>The properties the callers write, in the order of the EWS CalendarItem schema.</summary>
-        private static readonly PropertyDefinition[] Writable = { ItemSchema.Subject, ItemSchema.Body, AppointmentSchema.Start, AppointmentSchema.End, AppointmentSchema.RequiredAttendees, AppointmentSchema.OptionalAttendees };
+        private static readonly PropertyDefinition[] Writable = { ItemSchema.Subject, ItemSchema.Body, AppointmentSchema.Start, AppointmentSchema.End, AppointmentSchema.Location, AppointmentSchema.RequiredAttendees, AppointmentSchema.OptionalAttendees };
 
         public Appointment(ExchangeService service) : base(service)
         {
@@ -28,7 +28,11 @@ namespace Microsoft.Exchange.WebServices.Data
             set => Set(AppointmentSchema.End, value);
         }
 
-        public string Location => Get<string>(AppointmentSchema.Location);
+        public string Location
+        {
+            get => Get<string>(AppointmentSchema.Location);
+            set => Set(AppointmentSchema.Location, value);
+        }
 
         public string ICalUid => Get<string>(AppointmentSchema.ICalUid);
 
