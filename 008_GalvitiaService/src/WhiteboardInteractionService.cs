@@ -388,9 +388,9 @@ namespace Galvitia.Service
             if (isClosingRunning)
                 return;
 
-            // Unlike CloseCurrentMeeting, the flag is cleared only inside the response callback.
-            // If no response arrives, the flag stays set and both close methods keep returning
-            // early.
+            // Unlike CloseCurrentMeeting, the flag is cleared only inside the response or error
+            // callback. If neither arrives, the flag stays set and both close methods keep
+            // returning early.
             isClosingRunning = true;
 
             WhiteboardPipeClient.Default.TrySendRequest("CloseCurrentMeetingWithParams", new
@@ -403,6 +403,9 @@ namespace Galvitia.Service
                 isClosingRunning = false;
                 // onFinished is invoked without a null check, so callers must pass a delegate.
                 onFinished.Invoke();
+            }, error =>
+            {
+                isClosingRunning = false;
             });
         }
 

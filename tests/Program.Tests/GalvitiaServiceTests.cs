@@ -75,6 +75,24 @@ namespace Program.Tests
                 Assert.True(states.TryTake(out state, Wait));
                 Assert.False(state.IsLocal || state.HasData || state.CanSave);
                 Assert.False(states.TryTake(out _, TimeSpan.FromMilliseconds(500)));
+
+                // The whiteboard refuses a close: once the pipe gives up waiting, a later close is sent again.
+                received.Take(new CancellationTokenSource(Wait).Token);
+                var finished = new ManualResetEventSlim();
+                service.CloseCurrentMeetingWithParams(false, false, "Meeting", finished.Set);
+                var close = JsonConvert.DeserializeObject<PipeClientRequest>(received.Take(new CancellationTokenSource(Wait).Token).Message);
+                Assert.Equal("CloseCurrentMeetingWithParams", close.RequestKey);
+                plain.Connection.PushMessage(JsonConvert.SerializeObject(new PipeServerResponse { RequestId = close.RequestId, Success = false }));
+                var again = default((NamedPipeConnection<string, string> Connection, string Message));
+                for (var until = DateTime.UtcNow + Wait; again.Message == null && DateTime.UtcNow < until; )
+                {
+                    service.CloseCurrentMeetingWithParams(false, false, "Meeting", finished.Set);
+                    received.TryTake(out again, TimeSpan.FromMilliseconds(250));
+                }
+                Assert.NotNull(again.Message);
+                close = JsonConvert.DeserializeObject<PipeClientRequest>(again.Message);
+                plain.Connection.PushMessage(JsonConvert.SerializeObject(new PipeServerResponse { RequestId = close.RequestId, Success = true }));
+                Assert.True(finished.Wait(Wait));
             }
             finally
             {
