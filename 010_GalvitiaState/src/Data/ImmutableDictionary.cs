@@ -179,7 +179,7 @@ namespace Galvitia.State.Data
                 return false;
 
             foreach (var pair in this)
-                if (!pair.Value.Equals(pairsDictionary[pair.Key]))
+                if (!EqualityComparer<Value>.Default.Equals(pair.Value, pairsDictionary[pair.Key]))
                     return false;
 
             return true;
