@@ -362,7 +362,7 @@ namespace Galvitia.State
 
         /// <summary>
         /// Copies the derived flags as stored instead of recomputing them; the instant strings and
-        /// free-room delay are not copied.
+        /// free-room delay are copied too.
         /// </summary>
         public MeetingState(MeetingState clone)
         {
@@ -399,6 +399,9 @@ namespace Galvitia.State
             CheckinTime = clone.CheckinTime;
             OnlineMeetingPassword = clone.OnlineMeetingPassword;
             AttendeesEmail = clone.AttendeesEmail;
+            ReservationInstantString = clone.ReservationInstantString;
+            InstantMeetingString = clone.InstantMeetingString;
+            FreeRoomDelay = clone.FreeRoomDelay;
         }
 
         // Private methods
