@@ -68,7 +68,7 @@ namespace Galvitia.State
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return unchecked((StartDate.GetHashCode() * 397) ^ EndDate.GetHashCode());
         }
 
         /// <summary>
