@@ -287,7 +287,7 @@ namespace GalbeLix._V4.Windows
                     ScaleX = scale
                 };
             }
-            else
+            else if (e.HeightChanged)
             {
                 ContentCnt.LayoutTransform = null;
             }
