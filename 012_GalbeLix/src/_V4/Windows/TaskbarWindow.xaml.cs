@@ -406,6 +406,8 @@ namespace GalbeLix._V4.Windows
       // We're interested into finding out whether our app forms are visible and are
       // right after the most topost window in the monitored Z-index till now
       IntPtr currentWindow = Interop.GetForegroundWindow();
+      if (WindowHandle != currentWindow)
+        return _appWindowsHandles.Contains(currentWindow);
       if (WindowHandle == currentWindow)
       {
         while ((currentWindow = Interop.GetWindow(currentWindow, GetWindowCmd.GW_HWNDNEXT)) != IntPtr.Zero)
