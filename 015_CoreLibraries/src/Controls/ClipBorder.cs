@@ -51,6 +51,7 @@ namespace CoreLibraries.Controls
         {
             base.OnVisualChildrenChanged(visualAdded, visualRemoved);
             // A new child has no clip yet, so one is applied as soon as it is attached.
+            this.lastClipData = new ClipData();
             ApplyChildClip();
         }
 
@@ -60,8 +61,8 @@ namespace CoreLibraries.Controls
             // and laid out. Skipping avoids a degenerate clip.
             if (IsLoaded && IsVisible && Child != null && ActualWidth > 0 && ActualHeight > 0)
             {
-                // The clip is only rebuilt when an input changed. Because a changed Child does not
-                // reset lastClipData, a replacement child of the same size gets no new clip here.
+                // The clip is only rebuilt when an input changed. A changed Child resets
+                // lastClipData, so a replacement child of the same size still gets a new clip here.
                 if (this.lastClipData.Width != this.ActualWidth || this.lastClipData.Height != this.ActualHeight || this.lastClipData.Border != this.BorderThickness || this.lastClipData.CornerRadius != this.CornerRadius)
                 {
                     Geometry createdClip = GetRoundRectangle(new Rect(0, 0, this.ActualWidth, this.ActualHeight), this.BorderThickness, this.CornerRadius);
