@@ -60,11 +60,11 @@ namespace CoreLibraries.Controls
         }
 
         /// <summary>
-        /// The registered name differs from the CLR property name "ShowDelay". Bindings by name in
-        /// XAML will not resolve to it.
+        /// The registered name matches the CLR property name "ShowDelay". Bindings by name in
+        /// XAML resolve to it.
         /// </summary>
         public static readonly DependencyProperty ShowDelayProperty =
-            DependencyProperty.Register("ShowDelayProperty", typeof(TimeSpan), typeof(DropDownListEx),
+            DependencyProperty.Register(nameof(ShowDelay), typeof(TimeSpan), typeof(DropDownListEx),
                 new PropertyMetadata(TimeSpan.Zero));
         public TimeSpan ShowDelay
         {
