@@ -223,13 +223,17 @@ namespace CoreLibraries.Controls
 
         private void UpdateSelections()
         {
-            // Does nothing before load or in single mode; the container generator callback runs it
-            // again once items exist.
+            // Does nothing before load, and in single mode only attaches the selection handler; the
+            // container generator callback runs it again once items exist.
             if (!IsLoaded)
                 return;
 
             if (SelectionMode == SelectionMode.Single)
+            {
+                SelectionChanged -= Control_SelectionChanged;
+                SelectionChanged += Control_SelectionChanged;
                 return;
+            }
 
             // Detached while containers are set, so each change doesn't write Selected back and
             // loop.
