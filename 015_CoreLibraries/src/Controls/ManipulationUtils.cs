@@ -416,7 +416,7 @@ namespace CoreLibraries.Controls
             // value, so the visual position is kept.
             if ((element.RenderTransform == null || !(element.RenderTransform is MatrixTransform) || ((MatrixTransform)element.RenderTransform).IsFrozen))
             {
-                element.RenderTransform = new MatrixTransform(element.RenderTransform.Value);
+                element.RenderTransform = new MatrixTransform(element.RenderTransform?.Value ?? Matrix.Identity);
             }
         }
         public static void StopManipulation(FrameworkElement element)
