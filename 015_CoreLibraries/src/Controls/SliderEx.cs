@@ -243,6 +243,8 @@ namespace CoreLibraries.Controls
                 VisibleArea = GetVisiblePercentageArea()
             };
 
+            if (thumb == null) return;
+
             if (parentManipulatorElement != null)
             {
                 // With a manipulated parent the thumb must not take the touch itself, or the
