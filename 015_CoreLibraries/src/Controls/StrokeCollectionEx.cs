@@ -73,7 +73,10 @@ namespace CoreLibraries.Controls
                         // The handler is detached so the finished tester no longer changes this
                         // collection.
                         if (multiTouchErasers.TryRemove(data.UID, out var hitTester))
+                        {
                             hitTester.StrokeHit -= OnStrokeHit;
+                            hitTester.EndHitTesting();
+                        }
                     }
                 }
                 // Raised after any mode or state, even when nothing was drawn.
