@@ -75,6 +75,8 @@ namespace CoreLibraries.Controls
     {
         private readonly StrokeData Data;
 
+        public StrokeData StrokeData => Data;
+
         public StrokeDataEventArgs(StrokeData data)
         {
             Data = data;
