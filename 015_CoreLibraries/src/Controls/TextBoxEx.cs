@@ -98,13 +98,13 @@ namespace CoreLibraries.Controls
 
                 if (MaxLength > 0 && text.Length > MaxLength)
                 {
-                    e.Handled = true;
+                    e.CancelCommand();
                     return;
                 }
 
                 if (!IsTextValid(text))
                 {
-                    e.Handled= true;
+                    e.CancelCommand();
                     return;
                 }
             }
