@@ -11,7 +11,7 @@ namespace CoreLibraries.Controls
         #region DependencyProperties
 
         public static readonly DependencyProperty UniqueIDProperty =
-            DependencyProperty.RegisterAttached("UniqueID", typeof(Guid), typeof(WindowUtils), new PropertyMetadata(null));
+            DependencyProperty.RegisterAttached("UniqueID", typeof(Guid), typeof(WindowUtils), new PropertyMetadata(Guid.Empty));
 
         /// <summary>
         /// Creates and stores a new Guid on first read, so later calls return the same ID for this
