@@ -96,6 +96,7 @@ namespace CoreLibraries.Converters
                     var nextToken = GetNextNumericalToken(mathEquation);
                     if (nextToken == "(")
                     {
+                        mathEquation = mathEquation.Remove(0, nextToken.Length);
                         this.EvaluateMathString(ref mathEquation, ref numbers, index + 1);
                     }
 
