@@ -20,10 +20,9 @@ namespace CoreLibraries.Converters
             var str = Converter.ToString(value, null);
             if (string.IsNullOrEmpty(str)) { return null; }
 
-            // OrderBy on IsActive puts false before true, so the first window taken is an inactive
-            // one whenever any exists; the active window is picked only when it is the sole
-            // candidate.
-            var currWindow = Application.Current.Windows.OfType<Window>().OrderBy(w => w.IsActive).FirstOrDefault();
+            // OrderByDescending on IsActive puts true before false, so the active window is taken
+            // first whenever one exists; another open window is picked only when none is active.
+            var currWindow = Application.Current.Windows.OfType<Window>().OrderByDescending(w => w.IsActive).FirstOrDefault();
             return currWindow?.TryFindResource(str) as ControlTemplate;
         }
 
