@@ -19,8 +19,8 @@ namespace CoreLibraries.Converters
         {
             var str = Converter.ToString(value, null);
             if (string.IsNullOrEmpty(str)) { return null; }
-            // Inactive windows sort first, so an inactive window is chosen when one is open.
-            Window currWindow = Application.Current.Windows.OfType<Window>().OrderBy(w => w.IsActive).FirstOrDefault();
+            // The active window sorts first, so it is chosen when one is open.
+            Window currWindow = Application.Current.Windows.OfType<Window>().OrderByDescending(w => w.IsActive).FirstOrDefault();
             return currWindow.TryFindResource(str) as DataTemplate;
         }
 
