@@ -281,9 +281,11 @@ namespace CoreLibraries.Extensions
 
 		public static int SwapToFront(this FrameworkElement element)
 		{
-			// The nearest Panel ancestor, visual or logical, supplies the siblings; the sort is
+			// The direct Panel parent, visual or logical, supplies the siblings; the sort is
 			// re-run by each enumeration below.
-			var children = FindRecursiveParent<Panel>(element).Children.OfType<UIElement>().OrderByDescending(child => Panel.GetZIndex(child));
+			var panel = FindRecursiveParent<Panel>(element, maxRecursion: 0);
+			if (panel == null) return Panel.GetZIndex(element);
+			var children = panel.Children.OfType<UIElement>().OrderByDescending(child => Panel.GetZIndex(child));
 
 			int zIndex = 0;
 			UIElement maxElement = children.First();
@@ -308,7 +310,9 @@ namespace CoreLibraries.Extensions
 
 		public static int SwapToBack(this FrameworkElement element)
 		{
-			var children = FindRecursiveParent<Panel>(element).Children.OfType<UIElement>().OrderBy(child => Panel.GetZIndex(child));
+			var panel = FindRecursiveParent<Panel>(element, maxRecursion: 0);
+			if (panel == null) return Panel.GetZIndex(element);
+			var children = panel.Children.OfType<UIElement>().OrderBy(child => Panel.GetZIndex(child));
 
 			int zIndex = 0;
 			UIElement minElement = children.First();
@@ -413,11 +417,13 @@ namespace CoreLibraries.Extensions
 				// invokes routed handlers in the order they were added.
 				var handlers = element.GetRoutedEventHandlers(routedEvent);
 				var items = new List<object>();
+				var handledToo = new List<bool>();
 
 				if (handlers != null)
 					foreach (RoutedEventHandlerInfo handlerInfo in handlers)
 					{
 						items.Add(handlerInfo.Handler);
+						handledToo.Add(handlerInfo.InvokeHandledEventsToo);
 						element.RemoveHandler(routedEvent, handlerInfo.Handler);
 					}
 
@@ -429,9 +435,10 @@ namespace CoreLibraries.Extensions
 				// Positions past the end append, so 10 with 3 handlers inserts at index 3.
 				position = Math.Min(position, items.Count);
 				items.Insert(position, action);
+				handledToo.Insert(position, false);
 
-				foreach (object item in items)
-					element.AddHandler(routedEvent, item as Delegate);
+				for (int i = 0; i < items.Count; i++)
+					element.AddHandler(routedEvent, items[i] as Delegate, handledToo[i]);
 
 				return true;
 			}
