@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Windows;
 using CoreLibraries.Common;
+using CoreLibraries.Extensions;
 using CoreLibraries.MVVM;
 using Xunit;
 
@@ -93,6 +95,15 @@ namespace Program.Tests
 
             Assert.True(editor.Save.CanExecute(null));
             Assert.Equal(1, editor.SaveState.Raised);
+        }
+
+        [Fact]
+        public void RotatePoint_KeepsFractionalCoordinates()
+        {
+            var rotated = new Point(1.4, 2.6).RotatePoint(new Point(0, 0), 0);
+
+            Assert.Equal(1.4, rotated.X, 9);
+            Assert.Equal(2.6, rotated.Y, 9);
         }
 
         private interface IClock { }

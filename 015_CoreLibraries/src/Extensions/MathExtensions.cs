@@ -425,8 +425,8 @@ namespace CoreLibraries.Extensions
             var sinTheta = Math.Sin(angleInRadians);
             return new Point
             {
-                X = (double)(Convert.ToInt32((cosTheta * (point.X - centerPoint.X) - sinTheta * (point.Y - centerPoint.Y) + centerPoint.X))),
-                Y = (double)(Convert.ToInt32((sinTheta * (point.X - centerPoint.X) + cosTheta * (point.Y - centerPoint.Y) + centerPoint.Y)))
+                X = (double)((cosTheta * (point.X - centerPoint.X) - sinTheta * (point.Y - centerPoint.Y) + centerPoint.X)),
+                Y = (double)((sinTheta * (point.X - centerPoint.X) + cosTheta * (point.Y - centerPoint.Y) + centerPoint.Y))
             };
         }
 
