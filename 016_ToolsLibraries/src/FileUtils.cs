@@ -129,7 +129,7 @@ namespace ToolsLibraries
             else
             {
                 var path = Path.GetDirectoryName(filePath);
-                if (!Directory.Exists(path))
+                if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                 }
@@ -663,13 +663,15 @@ namespace ToolsLibraries
                     else
                     {
                         var path = Path.GetDirectoryName(destPath);
-                        if (!Directory.Exists(path))
+                        if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
                         {
                             Directory.CreateDirectory(path);
                         }
                     }
 
                     File.Copy(fullPath, destPath);
+                    var attributes = File.GetAttributes(destPath);
+                    File.SetAttributes(destPath, attributes & ~FileAttributes.ReadOnly);
                     // The call waits until the copy can be opened exclusively. It spins forever
                     // without a cancellation token if another process holds the file open.
                     while (!FileUtils.FileCanRead(destPath))
@@ -678,11 +680,15 @@ namespace ToolsLibraries
                         Thread.Sleep(1);
                     }
 
+                    File.SetAttributes(destPath, attributes);
                     return true;
                 }
                 //文件夹
                 else if (Directory.Exists(fullPath))
                 {
+                    if (IsPathEquals(fullPath, destPath))
+                        return false;
+
                     // An existing destination folder is removed entirely. The copy therefore
                     // replaces it rather than merging into it.
                     if (Directory.Exists(destPath))
@@ -799,7 +805,7 @@ namespace ToolsLibraries
                     else
                     {
                         var path = Path.GetDirectoryName(destPath);
-                        if (!Directory.Exists(path))
+                        if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
                         {
                             Directory.CreateDirectory(path);
                         }

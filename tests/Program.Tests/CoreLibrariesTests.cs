@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 using CoreLibraries.Common;
 using CoreLibraries.Extensions;
@@ -104,6 +105,29 @@ namespace Program.Tests
 
             Assert.Equal(1.4, rotated.X, 9);
             Assert.Equal(2.6, rotated.Y, 9);
+        }
+
+        [Fact]
+        public void FileUtils_WritesABareFileName_AndLeavesAFolderCopiedOntoItselfAlone()
+        {
+            var name = "CoreLibrariesTests." + Guid.NewGuid().ToString("N") + ".txt";
+            var folder = Path.Combine(Path.GetTempPath(), "CoreLibrariesTests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "kept");
+            try
+            {
+                // A name without a folder is written to the working folder.
+                FileUtils.WriteAllText(name, "text");
+                Assert.Equal("text", File.ReadAllText(name));
+
+                Assert.False(FileUtils.TryCopy(folder, folder));
+                Assert.Equal("kept", File.ReadAllText(Path.Combine(folder, "notes.txt")));
+            }
+            finally
+            {
+                File.Delete(name);
+                Directory.Delete(folder, true);
+            }
         }
 
         private interface IClock { }

@@ -38,6 +38,29 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void FileUtils_WritesABareFileName_AndLeavesAFolderCopiedOntoItselfAlone()
+        {
+            var name = "ToolsLibrariesTests." + Guid.NewGuid().ToString("N") + ".txt";
+            var folder = Path.Combine(Path.GetTempPath(), "ToolsLibrariesTests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "kept");
+            try
+            {
+                // A name without a folder is written to the working folder.
+                FileUtils.WriteAllText(name, "text");
+                Assert.Equal("text", File.ReadAllText(name));
+
+                Assert.False(FileUtils.TryCopy(folder, folder));
+                Assert.Equal("kept", File.ReadAllText(Path.Combine(folder, "notes.txt")));
+            }
+            finally
+            {
+                File.Delete(name);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public async Task LanguageDictionary_LoadsProcessFile_FallsBackToNeutralCulture_AndTurnsSectionSignIntoNewLine()
         {
             var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Localization");

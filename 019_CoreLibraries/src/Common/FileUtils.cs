@@ -135,7 +135,7 @@ namespace CoreLibraries.Common
             else
             {
                 var dir = Path.GetDirectoryName(filePath);
-                if (!Directory.Exists(dir))
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
                 }
@@ -636,7 +636,7 @@ namespace CoreLibraries.Common
                     else
                     {
                         var dir = Path.GetDirectoryName(destPath);
-                        if (!Directory.Exists(dir))
+                        if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                         {
                             Directory.CreateDirectory(dir);
                         }
@@ -657,6 +657,9 @@ namespace CoreLibraries.Common
                 }
                 else if (Directory.Exists(fullPath))
                 {
+                    if (IsPathEquals(fullPath, destPath))
+                        return false;
+
                     if (Directory.Exists(destPath))
                     {
                         // An existing destination folder is removed whole and rebuilt, so files
@@ -772,7 +775,7 @@ namespace CoreLibraries.Common
                     else
                     {
                         var dir = Path.GetDirectoryName(destPath);
-                        if (!Directory.Exists(dir))
+                        if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                         {
                             Directory.CreateDirectory(dir);
                         }
