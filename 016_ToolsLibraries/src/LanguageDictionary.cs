@@ -122,7 +122,10 @@ namespace ToolsLibraries
             {
                 // The old strings are cleared before the new ones load. Lookups in between return
                 // the fallback value.
-                this.data.Clear();
+                lock (this.data)
+                {
+                    this.data.Clear();
+                }
 
                 if (newCulture != null && !string.IsNullOrEmpty(_LanguagesFolderPath) &&
                     Directory.Exists(_LanguagesFolderPath))
@@ -161,7 +164,11 @@ namespace ToolsLibraries
                                 {
                                     // Each matching file is merged into the same dictionary, so
                                     // later files override earlier keys.
-                                    JsonConvert.PopulateObject(reader, this.data);
+                                    lock (this.data)
+                                    {
+                                        cancel.ThrowIfCancellationRequested();
+                                        JsonConvert.PopulateObject(reader, this.data);
+                                    }
                                 }
                             }
                         }

@@ -94,7 +94,10 @@ namespace CoreLibraries.Common
             {
                 // Cleared before loading, so keys missing from the new files return the fallback
                 // instead of old-language text.
-                data.Clear();
+                lock (data)
+                {
+                    data.Clear();
+                }
                 if (newCulture != null && !string.IsNullOrEmpty(_LanguagesFolderPath) && Directory.Exists(_LanguagesFolderPath))
                 {
                     var cultureFiles = await Task.Run(() =>
@@ -131,7 +134,11 @@ namespace CoreLibraries.Common
                                     // Every matching file is merged into the same dictionary in
                                     // the order GetFiles returns them, so a later file overrides
                                     // duplicate keys.
-                                    JsonConvert.PopulateObject(json, data);
+                                    lock (data)
+                                    {
+                                        cancel.ThrowIfCancellationRequested();
+                                        JsonConvert.PopulateObject(json, data);
+                                    }
                                 }
                             }
                         }
