@@ -702,7 +702,7 @@ namespace PeldaLix
                                 try
                                 {
                                     frameProcessing = true;
-                                    var frame = render.TryAcquireLatestFrame();
+                                    using var frame = render.TryAcquireLatestFrame();
                                     if (frame != null)
                                     {
                                         var bitmap = frame.VideoMediaFrame.SoftwareBitmap;

@@ -111,9 +111,11 @@ namespace Windows.Media.Capture.Frames
         public SoftwareBitmap SoftwareBitmap { get; internal set; }
     }
 
-    public sealed class MediaFrameReference
+    public sealed class MediaFrameReference : IDisposable
     {
         public VideoMediaFrame VideoMediaFrame { get; internal set; }
+
+        public void Dispose() => VideoMediaFrame?.SoftwareBitmap?.Dispose();
     }
 
     public sealed class MediaFrameArrivedEventArgs
