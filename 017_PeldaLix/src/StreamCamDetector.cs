@@ -247,8 +247,14 @@ namespace PeldaLix
                 // resumes.
                 isDisposed = true;
 
-                // Blocks synchronously until any running start or stop releases the semaphore.
-                myLock.Wait();
+                // Takes the semaphore only if it is free. A start awaiting on this thread cannot
+                // release it while this call blocks, so it is cancelled instead; that start then
+                // releases the semaphore and returns false.
+                if (!myLock.Wait(0))
+                {
+                    startCTS?.TryCancel();
+                    return;
+                }
 
                 try
                 {

@@ -74,6 +74,38 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void StreamCamDetector_DisposedOnTheDispatcherWhileStarting_DoesNotBlockIt()
+        {
+            // A dispatcher in a frame of its own: under Mono, Dispatcher.Run serves one dispatcher per process.
+            Dispatcher dispatcher = null;
+            var frame = new DispatcherFrame();
+            using (var ready = new ManualResetEventSlim())
+            {
+                new Thread(() =>
+                {
+                    dispatcher = Dispatcher.CurrentDispatcher;
+                    SynchronizationContext.SetSynchronizationContext(new DispatcherContext(dispatcher));
+                    ready.Set();
+                    Dispatcher.PushFrame(frame);
+                }) { IsBackground = true }.Start();
+                ready.Wait();
+            }
+            var detector = new StreamCamDetector(new CamDevice(@"\\?\usb#vid_046d&pid_0876&mi_00#1#{e5323777}", "HDMI Capture"));
+
+            // The window disposes the detector when unloaded, maybe while a start still reads the cache file.
+            var started = OnDispatcher(dispatcher, () =>
+            {
+                var start = detector.TryStartAsync();
+                detector.Dispose();
+                return start;
+            });
+
+            Assert.True(started.Wait(TimeSpan.FromSeconds(10)));
+            Assert.False(detector.IsStarted);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false));
+        }
+
+        [Fact]
         public async Task StreamCamDetector_PollsUntilStopped_AndACameraWithoutFramesStaysInactive()
         {
             var dispatcher = StartDispatcher();
