@@ -12,8 +12,8 @@ namespace AlviTec
     {
         static void Main(string[] args)
         {
-            // Three passes in all; the loop never breaks on success, so after the user presses a
-            // key in one pass the whole detection runs again until attempts reach zero.
+            // Up to three passes; the loop breaks once a device has been initialized and the
+            // user has pressed a key.
             var attempts = 3;
             do
             {
@@ -28,6 +28,7 @@ namespace AlviTec
                         initialized = Initialize50(args[0]);
                     }
                     if (!initialized) throw new Exception("No devices found");
+                    break;
                 }
                 catch (Exception ex)
                 {
@@ -108,8 +109,17 @@ namespace AlviTec
             {
                 // The whole message is lowercased before parsing so the key lookup below matches
                 // regardless of the casing the SDK uses; string values are lowercased too.
-                JObject json = (JObject)JsonConvert.DeserializeObject(message.ToLower());
-                var count = json["people_count"].Value<string>();
+                string count;
+                try
+                {
+                    JObject json = (JObject)JsonConvert.DeserializeObject(message.ToLower());
+                    count = json["people_count"].Value<string>();
+                }
+                catch (Exception)
+                {
+                    // Not a JSON object with a readable people_count key; already echoed above.
+                    return;
+                }
                 // This path has no streaming flag, so false is always printed.
                 Console.WriteLine("People count: {0}, is streaming: {1}", count, false);
             }

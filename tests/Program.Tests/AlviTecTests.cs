@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -8,6 +9,15 @@ namespace Program.Tests
 {
     public class AlviTecTests
     {
+        [Fact]
+        public void JabraLogLine_MentioningPeopleCountButNoJsonObject_IsOnlyEchoed()
+        {
+            var onMessage = Type.GetType("AlviTec.Program, AlviTec").GetMethod("Wrapper50_OnMessage", BindingFlags.NonPublic | BindingFlags.Static);
+
+            foreach (var line in new[] { "people_count monitor started", "[\"people_count\"]", "{\"status\":\"no people_count\"}" })
+                onMessage.Invoke(null, new object[] { null, line });
+        }
+
         [Theory]
         [InlineData("devkey", "Error: No devices found")]
         [InlineData("", "Error: Missing argument: Jabra developer key")]
