@@ -11,6 +11,7 @@ namespace AlviTec.VClassic
     {
         #region Fields
         private readonly IntPtr _panaCastMgr;
+        private bool _destroyed;
 
         private DeviceInfo _device;
 
@@ -48,7 +49,7 @@ namespace AlviTec.VClassic
         public PanaCastManager()
         {
             _panaCastMgr = PanaCastWrapper.createPanaCast(false);
-            if (_panaCastMgr == null)
+            if (_panaCastMgr == IntPtr.Zero)
             {
                 throw new Exception("Failed to create PanaCast Manager");
             }
@@ -66,7 +67,7 @@ namespace AlviTec.VClassic
         #region Methods
         public void Dispose()
         {
-            if (_panaCastMgr == null) return;
+            if (_panaCastMgr == IntPtr.Zero || _destroyed) return;
 
             var result = true;
             var buffer = new byte[Constants.MAX_CB_ERR_MSG_LEN];
@@ -76,6 +77,7 @@ namespace AlviTec.VClassic
                 result = PanaCastWrapper.stopPeopleCountMonitor(_panaCastMgr, _device.Id, buffer, Constants.MAX_CB_ERR_MSG_LEN);
             }
 
+            _destroyed = true;
             PanaCastWrapper.destroyPanaCast(_panaCastMgr);
             // The exception is thrown only after the handle is destroyed, so native resources are
             // released first.
@@ -103,8 +105,9 @@ namespace AlviTec.VClassic
             var firmware = new byte[Constants.MAX_STRING_LEN];
             if (!PanaCastWrapper.getPanaCast2DeviceInfo(_panaCastMgr, id, serial, firmware, Constants.MAX_STRING_LEN))
             {
-                // The handle is destroyed here but not cleared, so a later Dispose destroys it
+                // The handle is destroyed here and marked, so a later Dispose does not destroy it
                 // again.
+                _destroyed = true;
                 PanaCastWrapper.destroyPanaCast(_panaCastMgr);
                 throw new Exception("Failed to get device info");
             }
@@ -131,6 +134,7 @@ namespace AlviTec.VClassic
                 _exclusionZonesBuffer, _exclusionZonesBufferBytes,
                 _exclusionZonesNumber, poolingSecs, enableFaceBox, buffer, Constants.MAX_CB_ERR_MSG_LEN, maxDistanceFeet))
             {
+                _destroyed = true;
                 PanaCastWrapper.destroyPanaCast(_panaCastMgr);
                 throw new Exception("Failed to get device info: " + BufferToString(buffer, 0, Constants.MAX_CB_ERR_MSG_LEN));
             }
