@@ -644,6 +644,11 @@ namespace CoreLibraries.Common
 
                     File.Copy(fullPath, destPath);
 
+                    // The copy keeps the source attributes. Read-only is lifted during the wait
+                    // below and put back afterwards.
+                    FileAttributes copiedAttributes = File.GetAttributes(destPath);
+                    File.SetAttributes(destPath, copiedAttributes & ~FileAttributes.ReadOnly);
+
                     // Polls until the copy can be opened read-write with FileShare.None, so
                     // success is reported only once no other handle holds the new file. Only the
                     // token or an exception ends this wait.
@@ -652,6 +657,8 @@ namespace CoreLibraries.Common
                         cancel.ThrowIfCancellationRequested();
                         Thread.Sleep(1);
                     }
+
+                    File.SetAttributes(destPath, copiedAttributes);
 
                     return true;
                 }
