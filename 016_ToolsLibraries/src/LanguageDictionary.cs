@@ -28,6 +28,7 @@ namespace ToolsLibraries
         private CultureInfo _CurrentCulture = CultureInfo.InstalledUICulture;
 
         private CancellationTokenSource setCTS = null;
+        private bool loadPending;
         private readonly Dictionary<string, string> data;
 
         #region 
@@ -80,9 +81,9 @@ namespace ToolsLibraries
                 if (value == null)
                     value = CultureInfo.InstalledUICulture;
 
-                // Setting the same tag again is ignored. The load is fire-and-forget, so errors
-                // reach callers only through the Error event.
-                if (this._CurrentCulture?.IetfLanguageTag == value?.IetfLanguageTag)
+                // Setting the same tag again is ignored unless a load is pending. The load is
+                // fire-and-forget, so errors reach callers only through the Error event.
+                if (!this.loadPending && this._CurrentCulture?.IetfLanguageTag == value?.IetfLanguageTag)
                     return;
 
                 this.TrySetCultureAsync(value);
@@ -118,6 +119,7 @@ namespace ToolsLibraries
             var cancel = setCTS.Token;
 
             var result = false;
+            this.loadPending = true;
             try
             {
                 // The old strings are cleared before the new ones load. Lookups in between return
@@ -199,6 +201,7 @@ namespace ToolsLibraries
                 // value is false.
                 if (cancel.IsCancellationRequested == false)
                 {
+                    this.loadPending = false;
                     this._CurrentCulture = newCulture;
 
                     this.OnPropertyChanged("CurrentCulture");

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using CoreLibraries.Common;
 using CoreLibraries.Extensions;
@@ -126,6 +129,54 @@ namespace Program.Tests
             finally
             {
                 File.Delete(name);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>A culture whose language file search waits until the test lets it go on.</summary>
+        private class HeldCulture : CultureInfo
+        {
+            public HeldCulture(string name) : base(name) { }
+
+            public ManualResetEventSlim Released { get; } = new ManualResetEventSlim();
+
+            public override string TwoLetterISOLanguageName
+            {
+                get { Released.Wait(); return base.TwoLetterISOLanguageName; }
+            }
+        }
+
+        [Fact]
+        public async Task LanguageDictionary_SwitchedBackBeforeTheOtherLoadEnds_KeepsTheCultureAskedForLast()
+        {
+            // An empty folder: each load searches it for the full tag, then for the two-letter name.
+            var folder = Path.Combine(Path.GetTempPath(), "CoreLibrariesTests." + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var american = new HeldCulture("en-US");
+            // The dictionary sets the process cultures: later tests get them back.
+            var cultures = new[] { CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture, CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture };
+            try
+            {
+                var texts = new LanguageDictionary();
+                Assert.True(await texts.TryInitializeAsync(new CultureInfo("en-GB"), folder, "{0}.json"));
+                var changed = new TaskCompletionSource<bool>();
+                texts.CultureChanged += (s, e) => changed.TrySetResult(true);
+
+                texts.CurrentCulture = american;
+                texts.CurrentCulture = new CultureInfo("en-GB");
+                american.Released.Set();
+
+                Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(TimeSpan.FromSeconds(5))));
+                await Task.Delay(300);
+                Assert.Equal("en-GB", texts.CurrentCulture.Name);
+            }
+            finally
+            {
+                american.Released.Set();
+                CultureInfo.CurrentCulture = cultures[0];
+                CultureInfo.CurrentUICulture = cultures[1];
+                CultureInfo.DefaultThreadCurrentCulture = cultures[2];
+                CultureInfo.DefaultThreadCurrentUICulture = cultures[3];
                 Directory.Delete(folder, true);
             }
         }

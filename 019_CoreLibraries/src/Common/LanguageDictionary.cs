@@ -22,6 +22,11 @@ namespace CoreLibraries.Common
         /// </summary>
         private CancellationTokenSource setCTS;
 
+        /// <summary>
+        /// True while a culture load that has not been superseded is running.
+        /// </summary>
+        private bool loadPending;
+
         private readonly Dictionary<string, string> data;
 
         private static readonly Lazy<LanguageDictionary> defaultInstance =
@@ -55,9 +60,9 @@ namespace CoreLibraries.Common
                 if (value == null)
                     value = CultureInfo.InstalledUICulture;
 
-                // Same IETF tag means no reload, so setting the culture again does not clear and
-                // refill the texts.
-                if (_CurrentCulture?.IetfLanguageTag == value?.IetfLanguageTag)
+                // Same IETF tag with no load pending means no reload, so setting the culture again
+                // does not clear and refill the texts.
+                if (!loadPending && _CurrentCulture?.IetfLanguageTag == value?.IetfLanguageTag)
                     return;
 
                 // Fire and forget: the setter returns before the files are read, and
@@ -89,6 +94,7 @@ namespace CoreLibraries.Common
 
             var cancel = setCTS.Token;
             var result = false;
+            loadPending = true;
 
             try
             {
@@ -169,6 +175,7 @@ namespace CoreLibraries.Common
                 // culture, with whatever texts were read.
                 if (!cancel.IsCancellationRequested)
                 {
+                    loadPending = false;
                     _CurrentCulture = newCulture;
 
                     OnPropertyChanged(nameof(CurrentCulture));
