@@ -63,6 +63,19 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void WebexCache_ANewProviderHasTheStoredTokensAtOnce()
+        {
+            var folder = NewFolder();
+            Write(() => new WebexCache(folder).AccessToken = "webex-access");
+
+            var reloaded = new WebexCache(folder);
+            Write(() => reloaded.RefreshToken = "webex-refresh");
+
+            Assert.Equal("webex-access", reloaded.AccessToken);
+            Assert.Equal("webex-access", new WebexCache(folder).AccessToken);
+        }
+
+        [Fact]
         public void ZoomCache_WritesEncryptedFile_ReloadsItsChanges_AndDropsAFileItCannotDecrypt()
         {
             var path = Path.Combine(NewFolder(), "ZoomLocal.cache");

@@ -76,7 +76,7 @@ namespace Galvitia.VC.Webex.Providers
                         }
                     }
                 }
-            });
+            }).Wait();
         }
 
         private void SaveLocalCache()
