@@ -51,6 +51,7 @@ namespace Galvitia.VC.Webex
 
         public async Task<string> AuthorizeWebexUser(bool requestUserInteraction, CancellationToken cancellation = default)
         {
+            var userAsked = false;
             if (string.IsNullOrWhiteSpace(_webexCache.AuthenticationCode) && requestUserInteraction)
             {
                 _webexCache.AuthenticationCode = await _oAuthService.RequestUserAuthorizationAsync(new string[]
@@ -69,6 +70,7 @@ namespace Galvitia.VC.Webex
                     "spark:calls_read",
                     "analytics:read_all",
                 }, 120, cancellation);
+                userAsked = true;
             }
 
             if (DateTimeOffset.Now.Subtract(_webexCache.UserAccessTokenExpiration).TotalSeconds > -120)
@@ -96,9 +98,9 @@ namespace Galvitia.VC.Webex
                             _webexCache.Received = DateTimeOffset.Now;
                             return user.AccessToken;
                         }
-                        else if (requestUserInteraction)
+                        else if (requestUserInteraction && !userAsked)
                         {
-                            return await AuthorizeWebexUser(false, cancellation);
+                            return await AuthorizeWebexUser(true, cancellation);
                         }
                         else
                         {
