@@ -604,7 +604,7 @@ namespace GarlaNix
                     // other value is ignored and nothing is sent to the host.
                     switch (ex.Parameter.Item2)
                     {
-                        case 0:
+                        case (short)CloudType.O365:
                             // An empty or whitespace token means sign out of that provider, not
                             // connect with an empty token.
                             if (string.IsNullOrWhiteSpace(ex.Parameter.Item1))
@@ -618,7 +618,7 @@ namespace GarlaNix
                             var serializedValueO365 = $"HubSetO365Token: {ex.Parameter.Item1}";
                             Messenger.Default.Notify("AppPipeEvents", serializedValueO365);
                             break;
-                        case 1:
+                        case (short)CloudType.GoogleDrive:
                             if (string.IsNullOrWhiteSpace(ex.Parameter.Item1))
                             {
                                 await GoogleDriveService.Default.TryInvalidateTokenAsync();
@@ -630,7 +630,7 @@ namespace GarlaNix
                             var serializedValueGoogle = $"HubSetGoogleToken: {ex.Parameter.Item1}";
                             Messenger.Default.Notify("AppPipeEvents", serializedValueGoogle);
                             break;
-                        case 2:
+                        case (short)CloudType.DropBox:
                             if (string.IsNullOrWhiteSpace(ex.Parameter.Item1))
                             {
                                 await DropBoxService.Default.TryInvalidateTokenAsync();
@@ -845,7 +845,7 @@ namespace GarlaNix
             var configuration = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
                 { "ServerMode", serverMode },
-                { "InternalIp", NetworkUtils.GetLocalIp() + ":" + 8034.ToString() },
+                { "InternalIp", NetworkUtils.GetLocalIp() + ":" + PodInternalServer.ServicePort.ToString() },
                 { "RoomPin", StringExtensions.GeneratePassword(8, true, true, true, false) },
                 { "BleProximityEnabled", ApplicationManager.Default.BleProximityEnabled },
                 { "UniquePassCodeLength", ApplicationManager.Default.UniquePassCodeLength },

@@ -260,7 +260,7 @@ namespace GarlaNix
                 var user = GetCurrentUser(Context.ConnectionId);
                 if (user?.Subscription != SubscriptionType.Console)
                 {
-                    Messenger.Default.Notify("PodSetO356Token", token, (short)0);
+                    Messenger.Default.Notify("PodSetO356Token", token, (short)CloudType.O365);
                     return true;
                 }
             }
@@ -278,7 +278,7 @@ namespace GarlaNix
                 var user = GetCurrentUser(Context.ConnectionId);
                 if (user?.Subscription != SubscriptionType.Console)
                 {
-                    Messenger.Default.Notify("PodSetO356Token", token, (short)1);
+                    Messenger.Default.Notify("PodSetO356Token", token, (short)CloudType.GoogleDrive);
                     return true;
                 }
             }
@@ -314,7 +314,7 @@ namespace GarlaNix
                 var user = GetCurrentUser(Context.ConnectionId);
                 if (user?.Subscription != SubscriptionType.Console)
                 {
-                    Messenger.Default.Notify("PodSetO356Token", token, (short)2);
+                    Messenger.Default.Notify("PodSetO356Token", token, (short)CloudType.DropBox);
                     return true;
                 }
             }

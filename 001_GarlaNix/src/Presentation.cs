@@ -46,8 +46,8 @@ namespace GarlaNix
 
     private void Presentation_Started(object sender, EventArgs e)
     {
-      // Shows the presentation window with command 3 once the hosted process has started.
-      SystemUtils.ShowWindow(this.AppHandle, 3);
+      // Shows the presentation window maximized once the hosted process has started.
+      SystemUtils.ShowWindow(this.AppHandle, SystemUtils.SW_SHOWMAXIMIZED);
     }
 
     private void RegisterMessenger()

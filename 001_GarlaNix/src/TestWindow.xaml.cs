@@ -500,7 +500,7 @@ namespace GarlaNix
 
             // The internal client always targets port 8034 on this machine's local IP rather than
             // asking the pipe for a URL.
-            var baseUrl = $"http://{NetworkUtils.GetLocalIp()}:8034";
+            var baseUrl = $"http://{NetworkUtils.GetLocalIp()}:{PodInternalServer.ServicePort}";
             await podInternalClient.TryStartAsync(baseUrl);
         }
 
