@@ -212,15 +212,15 @@ namespace GalbeLix.Actor
         {
             // Each storage flag is true only when that enum value appears in the emitted set;
             // an empty set clears all three flags.
-            var modifiedNotCommited = storages.Contains(StorageEnum.ModifiedNotCommited);
-            var notModifiedCommited = storages.Contains(StorageEnum.NotModifiedCommited);
+            var dropBoxConnected = storages.Contains(StorageEnum.DropBox);
+            var oneDriveConnected = storages.Contains(StorageEnum.OneDrive);
             // The nine leading nulls leave the other state parts unchanged, so only the three
             // storage flags are replaced.
             _stateStream.OnNext(_stateStream.Value.With(
                 null, null, null, null, null, null, null, null, null,
-                modifiedNotCommited,
-                storages.Contains(StorageEnum.ModifiedCommited),
-                notModifiedCommited
+                dropBoxIsConnected: dropBoxConnected,
+                googleDriveIsConnected: storages.Contains(StorageEnum.GoogleDrive),
+                oneDriveIsConnected: oneDriveConnected
             ));
         }
 
