@@ -64,7 +64,7 @@ namespace GalbeLix.Actor
         {
             // Returns false for systems without participant search, which also clears any
             // third-party search.
-            var contains = true;
+            var hasParticipantSearch = true;
 
             switch (type)
             {
@@ -82,7 +82,7 @@ namespace GalbeLix.Actor
                     break;
                 default:
                     SearchSuggestionProvider.Default.SetupThirdPartySearch(null, type);
-                    contains = false;
+                    hasParticipantSearch = false;
                     break;
             }
 
@@ -92,7 +92,7 @@ namespace GalbeLix.Actor
                 _conferenceManagerCommandHandler.SetSelected(type);
             }
 
-            return contains;
+            return hasParticipantSearch;
         }
 
         public bool IsOpenSearchParticipantsOpen()
@@ -277,11 +277,11 @@ namespace GalbeLix.Actor
             }
             else
             {
-                var personalMeeting = _stateStream.Value.ScreenState.CurrentPersonalMeeting.ValueOr(
+                var currentMeeting = _stateStream.Value.ScreenState.CurrentPersonalMeeting.ValueOr(
                                           _stateStream.Value.ScreenState.CurrentRoomMeeting.ValueOr((MeetingState)null));
-                if (personalMeeting != null && personalMeeting.OnlineMeetingType != ConferenceSystemType.None)
+                if (currentMeeting != null && currentMeeting.OnlineMeetingType != ConferenceSystemType.None)
                 {
-                    type = personalMeeting.OnlineMeetingType;
+                    type = currentMeeting.OnlineMeetingType;
                 }
             }
 

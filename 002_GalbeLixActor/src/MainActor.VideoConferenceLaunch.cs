@@ -64,26 +64,26 @@ namespace GalbeLix.Actor
                 else
                 {
                     // A personal meeting takes precedence over the room meeting; if neither is
-                    // set, meetingCallback is null and nothing is mailed or updated.
-                    var meetingCallback = StateStream.Value.ScreenState.CurrentPersonalMeeting.ValueOr(StateStream.Value
+                    // set, currentMeeting is null and nothing is mailed or updated.
+                    var currentMeeting = StateStream.Value.ScreenState.CurrentPersonalMeeting.ValueOr(StateStream.Value
                         .ScreenState.CurrentRoomMeeting.ValueOr(() => null));
-                    if (meetingCallback != null)
+                    if (currentMeeting != null)
                     {
-                        // The lambda reassigns meetingCallback to the updated meeting. That way
+                        // The lambda reassigns currentMeeting to the updated meeting. That way
                         // the mail and the appointment update below read the new URL and type, and
                         // any Id set on the updated instance later on.
                         UpdateCurrentMeeting(current=>
-                            meetingCallback = current.With(onlineMeetingUrl:conferenceMeetingUrl, onlineMeetingType:selectedVc)
+                            currentMeeting = current.With(onlineMeetingUrl:conferenceMeetingUrl, onlineMeetingType:selectedVc)
                                 );
                         if (!string.IsNullOrWhiteSpace(conferenceMeetingUrl))
                         {
-                            Action sendVideoConferenceMail = () => { _roomCalendarCommandHandler.SendVideoConferenceMail(meetingCallback.Title,
-                               meetingCallback.Id, conferenceMeetingUrl, selectedVc, attendee.Select(a => a.Email).ToList(),
-                               meetingCallback.TimeSlot.StartDateOffset, meetingCallback.TimeSlot.EndDateOffset, true);};
+                            Action sendVideoConferenceMail = () => { _roomCalendarCommandHandler.SendVideoConferenceMail(currentMeeting.Title,
+                               currentMeeting.Id, conferenceMeetingUrl, selectedVc, attendee.Select(a => a.Email).ToList(),
+                               currentMeeting.TimeSlot.StartDateOffset, currentMeeting.TimeSlot.EndDateOffset, true);};
                             // With an Exchange calendar a meeting that has just been booked can
                             // still have no Id. The mail then waits on a background task until the
                             // Id appears, so it can carry the right meeting Id.
-                            if (string.IsNullOrEmpty(meetingCallback.Id) &&
+                            if (string.IsNullOrEmpty(currentMeeting.Id) &&
                                 DataProvider.CalendarProvider.Contains("Exchange", StringComparison
                                     .OrdinalIgnoreCase))
                             {
@@ -93,7 +93,7 @@ namespace GalbeLix.Actor
                                     // This polls every 100 ms for at most 20 seconds. If no Id
                                     // appears in that time the mail is still sent, with the Id as
                                     // it stands.
-                                    while ((DateTime.Now - startDate).TotalSeconds < 20 && string.IsNullOrEmpty(meetingCallback.Id))
+                                    while ((DateTime.Now - startDate).TotalSeconds < 20 && string.IsNullOrEmpty(currentMeeting.Id))
                                     {
                                         Thread.Sleep(100);
                                     }
@@ -105,9 +105,9 @@ namespace GalbeLix.Actor
                                 sendVideoConferenceMail.Invoke();
                             }
                             // This runs right away on the calling thread and does not wait for the
-                            // Exchange polling task above. It reads meetingCallback.Id as it is at
+                            // Exchange polling task above. It reads currentMeeting.Id as it is at
                             // this moment.
-                            _roomCalendarCommandHandler.UpdateBodyAppointment(meetingCallback.Id,
+                            _roomCalendarCommandHandler.UpdateBodyAppointment(currentMeeting.Id,
                                 conferenceMeetingUrl);
                         }
                     }

@@ -175,7 +175,7 @@ namespace GalbeLix.Actor
             // the current meeting; deleted overrides are dropped, and a missing list is passed on
             // as null.
             _meetingListStream
-                .CombineLatest(sharedCalendarStateStream, (meetingListOption, oneDriveConnectionState) => (MeetingListOption: meetingListOption, OneDriveConnectionState: oneDriveConnectionState))
+                .CombineLatest(sharedCalendarStateStream, (meetingListOption, sharedCalendarState) => (MeetingListOption: meetingListOption, SharedCalendarState: sharedCalendarState))
                 .Select(group =>
                 (
                     MeetingList: group.MeetingListOption.Match(
@@ -183,9 +183,9 @@ namespace GalbeLix.Actor
                         none: () => default(IEnumerable<MeetingState>)
                     ),
 
-                    OneDriveConnectionState: group.OneDriveConnectionState
+                    SharedCalendarState: group.SharedCalendarState
                 ))
-                .Subscribe(data => { SetCurrentMeeting(data.MeetingList, data.OneDriveConnectionState); });
+                .Subscribe(data => { SetCurrentMeeting(data.MeetingList, data.SharedCalendarState); });
 
             // DistinctUntilChanged keeps each handler from firing when an unrelated field of the
             // shared calendar state changes.
@@ -203,9 +203,9 @@ namespace GalbeLix.Actor
                 AppsListingChanged(ss);
             });
             conferenceSystemStream.Subscribe(AppsAllowingChanged);
-            localizationStream.Subscribe(i =>
+            localizationStream.Subscribe(languages =>
             {
-                i.ToList().ForEach(lls =>
+                languages.ToList().ForEach(language =>
                 {
                     // Each language is stored as a hidden, non-launchable application entry
                     // matched by name, carrying that language's email recipients.
@@ -218,7 +218,7 @@ namespace GalbeLix.Actor
                                 IsCmd = false,
                                 IsBrowser = false,
                                 MonitorNumbers = new List<int>(),
-                                Name = lls.Key,
+                                Name = language.Key,
                                 IsCollaborationApp = false,
                                 IsPreMeetingApp = false,
                                 LaunchArgs = null,
@@ -229,13 +229,13 @@ namespace GalbeLix.Actor
                                 PackageFamily = null,
                                 TileId = null,
                                 ZOrder = 0,
-                                Emails = new List<EmailUserState>(lls.Emails.Select(em => new EmailUserState
+                                Emails = new List<EmailUserState>(language.Emails.Select(em => new EmailUserState
                                     {EmailAddress = em.EmailAddress, Id = em.Id}))
-                            }, application => application.Name == lls.Key))));
+                            }, application => application.Name == language.Key))));
                 });
                 // The localization state is published after the per-language entries, so
                 // subscribers to the selected language see it only once the email entries exist.
-                _stateStream.OnNext(_stateStream.Value.With(null, null, null, null, null, _stateStream.Value.LocalizationState.With(availableLanguages: i)));
+                _stateStream.OnNext(_stateStream.Value.With(null, null, null, null, null, _stateStream.Value.LocalizationState.With(availableLanguages: languages)));
             });
 
             mainStateStream.Where(m => m != null).DistinctUntilChanged().Subscribe(StateValueNexted);
@@ -507,8 +507,8 @@ namespace GalbeLix.Actor
         {
             // A missing key reads as the default value, so setting a key to that same value
             // neither changes state nor writes the file.
-            var temp = _stateStream.Value.ConfigurationValues.TryGetValueOrDefault(key);
-            if (temp != value)
+            var currentValue = _stateStream.Value.ConfigurationValues.TryGetValueOrDefault(key);
+            if (currentValue != value)
             {
                 _stateStream.OnNext(_stateStream.Value.With(configValues: _stateStream.Value.ConfigurationValues.Set(key, value)));
 

@@ -27,17 +27,17 @@ namespace GalbeLix.Actor
         private MainState UpdateScreenState(MainState mainState, SharedCalendarState sharedCalendarState)
         {
             // Set Personal meeting
-            var personalMeeting = sharedCalendarState.PersonalMeetings;
+            var personalMeetings = sharedCalendarState.PersonalMeetings;
 
             MeetingState currentPersonalMeeting = null;
 
-            if (personalMeeting.Any())
+            if (personalMeetings.Any())
             {
                 // The current personal meeting is the first checked-in one and may be null even
                 // when personal meetings exist.
-                currentPersonalMeeting = personalMeeting.FirstOrDefault(c => c.HasCheckin);
+                currentPersonalMeeting = personalMeetings.FirstOrDefault(c => c.HasCheckin);
                 // nextPersonalMeeting is computed but not stored in the screen state.
-                var nextPersonalMeeting = personalMeeting
+                var nextPersonalMeeting = personalMeetings
                     .Where(meeting => meeting.TimeSlot.StartDate > DateTime.Now
                                       && meeting != currentPersonalMeeting)
                     .FirstOrDefault();
@@ -342,7 +342,7 @@ namespace GalbeLix.Actor
         /// </summary>
         private MeetingState CreateFakeMeetingState(DateTime startDate, DateTime endDate, AppointmentType appointmentType)
         {
-            MeetingState _meetNowState = MeetingHelper.Convert(new RoomAppointment
+            MeetingState meeting = MeetingHelper.Convert(new RoomAppointment
             {
                 Subject = VersionPropertiesDefinition.Instance.InstantMeetingString,
                 Start = startDate,
@@ -355,9 +355,9 @@ namespace GalbeLix.Actor
             }, appointmentType, DataProvider.CanJoinDelay, string.Empty, default(CalendarProviderType),
                 ConferenceSystemType.Uninitialized, DataProvider.FreeRoomDelay);
 
-            _meetNowState = _meetNowState.With(isFakeMeeting: true, hasCheckin: true, canJoinDelay: 0);
+            meeting = meeting.With(isFakeMeeting: true, hasCheckin: true, canJoinDelay: 0);
 
-            return _meetNowState;
+            return meeting;
         }
 
         /// <summary>

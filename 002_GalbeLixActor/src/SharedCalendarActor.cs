@@ -119,10 +119,10 @@ namespace GalbeLix.Actor
             conferenceSystemStream.Subscribe(state => {
                 // The default conference system changes only when exactly one application is
                 // allowed. With zero or several, the previous value is kept, starting from Local.
-                var count = state.Applications.Where(a => a.Allowed).ToList();
-                if (count.Count == 1)
+                var allowedApps = state.Applications.Where(a => a.Allowed).ToList();
+                if (allowedApps.Count == 1)
                 {
-                    _defaultConferenceSystemType = count.First().Type;
+                    _defaultConferenceSystemType = allowedApps.First().Type;
                 }
             });
 
