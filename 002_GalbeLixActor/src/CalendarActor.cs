@@ -896,7 +896,7 @@ namespace GalbeLix.Actor
                     // with its own message instead of the provider's error text.
                     if (ex is WebException web1 && web1.Status == WebExceptionStatus.NameResolutionFailure || ex.InnerException != null && ex.InnerException is WebException web2 && web2.Status == WebExceptionStatus.NameResolutionFailure)
                     {
-                        var web = ex is WebException ? (WebException)ex : ex.InnerException is WebException ? (WebException)ex.InnerException : null;
+                        var web = ex as WebException ?? ex.InnerException as WebException;
 
                         error = web.Message;
                         Logger.Warn("Room calendar: " + web.Message);

@@ -214,8 +214,7 @@ namespace GalbeLix.Actor
             ClosePopups();
             // forceClose false asks the whiteboard to close its expiration popup without ending
             // the session; no response is awaited.
-            var forceClose = new { forceClose = false };
-            _whiteboardInteractionService.SendRequest(new PipeClientRequest { RequestKey = "CloseMeetingExpirationPopUp", RequestData = forceClose, AttendResponse = false, RequestId = Guid.NewGuid() });
+            _whiteboardInteractionService.SendRequest(new PipeClientRequest { RequestKey = "CloseMeetingExpirationPopUp", RequestData = new { forceClose = false }, AttendResponse = false, RequestId = Guid.NewGuid() });
         }
 
         public void DisplayPassiveMonitorUsage()

@@ -174,7 +174,7 @@ namespace GalbeLix.Actor
             _timerCalendar = new Timer();
             // Calendar refresh is clamped to at least ten seconds; with a configured value of 3000
             // the timer still waits 10000 ms.
-            _timerCalendar.Interval = (double)Math.Max(DataProvider.CalendarRefreshInterval, 10_000);
+            _timerCalendar.Interval = Math.Max(DataProvider.CalendarRefreshInterval, 10_000);
             _timerCalendar.AutoReset = false;
             // The room calendar is fetched when it elapses, then it is started again: the refresh
             // the clamp above speaks of (CalendarActor's running flag keeps fetches apart).
