@@ -81,7 +81,7 @@ public partial class SettingsWindow : Window
     {
         global::Galvitia.Service.Helper.POINT point = default;
         Interop.GetCursorPos(ref point);
-        IntPtr intPtr = Interop.MonitorFromPoint(point, 2u);
+        IntPtr intPtr = Interop.MonitorFromPoint(point, Interop.MONITOR_DEFAULTTONEAREST);
         Interop.MonitorInfoEx monitorInfoEx;
         monitorInfoEx = default;
         // GetMonitorInfo reads Size first, so it must be set before the call.

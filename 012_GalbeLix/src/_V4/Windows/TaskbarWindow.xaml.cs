@@ -326,9 +326,9 @@ namespace GalbeLix._V4.Windows
           Process proc = Process.GetProcessById(processId);
           if (proc.ProcessName == "Whiteboard")
           {
-            // 0x0001 | 0x0002 are SWP_NOSIZE | SWP_NOMOVE, so only the z-order changes. The
+            // SWP_NOSIZE | SWP_NOMOVE means only the z-order changes. The
             // taskbar is placed directly below the Whiteboard window.
-            Interop.SetWindowPos(WindowHandle, visibleWindow, 0, 0, 0, 0, 0x0001 | 0x0002);
+            Interop.SetWindowPos(WindowHandle, visibleWindow, 0, 0, 0, 0, (uint)(ScreenHelper.SetWindowPosFlags.SWP_NOSIZE | ScreenHelper.SetWindowPosFlags.SWP_NOMOVE));
             break;
           }
         }
