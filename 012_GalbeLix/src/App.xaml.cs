@@ -231,7 +231,7 @@ namespace GalbeLix
                 var psi = new ProcessStartInfo()
                 {
                     FileName = filename,
-                    Arguments = string.Format($"-restart"),
+                    Arguments = "-restart",
                     WorkingDirectory = Path.GetDirectoryName(filename)
                 };
                 Process.Start(psi);

@@ -139,15 +139,13 @@ namespace GalbeLix._V4.Windows
 
     private APPBARDATA CreateAppBar()
     {
-      var abd = new APPBARDATA()
+      return new APPBARDATA()
       {
         cbSize = (uint)Marshal.SizeOf(typeof(APPBARDATA)),
         hWnd = WindowHandle,
         uCallbackMessage = AppBarCallback,
         uEdge = (uint)_appBarSide,
       };
-
-      return abd;
     }
 
     /// <summary>
