@@ -333,14 +333,14 @@ namespace GalbeLix
 
         private bool OpenWizardIfConfigDoesNotExist()
         {
-            bool flag = false;
+            bool wizardStarted = false;
             try
             {
                 string parentFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 string wizardPath = Path.Combine(parentFolder, "Wizard", "Wizard.exe");
                 if (File.Exists(wizardPath) && !File.Exists(ConstantData.ConfigFilePath))
                 {
-                    flag = true;
+                    wizardStarted = true;
                     Process.Start(wizardPath);
                 }
             }
@@ -348,7 +348,7 @@ namespace GalbeLix
             {
                 Logger.Error(e, nameof(OpenWizardIfConfigDoesNotExist));
             }
-            return flag;
+            return wizardStarted;
         }
 
         private bool IsRunAsAdministrator()

@@ -55,7 +55,7 @@ namespace GalbeLix.Behaviors
     protected virtual void OnTargetUrlChanged(string oldTargetUrl,
                                                 string newTargetUrl)
     {
-      LoadTexttarget();
+      LoadTargetUrl();
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ namespace GalbeLix.Behaviors
 
       // Covers a TargetUrl set before attaching, when the change callback found no browser to load
       // into.
-      LoadTexttarget();
+      LoadTargetUrl();
     }
 
     private static void OnTargetUrlPropertyChanged(DependencyObject d,
@@ -82,7 +82,7 @@ namespace GalbeLix.Behaviors
       behavior.OnTargetUrlChanged(oldTargetUrl, newTargetUrl);
     }
 
-    private void LoadTexttarget()
+    private void LoadTargetUrl()
     {
       // A null or whitespace URL loads nothing and the page stays as it was; with no browser
       // attached, loading waits for OnAttached.

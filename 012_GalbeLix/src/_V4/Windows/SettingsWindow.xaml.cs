@@ -22,7 +22,7 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// This is true while the panel is shown, so the next open request closes it instead.
     /// </summary>
-    private static bool forceClose;
+    private static bool isShown;
 
     private static SettingsWindow instance;
 
@@ -73,7 +73,7 @@ public partial class SettingsWindow : Window
     {
         // A mouse-up anywhere in the window closes the panel.
         Close();
-        forceClose = false;
+        isShown = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -81,12 +81,12 @@ public partial class SettingsWindow : Window
     {
         global::Galvitia.Service.Helper.POINT point = default;
         Interop.GetCursorPos(ref point);
-        IntPtr intPtr = Interop.MonitorFromPoint(point, Interop.MONITOR_DEFAULTTONEAREST);
+        IntPtr monitorHandle = Interop.MonitorFromPoint(point, Interop.MONITOR_DEFAULTTONEAREST);
         Interop.MonitorInfoEx monitorInfoEx;
         monitorInfoEx = default;
         // GetMonitorInfo reads Size first, so it must be set before the call.
         monitorInfoEx.Size = Marshal.SizeOf<Interop.MonitorInfoEx>(monitorInfoEx);
-        Interop.GetMonitorInfo(intPtr, ref monitorInfoEx);
+        Interop.GetMonitorInfo(monitorHandle, ref monitorInfoEx);
         // EnsureHandle creates the HWND before the first Show, so SetWindowPos can cover the
         // cursor's monitor.
         IntPtr hwnd = new WindowInteropHelper(this).EnsureHandle();
@@ -96,7 +96,7 @@ public partial class SettingsWindow : Window
         // Snapping back to 380 first makes every open start from the hidden position.
         MainGrid.OffsetTo(380.0, 0.0);
         MainGrid.OffsetTo(0.0, 0.0, 0.4, AnimationTransitions.SineEaseOut, 0.1);
-        forceClose = true;
+        isShown = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -117,14 +117,14 @@ public partial class SettingsWindow : Window
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void MainActor_OpenSettingsRaised(object sender, EventArgs e)
     {
-        if (!forceClose)
+        if (!isShown)
         {
             FocusWindow();
         }
         else
         {
             Close();
-            forceClose = false;
+            isShown = false;
         }
     }
 }

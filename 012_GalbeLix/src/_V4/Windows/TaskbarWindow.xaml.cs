@@ -40,7 +40,7 @@ namespace GalbeLix._V4.Windows
     private ScreenDefinition     _screen;
     private AppBarDockMode       _appBarSide = AppBarDockMode.Bottom;
     private Rectangle            _rect;
-    private DispatcherTimer      _topMostApps;
+    private DispatcherTimer      _foregroundMonitorTimer;
     private CrestronJavaScript CrestronScript = new CrestronJavaScript();
     private bool                 _isWindowRegistered;
     private bool                 _isAlreadyInUpdate;
@@ -120,12 +120,12 @@ namespace GalbeLix._V4.Windows
       source.AddHook(WindowPositionChangeHook);
 
       var abd = CreateAppBar();
-      // The appbar must be registered with New before InternalReadaptUi sends SetPos.
+      // The appbar must be registered with New before ReserveAppBarArea sends SetPos.
       // _isWindowRegistered lets ResetTaskbarArea send Remove only once.
       Interop.SHAppBarMessage(AppBarMessages.New, ref abd);
 
       _isWindowRegistered = true;
-      InternalReadaptUi(nameof(AttachWindowPositionChangeHook));
+      ReserveAppBarArea(nameof(AttachWindowPositionChangeHook));
 
       // Handle control sizing changes. Only for DPI awareness purpose
       var taskbarContent = this.FindRecursiveChild<ContentControl>(el => el.Name == "TaskbarControllerContent", 1000, false);
@@ -190,7 +190,7 @@ namespace GalbeLix._V4.Windows
         switch ((AppBarMessage)(int)wParam)
         {
           case AppBarMessage.PosChanged:
-            InternalReadaptUi(nameof(WindowPositionChangeHook));
+            ReserveAppBarArea(nameof(WindowPositionChangeHook));
             // Only PosChanged is marked handled. Other appbar notifications fall through to
             // default processing.
             handled = true;
@@ -201,7 +201,7 @@ namespace GalbeLix._V4.Windows
       return IntPtr.Zero;
     }
 
-    private void InternalReadaptUi(string source)
+    private void ReserveAppBarArea(string source)
     {
       var abd = CreateAppBar();
 
@@ -300,7 +300,7 @@ namespace GalbeLix._V4.Windows
 
       if (_screen.ScreenType == ScreenDefinitionType.Main)
       {
-        InternalReadaptUi(source);
+        ReserveAppBarArea(source);
       }
     }
 
@@ -360,14 +360,14 @@ namespace GalbeLix._V4.Windows
 
     public ScreenDefinitionType GetScreen() => _screen.ScreenType;
 
-    private void ControlSizeChanged(object sender, SizeChangedEventArgs e) => InternalReadaptUi(nameof(ControlSizeChanged));
+    private void ControlSizeChanged(object sender, SizeChangedEventArgs e) => ReserveAppBarArea(nameof(ControlSizeChanged));
 
     // HACK-ish: When there are topmost applications in forefront the application won't come back to foregrount. Therefore, we monitor
     // the situation and will bring back it to forefront in the event mentioned
     private void InitializeTopAppMonitor()
     {
-      _topMostApps = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(200) };
-      _topMostApps.Tick += (s, e) =>
+      _foregroundMonitorTimer = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(200) };
+      _foregroundMonitorTimer.Tick += (s, e) =>
       {
         // If the current foregrount window isn't any of the application's forms
         if (!_appWindowsHandles.Contains(Interop.GetForegroundWindow()) || !IsWindowAfterOurForms())
@@ -386,8 +386,8 @@ namespace GalbeLix._V4.Windows
                                         // DistinctUntilChanged keeps a repeated state from
                                         // restarting the timer. AboutSettings pauses the monitor,
                                         // None resumes it, and any other popup pulls focus once.
-                                        if (p == PopupEnum.AboutSettings) _topMostApps.Stop();
-                                        else if (p == PopupEnum.None) _topMostApps.Start();
+                                        if (p == PopupEnum.AboutSettings) _foregroundMonitorTimer.Stop();
+                                        else if (p == PopupEnum.None) _foregroundMonitorTimer.Start();
                                         else Interop.SetForegroundWindow(WindowHandle);
                                       });
     }
