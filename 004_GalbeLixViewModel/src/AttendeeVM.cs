@@ -13,11 +13,11 @@ namespace GalbeLix.ViewModel
     {
         public ReactiveProperty<string> Name { get; }
         public ReactiveProperty<string> Email { get; }
-        public AttendeeVM(AttendeeState attendeeStateStream)
+        public AttendeeVM(AttendeeState attendeeState)
         {
             // A null attendee state gives null Name and Email instead of throwing.
-            Name = new ReactiveProperty<string>(attendeeStateStream?.Name, ReactivePropertyMode.Default);
-            Email = new ReactiveProperty<string>(attendeeStateStream?.Email, ReactivePropertyMode.Default);
+            Name = new ReactiveProperty<string>(attendeeState?.Name, ReactivePropertyMode.Default);
+            Email = new ReactiveProperty<string>(attendeeState?.Email, ReactivePropertyMode.Default);
         }
     }
 }

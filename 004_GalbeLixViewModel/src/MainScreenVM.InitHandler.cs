@@ -209,15 +209,15 @@ namespace GalbeLix.ViewModel
             {
                 // Elapsed time as a percentage of one passcode lifetime. At 60 s, 30 s gives 50,
                 // and 90 s gives 150.
-                var inc = (DateTime.Now - lastUniquePassUpdate).TotalSeconds * 100 / QrTickSeconds;
+                var elapsedPercent = (DateTime.Now - lastUniquePassUpdate).TotalSeconds * 100 / QrTickSeconds;
                 // The UI value is clamped to 0–100, even though the raw value keeps growing for
                 // the stall check.
-                UniquePassCodeTick.Value = Math.Max(0, Math.Min(100, inc));
+                UniquePassCodeTick.Value = Math.Max(0, Math.Min(100, elapsedPercent));
 
                 // Above 150, no new passcode has arrived for more than 1.5 lifetimes (90 s at 60
                 // s). The whiteboard process tree is then killed, but only when no mobile user is
                 // connected and no meeting is running.
-                if (inc > 150)
+                if (elapsedPercent > 150)
                 {
                     if (!qrWarnFired && !MobileUserConnected.Value && !HasCurrentMeeting.Value)
                     {

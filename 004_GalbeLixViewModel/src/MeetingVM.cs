@@ -56,26 +56,26 @@ namespace GalbeLix.ViewModel
         public string ProductVersion => VersionPropertiesDefinition.Instance.Version.ToString();
 
         /// <summary>
-        /// Parameters are snapshots despite the stream names; a new state needs a new MeetingVM.
+        /// Parameters are snapshots; a new state needs a new MeetingVM.
         /// </summary>
-        public MeetingVM(MeetingState meetingStateStream, LocalizationLanguageState language, ConferenceSystemType defaultAllowedConferenceType, IMainCommandHandler mainCommandHandler)
+        public MeetingVM(MeetingState meetingState, LocalizationLanguageState language, ConferenceSystemType defaultAllowedConferenceType, IMainCommandHandler mainCommandHandler)
         {
-            IsRoomCard = new ReactiveProperty<bool>(meetingStateStream.AppointmentType == U.AppointmentType.Room);
+            IsRoomCard = new ReactiveProperty<bool>(meetingState.AppointmentType == U.AppointmentType.Room);
             LanguageSelected = new ReactiveProperty<LocalizationLanguageState>(language);
-            RawState = new ReactiveProperty<MeetingState>(meetingStateStream);
+            RawState = new ReactiveProperty<MeetingState>(meetingState);
 
             // GetTitle also sets TitleOrganizer, which has no change notification, so the title
             // must be built before the view binds.
-            Title = new ReactiveProperty<string>(GetTitle(meetingStateStream));
-            Host = new AttendeeVM(meetingStateStream.Host);
+            Title = new ReactiveProperty<string>(GetTitle(meetingState));
+            Host = new AttendeeVM(meetingState.Host);
 
-            ReadableTimeSlot = new ReactiveProperty<string>(ExtractTimeslot(meetingStateStream));
-            InstantMeetingTimeSlot = new ReactiveProperty<string>(ExtractInstantMeetingTimeslot(meetingStateStream));
-            AV = new ReactiveProperty<string>(ExtractOnlineMeetingType(defaultAllowedConferenceType, meetingStateStream).ToString());
+            ReadableTimeSlot = new ReactiveProperty<string>(ExtractTimeslot(meetingState));
+            InstantMeetingTimeSlot = new ReactiveProperty<string>(ExtractInstantMeetingTimeslot(meetingState));
+            AV = new ReactiveProperty<string>(ExtractOnlineMeetingType(defaultAllowedConferenceType, meetingState).ToString());
 
-            IsFakeMeeting = new ReactiveProperty<bool>(meetingStateStream.IsFakeMeeting);
-            IsFakeFromInstantPersonal = new ReactiveProperty<bool>(meetingStateStream.IsFakeFromInstantPersonal);
-            IsInstantMeeting = new ReactiveProperty<bool>(meetingStateStream.IsInstantMeeting);
+            IsFakeMeeting = new ReactiveProperty<bool>(meetingState.IsFakeMeeting);
+            IsFakeFromInstantPersonal = new ReactiveProperty<bool>(meetingState.IsFakeFromInstantPersonal);
+            IsInstantMeeting = new ReactiveProperty<bool>(meetingState.IsInstantMeeting);
 
             CheckinMeeting.Subscribe(
                 () =>
@@ -95,13 +95,13 @@ namespace GalbeLix.ViewModel
                 mainCommandHandler.AskDeleteMeeting(RawState.Value);
             });
 
-            CanDelete = new ReactiveProperty<bool>(meetingStateStream.CanDelete);
-            CanJoinRoom = new ReactiveProperty<bool>(meetingStateStream.CanJoinRoom);
-            HasWhiteBoard = new ReactiveProperty<bool>(meetingStateStream.HasWhiteBoard);
+            CanDelete = new ReactiveProperty<bool>(meetingState.CanDelete);
+            CanJoinRoom = new ReactiveProperty<bool>(meetingState.CanJoinRoom);
+            HasWhiteBoard = new ReactiveProperty<bool>(meetingState.HasWhiteBoard);
 
-            AppointmentType = new ReactiveProperty<U.AppointmentType>(meetingStateStream.AppointmentType);
+            AppointmentType = new ReactiveProperty<U.AppointmentType>(meetingState.AppointmentType);
 
-            HasMeetingUrl = new ReactiveProperty<bool>(!string.IsNullOrWhiteSpace(meetingStateStream.OnlineMeetingUrl));
+            HasMeetingUrl = new ReactiveProperty<bool>(!string.IsNullOrWhiteSpace(meetingState.OnlineMeetingUrl));
         }
 
         private string GetTitle(MeetingState meetingState)

@@ -44,25 +44,25 @@ namespace GalbeLix.ViewModel.SubViewModel
 
 
     /// <summary>
-    /// One launchable application, with fields fed by captureDeviceStream; the edits made here are
+    /// One launchable application, with fields fed by applicationStream; the edits made here are
     /// local until ValidateEditApplication sends them.
     /// </summary>
     public ApplicationVM(
-      IObservable<ApplicationState> captureDeviceStream,
+      IObservable<ApplicationState> applicationStream,
       IApplicationManagerCommandHandler applicationManagerCommandHandler,
-      IObservable<ScreenState>     proxyScreenState,
+      IObservable<ScreenState>     screenStateStream,
       IMainCommandHandler mainCommandHandler)
     {
       LanguageSelected          = LocalizationHelper.GetLocalizationState();
-      Id              = captureDeviceStream.Select(c => c.Id).ToReactiveProperty();
-      Name            = captureDeviceStream.Select(c => c.Name).ToReactiveProperty();
-      Path            = captureDeviceStream.Select(c => c.Path).ToReactiveProperty();
-      Parameter       = captureDeviceStream.Select(c => c.Parameter).ToReactiveProperty();
-      IconValue       = captureDeviceStream.Select(c => c.IconValue).ToReactiveProperty();
+      Id              = applicationStream.Select(c => c.Id).ToReactiveProperty();
+      Name            = applicationStream.Select(c => c.Name).ToReactiveProperty();
+      Path            = applicationStream.Select(c => c.Path).ToReactiveProperty();
+      Parameter       = applicationStream.Select(c => c.Parameter).ToReactiveProperty();
+      IconValue       = applicationStream.Select(c => c.IconValue).ToReactiveProperty();
       // Decodes the base64 icon on every state update, on the thread that pushes the state, frozen for the UI thread.
-      Icon            = captureDeviceStream.Select(c => ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(c.IconValue), true)).ToReactiveProperty();
+      Icon            = applicationStream.Select(c => ImageHelper.ByteArrayToImageSource(BaseTypeHelper.ConvertFromBase64(c.IconValue), true)).ToReactiveProperty();
 
-      // Runs off the UI thread. mainCommandHandler and proxyScreenState may be null.
+      // Runs off the UI thread. mainCommandHandler and screenStateStream may be null.
       LaunchApplication
         .Subscribe(() => Task.Run(() =>
                                               {
@@ -71,7 +71,7 @@ namespace GalbeLix.ViewModel.SubViewModel
                                                 // The screen state replays its current value on subscription,
                                                 // so the id is set before the launch.
                                                 string currentMeetingId=string.Empty;
-                                                proxyScreenState?.Take(1).Subscribe(state => currentMeetingId=state.CurrentRoomMeeting.Match(m =>
+                                                screenStateStream?.Take(1).Subscribe(state => currentMeetingId=state.CurrentRoomMeeting.Match(m =>
                                                                                                            {
                                                                                                              // Room meeting without check-in falls back to a
                                                                                                              // checked-in personal meeting, then to the light
@@ -155,10 +155,10 @@ namespace GalbeLix.ViewModel.SubViewModel
       // Pairs the click with the latest application state, so nothing happens until the stream has
       // emitted at least once.
       ValidateEditApplication
-        .WithLatestFrom(captureDeviceStream, (a, state) => new { a, state })
-        .Subscribe(stateAndTick =>
+        .WithLatestFrom(applicationStream, (a, state) => new { a, state })
+        .Subscribe(editAndState =>
         {
-          var mutableState = new ApplicationMutableState(stateAndTick.state);
+          var mutableState = new ApplicationMutableState(editAndState.state);
           // Overwrites id, name, path and icon from the edited fields; Parameter keeps the stream
           // value.
           mutableState.ApplyModifier( app => app.With(id:Id.Value,name: Name.Value,path: Path.Value,iconValue: IconValue.Value));
