@@ -80,12 +80,10 @@ namespace GalbeLix.ViewModel
 
                 // Expects a JSON object of integer keys to base64 images; a null JSON result
                 // throws here and falls into the catch.
-                var result = JsonConvert.DeserializeObject<Dictionary<int, string>>(monitorsScreenshotsJson).ToDictionary(
+                return JsonConvert.DeserializeObject<Dictionary<int, string>>(monitorsScreenshotsJson).ToDictionary(
                     x => x.Key,
                     x => ImageHelper.ByteArrayToImageSource(Convert.FromBase64String(x.Value), true)
                 );
-
-                return result;
             }
             catch (Exception ex)
             {

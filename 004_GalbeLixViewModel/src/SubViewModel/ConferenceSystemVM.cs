@@ -32,9 +32,9 @@ namespace GalbeLix.ViewModel.SubViewModel
         .Subscribe(type =>
                    {
                      bool canSearch = mainCommandHandler.SetupVideoConferenceSearchParticipants(type);
-                     // "&& true" does not change the test, so the else branch only ever runs when
-                     // canSearch is false, and its "search" step is never reached.
-                     if (canSearch && true)
+                     // The else branch only ever runs when canSearch is false, so its "search" step
+                     // is never reached.
+                     if (canSearch)
                      {
                        // Allowed systems open the second step; the others go straight to "join".
                        if (Allowed.Value)
