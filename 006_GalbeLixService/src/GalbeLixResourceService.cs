@@ -233,8 +233,7 @@ namespace GalbeLix.Service
         {
             try
             {
-                var content = System.IO.File.ReadAllText(path);
-                return content;
+                return System.IO.File.ReadAllText(path);
             }
             catch (Exception)
             {
@@ -247,8 +246,7 @@ namespace GalbeLix.Service
         {
             try
             {
-                var json = JsonConvert.DeserializeObject<T>(content);
-                return json;
+                return JsonConvert.DeserializeObject<T>(content);
             }
             catch (Exception)
             {
@@ -265,8 +263,7 @@ namespace GalbeLix.Service
                 {
                     return null;
                 }
-                var json = JsonConvert.DeserializeObject<T>(dictionary[key], this.JsonSerializerSettings);
-                return json;
+                return JsonConvert.DeserializeObject<T>(dictionary[key], this.JsonSerializerSettings);
             }
             catch
             {
