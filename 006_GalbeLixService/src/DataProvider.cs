@@ -532,15 +532,15 @@ namespace GalbeLix.Service
                     // Blocks synchronously on the Windows Runtime query to see whether a handler
                     // is registered for the msteams: URI scheme. This runs only once because the
                     // result is cached.
-                    bool teamsName = Windows.System.Launcher.QueryUriSupportAsync(new Uri("msteams:"), LaunchQuerySupportType.Uri).AsTask().Result == LaunchQuerySupportStatus.Available;
+                    bool teamsClientAvailable = Windows.System.Launcher.QueryUriSupportAsync(new Uri("msteams:"), LaunchQuerySupportType.Uri).AsTask().Result == LaunchQuerySupportStatus.Available;
 
                     // A missing or unparseable setting defaults to whether the client is
                     // available.
-                    _UseTeamsDesktopClient = TryConvertToBool(configurationContent.TryGetValueOrDefault("UseTeamsDesktopClient"), teamsName);
+                    _UseTeamsDesktopClient = TryConvertToBool(configurationContent.TryGetValueOrDefault("UseTeamsDesktopClient"), teamsClientAvailable);
 
                     // A configured true is overridden when no client can handle msteams:, so this
                     // property never returns true without a handler.
-                    if (_UseTeamsDesktopClient == true && !teamsName)
+                    if (_UseTeamsDesktopClient == true && !teamsClientAvailable)
                     {
                         _UseTeamsDesktopClient = false;
                     }
