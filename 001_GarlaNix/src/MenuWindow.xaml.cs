@@ -144,7 +144,7 @@ namespace GarlaNix
             double dpiRatio = this.GetDpiFactor();
             // Width is divided by the DPI factor before being passed to SetWindowPos.
             int cx = (int)(this.Width / dpiRatio);
-            int cy = (int)(size.Height);
+            int cy = size.Height;
             // Flags 4, 16 and 512 are passed to SetWindowPos along with the working-area origin
             // and full working-area height.
             SystemUtils.SetWindowPos(this.Handle, 0, size.Left, size.Top, cx, cy, 4 | 16 | 512);
@@ -222,11 +222,11 @@ namespace GarlaNix
                 return;
             // Index -20 selects the extended window style; bit 0x80 is ORed in and written only if
             // not already set.
-            var exstyle = SystemUtils.GetWindowLong(hwnd, (int)-20);
+            var exstyle = SystemUtils.GetWindowLong(hwnd, -20);
             var newstyle = exstyle | 0x00000080;
             if (exstyle != newstyle)
             {
-                SystemUtils.SetWindowLong(hwnd, (int)-20, newstyle);
+                SystemUtils.SetWindowLong(hwnd, -20, newstyle);
             }
         }
 
@@ -460,9 +460,9 @@ namespace GarlaNix
             else
             {
                 Matrix transform = BorderCnt.RenderTransform.Value;
-                double prevOffsetY2 = transform.OffsetY;
-                double offsetX2 = 0;
-                ArtefactAnimator.AddEase(BorderCnt.RenderTransform, MatrixTransform.MatrixProperty, new Matrix { OffsetX = offsetX2, OffsetY = prevOffsetY2 }, delay, AnimationTransitions.SineEaseOut, 0d);
+                prevOffsetY = transform.OffsetY;
+                offsetX = 0;
+                ArtefactAnimator.AddEase(BorderCnt.RenderTransform, MatrixTransform.MatrixProperty, new Matrix { OffsetX = offsetX, OffsetY = prevOffsetY }, delay, AnimationTransitions.SineEaseOut, 0d);
             }
             IsClosedChanged?.Invoke(this, EventArgs.Empty);
         }

@@ -33,8 +33,7 @@ namespace GarlaNix.Services
           var response = await httpRequest.GetAsync(ApplicationManager.Default.RmsServerUrl.TrimEnd('/') + "/api/Service/UtcNow", cancel).ConfigureAwait(false);
           if (response.IsSuccessStatusCode)
           {
-            var remoteServerTime = await response.Content.ReadAsAsync<DateTime>(cancel);
-            return remoteServerTime;
+            return await response.Content.ReadAsAsync<DateTime>(cancel);
           }
 
           // Falls back to local time on a non-success status or any exception, so callers always
