@@ -90,7 +90,7 @@ namespace GarlaNix
             // Inserted at index 0 so it runs before other ManipulationCompleted handlers; it
             // stores the final transform as the manipulation data so the next drag starts from
             // where this one ended.
-            EventHandler<ManipulationCompletedEventArgs> cmpldEvent = delegate (object sender, ManipulationCompletedEventArgs e)
+            EventHandler<ManipulationCompletedEventArgs> manipulationCompletedHandler = delegate (object sender, ManipulationCompletedEventArgs e)
             {
                 BorderCnt.SetValue(ManipulationUtils.IsInManipulationPropertyKey, false);
                 Transformation2D data = BorderCnt.RenderTransform.Value.Decompose2D();
@@ -98,7 +98,7 @@ namespace GarlaNix
                 e.Handled = true;
             };
 
-            BorderCnt.InsertRouteEventHandler("ManipulationCompleted", cmpldEvent, 0);
+            BorderCnt.InsertRouteEventHandler("ManipulationCompleted", manipulationCompletedHandler, 0);
 
             // Zero delay snaps the bar to its initial closed position instead of animating it on
             // first show.

@@ -892,8 +892,8 @@ namespace GarlaNix
             // combination does nothing on a normal install.
             if (modifiers == 1 && virtualKeyCode == 72 && Utils.GetAppSettingsKey("DebugMode", false))
             {
-                var main2 = new TestWindow();
-                main2.Show();
+                var testWindow = new TestWindow();
+                testWindow.Show();
             }
         }
 

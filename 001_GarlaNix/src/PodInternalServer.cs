@@ -470,10 +470,10 @@ namespace GarlaNix
                     PodHub.RemoveUsersOnDisconnection = Converter.ToBoolean(configuration[removeUsersOnDisconnectionKey], false);
                 }
 
-                var serverMOde = configuration.Keys.FirstOrDefault(k => String.Equals(k, "ServerMode", StringComparison.OrdinalIgnoreCase));
-                if (!String.IsNullOrEmpty(serverMOde))
+                var serverModeKey = configuration.Keys.FirstOrDefault(k => String.Equals(k, "ServerMode", StringComparison.OrdinalIgnoreCase));
+                if (!String.IsNullOrEmpty(serverModeKey))
                 {
-                    PodHub.ServerMode = Converter.ToEnum<PodServerMode>(configuration[serverMOde], PodServerMode.All);
+                    PodHub.ServerMode = Converter.ToEnum<PodServerMode>(configuration[serverModeKey], PodServerMode.All);
                 }
             }
 
@@ -1796,9 +1796,9 @@ namespace GarlaNix
         /// <returns><c>True</c> if the presentation is set; otherwise false.</returns>
         private async Task<bool> SetPresentationFocusAsync(CancellationToken cancel = default)
         {
-            var task = await GetPresentationAsync(cancel);
+            var query = await GetPresentationAsync(cancel);
 
-            if (task.Document != null)
+            if (query.Document != null)
             {
                 await Messenger.Default.NotifyAsync("PresentationActivatePresentation");
                 return true;
@@ -1814,9 +1814,9 @@ namespace GarlaNix
         /// <returns><c>True</c> if the presentation is stopped; otherwise false.</returns>
         private async Task<bool> StopPresentationAsync(CancellationToken cancel = default)
         {
-            var task = await GetPresentationAsync(cancel);
+            var query = await GetPresentationAsync(cancel);
 
-            if (task.Document != null)
+            if (query.Document != null)
             {
                 await Messenger.Default.NotifyAsync("PresentationStopPresentation");
                 return true;

@@ -592,12 +592,12 @@ namespace GarlaNix
         /// </summary>
         void PodClient_OnHubRequest(object sender, ParamEventArgs<(HubRequest, PodDevice)> e)
         {
-            var item1 = e.Parameter.Item1.RequestKey;
+            var logLine = e.Parameter.Item1.RequestKey;
             if (e.Parameter.Item1.RequestData is Newtonsoft.Json.Linq.JObject requestObj)
-                item1 += ":" + requestObj.ToString();
+                logLine += ":" + requestObj.ToString();
             else
-                item1 += ":" + e.Parameter.Item1?.RequestData?.ToString();
-            this.AppendMessage(item1);
+                logLine += ":" + e.Parameter.Item1?.RequestData?.ToString();
+            this.AppendMessage(logLine);
         }
 
         /// <summary>

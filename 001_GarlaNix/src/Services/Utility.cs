@@ -27,10 +27,10 @@ namespace GarlaNix.Services
     {
       try
       {
-        using (var httpRequest = new HttpClient())
+        using (var httpClient = new HttpClient())
         {
           // Server time is preferred so that expiry times do not depend on the local clock.
-          var response = await httpRequest.GetAsync(ApplicationManager.Default.RmsServerUrl.TrimEnd('/') + "/api/Service/UtcNow", cancel).ConfigureAwait(false);
+          var response = await httpClient.GetAsync(ApplicationManager.Default.RmsServerUrl.TrimEnd('/') + "/api/Service/UtcNow", cancel).ConfigureAwait(false);
           if (response.IsSuccessStatusCode)
           {
             return await response.Content.ReadAsAsync<DateTime>(cancel);
