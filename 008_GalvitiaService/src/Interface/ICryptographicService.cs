@@ -7,7 +7,7 @@ namespace Galvitia.Service.Interface
     /// </summary>
     public interface ICryptographicService
     {
-        string Decrypt(string plainText, string key = "");
-        string Encrypt(string cipherText, string key = "");
+        string Decrypt(string cipherText, string key = "");
+        string Encrypt(string plainText, string key = "");
     }
 }
