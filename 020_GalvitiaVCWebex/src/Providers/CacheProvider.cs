@@ -102,11 +102,11 @@ namespace Galvitia.VC.Webex.Providers
             }
         }
 
-        private string Decrypt(string plainText, string key = "")
+        private string Decrypt(string cipherText, string key = "")
         {
             try
             {
-                if (string.IsNullOrEmpty(plainText))
+                if (string.IsNullOrEmpty(cipherText))
                 {
                     return string.Empty;
                 }
@@ -119,7 +119,7 @@ namespace Galvitia.VC.Webex.Providers
                 AES.IV = ASCIIEncoding.ASCII.GetBytes("PLACEHOLDER_IV_012345678");
                 using (RijndaelManaged rijndaelCipher = AES)
                 {
-                    var encryptedData = System.Convert.FromBase64String(plainText);
+                    var encryptedData = System.Convert.FromBase64String(cipherText);
                     var plainText_array = rijndaelCipher.CreateDecryptor().TransformFinalBlock(encryptedData, 0, encryptedData.Length);
                     return System.Text.Encoding.UTF8.GetString(plainText_array);
                 }
@@ -134,11 +134,11 @@ namespace Galvitia.VC.Webex.Providers
             }
         }
 
-        private string Encrypt(string cipherText, string key = "")
+        private string Encrypt(string plainText, string key = "")
         {
             try
             {
-                if (string.IsNullOrEmpty(cipherText))
+                if (string.IsNullOrEmpty(plainText))
                 {
                     return string.Empty;
                 }
@@ -151,8 +151,8 @@ namespace Galvitia.VC.Webex.Providers
                 AES.IV = ASCIIEncoding.ASCII.GetBytes("PLACEHOLDER_IV_012345678");
                 using (RijndaelManaged rijndaelCipher = AES)
                 {
-                    var plainText = System.Text.Encoding.UTF8.GetBytes(cipherText);
-                    return System.Convert.ToBase64String(rijndaelCipher.CreateEncryptor().TransformFinalBlock(plainText, 0, plainText.Length));
+                    var plainBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
+                    return System.Convert.ToBase64String(rijndaelCipher.CreateEncryptor().TransformFinalBlock(plainBytes, 0, plainBytes.Length));
                 }
             }
             catch
