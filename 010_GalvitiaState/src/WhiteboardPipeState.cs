@@ -60,12 +60,12 @@ namespace Galvitia.State
         /// Each null argument keeps the current value. As a result, With can never reset a token,
         /// string or flag back to null. Use the constructor or CleanExchangeData for that.
         /// </summary>
-        public WhiteboardPipeState With(string userName = null, string token1 = null, string token2 = null, string dropboxToken = null, string rmsToken = null, bool? appStarted = null,
+        public WhiteboardPipeState With(string userName = null, string o365Token = null, string googleDriveToken = null, string dropboxToken = null, string rmsToken = null, bool? appStarted = null,
             string language = null, bool? hideSettingsButton = null, bool? showRotateScreen = null, string googleCalendatId = null, string serverUrl = null, string hubUniquePassCode = null, bool? jitsiState = null, Data.MobileExchangeData exchangeData = null)
         => new WhiteboardPipeState(
             userName ?? this.VelvevoUserName,
-            token1 ?? this.O365Token, 
-            token2 ?? this.GoogleDriveToken,
+            o365Token ?? this.O365Token, 
+            googleDriveToken ?? this.GoogleDriveToken,
             dropboxToken ?? this.DropboxToken, 
             rmsToken ?? this.RmsToken,
             appStarted ?? this.AppStarted, 

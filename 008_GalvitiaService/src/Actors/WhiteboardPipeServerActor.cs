@@ -177,19 +177,19 @@ namespace Galvitia.Service.Actors {
                     if (string.IsNullOrWhiteSpace(token)) {
                         // A blank or whitespace-only token is stored as "", never as whitespace.
                         // The same rule applies to the other Set* branches below.
-                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(token1: ""));
+                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(o365Token: ""));
                     }
                     else {
-                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(token1: token));
+                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(o365Token: token));
                     }
                 }
                 else if (message.StartsWith("HubSetGoogleToken:", StringComparison.OrdinalIgnoreCase)) {
                     var token = message.Substring("HubSetGoogleToken:".Length).Trim();
                     if (string.IsNullOrWhiteSpace(token)) {
-                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(token2: ""));
+                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(googleDriveToken: ""));
                     }
                     else {
-                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(token2: token));
+                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(googleDriveToken: token));
                     }
                 }
                 else if (message.StartsWith("HubSetGoogleCalendar:", StringComparison.OrdinalIgnoreCase)) {
@@ -225,7 +225,7 @@ namespace Galvitia.Service.Actors {
                     // LocalHardware. The Google calendar id and Exchange data are not part of this
                     // reset.
                     if (hubUser == null || hubUser.Subscription != PodHubUserData.SubscriptionType.LocalHardware) {
-                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(userName: "", token1: "", token2: "", dropboxToken: "", rmsToken: ""));
+                        _whiteboardPipeStateStream.OnNext(_whiteboardPipeStateStream.Value.With(userName: "", o365Token: "", googleDriveToken: "", dropboxToken: "", rmsToken: ""));
                     }
 
                     // UserExited is raised for every exit, whichever users were removed.
