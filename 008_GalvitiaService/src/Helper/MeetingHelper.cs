@@ -32,15 +32,15 @@ namespace Galvitia.Service.Helper
             AttendeeState organizer = appointment.Organizer != null ? new AttendeeState("", appointment.Organizer.FullName, appointment.Organizer.Email) : new AttendeeState("", "", "");
             // A null participant list stays null here rather than becoming empty.
             var atendees = appointment.Participants?.Select(participant => new AttendeeState("", participant.FullName, participant.Email)).ToArray();
-            bool analyticsActive = false;
+            bool isFakeMeeting = false;
             System.DateTime extendConfirmation = System.DateTime.MinValue;
 
             ImmutableDictionary<string, bool> availableFlags = new ImmutableDictionary<string, bool>();
-            ImmutableDictionary<string, string> companicon = new ImmutableDictionary<string, string>();
+            ImmutableDictionary<string, string> extraFlags = new ImmutableDictionary<string, string>();
 
             var meetingState = new MeetingState(id, subject, meetingRoomNames, timeSlot, organizer, atendees,
                 false, canJoinDelay, false, false, extendConfirmation, joinUrl, onlineMeetingType, appointment.BodyUrls,
-                analyticsActive, availableFlags, companicon, appointment.AuthorizationServerUrl, appointment.MeetingId, appointment.Pin, appointment.ModeratorPin, appointment.HasWhiteBoard, type, false, scope, calendarProviderType,
+                isFakeMeeting, availableFlags, extraFlags, appointment.AuthorizationServerUrl, appointment.MeetingId, appointment.Pin, appointment.ModeratorPin, appointment.HasWhiteBoard, type, false, scope, calendarProviderType,
                 appointment.Subject == VersionPropertiesDefinition.Instance.ReservationInstantString ? AppointmentScheduleType.Immediate : AppointmentScheduleType.Normal, 
                 VersionPropertiesDefinition.Instance.ReservationInstantString, VersionPropertiesDefinition.Instance.InstantMeetingString, freeRoomDelay, password, null);
             return meetingState;
