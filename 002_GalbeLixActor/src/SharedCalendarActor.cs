@@ -306,7 +306,7 @@ namespace GalbeLix.Actor
             if (_rmsService.GetCurrentAccessToken() != token)
             {
                 _calendarSharingService.RefreshRmsToken(token);
-                _rmsService.RefreshClientId(token);
+                _rmsService.RefreshAccessToken(token);
 
                 Task.Run(() =>
                 {

@@ -19,7 +19,7 @@ namespace Galvitia.Service
 {
     /// <summary>
     /// Wraps the web portal and chat server calls. The bearer token is held in one field and is
-    /// replaced or cleared by RefreshClientId and Clean.
+    /// replaced or cleared by RefreshAccessToken and Clean.
     /// </summary>
     public class RMSService : IRMSService, IMailService
     {
@@ -100,7 +100,7 @@ namespace Galvitia.Service
             }
         }
 
-        public void RefreshClientId(string rmsToken)
+        public void RefreshAccessToken(string rmsToken)
         {
             this._accessToken = rmsToken;
 

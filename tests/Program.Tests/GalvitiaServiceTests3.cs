@@ -360,7 +360,7 @@ namespace Program.Tests
                 Assert.Equal("bad password", error.Message);
 
                 // The user's own token (from the portal sign-in) is sent for the profile.
-                rms.RefreshClientId("U9");
+                rms.RefreshAccessToken("U9");
                 seen.Clear();
                 Assert.Equal("Ann", rms.GetCurrentUserProfile().FirstName);
                 Assert.Equal(new[] { "/portal/api/Service/GetCurrentUserProfile Bearer U9" }, seen);

@@ -8,7 +8,7 @@ namespace Galvitia.Service.Interface
     {
         string GetServerUrl();
         string GetCurrentAccessToken();
-        void RefreshClientId(string clientId);
+        void RefreshAccessToken(string token);
         void Clean();
 
         RMSUserState GetCurrentUserProfile();
