@@ -205,7 +205,7 @@ namespace Galvitia.Service
                 {
                     procMonitorWrapper.EnumVisibleWindows((windowElement, hWnd) =>
                     {
-                        Interop.PostMessage(hWnd, 0x10, IntPtr.Zero, IntPtr.Zero);
+                        Interop.PostMessage(hWnd, (uint)WindowsMessageEnum.CLOSE, IntPtr.Zero, IntPtr.Zero);
                         return;
                     });
                 }

@@ -101,7 +101,7 @@ namespace Galvitia.Service.Automation
                     // or ask the user; nothing waits for the window to disappear.
                     Logger.Debug(MeetingName + ".CloseWindows \"" + windowElement.Current.Name + "\"");
                     // WM_CLOSE
-                    Interop.SendMessageM(hWnd, 0x10u, IntPtr.Zero, IntPtr.Zero);
+                    Interop.SendMessageM(hWnd, (uint)WindowsMessageEnum.CLOSE, IntPtr.Zero, IntPtr.Zero);
                 });
             }
         }

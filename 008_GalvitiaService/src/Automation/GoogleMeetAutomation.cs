@@ -251,8 +251,8 @@ namespace Galvitia.Service.Automation
 
                     Logger.Debug("GoogleMeetAutomation.CloseWindows \"" +windowElement.Current.Name+"\"");
 
-                    // 0x10 is WM_CLOSE, which asks every matching Meet window to close.
-                    Interop.SendMessageM(hWnd, 0x10, IntPtr.Zero, IntPtr.Zero);
+                    // WM_CLOSE asks every matching Meet window to close.
+                    Interop.SendMessageM(hWnd, (uint)WindowsMessageEnum.CLOSE, IntPtr.Zero, IntPtr.Zero);
                 });
             }
         }
