@@ -47,17 +47,17 @@ namespace Galvitia.Service.Automation.Controls
             monitorInfoEx.Size = System.Runtime.InteropServices.Marshal.SizeOf(monitorInfoEx);
             Interop.GetMonitorInfo(monitorHandle, ref monitorInfoEx);
 
-            IntPtr hWndInsertAfter = new IntPtr(-1);
+            IntPtr hWndInsertAfter = Interop.HWND_TOPMOST;
             // First move to the monitor's top-left corner without resizing or changing z-order, so
             // the size is measured on the target monitor's DPI.
-            Interop.SetWindowPos(hWnd, hWndInsertAfter, monitorInfoEx.Monitor.Left, monitorInfoEx.Monitor.Top, 0, 0, 0x0001 | 0x0004);
+            Interop.SetWindowPos(hWnd, hWndInsertAfter, monitorInfoEx.Monitor.Left, monitorInfoEx.Monitor.Top, 0, 0, Interop.SWP_NOSIZE | Interop.SWP_NOZORDER);
             this.UpdateLayout();
 
             Interop.RECT rect;
             Interop.GetWindowRect(hWnd, out rect);
             // Centre using the measured size; for a 1920 by 1080 monitor at 0,0 and a 400 by 200
             // window, the position is 760,440.
-            Interop.SetWindowPos(hWnd, hWndInsertAfter, monitorInfoEx.Monitor.Left + (int)(((double)monitorInfoEx.Monitor.Width - rect.Width) / 2), monitorInfoEx.Monitor.Top + (int)(((double)monitorInfoEx.Monitor.Height - rect.Height) / 2), rect.Width, rect.Height, 0x0004 | 0x0020 | 0x0040);
+            Interop.SetWindowPos(hWnd, hWndInsertAfter, monitorInfoEx.Monitor.Left + (int)(((double)monitorInfoEx.Monitor.Width - rect.Width) / 2), monitorInfoEx.Monitor.Top + (int)(((double)monitorInfoEx.Monitor.Height - rect.Height) / 2), rect.Width, rect.Height, Interop.SWP_NOZORDER | 0x0020 | 0x0040);
         }
 
         public void ForceClose()
