@@ -335,7 +335,7 @@ namespace Galvitia.Service.Helper
                     state = AirServerStateEnum.Destroyed;
                 }
             }
-            if ((int)state != 0)
+            if (state != AirServerStateEnum.Unknown)
             {
                 // sessionId is after W 20200703 11:36:36.728 session.airplay.server: Session created: 14693407366935504147 {discoveryId=509a0242-80d4-11ea-bbce-562001b2e131}
                 // or after W 20200703 11:36:36.737 session.airplay.server: {_:gOvu1mYM6scj1eH77PvxPmikQJqx2kspNt3H0B38r7U} Session destroyed: 14693407366935504147
