@@ -387,14 +387,14 @@ namespace Galvitia.Service.Helper
         private void MoveToForeground()
         {
             int tries = 10;
-            IntPtr pod = IntPtr.Zero;
+            IntPtr airServerWindow = IntPtr.Zero;
             bool success = false;
             while (--tries > 0 && !success)
             {
                 Thread.Sleep(500);
                 var airServer = Process.GetProcessesByName("AirServer").FirstOrDefault();
-                pod = airServer.MainWindowHandle;
-                if (pod != IntPtr.Zero && WindowsHelper.IsVisible(pod))
+                airServerWindow = airServer.MainWindowHandle;
+                if (airServerWindow != IntPtr.Zero && WindowsHelper.IsVisible(airServerWindow))
                 {
                     success = Interop.EnableWindowProcessForegroundAccessibility(airServer.MainWindowHandle);
                 }
@@ -406,8 +406,8 @@ namespace Galvitia.Service.Helper
             while (--tries > 0)
             {
                 Thread.Sleep(500);
-                Interop.ShowWindow(pod, ShowWindowCommands.Restore);
-                WindowsHelper.MoveWindowToScreenByAppType(pod, _screenDefinitions, ApplicationType.Presentation, false);
+                Interop.ShowWindow(airServerWindow, ShowWindowCommands.Restore);
+                WindowsHelper.MoveWindowToScreenByAppType(airServerWindow, _screenDefinitions, ApplicationType.Presentation, false);
             }
         }
 
