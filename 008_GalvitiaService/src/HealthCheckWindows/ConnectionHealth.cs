@@ -86,7 +86,7 @@ namespace HealthCheckWindows
             {
                 try
                 {
-                    server.Bind(new IPEndPoint(new IPAddress(new byte[] { 127, 0, 0, 1 }), port));
+                    server.Bind(new IPEndPoint(IPAddress.Loopback, port));
                     server.Listen(1);
                     return true;
                 }
