@@ -294,19 +294,19 @@ namespace Galvitia.Service.Actors {
                     var content = message.Split(':');
                     // Only the segment after the first colon is passed on. Anything after a second
                     // colon is lost, and with no colon the payload is null.
-                    string serialize = content.Length > 1 ? content[1] : null;
+                    string sessionData = content.Length > 1 ? content[1] : null;
 
-                    _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.StartSession, serialize));
+                    _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.StartSession, sessionData));
                 }
                 else if (message.StartsWith("EndSession", StringComparison.OrdinalIgnoreCase)) {
 
                     var content = message.Split(':');
-                    var serIn = content.Length > 1 ? content[1] : null;
+                    var inProgressText = content.Length > 1 ? content[1] : null;
 
                     bool inprogress;
                     // A missing or unparseable flag counts as true. For example, "EndSession"
                     // alone or "EndSession:x" both send true.
-                    if (!bool.TryParse(serIn, out inprogress))
+                    if (!bool.TryParse(inProgressText, out inprogress))
                         inprogress = true;
 
                     _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.EndSession, inprogress));
@@ -398,7 +398,7 @@ namespace Galvitia.Service.Actors {
                 else if (message.StartsWith("StartVideoConference", StringComparison.OrdinalIgnoreCase)) {
 
                     var app = message.Split(':');
-                    VideoConferenceState srt = null;
+                    VideoConferenceState videoConference = null;
 
                     if (app.Length > 1) {
                         // The segments after the first colon are rejoined with ':', because the
@@ -406,21 +406,21 @@ namespace Galvitia.Service.Actors {
                         // join, search and participant branches.
                         // The Pod sends its (type, participants) pair as {Item1, Item2}.
                         var pair = JsonConvert.DeserializeObject<Tuple<string, string[]>>(string.Join(":", app.Skip(1)));
-                        srt = new VideoConferenceState { ConferenceType = pair.Item1, Participants = pair.Item2 };
+                        videoConference = new VideoConferenceState { ConferenceType = pair.Item1, Participants = pair.Item2 };
                     }
 
-                    _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.CreateVideoConference, srt));
+                    _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.CreateVideoConference, videoConference));
                 }
                 else if (message.StartsWith("JoinVideoConference", StringComparison.OrdinalIgnoreCase)) {
 
                     var app = message.Split(':');
-                    JoinVideoConferenceData srt = null;
+                    JoinVideoConferenceData joinData = null;
 
                     if (app.Length > 1) {
-                        srt = JsonConvert.DeserializeObject<JoinVideoConferenceData>(string.Join(":", app.Skip(1)));
+                        joinData = JsonConvert.DeserializeObject<JoinVideoConferenceData>(string.Join(":", app.Skip(1)));
                     }
 
-                    _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.JoinVideoConference, srt));
+                    _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.JoinVideoConference, joinData));
                 }
                 else if (message.StartsWith("UserEndMeeting", StringComparison.OrdinalIgnoreCase)) {
 
@@ -518,15 +518,15 @@ namespace Galvitia.Service.Actors {
                 else if (message.StartsWith("SearchParticipants", StringComparison.OrdinalIgnoreCase)) {
 
                     var app = message.Split(':');
-                    VideoConferenceState srt = null;
+                    VideoConferenceState videoConference = null;
 
                     if (app.Length > 1) {
                         // The Pod sends its (type, search term) pair as {Item1, Item2}.
                         var pair = JsonConvert.DeserializeObject<Tuple<string, string>>(string.Join(":", app.Skip(1)));
-                        srt = new VideoConferenceState { ConferenceType = pair.Item1, SearchTerm = pair.Item2 };
+                        videoConference = new VideoConferenceState { ConferenceType = pair.Item1, SearchTerm = pair.Item2 };
                     }
 
-                    _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.SearchParticipants, srt));
+                    _whiteboardEventStream.OnNext(new WhiteboardEventState(WhiteboardEventType.SearchParticipants, videoConference));
                 }
                 else if (message.StartsWith("GetApplications", StringComparison.OrdinalIgnoreCase)) {
                     //pede para listar os aplicativos para elaboração da taskbar
