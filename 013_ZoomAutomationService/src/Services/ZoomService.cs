@@ -269,8 +269,6 @@ namespace ZoomAutomationService.Services
                     if (err != SDKError.SDKERR_SUCCESS)
                         throw new Exception($"Start failed {err}");
 
-                    if (err != SDKError.SDKERR_SUCCESS)
-                        throw new Exception($"Start failed {err}");
                     tcs.TrySetResult(true);
                 }
                 catch (Exception ex)
