@@ -89,7 +89,7 @@ namespace ZoomAutomationService
                     cts.CancelAfter( timeout );
                     cts.Token.Register( () => tcs.TrySetResult( false ) );
 
-                    client = new NamedPipeClient<string>( "ZoomAutomationService" );
+                    client = new NamedPipeClient<string>( Models.ConstantData.PipeName );
                     client.AutoReconnect = true;
                     client.Start();
 

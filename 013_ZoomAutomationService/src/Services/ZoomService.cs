@@ -498,7 +498,7 @@ namespace ZoomAutomationService.Services
 
         #region Helpers
         public ZoomService()
-            : base("ZoomAutomationService")
+            : base(ConstantData.PipeName)
         {
             // The service must be created on a thread with a dispatcher context for posted SDK
             // calls to run; when none is current, a DispatcherSynchronizationContext for the
