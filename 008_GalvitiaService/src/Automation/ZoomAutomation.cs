@@ -239,13 +239,13 @@ namespace Galvitia.Service.Automation
 
                 // The share request names the primary screen's device, not the monitorIndex
                 // argument, so the primary monitor is the one toggled.
-                var interopAllScreens = ScreenHelper.EnumScreenDefinitions()
+                var primaryScreen = ScreenHelper.EnumScreenDefinitions()
                     .FirstOrDefault(s => s.IsPrimary);
 
                 var response = await pipeClient.SendPipeClientRequestAsync(new PipeClientRequest
                 {
                     RequestKey = "ToggleMonitorShare",
-                    RequestData = new { MonitorId = interopAllScreens.DeviceName, Value = activate },
+                    RequestData = new { MonitorId = primaryScreen.DeviceName, Value = activate },
                     AttendResponse = true
                 }, timeout: TimeSpan.FromSeconds(2));
 
