@@ -286,7 +286,7 @@ namespace Galvitia.Service.Automation
         {
             string subject = meeting?.Title ?? VersionPropertiesDefinition.Instance.InstantMeetingString;
             // Without a meeting or attendees, null is passed as the attendee list.
-            var attendees = meeting?.Attendees?.Select(a => a.Email)?.ToList() ?? null;
+            var attendees = meeting?.Attendees?.Select(a => a.Email)?.ToList();
 
             calendarService.CreateZoomInstantMeeting(subject, durationInMinutes, attendees, (onlineMeetingUrl, zoomMeetingId) =>
             {
