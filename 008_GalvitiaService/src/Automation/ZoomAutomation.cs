@@ -827,10 +827,10 @@ namespace Galvitia.Service.Automation
                             }
                             break;
                         case "MeetingStatusChanged":
-                            var status2 = (string)evt.EventData ?? "";
+                            var meetingStatus = (string)evt.EventData ?? "";
                             // Only the ended status closes the meeting, and the waiting-room list
                             // is emptied so the next meeting starts with no attendees.
-                            if (status2 == "MEETING_STATUS_ENDED")
+                            if (meetingStatus == "MEETING_STATUS_ENDED")
                             {
                                 MeetingClosedEvent?.Invoke(this, EventArgs.Empty);
                                 attendeeUsers.Clear();
