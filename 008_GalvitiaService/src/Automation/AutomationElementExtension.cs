@@ -73,8 +73,8 @@ namespace Galvitia.Service.Automation
             var win = (Interop.IServiceProvider)Marshal.GetTypedObjectForIUnknown(pServiceProvider, typeof(Accessibility.IAccessible));
 
             IntPtr iaccess = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(IntPtr)));
-            Guid ia = new Guid(0xE89F726Eu, 0xC4F4, 0x4c19, 0xbb, 0x19, 0xb6, 0x47, 0xD7, 0xFA, 0x84, 0x78);  // IID_IAccessible2
-            win.QueryService(ref ia, ref ia, out iaccess);
+            Guid IID_IAccessible2 = new Guid(0xE89F726Eu, 0xC4F4, 0x4c19, 0xbb, 0x19, 0xb6, 0x47, 0xD7, 0xFA, 0x84, 0x78);
+            win.QueryService(ref IID_IAccessible2, ref IID_IAccessible2, out iaccess);
 
             // Only the service provider wrapper and the window object are released here.
             Marshal.FinalReleaseComObject(win);
