@@ -192,15 +192,15 @@ namespace Galvitia.Service.Automation
         {
             if (element != null && element.TryGetCurrentPattern(TogglePattern.Pattern, out var pattern))
             {
-                var tto = pattern as TogglePattern;
-                if (tto.Current.ToggleState == ToggleState.On && !activate)
+                var togglePattern = pattern as TogglePattern;
+                if (togglePattern.Current.ToggleState == ToggleState.On && !activate)
                 {
-                    tto.Toggle();
+                    togglePattern.Toggle();
                     return true;
                 }
-                else if (tto.Current.ToggleState == ToggleState.Off && activate)
+                else if (togglePattern.Current.ToggleState == ToggleState.Off && activate)
                 {
-                    tto.Toggle();
+                    togglePattern.Toggle();
                     return true;
                 }
             }
