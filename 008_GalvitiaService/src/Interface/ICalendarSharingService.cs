@@ -43,7 +43,7 @@ namespace Galvitia.Service.Interface
         /// Teams and Zoom take participant ids, while Webex and Google Meet take email addresses.
         /// </summary>
         void CreateTeamsInstantMeeting(DateTime startDate, DateTime endDate, string subject, List<string> participantsId, Action<string, string> callback);
-        void AddTeamsParticipants(List<State.AttendeeState> participants, string meetUrl, Action<bool> callback);
+        void AddTeamsParticipants(List<State.AttendeeState> participants, string meetingId, Action<bool> callback);
 
         void SetupZoomManager(ZoomManager zoomManager);
         List<SearchUserData> SearchZoomParticipant(string search);
