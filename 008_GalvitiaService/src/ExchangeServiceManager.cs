@@ -384,11 +384,11 @@ namespace Galvitia.Service
 
             // The body is requested as text, so the URL search below works on plain text and not
             // on HTML.
-            var ca = Appointment.Bind(ExchangeService, appt.Id, new PropertySet(BasePropertySet.FirstClassProperties, AppointmentSchema.RequiredAttendees, AppointmentSchema.OptionalAttendees, ItemSchema.NormalizedBody, ItemSchema.TextBody, ItemSchema.Attachments, ItemSchema.HasAttachments) { RequestedBodyType = BodyType.Text });
+            var fullAppointment = Appointment.Bind(ExchangeService, appt.Id, new PropertySet(BasePropertySet.FirstClassProperties, AppointmentSchema.RequiredAttendees, AppointmentSchema.OptionalAttendees, ItemSchema.NormalizedBody, ItemSchema.TextBody, ItemSchema.Attachments, ItemSchema.HasAttachments) { RequestedBodyType = BodyType.Text });
 
             IList<MeetingRequestParticipant> participants = new List<MeetingRequestParticipant>();
 
-            foreach (var requiredAttendee in ca.RequiredAttendees)
+            foreach (var requiredAttendee in fullAppointment.RequiredAttendees)
             {
                 participants.Add(new MeetingRequestParticipant
                 {
@@ -398,7 +398,7 @@ namespace Galvitia.Service
                 });
             }
 
-            foreach (var optionalAttendee in ca.OptionalAttendees)
+            foreach (var optionalAttendee in fullAppointment.OptionalAttendees)
             {
                 participants.Add(new MeetingRequestParticipant
                 {
@@ -417,9 +417,9 @@ namespace Galvitia.Service
             {
                 if (string.Equals(roomAppointment.Organizer.Email, ServiceAccount.UserName, StringComparison.OrdinalIgnoreCase))
                 {
-                    roomAppointment.BodyText = (string)ca.Body;
-                    roomAppointment.HasAttachments = ca.HasAttachments;
-                    roomAppointment.AttachmentsItemId = ca.Id.UniqueId;
+                    roomAppointment.BodyText = (string)fullAppointment.Body;
+                    roomAppointment.HasAttachments = fullAppointment.HasAttachments;
+                    roomAppointment.AttachmentsItemId = fullAppointment.Id.UniqueId;
                 }
                 else
                 {
@@ -428,7 +428,7 @@ namespace Galvitia.Service
                     {
                         if (tuple.Item1 == null)
                         {
-                            roomAppointment.BodyText = ca.TextBody;
+                            roomAppointment.BodyText = fullAppointment.TextBody;
                         }
                         else
                         {
