@@ -417,7 +417,7 @@ namespace Galvitia.Service
             {
                 if (string.Equals(roomAppointment.Organizer.Email, ServiceAccount.UserName, StringComparison.OrdinalIgnoreCase))
                 {
-                    roomAppointment.BodyText = (string)fullAppointment.Body;
+                    roomAppointment.BodyText = fullAppointment.Body;
                     roomAppointment.HasAttachments = fullAppointment.HasAttachments;
                     roomAppointment.AttachmentsItemId = fullAppointment.Id.UniqueId;
                 }
