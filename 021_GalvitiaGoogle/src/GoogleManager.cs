@@ -194,9 +194,9 @@ namespace Galvitia.Google
             _calendarService = null;
             _peopleService = null;
 
-            var cookiePath = Path.Combine(_cachePath, "GoogleLocal.cache");
-            if (File.Exists(cookiePath))
-                File.Delete(cookiePath);
+            var cacheFilePath = Path.Combine(_cachePath, "GoogleLocal.cache");
+            if (File.Exists(cacheFilePath))
+                File.Delete(cacheFilePath);
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace Galvitia.Service.Cloud
         string redirectUri = "http://127.0.0.1:8728/";
         public string Name { get; } = "DropBox";
         ServiceToken lastToken = null;
-        static string cookieFilePath = null;
+        static string tokenCacheFilePath = null;
         CancellationTokenSource connectionCTS;
         CancellationTokenSource loadCTS;
         static string dropBoxAppName = "Whiteboard";
@@ -46,7 +46,7 @@ namespace Galvitia.Service.Cloud
 
         static DropBoxService()
         {
-            cookieFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), dropBoxAppName, "dropbox_credentials.data");
+            tokenCacheFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), dropBoxAppName, "dropbox_credentials.data");
         }
 
         public event EventHandler IsConnectedChanged;
@@ -273,7 +273,7 @@ namespace Galvitia.Service.Cloud
 
         public static void ClearAllData()
         {
-            FileUtils.TryDeleteAsync(cookieFilePath).Forget(true);
+            FileUtils.TryDeleteAsync(tokenCacheFilePath).Forget(true);
         }
 
         public async Task<bool> TryConnectAsync(bool onlySilent = false)
@@ -355,9 +355,9 @@ namespace Galvitia.Service.Cloud
 
             try
             {
-                if (File.Exists(cookieFilePath))
+                if (File.Exists(tokenCacheFilePath))
                 {
-                    this.lastToken = FileUtils.ReadFrom<ServiceToken>(cookieFilePath);
+                    this.lastToken = FileUtils.ReadFrom<ServiceToken>(tokenCacheFilePath);
                     this.DBClient = CreateDropBoxClient(this.lastToken.AccessToken);
                 }
             }
@@ -396,7 +396,7 @@ namespace Galvitia.Service.Cloud
                             AccessToken = result.AccessToken,
                             ExpiresOn = DateTimeOffset.MaxValue,
                         };
-                        FileUtils.WriteTo<ServiceToken>(cookieFilePath, this.lastToken);
+                        FileUtils.WriteTo<ServiceToken>(tokenCacheFilePath, this.lastToken);
 
                         this.DBClient = CreateDropBoxClient(this.lastToken.AccessToken);
                     }
@@ -473,8 +473,8 @@ namespace Galvitia.Service.Cloud
         {
             this.lastToken = null;
             return Task.Run(() => {
-                if (File.Exists(cookieFilePath))
-                    File.Delete(cookieFilePath);
+                if (File.Exists(tokenCacheFilePath))
+                    File.Delete(tokenCacheFilePath);
             });
         }
 

@@ -29,7 +29,7 @@ namespace Galvitia.Service.Cloud
         public static O365Service Default => defaultInstance.Value;
         private string[] scopes = new string[] { "Files.ReadWrite.All", "User.Read" };
 
-        private static string cookieFilePath = null;
+        private static string tokenCacheFilePath = null;
 
         private ServiceToken lastToken;
         private CancellationTokenSource connectionCTS;
@@ -55,7 +55,7 @@ namespace Galvitia.Service.Cloud
 
         static O365Service()
         {
-            cookieFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), appName, "o365_credentials.data");
+            tokenCacheFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), appName, "o365_credentials.data");
         }
 
         public event EventHandler UserChanged;
@@ -310,7 +310,7 @@ namespace Galvitia.Service.Cloud
         }
         public static void ClearAllData()
         {
-            FileUtils.TryDeleteAsync(cookieFilePath).Forget(true);
+            FileUtils.TryDeleteAsync(tokenCacheFilePath).Forget(true);
         }
         public async Task<bool> TryConnectAsync(bool onlySilent = false)
         {
@@ -487,8 +487,8 @@ namespace Galvitia.Service.Cloud
             {
                 // The cache file is decrypted with the current user's data protection scope, so
                 // another user's file cannot be read here; any failure leaves the cache empty.
-                if (File.Exists(cookieFilePath))
-                    args.TokenCache.DeserializeMsalV3(System.Security.Cryptography.ProtectedData.Unprotect(FileUtils.ReadAllBytes(cookieFilePath), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+                if (File.Exists(tokenCacheFilePath))
+                    args.TokenCache.DeserializeMsalV3(System.Security.Cryptography.ProtectedData.Unprotect(FileUtils.ReadAllBytes(tokenCacheFilePath), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
             }
             catch { }
         }
@@ -499,7 +499,7 @@ namespace Galvitia.Service.Cloud
                 // The file is rewritten only when the cache changed, avoiding a write on every
                 // token read.
                 if (args.HasStateChanged)
-                    FileUtils.WriteAllBytes(cookieFilePath, System.Security.Cryptography.ProtectedData.Protect(args.TokenCache.SerializeMsalV3(), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+                    FileUtils.WriteAllBytes(tokenCacheFilePath, System.Security.Cryptography.ProtectedData.Protect(args.TokenCache.SerializeMsalV3(), null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
             }
             catch { }
         }
