@@ -704,7 +704,7 @@ namespace Galvitia.Service.Cloud
 
             
             // Folders are listed before files; items that are neither folder nor file are skipped.
-            return lisFolders.ConvertAll<ADManagerItem>((item) => (ADManagerItem)item).Concat(lisFiles.ConvertAll<ADManagerItem>((item) => (ADManagerItem)item)).ToList();
+            return lisFolders.ConvertAll<ADManagerItem>((item) => item).Concat(lisFiles.ConvertAll<ADManagerItem>((item) => item)).ToList();
         }
         private async Task<ADUser> GetMe(bool onlySilent = false, CancellationToken cancel = default)
         {
@@ -772,7 +772,7 @@ namespace Galvitia.Service.Cloud
                 }
             }
             // Same order as the drive listing: folders first, then files.
-            return lisFolders.ConvertAll<ADManagerItem>((item) => (ADManagerItem)item).Concat(lisFiles.ConvertAll<ADManagerItem>((item) => (ADManagerItem)item)).ToList();
+            return lisFolders.ConvertAll<ADManagerItem>((item) => item).Concat(lisFiles.ConvertAll<ADManagerItem>((item) => item)).ToList();
         }
     }
 
