@@ -557,7 +557,6 @@ namespace Galvitia.Service.Cloud
                                 {
                                     BitmapFrame teamsBitmapFrame = BitmapFrame.Create(new Uri(
                                                                                     $"pack://application:,,,/Velvevo;component/Images/teams-folder-icon.png"));
-                                    var teamsFolderSize = new System.Windows.Size(teamsBitmapFrame.PixelWidth, teamsBitmapFrame.PixelHeight);
                                     item.Icon = teamsBitmapFrame;
                                 }
                                 else
