@@ -625,8 +625,7 @@ namespace Galvitia.Service.Cloud
             var token = await GetTokenAsync(false, cancel);
             string url = "https://graph.microsoft.com/v1.0/me/drive";
             var result = await GetHttpResponseAsync(url, token.AccessToken, cancel);
-            var drive = JsonConvert.DeserializeObject<ADManagerDrive>(result);
-            return drive;
+            return JsonConvert.DeserializeObject<ADManagerDrive>(result);
         }
 
         private async Task<List<ADManagerItem>> GetJoinedTeamsListAsync(CancellationToken cancel = default)
@@ -644,8 +643,7 @@ namespace Galvitia.Service.Cloud
             var token = await GetTokenAsync(false, cancel);
             string url = "https://graph.microsoft.com/v1.0/groups/" + team.Id + "/drive";
             var result = await GetHttpResponseAsync(url, token.AccessToken, cancel);
-            var drive = JsonConvert.DeserializeObject<ADManagerDrive>(result);
-            return drive;
+            return JsonConvert.DeserializeObject<ADManagerDrive>(result);
         }       
 
         private async Task<List<ADManagerItem>> GetDriveContent(string driveId, CancellationToken cancel = default)
@@ -712,8 +710,7 @@ namespace Galvitia.Service.Cloud
                 throw new Exception("Token is null");
             string url = "https://graph.microsoft.com/v1.0/me/";
             var result = await GetHttpResponseAsync(url, token.AccessToken, cancel);           
-            var me = JsonConvert.DeserializeObject<ADUser>(result);
-            return me;
+            return JsonConvert.DeserializeObject<ADUser>(result);
         }
         private class O365DownloadUrl
         {
