@@ -211,13 +211,11 @@ namespace Galvitia.Google
                 try
                 {
                     var userinfo = await GoogleUser.Userinfo.Get().ExecuteAsync(cancelToken);
-                    var accountData = new UserInfo
+                    return new UserInfo
                     {
                         Email = userinfo.Email,
                         AccessToken = userCredential.Token?.AccessToken,
                     };
-
-                    return accountData;
                 }
                 catch (TokenResponseException)
                 {
@@ -524,15 +522,13 @@ namespace Galvitia.Google
             if (contacs.Results != null)
                 result.AddRange(contacs.Results.Select(r => r.Person));
 
-            var returnResult = result
+            return result
                 .Select(p => new ContactData
                 {
                     DisplayName = p.Names?.FirstOrDefault()?.DisplayName,
                     Emails = p.EmailAddresses?.Select(e => e.Value).ToArray() ?? new string[0]
                 })
                 .ToList();
-
-            return returnResult;
         }
 
         /// <summary>
