@@ -56,7 +56,7 @@ namespace Galvitia.VC.Webex.Services
         public async Task<Meeting> GetMeetingFromLink(string userAccessToken, Uri link, int timeoutInSeconds = 120,
             CancellationToken cancellation = default(CancellationToken))
         {
-            var client = new RestClient($"https://webexapis.com/v1/meetings?weblink={HttpUtility.UrlEncode(link.ToString())}");
+            var client = new RestClient($"{_apiMeetingsUrl}?weblink={HttpUtility.UrlEncode(link.ToString())}");
             client.Timeout = timeoutInSeconds * 1000;
             var request = new RestRequest(Method.GET);
             request.AddHeader("Authorization", "Bearer " + userAccessToken);
