@@ -92,7 +92,7 @@ namespace Galvitia.VC.Webex.Services
             DateTime endTime, List<string> participantsEmail, int timeoutInSeconds = 120,
             CancellationToken cancellation = default(CancellationToken))
         {
-            var client = new RestClient(_apiMeetingsUrl ?? "");
+            var client = new RestClient(_apiMeetingsUrl);
             client.Timeout = timeoutInSeconds * 1000;
             var request = new RestRequest(Method.POST);
             request.AddHeader("Authorization", "Bearer " + userAccessToken);
