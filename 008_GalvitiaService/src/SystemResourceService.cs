@@ -270,22 +270,22 @@ namespace Galvitia.Service
                 SecurityIdentifier sid = new SecurityIdentifier(userSid);
                 string username = sid.Translate(typeof(NTAccount)).ToString();
 
-                LogonTrigger tslogon = (LogonTrigger)Trigger.CreateTrigger(TaskTriggerType.Logon);
-                tslogon.UserId = username;
-                tslogon.Delay = delay;
+                LogonTrigger logonTrigger = (LogonTrigger)Trigger.CreateTrigger(TaskTriggerType.Logon);
+                logonTrigger.UserId = username;
+                logonTrigger.Delay = delay;
 
-                ExecAction a = (ExecAction)global::Microsoft.Win32.TaskScheduler.Action.CreateAction(TaskActionType.Execute);
-                a.Path = pathToExecute;
+                ExecAction action = (ExecAction)global::Microsoft.Win32.TaskScheduler.Action.CreateAction(TaskActionType.Execute);
+                action.Path = pathToExecute;
 
-                global::Microsoft.Win32.TaskScheduler.Task t = TaskService.Instance.AddTask(name,
-                    tslogon,
-                    a,
+                global::Microsoft.Win32.TaskScheduler.Task task = TaskService.Instance.AddTask(name,
+                    logonTrigger,
+                    action,
                     username,
                     null,
                     TaskLogonType.InteractiveToken);
 
-                t.Definition.Principal.RunLevel = TaskRunLevel.Highest;
-                t.RegisterChanges();
+                task.Definition.Principal.RunLevel = TaskRunLevel.Highest;
+                task.RegisterChanges();
             }
             catch (Exception ex)
             {
@@ -771,9 +771,9 @@ namespace Galvitia.Service
 
         public void SetCursorOnPrimaryScreen()
         {
-            var rect = Screen.PrimaryScreen;
-            int x = (int)((rect.WorkingArea.Width - rect.WorkingArea.Left) / 2);
-            int y = (int)((rect.WorkingArea.Height - rect.WorkingArea.Top) / 2);
+            var primaryScreen = Screen.PrimaryScreen;
+            int x = (int)((primaryScreen.WorkingArea.Width - primaryScreen.WorkingArea.Left) / 2);
+            int y = (int)((primaryScreen.WorkingArea.Height - primaryScreen.WorkingArea.Top) / 2);
             Cursor.Position = new System.Drawing.Point(x, y);
         }
 
