@@ -772,8 +772,8 @@ namespace Galvitia.Service
         public void SetCursorOnPrimaryScreen()
         {
             var primaryScreen = Screen.PrimaryScreen;
-            int x = (int)((primaryScreen.WorkingArea.Width - primaryScreen.WorkingArea.Left) / 2);
-            int y = (int)((primaryScreen.WorkingArea.Height - primaryScreen.WorkingArea.Top) / 2);
+            int x = (primaryScreen.WorkingArea.Width - primaryScreen.WorkingArea.Left) / 2;
+            int y = (primaryScreen.WorkingArea.Height - primaryScreen.WorkingArea.Top) / 2;
             Cursor.Position = new System.Drawing.Point(x, y);
         }
 
