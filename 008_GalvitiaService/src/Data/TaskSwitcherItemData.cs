@@ -57,11 +57,7 @@ namespace Galvitia.Service.Data
             // otherwise _thumbHandle stays zero and every thumbnail update is skipped.
             if (_ownerWindow != null && ownerWindowHandle != IntPtr.Zero)
             {
-                IntPtr temp;
-
-                Interop.DwmRegisterThumbnail(ownerWindowHandle, window.Handle, out temp);
-
-                _thumbHandle = temp;
+                Interop.DwmRegisterThumbnail(ownerWindowHandle, window.Handle, out _thumbHandle);
             }
         }
         public override string ToString()
