@@ -57,9 +57,9 @@ namespace Galvitia.Service.Helper
             return SplitTo<T>(value, "", trim);
         }
 
-        public static bool Contains(this string source, string cont, StringComparison compare)
+        public static bool Contains(this string source, string value, StringComparison compare)
         {
-            return source.IndexOf(cont, compare) >= 0;
+            return source.IndexOf(value, compare) >= 0;
         }
 
         public static string FirstLetterToUpperCase(this string s)
@@ -70,9 +70,9 @@ namespace Galvitia.Service.Helper
             }
 
             // Only the first character is upper-cased; the rest is left unchanged.
-            var a = s.ToCharArray();
-            a[0] = char.ToUpper(a[0]);
-            return new string(a);
+            var chars = s.ToCharArray();
+            chars[0] = char.ToUpper(chars[0]);
+            return new string(chars);
         }
     }
 }
