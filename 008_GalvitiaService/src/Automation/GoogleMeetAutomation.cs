@@ -229,11 +229,11 @@ namespace Galvitia.Service.Automation
                 return;
             }
 
-            var s = new ShareStatus();
-            s.Activate = activate;
-            s.OnComplete = onComplete;
+            var status = new ShareStatus();
+            status.Activate = activate;
+            status.OnComplete = onComplete;
 
-            PressShareButtonInternal(s);
+            PressShareButtonInternal(status);
         }
 
         public void CloseWindows()
