@@ -182,10 +182,10 @@ namespace Galvitia.Service
 
                         Logger.Warn("Personal calendar (Google): " + errorDesc);
                     }
-                    else if (ex is ServiceException seE)
+                    else if (ex is ServiceException serviceException)
                     {
-                        errorDesc = seE.Error?.Message;
-                        Logger.Warn("Personal calendar (Office 365): " + seE.Error?.Message);
+                        errorDesc = serviceException.Error?.Message;
+                        Logger.Warn("Personal calendar (Office 365): " + serviceException.Error?.Message);
                     }
                 }
 
