@@ -304,9 +304,9 @@ namespace Galvitia.Service.Helper
                 
                 // Format: PXB is the non-black pixel count, each figure is joined by '$', and
                 // means use three decimals. Note that LUM prints the saturation mean.
-                return String.Format($"PXB:{statistics.PixelsCountWithoutBlack}" +
+                return $"PXB:{statistics.PixelsCountWithoutBlack}" +
                         $"$SAT:{statisticsHSL.Saturation.Mean.ToString("N3", ci)}$LUM:{statisticsHSL.Saturation.Mean.ToString("N3", ci)}" +
-                        $"$R:{statistics.Red.Mean.ToString("N3", ci)}$G:{statistics.Green.Mean.ToString("N3", ci)}$B:{statistics.Blue.Mean.ToString("N3", ci)}");
+                        $"$R:{statistics.Red.Mean.ToString("N3", ci)}$G:{statistics.Green.Mean.ToString("N3", ci)}$B:{statistics.Blue.Mean.ToString("N3", ci)}";
             }
             return null;
 
