@@ -101,7 +101,7 @@ namespace Prompt
             int value = (int)ToolsLibraries.Win32.GetWindowLong(handle, ToolsLibraries.Win32.GWL_EXSTYLE);
             // WS_EX_TOOLWINDOW keeps these windows off the taskbar and Alt+Tab, so one notice per
             // monitor does not add several task entries.
-            value |= 0x80; // WS_EX_TOOLWINDOW
+            value |= ToolsLibraries.Win32.WS_EX_TOOLWINDOW;
             ToolsLibraries.Win32.SetWindowLong(handle, ToolsLibraries.Win32.GWL_EXSTYLE, (IntPtr)value);
 
             if (_openScreen != null)
