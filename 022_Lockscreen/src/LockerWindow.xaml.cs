@@ -58,7 +58,7 @@ namespace Lockscreen
             // タスクバーからボタンを消す
             int exStyle = (int)Win32.GetWindowLong(myWindowHandle, Win32.GWL_EXSTYLE);
             // WS_EX_TOOLWINDOW keeps the window off the taskbar and out of Alt+Tab.
-            exStyle |= (int)Win32.WS_EX_TOOLWINDOW;
+            exStyle |= Win32.WS_EX_TOOLWINDOW;
             Win32.SetWindowLong(myWindowHandle, Win32.GWL_EXSTYLE, (IntPtr)exStyle);
 
             if (this._openScreen != null)
