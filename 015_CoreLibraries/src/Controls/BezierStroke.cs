@@ -54,22 +54,22 @@ namespace CoreLibraries.Controls
 
                 // Sum of the absolute X and Y differences between the curve ends decides the
                 // sample count. Example: p1 (0,0) and p5 (6,3) give 9, so 8 segments and 9 points.
-                double deltaX = System.Math.Abs(p1.X - p5.X) + System.Math.Abs(p1.Y - p5.Y);
+                double distance = System.Math.Abs(p1.X - p5.X) + System.Math.Abs(p1.Y - p5.Y);
                 int pointCount = 0;//点数
 
-                if (deltaX > 20)
+                if (distance > 20)
                 {
                     pointCount = 20;
                 }
-                else if (deltaX > 10)
+                else if (distance > 10)
                 {
                     pointCount = 12;
                 }
-                else if (deltaX > 4)
+                else if (distance > 4)
                 {
                     pointCount = 8;
                 }
-                else if (deltaX > 2)
+                else if (distance > 2)
                 {
                     pointCount = 4;
                 }

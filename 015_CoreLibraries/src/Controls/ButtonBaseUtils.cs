@@ -15,7 +15,7 @@ namespace CoreLibraries.Controls
         /// </summary>
         public static void RegisterIsPressedOnTouch(ButtonBase element)
         {
-            var dp = element.GetType().GetProperty("IsPressed");
+            var isPressedProperty = element.GetType().GetProperty("IsPressed");
 
             element.PreviewTouchDown += (sx, ex) =>
             {
@@ -27,7 +27,7 @@ namespace CoreLibraries.Controls
 
                 // Set before the handlers are attached; if a touch never lifts and the element
                 // never unloads, the button stays pressed.
-                dp.SetValue(element, true);
+                isPressedProperty.SetValue(element, true);
 
                 EventHandler<TouchEventArgs> previewTouchUp = (sx2, ex2) =>
                 {
@@ -46,7 +46,7 @@ namespace CoreLibraries.Controls
                 {                  
                     window.PreviewTouchUp -= previewTouchUp;
                     element.Unloaded -= unloaded;
-                    dp.SetValue(element, false);
+                    isPressedProperty.SetValue(element, false);
                 };
             };
         }

@@ -26,8 +26,8 @@ namespace CoreLibraries.Controls
         }
         private static void OnIsDropDownOpenChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
-            var sndr = o as DropDownListEx;
-            sndr?.OnIsDropDownOpenChanged((bool)e.OldValue, (bool)e.NewValue);
+            var dropDownList = o as DropDownListEx;
+            dropDownList?.OnIsDropDownOpenChanged((bool)e.OldValue, (bool)e.NewValue);
         }
         protected virtual void OnIsDropDownOpenChanged(bool oldValue, bool newValue)
         {
@@ -242,8 +242,8 @@ namespace CoreLibraries.Controls
 
         protected void Control_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            var sndr = e.OriginalSource as FrameworkElement;
-            if (sndr != null && sndr.Name == "ArrowCnt")
+            var originalSource = e.OriginalSource as FrameworkElement;
+            if (originalSource != null && originalSource.Name == "ArrowCnt")
             {
                 IsDropDownOpen = !IsDropDownOpen;
                 // Clears the pending tap so Tap does not toggle the list a second time for the

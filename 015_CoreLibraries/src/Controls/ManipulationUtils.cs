@@ -151,7 +151,7 @@ namespace CoreLibraries.Controls
             double minZoomFactor = default;
             double maxZoomFactor = default;
             bool outboundInertiaStarted = false;
-            Transformation2D startD2D = null;
+            Transformation2D startTransformation = null;
             DateTime startGesture = DateTime.MinValue;
             // A change inside the options object rebinds from scratch, which picks up new modes
             // and limits on the next gesture.
@@ -182,10 +182,10 @@ namespace CoreLibraries.Controls
                     e.IsSingleTouchEnabled = true;
                     e.Mode = ManipulationModes.All;
                     e.ManipulationContainer = elementContainer;
-                    // startMatrix accumulates every delta of this gesture; startD2D keeps the
+                    // startMatrix accumulates every delta of this gesture; startTransformation keeps the
                     // untouched start for the quick-flick reset.
                     startMatrix = element.RenderTransform.Value;
-                    startD2D = (Transformation2D)startMatrix;
+                    startTransformation = (Transformation2D)startMatrix;
                     startGesture = DateTime.Now;
                     outboundInertiaStarted = false;
                     // Zoom limits are scale factors relative to the unscaled size: MinZoomSize
@@ -253,10 +253,10 @@ namespace CoreLibraries.Controls
                             rotationAngle -= 360;
                         while (rotationAngle < -180)
                             rotationAngle += 360;
-                        var tempDistance = elementCenter.GetDistance(lastOriginPoint);
+                        var distanceFromCenter = elementCenter.GetDistance(lastOriginPoint);
                         // Near the centre the angle swings wildly with tiny moves, so within 10
                         // pixels no rotation is applied.
-                        if (tempDistance < 10)
+                        if (distanceFromCenter < 10)
                         {
                             rotationAngle = 0;
                         }
@@ -266,7 +266,7 @@ namespace CoreLibraries.Controls
                             // diagonal, so a finger half way out turns the element a quarter as
                             // fast; the result is capped at 6 degrees per delta.
                             var hypotenuse = 0.5 * rect.TopLeft.GetDistance(rect.BottomRight);
-                            rotationAngle *= (tempDistance * tempDistance) / (hypotenuse * hypotenuse);
+                            rotationAngle *= (distanceFromCenter * distanceFromCenter) / (hypotenuse * hypotenuse);
                             rotationAngle = rotationAngle.AbsoluteLimit(6);
                         }
                         startMatrix.RotateAt(rotationAngle, manOrigin.X, manOrigin.Y);
@@ -282,7 +282,7 @@ namespace CoreLibraries.Controls
                 changed = !Equals((Transformation2D)startMatrix, startFromMatrix);
                 if (changed)
                 {
-                    Size containerSize = new Size(element.ActualWidth, element.ActualHeight);
+                    Size elementSize = new Size(element.ActualWidth, element.ActualHeight);
                     Size panelSize = new Size(panel.ActualWidth, panel.ActualHeight);
                     var endGesture = DateTime.Now;
                     if (e.IsInertial && options.DisableInertia)
@@ -291,7 +291,7 @@ namespace CoreLibraries.Controls
                     }
                     else if (e.IsInertial && (endGesture - startGesture).TotalMilliseconds < 150)
                     {
-                        startMatrix = (Matrix)startD2D;
+                        startMatrix = (Matrix)startTransformation;
                         (element.RenderTransform as MatrixTransform).Matrix = startMatrix;
                         e.Complete();
                     }
@@ -307,9 +307,9 @@ namespace CoreLibraries.Controls
                     }
                     else if (options.LimitDragInBounds || (e.IsInertial && options.LimitInertiaInBounds))
                     {
-                        // containerSize here holds the element's own size, as BringMatrixInBounds
+                        // elementSize here holds the element's own size, as BringMatrixInBounds
                         // expects.
-                        BringMatrixInBounds(options.BoundingMode, ref startMatrix, containerSize, panelSize, options.BoundingPadding);
+                        BringMatrixInBounds(options.BoundingMode, ref startMatrix, elementSize, panelSize, options.BoundingPadding);
                     }
                     if (options.AnimationTime == 0)
                         (element.RenderTransform as MatrixTransform).Matrix = startMatrix;
@@ -495,9 +495,9 @@ namespace CoreLibraries.Controls
         public static Point GetOffsetForRepositioningInside(RectangleGeometry elementGeometry, Rect boundingRect)
         {
             RectangleGeometry containerGeometry = new RectangleGeometry(boundingRect);
-            bool b1 = containerGeometry.FillContainsWithDetail(elementGeometry) == IntersectionDetail.FullyContains;
-            bool b2 = elementGeometry.FillContainsWithDetail(containerGeometry) == IntersectionDetail.FullyContains;
-            if (!b1 && !b2)
+            bool containerHoldsElement = containerGeometry.FillContainsWithDetail(elementGeometry) == IntersectionDetail.FullyContains;
+            bool elementHoldsContainer = elementGeometry.FillContainsWithDetail(containerGeometry) == IntersectionDetail.FullyContains;
+            if (!containerHoldsElement && !elementHoldsContainer)
             {
                 var resultRect = elementGeometry.Bounds;
                 double offsetX = 0;

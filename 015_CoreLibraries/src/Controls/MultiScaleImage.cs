@@ -200,15 +200,15 @@ namespace CoreLibraries.Controls
                         // After the move, this waits up to 5000 ms, in 5 ms steps, for the first
                         // tile to show up. Success is decided only by whether level 0's 0_0 tile
                         // exists.
-                        var firstTileExists = 0;
-                        var lastWrittenDirectory = new FileInfo(FirstTilePath());
-                        while (!lastWrittenDirectory.Exists && firstTileExists < 5000)
+                        var waitedMs = 0;
+                        var firstTile = new FileInfo(FirstTilePath());
+                        while (!firstTile.Exists && waitedMs < 5000)
                         {
                             System.Threading.Thread.Sleep(5);
-                            firstTileExists += 5;
-                            lastWrittenDirectory.Refresh();
+                            waitedMs += 5;
+                            firstTile.Refresh();
                         }
-                        result = lastWrittenDirectory.Exists;
+                        result = firstTile.Exists;
                     }
                 }
             }

@@ -110,20 +110,20 @@ namespace CoreLibraries.Controls
 
             ApplyTemplate();
             UpdateLayout();
-            var matrix = (Transformation2D)RenderTransform.Value;
+            var transformation2D = (Transformation2D)RenderTransform.Value;
             double offsetX = 0;
             double offsetY = 0;
             var posString = Enum.GetName(typeof(PopupPosition), position);
 
             // Position names are read by suffix and prefix. For a 200x100 popup at scale 1,
             // CenterMiddle gives offsets of -100 and -50, putting its centre on the point.
-            if (posString.EndsWith("Middle", StringComparison.OrdinalIgnoreCase)) offsetY = -(ActualHeight / 2 * matrix.ScaleY);
-            else if (posString.EndsWith("Top", StringComparison.OrdinalIgnoreCase)) offsetY = -(ActualHeight * matrix.ScaleY);
+            if (posString.EndsWith("Middle", StringComparison.OrdinalIgnoreCase)) offsetY = -(ActualHeight / 2 * transformation2D.ScaleY);
+            else if (posString.EndsWith("Top", StringComparison.OrdinalIgnoreCase)) offsetY = -(ActualHeight * transformation2D.ScaleY);
 
             // Horizontal offsets use ScaleY as well as the vertical ones, so they match only when
             // the scale is uniform.
-            if (posString.StartsWith("Center", StringComparison.OrdinalIgnoreCase)) offsetX = -(ActualWidth / 2 * matrix.ScaleY);
-            else if (posString.StartsWith("Left", StringComparison.OrdinalIgnoreCase)) offsetX = -(ActualWidth * matrix.ScaleY);
+            if (posString.StartsWith("Center", StringComparison.OrdinalIgnoreCase)) offsetX = -(ActualWidth / 2 * transformation2D.ScaleY);
+            else if (posString.StartsWith("Left", StringComparison.OrdinalIgnoreCase)) offsetX = -(ActualWidth * transformation2D.ScaleY);
 
             if (offset != null)
             {
@@ -135,7 +135,7 @@ namespace CoreLibraries.Controls
             // units, then rotate the whole result about the point.
             var renderMatrix = new Matrix();
             renderMatrix.Translate(containerPoint.X, containerPoint.Y);
-            renderMatrix.ScaleAt(matrix.ScaleX, matrix.ScaleY, containerPoint.X, containerPoint.Y);
+            renderMatrix.ScaleAt(transformation2D.ScaleX, transformation2D.ScaleY, containerPoint.X, containerPoint.Y);
             renderMatrix.Translate(offsetX, offsetY);
             renderMatrix.RotateAt(rotation, containerPoint.X, containerPoint.Y);
 

@@ -132,8 +132,8 @@ namespace CoreLibraries.Controls {
                     data.MaxMovement = 0d;
                 }
                 else {
-                    var temp = Math.Abs(data.Point.GetDistance(pos));
-                    data.MaxMovement = Math.Max(data.MaxMovement, temp);
+                    var distance = Math.Abs(data.Point.GetDistance(pos));
+                    data.MaxMovement = Math.Max(data.MaxMovement, distance);
                 }
                 return data;
             }

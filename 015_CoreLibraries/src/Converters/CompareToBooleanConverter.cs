@@ -41,12 +41,12 @@ namespace CoreLibraries.Converters
             // parsed with en-US culture so that "." is always the decimal separator. Unparsable or
             // missing numbers become 0.
             var match = Regex.Match(Converter.ToString(parameter), @"([><=]+)\s*(.+)");
-            var numStr = Converter.ToDouble(match.Groups[2].Value, 0d, "en-US");
-            var method = match.Groups[1].Value;
+            var operand = Converter.ToDouble(match.Groups[2].Value, 0d, "en-US");
+            var op = match.Groups[1].Value;
 
             // The single-value form reuses the multi-value comparison, passing the operator as its
             // parameter.
-            return Convert(new[] { value, numStr }, targetType, method, culture);
+            return Convert(new[] { value, operand }, targetType, op, culture);
         }
 
         /// <summary>
@@ -83,25 +83,25 @@ namespace CoreLibraries.Converters
             if (values == null || values.Length != 2)
                 return Visibility.Collapsed;
 
-            var method = Converter.ToString(parameter).Trim();
+            var op = Converter.ToString(parameter).Trim();
             var number = Converter.ToDouble(values[0]);
-            var numStr = Converter.ToDouble(values[1]);
+            var operand = Converter.ToDouble(values[1]);
 
-            if (method == ">=")
-                return number >= numStr;
+            if (op == ">=")
+                return number >= operand;
 
-            if (method == "<=")
-                return number <= numStr;
+            if (op == "<=")
+                return number <= operand;
 
-            if (method == "<")
-                return number < numStr;
+            if (op == "<")
+                return number < operand;
 
-            if (method == ">")
-                return number > numStr;
+            if (op == ">")
+                return number > operand;
 
             // Any operator not listed, including "=" and an empty string, falls through to exact
             // equality.
-            return number == numStr;
+            return number == operand;
         }
 
         public Object[] ConvertBack(Object value, Type[] targetTypes, Object parameter, System.Globalization.CultureInfo culture)

@@ -511,21 +511,21 @@ namespace CoreLibraries.Extensions
 		{
 			if (obj == null) return null;
 
-			StringBuilder xfdesigner = new StringBuilder();
-			XmlWriterSettings xfdesignersettings = new XmlWriterSettings();
-			xfdesignersettings.Indent = true;
-			xfdesignersettings.ConformanceLevel = ConformanceLevel.Fragment;
-			xfdesignersettings.OmitXmlDeclaration = true;
-			xfdesignersettings.NamespaceHandling = NamespaceHandling.OmitDuplicates;
+			StringBuilder xaml = new StringBuilder();
+			XmlWriterSettings writerSettings = new XmlWriterSettings();
+			writerSettings.Indent = true;
+			writerSettings.ConformanceLevel = ConformanceLevel.Fragment;
+			writerSettings.OmitXmlDeclaration = true;
+			writerSettings.NamespaceHandling = NamespaceHandling.OmitDuplicates;
 
-			var xfdesigner_wrtier = XmlWriter.Create(xfdesigner, xfdesignersettings);
-			XamlDesignerSerializationManager dsm = new XamlDesignerSerializationManager(xfdesigner_wrtier);
+			var xmlWriter = XmlWriter.Create(xaml, writerSettings);
+			XamlDesignerSerializationManager serializationManager = new XamlDesignerSerializationManager(xmlWriter);
 			// Expression mode writes bindings as markup expressions instead of their current
 			// values, so the clone keeps its bindings.
-			dsm.XamlWriterMode = XamlWriterMode.Expression;
-			XamlWriter.Save(obj, dsm);
+			serializationManager.XamlWriterMode = XamlWriterMode.Expression;
+			XamlWriter.Save(obj, serializationManager);
 
-			var targetString = new StringReader(xfdesigner.ToString());
+			var targetString = new StringReader(xaml.ToString());
 			var targetReader = XmlReader.Create(targetString);
 			return (T)XamlReader.Load(targetReader);
 		}

@@ -99,10 +99,10 @@ namespace CoreLibraries.Extensions
         /// </summary>
         public static IEnumerable<InputDevice> GetManipulatorDevices(this InputEventArgs e)
         {
-            System.Reflection.FieldInfo rm = e.Device.GetType().GetField("_manipulators", AllBindingFlags);
-            if (rm != null)
+            System.Reflection.FieldInfo field = e.Device.GetType().GetField("_manipulators", AllBindingFlags);
+            if (field != null)
             {
-                var array = rm.GetValue(e.Device) as IList;
+                var array = field.GetValue(e.Device) as IList;
                 // Only the first manipulator is yielded, so with several fingers down only one
                 // position is used.
                 if (array != null && array.Count > 0 && array[0] is InputDevice device0)
@@ -110,12 +110,12 @@ namespace CoreLibraries.Extensions
             }
             // Also yields the manipulator that was just removed, so events raised as the last
             // finger lifts still have a device to report a position from.
-            rm = e.Device.GetType().GetField("_removedManipulator", AllBindingFlags);
-            if (rm != null)
+            field = e.Device.GetType().GetField("_removedManipulator", AllBindingFlags);
+            if (field != null)
             {
-                var array = rm.GetValue(e.Device) as InputDevice;
-                if (array != null)
-                    yield return array;
+                var removedDevice = field.GetValue(e.Device) as InputDevice;
+                if (removedDevice != null)
+                    yield return removedDevice;
             }
         }
 
@@ -272,7 +272,7 @@ namespace CoreLibraries.Extensions
                 if (parent is IDraggableControl control)
                     return control.CanDrag();
 
-                var parent2 = obj.FindRecursiveParent<DependencyObject>(el =>
+                var blockingParent = obj.FindRecursiveParent<DependencyObject>(el =>
                 {
                     // Controls that use the press themselves block a drag from starting.
                     if (el is ButtonBase || el is ToggleButton || el is Popup || el is Thumb || el is PasswordBox)
@@ -293,7 +293,7 @@ namespace CoreLibraries.Extensions
                     return false;
                 });
 
-                return parent2 == null;
+                return blockingParent == null;
             }
             return true;
         }
