@@ -61,7 +61,7 @@ namespace CoreLibraries.Controls
         public bool IsLoading
         {
             // Converts the stored value to bool before returning it.
-            get { return (bool)Convert.ToBoolean(GetValue(IsLoadingProperty)); }
+            get { return Convert.ToBoolean(GetValue(IsLoadingProperty)); }
             private set { SetValue(IsLoadingPropertyKey, value); }
         }
 

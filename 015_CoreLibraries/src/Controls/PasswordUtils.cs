@@ -44,7 +44,7 @@ namespace CoreLibraries.Controls
 
                 // IsUpdating is true only while PasswordChanged copies the box into the property.
                 // In that case the box already holds the value and is not reassigned.
-                if (!(bool)GetIsUpdating(passwordBox))
+                if (!GetIsUpdating(passwordBox))
                 {
                     passwordBox.Password = (string)e.NewValue;
                 }

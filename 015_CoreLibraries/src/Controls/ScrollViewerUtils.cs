@@ -8,7 +8,7 @@ public class ScrollViewerUtils
 {
     #region Vertical
     public static readonly DependencyProperty VerticalOffsetProperty =
-        DependencyProperty.RegisterAttached("VerticalOffset", typeof(double), typeof(ScrollViewerUtils), new PropertyMetadata(Convert.ToDouble(0), VerticalOffsetChanged));
+        DependencyProperty.RegisterAttached("VerticalOffset", typeof(double), typeof(ScrollViewerUtils), new PropertyMetadata(0d, VerticalOffsetChanged));
 
     public static void SetVerticalOffset(DependencyObject element, double value)
     {
@@ -30,7 +30,7 @@ public class ScrollViewerUtils
 
     #region Horizontal
     public static readonly DependencyProperty HorizontalOffsetProperty =
-        DependencyProperty.RegisterAttached("HorizontalOffset", typeof(double), typeof(ScrollViewerUtils), new PropertyMetadata(Convert.ToDouble(0), HorizontalOffsetChanged));
+        DependencyProperty.RegisterAttached("HorizontalOffset", typeof(double), typeof(ScrollViewerUtils), new PropertyMetadata(0d, HorizontalOffsetChanged));
 
     public static void SetHorizontalOffset(DependencyObject element, double value)
     {

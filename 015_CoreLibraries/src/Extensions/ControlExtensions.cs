@@ -430,7 +430,7 @@ namespace CoreLibraries.Extensions
 				// A negative position counts from the end: with 3 handlers, -1 gives 2, inserting
 				// before the last; -5 is clamped to 0.
 				if (position < 0)
-					position = Math.Max(0, (int)(items.Count + position));
+					position = Math.Max(0, items.Count + position);
 
 				// Positions past the end append, so 10 with 3 handlers inserts at index 3.
 				position = Math.Min(position, items.Count);

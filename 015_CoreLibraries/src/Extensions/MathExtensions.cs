@@ -425,8 +425,8 @@ namespace CoreLibraries.Extensions
             var sinTheta = Math.Sin(angleInRadians);
             return new Point
             {
-                X = (double)((cosTheta * (point.X - centerPoint.X) - sinTheta * (point.Y - centerPoint.Y) + centerPoint.X)),
-                Y = (double)((sinTheta * (point.X - centerPoint.X) + cosTheta * (point.Y - centerPoint.Y) + centerPoint.Y))
+                X = cosTheta * (point.X - centerPoint.X) - sinTheta * (point.Y - centerPoint.Y) + centerPoint.X,
+                Y = sinTheta * (point.X - centerPoint.X) + cosTheta * (point.Y - centerPoint.Y) + centerPoint.Y
             };
         }
 
