@@ -103,8 +103,7 @@ namespace CoreLibraries.Controls
                     points[i] = new StylusPoint(x, y, (float)pressureFactor);
                 }
 
-                StylusPointCollection stylusPointCollection = new StylusPointCollection(points);
-                return stylusPointCollection;
+                return new StylusPointCollection(points);
             }
         }
 

@@ -140,16 +140,14 @@ namespace CoreLibraries.Controls
 
         private bool IsTextValid(string text)
         {
-            bool b = false;
             if (!string.IsNullOrEmpty(RegExp))
             {
-                b = System.Text.RegularExpressions.Regex.IsMatch(text, RegExp);
+                return System.Text.RegularExpressions.Regex.IsMatch(text, RegExp);
             }
             else
             {
-                b = true;
+                return true;
             }
-            return b;
         }
 
         private string ModifiedText(string addText)

@@ -19,8 +19,7 @@ namespace CoreLibraries.Extensions
 
 			InvocationExpression body = Expression.Invoke(actionExpr);
 
-			var f = Expression.Lambda(eventInfo.EventHandlerType, body, eventParams).Compile();
-			return f;
+			return Expression.Lambda(eventInfo.EventHandlerType, body, eventParams).Compile();
 		}
 	}
 }

@@ -438,8 +438,7 @@ namespace CoreLibraries.Extensions
         /// <returns></returns>
         public static Double AngleFromPoint(this Point firstPoint, Point secondPoint)
         {
-            var x = Math.Round(Math.Atan2(secondPoint.Y - firstPoint.Y, secondPoint.X - firstPoint.X) * (180.0 / Math.PI), 2);
-            return x;
+            return Math.Round(Math.Atan2(secondPoint.Y - firstPoint.Y, secondPoint.X - firstPoint.X) * (180.0 / Math.PI), 2);
         }
 
         /// <summary>
