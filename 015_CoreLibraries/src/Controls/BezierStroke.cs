@@ -50,8 +50,6 @@ namespace CoreLibraries.Controls
                 StylusPoint p1 = this.GetMidPoint(p2, p3);
                 StylusPoint p5 = this.GetMidPoint(p3, p4);
 
-                StylusPoint p = p3;
-
                 // Sum of the absolute X and Y differences between the curve ends decides the
                 // sample count. Example: p1 (0,0) and p5 (6,3) give 9, so 8 segments and 9 points.
                 double distance = System.Math.Abs(p1.X - p5.X) + System.Math.Abs(p1.Y - p5.Y);
@@ -96,9 +94,9 @@ namespace CoreLibraries.Controls
                     double factor2 = 2 * (1 - t1) * t1;
                     double factor3 = t1 * t1;
 
-                    double x = factor1 * p1.X + factor2 * p.X + factor3 * p5.X;
-                    double y = factor1 * p1.Y + factor2 * p.Y + factor3 * p5.Y;
-                    double pressureFactor = factor1 * p1.PressureFactor + factor2 * p.PressureFactor + factor3 * p5.PressureFactor;
+                    double x = factor1 * p1.X + factor2 * p3.X + factor3 * p5.X;
+                    double y = factor1 * p1.Y + factor2 * p3.Y + factor3 * p5.Y;
+                    double pressureFactor = factor1 * p1.PressureFactor + factor2 * p3.PressureFactor + factor3 * p5.PressureFactor;
 
                     points[i] = new StylusPoint(x, y, (float)pressureFactor);
                 }

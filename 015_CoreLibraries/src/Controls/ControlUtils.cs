@@ -109,11 +109,10 @@ namespace CoreLibraries.Controls
                 var target = sender as UIElement;
 
 
-                var uie = sender as UIElement;
                 if (!(sender is UIElement))
                     return;
 
-                uie.Focus();
+                target.Focus();
 
                 // For a TextBox the caret goes to the end of the text, which is also scrolled into
                 // view.

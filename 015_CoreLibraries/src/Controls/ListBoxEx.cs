@@ -260,9 +260,7 @@ namespace CoreLibraries.Controls
         {
             // Assigns a new list instead of changing the old one so the property change fires and
             // bindings update.
-            List<object> added = new(SelectedItems.Cast<object>());
-
-            Selected = added.ToList();
+            Selected = SelectedItems.Cast<object>().ToList();
         }
 
 
