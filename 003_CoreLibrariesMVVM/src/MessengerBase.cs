@@ -398,40 +398,40 @@ namespace CoreLibraries.MVVM
                     // Any return type whose full name starts with this prefix, including Task<T>,
                     // is treated as awaitable.
                     IsTask = Method.ReturnType.FullName.StartsWith("System.Threading.Tasks.Task");
-                    Type[] genericTypeDefinition = (Type[])ParameterTypes.Clone();
-                    Array.Resize(ref genericTypeDefinition, genericTypeDefinition.Length + 1);
+                    Type[] typeArguments = (Type[])ParameterTypes.Clone();
+                    Array.Resize(ref typeArguments, typeArguments.Length + 1);
                     // A reference return type is bound as object, so a Func with an object result
                     // is used; a value return type is bound as itself.
-                    genericTypeDefinition[genericTypeDefinition.Length - 1] = Method.ReturnType.IsValueType ? Method.ReturnType : Type.GetType("System.Object");
+                    typeArguments[typeArguments.Length - 1] = Method.ReturnType.IsValueType ? Method.ReturnType : Type.GetType("System.Object");
 
-                    switch (genericTypeDefinition.Length)
+                    switch (typeArguments.Length)
                     {
                         case 1:
-                            DelegateType = typeof(Func<>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<>).MakeGenericType(typeArguments);
                             break;
                         case 2:
-                            DelegateType = typeof(Func<,>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<,>).MakeGenericType(typeArguments);
                             break;
                         case 3:
-                            DelegateType = typeof(Func<,,>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<,,>).MakeGenericType(typeArguments);
                             break;
                         case 4:
-                            DelegateType = typeof(Func<,,,>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<,,,>).MakeGenericType(typeArguments);
                             break;
                         case 5:
-                            DelegateType = typeof(Func<,,,,>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<,,,,>).MakeGenericType(typeArguments);
                             break;
                         case 6:
-                            DelegateType = typeof(Func<,,,,,>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<,,,,,>).MakeGenericType(typeArguments);
                             break;
                         case 7:
-                            DelegateType = typeof(Func<,,,,,,>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<,,,,,,>).MakeGenericType(typeArguments);
                             break;
                         case 8:
-                            DelegateType = typeof(Func<,,,,,,,>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<,,,,,,,>).MakeGenericType(typeArguments);
                             break;
                         case 9:
-                            DelegateType = typeof(Func<,,,,,,,,>).MakeGenericType(genericTypeDefinition);
+                            DelegateType = typeof(Func<,,,,,,,,>).MakeGenericType(typeArguments);
                             break;
 
                     }
