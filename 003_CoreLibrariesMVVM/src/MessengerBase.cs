@@ -348,7 +348,6 @@ namespace CoreLibraries.MVVM
                 Method = callback.Method;
 
                 ParameterTypes = callback.Method.GetParameters()
-                                         .Cast<ParameterInfo>()
                                          .Select(item => item.ParameterType)
                                          .ToArray();
 
@@ -402,7 +401,7 @@ namespace CoreLibraries.MVVM
                     Array.Resize(ref typeArguments, typeArguments.Length + 1);
                     // A reference return type is bound as object, so a Func with an object result
                     // is used; a value return type is bound as itself.
-                    typeArguments[typeArguments.Length - 1] = Method.ReturnType.IsValueType ? Method.ReturnType : Type.GetType("System.Object");
+                    typeArguments[typeArguments.Length - 1] = Method.ReturnType.IsValueType ? Method.ReturnType : typeof(object);
 
                     switch (typeArguments.Length)
                     {
