@@ -48,9 +48,7 @@ namespace CoreLibraries.Common
 
                 var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                object obj = JsonConvert.DeserializeObject(result, typeof(T));
-
-                return (T)(object)obj;
+                return JsonConvert.DeserializeObject<T>(result);
             }
         }
 
@@ -108,9 +106,7 @@ namespace CoreLibraries.Common
 
                 var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                object obj = JsonConvert.DeserializeObject(result, typeof(T));
-
-                return (T)(object)obj;
+                return JsonConvert.DeserializeObject<T>(result);
             }
         }
 
@@ -204,8 +200,7 @@ namespace CoreLibraries.Common
 
                     var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                    object obj = JsonConvert.DeserializeObject(result, typeof(T));
-                    return (T)(object)obj;
+                    return JsonConvert.DeserializeObject<T>(result);
                 }
             }
         }
@@ -235,8 +230,7 @@ namespace CoreLibraries.Common
                 await EnsureSuccessCodeAsync(response);
                 var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                object obj = JsonConvert.DeserializeObject(result, typeof(T));
-                return (T)(object)obj;
+                return JsonConvert.DeserializeObject<T>(result);
             }
         }
 
