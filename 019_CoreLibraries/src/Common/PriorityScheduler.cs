@@ -46,9 +46,6 @@ namespace CoreLibraries.Common
         public PriorityScheduler(string name, ThreadPriority priority, int maximumConcurrencyLevel, bool isSTA = false)
             : this(name, priority, isSTA)
         {
-            _name = name;
-            _priority = priority;
-            _isSta = isSTA;
             _maximumConcurrencyLevel = maximumConcurrencyLevel;
         }
 
