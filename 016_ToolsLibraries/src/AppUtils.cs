@@ -73,9 +73,7 @@ namespace ToolsLibraries
                 var filePath = FileUtils.GetAbsolutePath(ConfigFilePath);
                 var config = await Task.Run(() =>
                 {
-                    var result = FileUtils.ReadFrom<Dictionary<string, string>>(filePath);
-
-                    return result;
+                    return FileUtils.ReadFrom<Dictionary<string, string>>(filePath);
                 });
 
                 if (config != null && config.TryGetValue(LanguageKeyName, out var lanugage))
