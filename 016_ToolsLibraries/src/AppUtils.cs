@@ -79,12 +79,12 @@ namespace ToolsLibraries
                 if (config != null && config.TryGetValue(LanguageKeyName, out var lanugage))
                 {
                     var culture = new CultureInfo(lanugage);
-                    var rslt = await LanguageDictionary.Default.TryInitializeAsync(culture);
+                    var loaded = await LanguageDictionary.Default.TryInitializeAsync(culture);
 
                     // The dictionary has already switched culture before this check. When the call
                     // returns false, the dictionary keeps the chosen culture while this method
                     // still returns en-GB.
-                    if (rslt == true)
+                    if (loaded == true)
                     {
                         return culture;
                     }
