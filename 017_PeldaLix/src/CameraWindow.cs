@@ -449,7 +449,7 @@ namespace PeldaLix
 
                 var windowHeight = primaryScreen.WorkingArea.Height / 2;
                 var windowWidth = primaryScreen.WorkingArea.Width / 2;
-                var isSetupWindowPos = Interop.SetWindowPos(
+                Interop.SetWindowPos(
                                            ownerHwnd,
                                            IntPtr.Zero,
                                            primaryScreen.WorkingArea.Left + windowWidth / 2,
@@ -499,7 +499,6 @@ namespace PeldaLix
 
         private async Task StartVideoPreviewAsync(DeviceInformation videoDevice, int attemptsLeft = 0, TimeSpan? delay = null)
         {
-            CameraWindow @this = this;
             // Cancels any earlier attempt first, so a pending retry or an old capture cannot
             // outlive the new one.
             StopVideoPreview();
@@ -520,7 +519,7 @@ namespace PeldaLix
                 this.SetTitle(videoDevice.Name);
                 this.SelectedVideoDeviceName = videoDevice.Name;
 
-                var preview = @this.InitializeCaptureElement();
+                var preview = this.InitializeCaptureElement();
 
                 preview.Source = null;
                 if (MainPanel.Child != windowHost)
@@ -563,11 +562,11 @@ namespace PeldaLix
                             // attemptsLeft is decremented before the call, so an initial value of
                             // 1 allows one retry, 200 ms later, before the error view is shown.
                             // The retry is not awaited.
-                            @this.StartVideoPreviewAsync(videoDevice, --attemptsLeft, defaultWaitTime);
+                            this.StartVideoPreviewAsync(videoDevice, --attemptsLeft, defaultWaitTime);
                         }
                         else
                         {
-                            @this.ShowError();
+                            this.ShowError();
                         }
                     }
                 }
@@ -616,11 +615,11 @@ namespace PeldaLix
                 {
                     if (attemptsLeft > 0)
                     {
-                        @this.StartVideoPreviewAsync(videoDevice, --attemptsLeft, defaultWaitTime);
+                        this.StartVideoPreviewAsync(videoDevice, --attemptsLeft, defaultWaitTime);
                     }
                     else
                     {
-                        @this.ShowError();
+                        this.ShowError();
                     }
                 }
             }
@@ -682,7 +681,7 @@ namespace PeldaLix
 
                     // This handler runs off the UI thread, so the hide action is always posted
                     // back through the captured context rather than invoked here.
-                    frameReader.FrameArrived += async (render, args) =>
+                    frameReader.FrameArrived += async (reader, args) =>
                     {
                         // Every arriving frame, analysed or not, resets the stall clock that the
                         // one-second timer checks.
@@ -702,7 +701,7 @@ namespace PeldaLix
                                 try
                                 {
                                     frameProcessing = true;
-                                    using var frame = render.TryAcquireLatestFrame();
+                                    using var frame = reader.TryAcquireLatestFrame();
                                     if (frame != null)
                                     {
                                         var bitmap = frame.VideoMediaFrame.SoftwareBitmap;
