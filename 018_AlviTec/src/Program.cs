@@ -48,7 +48,7 @@ namespace AlviTec
                     Console.WriteLine("*** PanaCast Classic ***");
                     Console.WriteLine("People count version: {0}", mgr.GetPeopleCountVersion());
                     Console.WriteLine("Available devices: {0}", mgr.GetDevicesCount());
-                    Console.WriteLine("Firmware version: {0}", mgr.GetDeviceIdByIndex(0).FirmwareVersion);
+                    Console.WriteLine("Firmware version: {0}", mgr.GetDeviceByIndex(0).FirmwareVersion);
 
                     mgr.OnError += WrapperClassic_OnError;
                     mgr.OnAvailable += WrapperClassic_OnAvailable;

@@ -96,7 +96,7 @@ namespace AlviTec.VClassic
             return PanaCastWrapper.getNumPanaCast2Devices(this._panaCastMgr);
         }
 
-        internal DeviceInfo GetDeviceIdByIndex(int index)
+        internal DeviceInfo GetDeviceByIndex(int index)
         {
             var id = new byte[Constants.MAX_STRING_LEN];
             PanaCastWrapper.getPanaCast2DeviceByIdx(_panaCastMgr, index, id, Constants.MAX_STRING_LEN);
@@ -123,7 +123,7 @@ namespace AlviTec.VClassic
 
         internal void Start(int deviceIndex, bool enableFaceBox = false, int poolingSecs = 5, int maxDistanceFeet = -1)
         {
-            _device = GetDeviceIdByIndex(deviceIndex);
+            _device = GetDeviceByIndex(deviceIndex);
 
             var buffer = new byte[Constants.MAX_CB_ERR_MSG_LEN];
             // Runs zero times with no zones configured.
