@@ -41,7 +41,7 @@ namespace ToolsLibraries
             {
                 if (File.Exists(uri.LocalPath))
                 {
-                    byte[] result = new byte[4096];
+                    byte[] buffer = new byte[4096];
 
                     int readLength;
 
@@ -49,10 +49,10 @@ namespace ToolsLibraries
                     {
                         using (var fs = new FileStream(uri.LocalPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
-                            while ((readLength = fs.Read(result, 0, result.Length)) > 0)
+                            while ((readLength = fs.Read(buffer, 0, buffer.Length)) > 0)
                             {
                                 cancel.ThrowIfCancellationRequested();
-                                stream.Write(result, 0, readLength);
+                                stream.Write(buffer, 0, readLength);
                             }
                         }
 
@@ -187,8 +187,7 @@ namespace ToolsLibraries
             // rather than throwing. Malformed JSON still throws from Newtonsoft.
             if (!string.IsNullOrEmpty(data))
             {
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(data);
-                return result;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(data);
             }
             return default;
         }
@@ -823,12 +822,12 @@ namespace ToolsLibraries
                 //文件夹
                 else if (Directory.Exists(fullPath))
                 {
-                    var pp = Path.GetDirectoryName(destPath);
+                    var parentPath = Path.GetDirectoryName(destPath);
                     // Only the parent is created, because Directory.Move fails if destPath itself
                     // already exists.
-                    if (!string.IsNullOrEmpty(pp) && !Directory.Exists(pp))
+                    if (!string.IsNullOrEmpty(parentPath) && !Directory.Exists(parentPath))
                     {
-                        Directory.CreateDirectory(pp);
+                        Directory.CreateDirectory(parentPath);
                     }
 
                     Directory.Move(fullPath, destPath);

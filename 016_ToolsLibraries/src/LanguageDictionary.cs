@@ -155,21 +155,20 @@ namespace ToolsLibraries
                         {
                             foreach (var cultureFile in files)
                             {
-                                var reader = await Task.Run(() =>
+                                var json = await Task.Run(() =>
                                 {
                                     cancel.ThrowIfCancellationRequested();
-                                    var text = FileUtils.ReadAllText(cultureFile);
-                                    return text;
+                                    return FileUtils.ReadAllText(cultureFile);
                                 });
 
-                                if (!string.IsNullOrWhiteSpace(reader))
+                                if (!string.IsNullOrWhiteSpace(json))
                                 {
                                     // Each matching file is merged into the same dictionary, so
                                     // later files override earlier keys.
                                     lock (this.data)
                                     {
                                         cancel.ThrowIfCancellationRequested();
-                                        JsonConvert.PopulateObject(reader, this.data);
+                                        JsonConvert.PopulateObject(json, this.data);
                                     }
                                 }
                             }

@@ -31,7 +31,7 @@ namespace CoreLibraries.Common
 
             cancel.ThrowIfCancellationRequested();
 
-            byte[] imageBytes = null;
+            byte[] bytes = null;
 
             if (uri.IsFile)
             {
@@ -55,7 +55,7 @@ namespace CoreLibraries.Common
                                 mem.Write(buf, 0, readedBytes);
                             }
                         }
-                        imageBytes = mem.ToArray();
+                        bytes = mem.ToArray();
                     }
                 }
             }
@@ -68,7 +68,7 @@ namespace CoreLibraries.Common
                 using (MemoryStream mem = new MemoryStream())
                 {
                     info.Stream.CopyTo(mem);
-                    imageBytes = mem.ToArray();
+                    bytes = mem.ToArray();
                 }
             }
             else
@@ -82,11 +82,11 @@ namespace CoreLibraries.Common
                     {
                         wc.CancelAsync();
                     });
-                    imageBytes = wc.DownloadData(uri);
+                    bytes = wc.DownloadData(uri);
                 }
             }
 
-            return imageBytes;
+            return bytes;
         }
 
         /// <summary>
