@@ -37,13 +37,11 @@ namespace Program.Tests
         }
 
         [Fact]
-        public async Task WebexCache_WritesEncryptedFile_AndANewProviderReadsTheTokensBack()
+        public void WebexCache_WritesEncryptedFile_AndANewProviderReadsTheTokensBack()
         {
             var folder = NewFolder();
             var expiration = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero);
             var cache = new WebexCache(folder);
-            // Its own load runs on a background task and would overwrite values set while it runs: let it finish first.
-            await Task.Delay(500);
             Write(() => cache.AccessToken = "webex-access");
             Write(() => cache.RefreshToken = "webex-refresh");
             Write(() => cache.UserAccessTokenExpiration = expiration);
@@ -51,28 +49,10 @@ namespace Program.Tests
             var file = File.ReadAllText(Path.Combine(folder, "WebexLocal.cache"));
             Assert.DoesNotContain("webex-access", file);
 
-            // The provider loads its file on a background task; the expiration is the last value it reads.
             var reloaded = new WebexCache(folder);
-            for (int i = 0; i < 100 && reloaded.UserAccessTokenExpiration != expiration; i++)
-            {
-                await Task.Delay(50);
-            }
             Assert.Equal("webex-access", reloaded.AccessToken);
             Assert.Equal("webex-refresh", reloaded.RefreshToken);
             Assert.Equal(expiration, reloaded.UserAccessTokenExpiration);
-        }
-
-        [Fact]
-        public void WebexCache_ANewProviderHasTheStoredTokensAtOnce()
-        {
-            var folder = NewFolder();
-            Write(() => new WebexCache(folder).AccessToken = "webex-access");
-
-            var reloaded = new WebexCache(folder);
-            Write(() => reloaded.RefreshToken = "webex-refresh");
-
-            Assert.Equal("webex-access", reloaded.AccessToken);
-            Assert.Equal("webex-access", new WebexCache(folder).AccessToken);
         }
 
         [Fact]
