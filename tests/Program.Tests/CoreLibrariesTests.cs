@@ -65,6 +65,23 @@ namespace Program.Tests
             Assert.Null(other.RoomSubject);
         }
 
+        [Fact]
+        public void Messenger_CallsACallbackThatReturnsAValue()
+        {
+            var owner = new object();
+            string received = null;
+            WhiteboardBase.Messenger.Default.RegisterAction(owner, "CoreLibrariesTests.ValueCallback", (Func<string, bool>)(value => { received = value; return true; }));
+            try
+            {
+                WhiteboardBase.Messenger.Default.Notify("CoreLibrariesTests.ValueCallback", "Budget");
+                Assert.Equal("Budget", received);
+            }
+            finally
+            {
+                WhiteboardBase.Messenger.Default.UnregisterAction(owner);
+            }
+        }
+
         private class RaiseCounter : ICanExecuteCommand
         {
             public int Raised { get; private set; }
