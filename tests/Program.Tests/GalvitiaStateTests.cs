@@ -55,6 +55,15 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void MeetingState_Copy_KeepsInstantStringsAndFreeRoomDelay()
+        {
+            var copy = new MeetingState(Meeting(startInMinutes: -30, freeRoomDelay: 10));
+
+            Assert.False(copy.With(title: "Weekly").IsInstantMeeting);
+            Assert.True(copy.CanDelete);
+        }
+
+        [Fact]
         public void MeetingState_AttendeesEmail_LeavesOutTheHost()
         {
             var host = new AttendeeState("1", "Host", "host@example.org");
@@ -104,6 +113,16 @@ namespace Program.Tests
             Assert.True(slot.IsDuring(start));
             Assert.True(slot.IsDuring(start.AddHours(1)));
             Assert.False(slot.IsDuring(start.AddSeconds(-1)));
+        }
+
+        [Fact]
+        public void EqualStates_AreEqualAsKeysAndWithNullValues()
+        {
+            var start = new DateTime(2024, 5, 1, 10, 0, 0);
+            var withNull = new ImmutableDictionary<string, string>().Set("pin", null);
+
+            Assert.Contains(new TimeSlotState(start, start.AddHours(1)), new HashSet<TimeSlotState> { new TimeSlotState(start, start.AddHours(1)) });
+            Assert.True(withNull.Equals(new ImmutableDictionary<string, string>().Set("pin", null)));
         }
 
         [Fact]
