@@ -99,7 +99,11 @@ namespace Program.Tests
                 .Select((t, i) => new ConferenceApplicationState(t, i, t.ToString(), null, true, false));
             var config = new MainState(null, null, null, null, null, null, null, new ApplicationManagerState(null), new ConferenceSystemState(apps),
                 false, false, false, false, false, false);
-            var actor = new ConferenceManagerActor(new BehaviorSubject<MainState>(config).ToBehavior(null));
+            // A configuration without conference systems before it changes nothing.
+            var configs = new BehaviorSubject<MainState>(new MainState(null, null, null, null, null, null, null, new ApplicationManagerState(null), null,
+                false, false, false, false, false, false));
+            var actor = new ConferenceManagerActor(configs.ToBehavior(null));
+            configs.OnNext(config);
 
             actor.SetSelected(ConferenceSystemType.Zoom);
             Assert.Equal(ConferenceSystemType.Zoom, actor.GetSelected());
