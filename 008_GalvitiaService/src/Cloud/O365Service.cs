@@ -646,19 +646,27 @@ namespace Galvitia.Service.Cloud
             return JsonConvert.DeserializeObject<ADManagerDrive>(result);
         }       
 
+        /// <summary>
+        /// Reads a children listing and every further page its @odata.nextLink points to.
+        /// </summary>
+        private async Task<JArray> GetAllChildrenAsync(string url, string accessToken, CancellationToken cancel)
+        {
+            var json = JObject.Parse(await GetHttpResponseAsync(url, accessToken, cancel));
+            var children = (JArray)json.SelectToken("value");
+            while (json["@odata.nextLink"] != null)
+            {
+                json = JObject.Parse(await GetHttpResponseAsync((string)json["@odata.nextLink"], accessToken, cancel));
+                foreach (var next in json.SelectToken("value"))
+                    children.Add(next);
+            }
+            return children;
+        }
+
         private async Task<List<ADManagerItem>> GetDriveContent(string driveId, CancellationToken cancel = default)
         {
             var token = await GetTokenAsync(false, cancel);
             var url = "https://graph.microsoft.com/v1.0/drives/" + driveId + "/root/children";
-            var result = await GetHttpResponseAsync(url, token.AccessToken, cancel);
-            var json = JObject.Parse(result);
-            var children = (JArray)json.SelectToken("value");
-            while (json["@odata.nextLink"] != null)
-            {
-                json = JObject.Parse(await GetHttpResponseAsync((string)json["@odata.nextLink"], token.AccessToken, cancel));
-                foreach (var next in json.SelectToken("value"))
-                    children.Add(next);
-            }
+            var children = await GetAllChildrenAsync(url, token.AccessToken, cancel);
             List<ADManagerFolder> lisFolders = new List<ADManagerFolder>();
             List<ADManagerFile> lisFiles = new List<ADManagerFile>();
             foreach(var child in children)
@@ -721,15 +729,7 @@ namespace Galvitia.Service.Cloud
         {
             var token = await GetTokenAsync(false, cancel);
             var url = "https://graph.microsoft.com/v1.0/drives/" + child.DriveId + "/items/" + child.Id + "/children";
-            var result = await GetHttpResponseAsync(url, token.AccessToken, cancel);
-            var json = JObject.Parse(result);
-            var children = (JArray)json.SelectToken("value");
-            while (json["@odata.nextLink"] != null)
-            {
-                json = JObject.Parse(await GetHttpResponseAsync((string)json["@odata.nextLink"], token.AccessToken, cancel));
-                foreach (var next in json.SelectToken("value"))
-                    children.Add(next);
-            }
+            var children = await GetAllChildrenAsync(url, token.AccessToken, cancel);
             List<ADManagerFolder> lisFolders = new List<ADManagerFolder>();
             List<ADManagerFile> lisFiles = new List<ADManagerFile>();
             foreach (var childChild in children)
