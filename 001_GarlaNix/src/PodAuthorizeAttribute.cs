@@ -1,5 +1,6 @@
 using Microsoft.AspNet.SignalR;
 using Microsoft.AspNet.SignalR.Hubs;
+using Microsoft.AspNet.SignalR.Transports;
 using System;
 using System.Linq;
 
@@ -14,6 +15,13 @@ namespace GarlaNix
             {
                 var _subscription = PodUser.GetSubscriptionType(request.Headers["Subscription"]);
                 var _userUniqueId = request.Headers["UserUniqueId"];
+                // A listed user may come back past the limits only once its connection has ended; the id
+                // of a connected user is not taken by another client.
+                var _connections = GlobalHost.DependencyResolver.Resolve<ITransportHeartbeat>().GetConnections();
+                if (PodHub.CurrentUsers.Any(c => (c.UniqueId == _userUniqueId) && _connections.Any(k => k.ConnectionId == c.ConnectionId)))
+                {
+                    return false;
+                }
 
                 if (!PodHub.CurrentUsers.Any(c => (c.UniqueId == _userUniqueId)))
                 {

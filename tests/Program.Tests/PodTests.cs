@@ -139,6 +139,15 @@ namespace Program.Tests
                     Assert.Contains(PodHub.CurrentUsers, u => u.UniqueId == "phone-1");
                     Assert.True(await hub.Invoke<bool>(nameof(PodHub.SetRmsToken), "token-1"));
                     Assert.Equal("token-1", token);
+
+                    // Another client naming the connected phone's id is refused, whatever subscription it claims.
+                    using (var claimed = new Microsoft.AspNet.SignalR.Client.HubConnection(url))
+                    {
+                        claimed.Headers.Add("UserUniqueId", "phone-1");
+                        claimed.Headers.Add("Subscription", "Console");
+                        claimed.CreateHubProxy(nameof(PodHub));
+                        await Assert.ThrowsAnyAsync<Exception>(() => claimed.Start());
+                    }
                 }
             }
             finally
