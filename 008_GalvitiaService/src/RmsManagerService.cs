@@ -25,7 +25,7 @@ namespace Galvitia.Service
     public class RmsManagerService : IDisposable
     {
         private string _UserTokenRms = string.Empty;
-        public RmsManagerService(List<AvCustomPattern> customPattern = null, bool bypassCertificates = true)
+        public RmsManagerService(List<AvCustomPattern> customPattern = null, bool bypassCertificates = false)
         {
             this.ServerMode = ServerMode.Undefined;
             UserDataSingleton.UserData = null;
