@@ -161,7 +161,8 @@ namespace CoreLibraries.MVVM
                     {
                         if (sharedProperty != null)
                         {
-                            foreach (var sharedProp in sharedProperty)
+                            // Only a property shared with Read mode takes the received value.
+                            foreach (var sharedProp in sharedProperty.Where(p => p.SharedMode.HasFlag(SharedMode.Read)))
                             {
                                 sharedProp.Property.SetValue(this, Common.Converter.ChangeType(value, sharedProp.Property.PropertyType));
                             }

@@ -51,6 +51,15 @@ namespace Program.Tests
             public string RoomSubject { get => roomSubject; set => SetProperty(ref roomSubject, value); }
         }
 
+        private class RoomDisplay : ObservableObject
+        {
+            [SharedProperty(Mode = SharedMode.Write)]
+            public string RoomSubject { get; set; }
+
+            [SharedProperty(Mode = SharedMode.Read)]
+            public string RoomTitle { get; set; }
+        }
+
         [Fact]
         public void SharedProperty_SyncsThroughMessenger_OnlyWithinTheGroup()
         {
@@ -58,11 +67,13 @@ namespace Program.Tests
             var first = new Room { GroupId = group };
             var second = new Room { GroupId = group };
             var other = new Room { GroupId = Guid.NewGuid() };
+            var writeOnly = new RoomDisplay();
 
             first.RoomSubject = "Budget";
 
             Assert.Equal("Budget", second.RoomSubject);
             Assert.Null(other.RoomSubject);
+            Assert.Null(writeOnly.RoomSubject);
         }
 
         [Fact]
