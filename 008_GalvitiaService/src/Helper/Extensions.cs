@@ -270,7 +270,7 @@ namespace Galvitia.Service.Helper
 
             // Completion and stop both clear the temporary cache, call onComplete and restore hit
             // testing. This way a locked window is unlocked even when the ease is interrupted.
-            element.ScaleTo(1, 1, 0.0, AnimationTransitions.SineEaseOut, 0.0).OnComplete((ease, perc) =>
+            element.ScaleTo(1, 1, 0.3, AnimationTransitions.SineEaseOut, 0.0).OnComplete((ease, perc) =>
             {
                 resetCache?.Invoke();
                 onComplete?.Invoke();
