@@ -106,17 +106,17 @@ namespace CoreLibraries.Controls
 				{
 					context?.Post(t =>
 					{
+						// Runs on the UI thread, as the move and up handlers do, so the entry is
+						// gone before handlers see the event.
+						tapPoint.Timer?.Dispose();
+						tapPoint.Timer = null;
+
+						pointsDictionary.Remove(id);
+
 						var n = new TapEventArgs(tapPoint.Id, tapPoint.ScreenPoint, tapPoint.Source);
 
 						GestureCompleted?.Invoke(_element, n);
 					}, null);
-
-					// Runs on the timer thread, not through the posted callback, so the entry is
-					// gone before handlers see the event.
-					tapPoint.Timer?.Dispose();
-					tapPoint.Timer = null;
-
-					pointsDictionary.Remove(id);
 				}, null, (int)HoldTime.TotalMilliseconds, -1);
 
 				// Stored after the timer is created; a replaced entry for the same id keeps its
