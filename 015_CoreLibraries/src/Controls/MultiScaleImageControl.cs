@@ -308,23 +308,14 @@ namespace CoreLibraries.Controls
                         // that differ only in letter case share one cache entry.
                         string key = string.Format("[{0}]", currentPath.ToLower());
 
-                        if (this.ImagesStorage != null)
-                        {
-                            object valueObj = null;
-                            this.ImagesStorage.TryGetValue(key, out valueObj);
-                            newSource = valueObj as MultiScaleImage;
-                        }
-
-                        if (newSource == null)
-                        {
-                            newSource = await MultiScaleImage.LoadAsync(currentPath, factory, null, token
-                                , delegate (Size size)
+                        Action<Size> onGetSize = delegate (Size size)
                             {
                                 this.ImageSize = size;
                                 // Passing null event args works because Control_SizeChanged reads
                                 // only the control's own sizes, not the arguments.
                                 Control_SizeChanged(this, null);
-                            }, delegate (ImageSource thumb)
+                            };
+                        Action<ImageSource> onGetThumb = delegate (ImageSource thumb)
                             {
                                 if (thumb != null)
                                 {
@@ -337,7 +328,7 @@ namespace CoreLibraries.Controls
                                     this.contentGrid.Background = brush;
                                     // showDelayed becomes true only after a fresh load, so the
                                     // thumbnail fades in over ShowDelay; an image taken from the
-                                    // cache never runs this callback.
+                                    // cache shows its thumbnail at once.
                                     if (showDelayed)
                                     {
                                         if (this.ShowDelay.TotalMilliseconds > 0)
@@ -359,7 +350,25 @@ namespace CoreLibraries.Controls
                                     this.contentGrid.Background = null;
                                     this.contentGrid.AutoAlphaTo(1);
                                 }
-                            });
+                            };
+
+                        if (this.ImagesStorage != null)
+                        {
+                            object valueObj = null;
+                            this.ImagesStorage.TryGetValue(key, out valueObj);
+                            newSource = valueObj as MultiScaleImage;
+                            // A cached image gets its stored size and thumbnail, as a fresh load
+                            // gets them through the callbacks.
+                            if (newSource != null)
+                            {
+                                onGetSize(newSource.Size);
+                                onGetThumb(newSource.Thumb);
+                            }
+                        }
+
+                        if (newSource == null)
+                        {
+                            newSource = await MultiScaleImage.LoadAsync(currentPath, factory, null, token, onGetSize, onGetThumb);
                             // A cancelled load returns before caching, so a half-loaded image
                             // never reaches ImagesStorage.
                             if (token.IsCancellationRequested)
