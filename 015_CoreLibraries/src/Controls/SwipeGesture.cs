@@ -160,11 +160,10 @@ namespace CoreLibraries.Controls {
         }
 
         private void RemoveAndEvaluateTapPoint(InputEventArgs e) {
-            // The entry is removed first, so a later leave or up for the same device raises
-            // nothing. The update then still changes the removed object, so the final movement is
-            // counted.
+            // The final movement is counted first; the entry is then removed, so a later leave or
+            // up for the same device raises nothing.
+            UpdateTapPoint(e);
             if (pointsDictionary.TryRemove(e.Device.GetId(), out var data)) {
-                UpdateTapPoint(e);
                 if (DateTime.Now - data.StartTime <= TimeLimit &&
                     data.MaxMovement >= MinimumDistance &&
                     data.Direction != SwipeDirection.None) {
