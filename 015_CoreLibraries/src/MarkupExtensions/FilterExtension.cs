@@ -141,7 +141,7 @@ namespace CoreLibraries.MarkupExtensions
 				return CoreLibraries.Common.Converter.ToDouble(obj) > CoreLibraries.Common.Converter.ToDouble(Value);
 			}
 
-			else if (Operation == FilterOperation.GreaterThan)
+			else if (Operation == FilterOperation.GreaterOrEqualThat)
 			{
 				return CoreLibraries.Common.Converter.ToDouble(obj) >= CoreLibraries.Common.Converter.ToDouble(Value);
 			}

@@ -6,6 +6,7 @@ namespace CoreLibraries.MarkupExtensions
 		NotEqual,
 		GreaterThan,
 		LessThat,
-		LessOrEqualThat
+		LessOrEqualThat,
+		GreaterOrEqualThat
 	}
 }
