@@ -159,9 +159,8 @@ namespace GalbeLix.ViewModel.SubViewModel
         .Subscribe(editAndState =>
         {
           var mutableState = new ApplicationMutableState(editAndState.state);
-          // Overwrites id, name, path and icon from the edited fields; Parameter keeps the stream
-          // value.
-          mutableState.ApplyModifier( app => app.With(id:Id.Value,name: Name.Value,path: Path.Value,iconValue: IconValue.Value));
+          // Overwrites id, name, path, parameter and icon from the edited fields.
+          mutableState.ApplyModifier( app => app.With(id:Id.Value,name: Name.Value,path: Path.Value,parameter: Parameter.Value,iconValue: IconValue.Value));
           applicationManagerCommandHandler.EditApplication(mutableState);
           EditVisibility.Value = false;
         });
