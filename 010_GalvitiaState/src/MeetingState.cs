@@ -57,6 +57,7 @@ namespace Galvitia.State
             ReservationInstantString = reservationInstantString;
             InstantMeetingString = instantMeetingString;
             FreeRoomDelay = freeRoomDelay;
+            ExtraBooleanFlags = new ImmutableDictionary<string, bool>();
 
             // Runs before Title and fake flags exist, so instant detection here only matches a
             // null Title against the reservation string.
@@ -72,6 +73,7 @@ namespace Galvitia.State
             ReservationInstantString = reservationInstantString;
             InstantMeetingString = instantMeetingString;
             FreeRoomDelay = freeRoomDelay;
+            ExtraBooleanFlags = new ImmutableDictionary<string, bool>();
 
             CanJoinRoom = CheckCanJoinRoom();
             IsInstantMeeting = CheckIsInstantMeeting();

@@ -63,6 +63,16 @@ namespace Program.Tests
             Assert.True(copy.CanDelete);
         }
 
+        // The automations build the meeting they launch with a short constructor; the calendar then sets and reads its flags.
+        [Fact]
+        public void MeetingState_FromAShortConstructor_TakesFlagsAndPrints()
+        {
+            var launched = new MeetingState("m1", "https://example.org/j/1", ConferenceSystemType.Zoom, "Instant reservation", "Meet now", 5);
+
+            Assert.True(launched.WithFlag("IgnoreExchange", true).ExtraBooleanFlags["IgnoreExchange"]);
+            Assert.EndsWith("0,0,0]", new MeetingState("m2", "Instant reservation", "Meet now", 5).ToString());
+        }
+
         [Fact]
         public void MeetingState_AttendeesEmail_LeavesOutTheHost()
         {
