@@ -338,8 +338,7 @@ namespace Galvitia.State
 
         public override string ToString()
         {
-            // Indexes three fixed keys directly, so ExtraBooleanFlags must contain IgnoreExchange,
-            // MustCheckExtend and HasExtendChecked.
+            // Indexes three fixed keys directly; a key that was never set reads as false.
             return $"{AppointmentType} meeting: {Title} {TimeSlot} " +
                 $"[{(HasCheckin ? 1 : 0)},{(OverrideHasBeenDeleted ? 1 : 0)}," +
                 $"{(OverrideHasBeenExtended ? 1 : 0)},{(IsFakeMeeting ? 1 : 0)}," +
